@@ -1,0 +1,4 @@
+namespace FuneralCRM.Domain.Ats;
+
+/// <summary>Компонент состояния телефонии.</summary>
+public sealed record AtsHealthComponent(string Name, bool Ok, string Status, string? Endpoint = null);

@@ -1,0 +1,60 @@
+namespace FuneralCRM.Domain.Orders;
+
+/// <summary>
+/// Only Id is required; every other field falls back to null, zero, false or default, so a record
+/// built from Id alone is valid and CreatedAt then holds default(DateTimeOffset) rather than a real
+/// time. AgentVisit and HallNeeded are nullable to keep "not answered" apart from false, unlike
+/// PriestRequired. Equality compares all fields by value, and changes go through with-expressions
+/// that produce a new instance.
+/// </summary>
+public sealed record OrderRecord(
+    long Id,
+    string? ClientName = null,
+    string? ClientPhone = null,
+    string? Address = null,
+    string? Comment = null,
+    long TotalPrice = 0,
+    string? Status = null,
+    DateTimeOffset CreatedAt = default,
+    DateTimeOffset? UpdatedAt = null,
+    string? CreatedBy = null,
+    string? CreatedByName = null,
+    string? DeceasedName = null,
+    DateTimeOffset? DeceasedBirth = null,
+    DateTimeOffset? DeceasedDeath = null,
+    string? Cemetery = null,
+    string? GravePlot = null,
+    string? GraveRow = null,
+    string? GravePlace = null,
+    double? GraveLat = null,
+    double? GraveLon = null,
+    string? ClientPassportSeries = null,
+    string? ClientPassportNumber = null,
+    string? ClientPassportIssuedBy = null,
+    bool? AgentVisit = null,
+    string? BenefitHandling = null,
+    long PrepaidAmount = 0,
+    long AdditionalExpenses = 0,
+    DateTimeOffset? FarewellAt = null,
+    DateTimeOffset? BurialAt = null,
+    string? Apartment = null,
+    string? PriestName = null,
+    bool PriestRequired = false,
+    string? Wishes = null,
+    string? FarewellAddress = null,
+    string? Morgue = null,
+    string? CoffinSizeText = null,
+    string? GuideName = null,
+    string? GuidePhone = null,
+    string? PickupAddress = null,
+    string? RouteText = null,
+    string? OrderType = null,
+    string? GraveType = null,
+    bool? HallNeeded = null,
+    string? HallName = null,
+    DateTimeOffset? HallTime = null,
+    DateTimeOffset? CrematoriumTime = null,
+    DateTimeOffset? CrematoriumTimeEnd = null,
+    DateTimeOffset? CompletedAt = null,
+    string? ClientSignatureUrl = null,
+    string? ClientPhoneMasked = null);

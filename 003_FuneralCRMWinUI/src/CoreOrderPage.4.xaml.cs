@@ -1,0 +1,136 @@
+using System;
+using System.Collections.Immutable;
+using System.Linq;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using FuneralCRM.Application.CoreApi;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+
+namespace FuneralCRM.WinUI;
+
+public sealed partial class CoreOrderPage
+{
+    private sealed partial class mq
+    {
+        internal async Task ReloadFromOrder(object sender, RoutedEventArgs e) {
+            // Pending buffered edits are flushed before the dialog, so the current draft is stored
+            // before a reload can replace it.
+            if (buffer is not null) await buffer.FlushAsync();
+            ContentDialog d = new() { Title = "Начать с новой версии?", Content = "Текущий черновик останется в сохранённых копиях. Новая форма будет заполнена заново из заказа; ваши изменения не будут перенесены автоматически.", PrimaryButtonText = "Загрузить", CloseButtonText = "Назад", DefaultButton = ContentDialogButton.Close, XamlRoot = dev.XamlRoot };
+            if (await d.ShowAsync() != ContentDialogResult.Primary) return;
+            await dev.Guard(version, ct);
+            // amendmentRevision is a long that SaveCapture sets with Interlocked.Exchange, so it
+            // is read with Interlocked.Read to avoid a torn value.
+            await dev.Services.Amendments.ReloadAsync(context, orderId, Interlocked.Read(in dev.amendmentRevision), ct);
+            // Guard is called again after the awaited reload, before Load refreshes the page.
+            await dev.Guard(version, ct);
+            await dev.Load();
+        }
+    }
+
+    private sealed class SaveScope
+    {
+        public long savedRevision;
+        public mq scope;
+
+        internal async Task SaveCapture(CoreAmendmentEditCapture capture) {
+            CoreAmendmentPresentation presented = await scope.dev.Services.Amendments.SaveAsync(scope.context, scope.orderId, savedRevision, capture.Form, capture.Lines, scope.ct);
+            // If dff() no longer holds after the save, the returned revision is dropped rather
+            // than recorded, and the caller sees a cancellation.
+            if (!scope.dff()) throw new OperationCanceledException();
+            // Each later SaveAsync sends this revision, so every save builds on the one returned
+            // by the previous save.
+            savedRevision = presented.View.Revision;
+            Interlocked.Exchange(ref scope.dev.amendmentRevision, savedRevision);
+        }
+    }
+
+    private sealed class RowScope
+    {
+        public CoreAmendmentLineEdit row;
+        public mq scope;
+
+        internal bool MatchesOriginalLine(CoreOrderLine l) => l.Id == row.Id;
+        internal bool MatchesProduct(CoreDetailProduct p) => p.Record.ServerId == row.ProductId;
+    }
+
+    private sealed class LineEditorScope
+    {
+        public CoreAmendmentLineEdit captured;
+        public TextBox qty;
+        public TextBox note;
+        public StackPanel panel;
+        public CoreOrderLine original;
+        public RowScope rowScope;
+
+        internal void UpdateLine(Func<CoreAmendmentLineEdit, CoreAmendmentLineEdit> change) {
+            // The line is found by Id at the time of the edit, since removals can shift positions;
+            // if it is gone, the change is dropped.
+            int index = Enumerable.Range(0, rowScope.scope.dev.amendmentView.Lines.Length).FirstOrDefault(i => rowScope.scope.dev.amendmentView.Lines[i].Id == captured.Id, -1);
+            if (index >= 0) rowScope.scope.dfl(rowScope.scope.dev.amendmentView.Lines.SetItem(index, change(rowScope.scope.dev.amendmentView.Lines[index])));
+        }
+        internal void OnQuantityChanged(object a, TextChangedEventArgs b) => UpdateLine(l => l with { Quantity = qty.Text });
+        internal void OnNoteChanged(object a, TextChangedEventArgs b) => UpdateLine(l => l with { Note = new CoreAmendmentNote(CoreCheckoutPresence.Present, note.Text) });
+        internal void AddAction(string title, Func<Task> action) {
+            Button b = new() { Content = title, IsEnabled = rowScope.scope.editable };
+            // Row input is blocked while an action runs so actions cannot overlap, and the buffer
+            // is flushed first so typed text is included. Failures go to the status text.
+            b.Click += async (_, _) => { if (!rowScope.scope.dff()) return; rowScope.scope.dev.rows.IsHitTestVisible = false; try { await rowScope.scope.buffer.FlushAsync(); await action(); } catch (Exception failure) { if (rowScope.scope.dff()) rowScope.scope.dev.status.Text = Message(failure); } finally { if (rowScope.scope.dff()) rowScope.scope.dev.rows.IsHitTestVisible = true; } };
+            panel.Children.Add(b);
+        }
+        internal Task ClearNote() { UpdateLine(l => l with { Note = new(CoreCheckoutPresence.Explicit, null) }); rowScope.scope.dfm(); return Task.CompletedTask; }
+        internal Task RemoveLine() { rowScope.scope.dfl(rowScope.scope.dev.amendmentView.Lines.Where(l => l.Id != captured.Id).ToImmutableArray()); rowScope.scope.dfm(); return Task.CompletedTask; }
+        /// <summary>
+        /// Restoring the original version also clears the size and asks for the quote to be
+        /// recalculated.
+        /// </summary>
+        internal Task RestoreOriginal() { UpdateLine(l => l with { ProductVersion = original.ProductVersion, Size = new(CoreSizeChangeKind.Clear, null, null), Quote = CoreAmendmentQuoteIntent.Recalculate }); rowScope.scope.dfm(); return Task.CompletedTask; }
+        internal async Task ChooseSize() {
+            SizeChoiceScope selection = new();
+            await CoreAmendmentUiProjection.PublishReadAsync<CoreCatalogDetailsSnapshot>(rowScope.scope.dfn, rowScope.scope.dfo, fresh => rowScope.scope.dev.amendmentCatalog = fresh);
+            selection.catalog = rowScope.scope.dev.amendmentCatalog ?? throw new CoreApiException("catalog_version_conflict", null);
+            // A product with no match is reported as a catalog conflict. More than one match makes
+            // SingleOrDefault throw.
+            CoreDetailProduct product = selection.catalog.Products.SingleOrDefault(MatchesProduct) ?? throw new CoreApiException("catalog_version_conflict", null);
+            selection.choice = await rowScope.scope.dev.AmendmentSize(product, selection.catalog, rowScope.scope.version, rowScope.scope.ct);
+            // A null choice leaves the line unchanged.
+            if (selection.choice is not null) { UpdateLine(selection.ApplyChoice); rowScope.scope.dfm(); }
+        }
+        internal bool MatchesProduct(CoreDetailProduct p) => p.Record.ServerId == captured.ProductId;
+    }
+
+    private sealed class SizeChoiceScope
+    {
+        public CoreCatalogDetailsSnapshot catalog;
+        public CoreDraftSizeChange choice;
+
+        internal CoreAmendmentLineEdit ApplyChoice(CoreAmendmentLineEdit l) => CoreAmendmentUiProjection.Quote(l, catalog, choice);
+    }
+
+    private sealed class ProductSearchScope
+    {
+        public ComboBox options;
+        public CoreCatalogDetailsSnapshot catalog;
+        public TextBox query;
+
+        internal void RefreshOptions() {
+            options.Items.Clear();
+            // At most 50 matches are listed, and the first one is preselected.
+            foreach (CoreDetailProduct p in catalog.Products.Where(Matches).Take(50)) options.Items.Add(new ComboBoxItem { Content = p.Name, Tag = p });
+            if (options.Items.Count > 0) options.SelectedIndex = 0;
+        }
+        internal bool Matches(CoreDetailProduct p) => p.Name.Contains(query.Text, StringComparison.CurrentCultureIgnoreCase);
+        internal void OnQueryChanged(object a, TextChangedEventArgs b) => RefreshOptions();
+    }
+
+    private sealed class LineLookupScope
+    {
+        public CoreAmendmentLineEdit line;
+
+        internal bool MatchesOrderLine(CoreOrderLine l) => l.Id == line.Id;
+        internal bool MatchesProduct(CoreDetailProduct p) => p.Record.ServerId == line.ProductId;
+        internal bool MatchesSizeOption(CoreDetailSizeOption o) => o.Record.ServerId == line.Size.OptionId;
+    }
+}

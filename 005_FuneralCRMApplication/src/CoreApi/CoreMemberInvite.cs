@@ -1,0 +1,1 @@
+namespace FuneralCRM.Application.CoreApi;
