@@ -26,11 +26,3 @@ public enum FutureCallsMode
     Manual,
     Blacklist
 }
-
-public enum AnalyticsPeriod
-{
-    Day,
-    Week,
-    Month,
-    Year
-}

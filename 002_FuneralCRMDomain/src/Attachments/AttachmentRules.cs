@@ -19,13 +19,13 @@ public static class AttachmentRules
     /// <summary>Тип загрузки для вложений.</summary>
     public const string UploadType = "attachment";
 
-    /// <summary>Добавлять вложения могут менеджер, старший менеджер и администратор.</summary>
+    /// <summary>Добавлять вложения могут менеджер и администратор.</summary>
     public static bool CanAdd(UserRole role) =>
-        role is UserRole.Manager or UserRole.SeniorManager or UserRole.Admin;
+        role is UserRole.Manager or UserRole.Admin;
 
-    /// <summary>Удалять вложения могут менеджер и старший менеджер.</summary>
+    /// <summary>Удалять вложения могут менеджер и администратор.</summary>
     public static bool CanRemove(UserRole role) =>
-        role is UserRole.Manager or UserRole.SeniorManager;
+        role is UserRole.Manager or UserRole.Admin;
 
     /// <summary>
     /// Значение владельца в нижнем регистре; по умолчанию — заказ.

@@ -3,7 +3,7 @@ namespace FuneralCRM.Domain.Catalog;
 /// <summary>
 /// Prices and salary amounts are whole numbers; a null Id marks a product not yet saved.
 /// </summary>
-public sealed record ProductDraft(
+public sealed partial record ProductDraft(
     long? Id,
     long CategoryId,
     string Name,

@@ -5,10 +5,10 @@ namespace FuneralCRM.Domain.Cemeteries;
 public static class CemeteryRules
 {
     /// <summary>
-    /// Only Admin may open a cemetery, while three roles may create one.
+    /// Only Admin may open a cemetery, while Admin and Manager may create one.
     /// </summary>
     public static bool CanOpen(UserRole role) => role == UserRole.Admin;
-    public static bool CanCreate(UserRole role) => role is UserRole.Admin or UserRole.Director or UserRole.Accountant;
+    public static bool CanCreate(UserRole role) => role is UserRole.Admin or UserRole.Manager;
     public static bool IsValid(string? name) => !string.IsNullOrWhiteSpace(name);
 
     public static string WithDistrict(CemeteryRecord cemetery)

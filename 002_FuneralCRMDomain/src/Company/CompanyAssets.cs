@@ -3,15 +3,6 @@ using FuneralCRM.Domain.Security;
 namespace FuneralCRM.Domain.Company;
 
 /// <summary>
-/// The two shared company images.
-/// </summary>
-public enum CompanyAsset
-{
-    Signature,
-    Stamp,
-}
-
-/// <summary>
 /// Remote update timestamps of the two assets.
 /// </summary>
 public sealed record CompanyAssetsState(

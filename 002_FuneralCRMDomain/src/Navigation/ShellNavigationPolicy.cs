@@ -15,7 +15,7 @@ public static class ShellNavigationPolicy
         // Home, Orders and Catalog are given to every role, including any role not named below.
         var tabs = new List<ShellTab> { ShellTab.Home, ShellTab.Orders, ShellTab.Catalog };
 
-        if (role is UserRole.Employee or UserRole.Operator or UserRole.Dispatcher)
+        if (role is UserRole.Employee or UserRole.Manager)
         {
             tabs.Add(ShellTab.Cart);
         }
@@ -27,9 +27,9 @@ public static class ShellNavigationPolicy
             tabs.Add(ShellTab.Outbox);
         }
 
-        // A role outside these four gets no Settings tab and so cannot reach the settings menu
+        // A role outside these three gets no Settings tab and so cannot reach the settings menu
         // from the shell.
-        if (role is UserRole.Admin or UserRole.Operator or UserRole.Dispatcher or UserRole.Employee)
+        if (role is UserRole.Admin or UserRole.Manager or UserRole.Employee)
         {
             tabs.Add(ShellTab.Settings);
         }

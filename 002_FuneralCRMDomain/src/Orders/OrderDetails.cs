@@ -38,7 +38,7 @@ public static class OrderDetailsProjection
         tabs.Add(OrderDetailsTab.Plan);
 
         // Only these three roles see Workers; the order of Add calls is the on-screen tab order.
-        if (role is UserRole.Admin or UserRole.Manager or UserRole.User)
+        if (role is UserRole.Admin or UserRole.Manager or UserRole.Employee)
         {
             tabs.Add(OrderDetailsTab.Workers);
         }
@@ -665,7 +665,7 @@ public static class OrderDisplayLabel
                 sb.Append(rune);
                 bytes += rune.Utf8SequenceLength;
             }
-            label = sb + "~" + Convert.ToHexStringLower(hash)[..12];
+            label = sb + "~" + Convert.ToHexString(hash)[..12].ToLowerInvariant();
         }
         return prefix + (signed ? "_signed" : "") + "_" + label + ".pdf";
     }
@@ -678,7 +678,7 @@ public static class OrderDisplayLabel
         ArgumentException.ThrowIfNullOrWhiteSpace(orderId);
         Span<byte> hash = stackalloc byte[32];
         SHA256.HashData(Encoding.UTF8.GetBytes(orderId), hash);
-        return Convert.ToHexStringLower(hash);
+        return Convert.ToHexString(hash).ToLowerInvariant();
     }
 }
 

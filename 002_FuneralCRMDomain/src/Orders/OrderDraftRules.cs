@@ -163,7 +163,7 @@ public static class OrderDraftRules
             Address: order.Address,
             Apartment: order.Apartment,
             Comment: order.Comment,
-            ClientPassportSeries: order.ClientPassportSeries,
+            PassportData: order.ClientPassportSeries,
             DeceasedName: order.DeceasedName,
             DeceasedBirth: Millis(order.DeceasedBirth),
             DeceasedDeath: Millis(order.DeceasedDeath),

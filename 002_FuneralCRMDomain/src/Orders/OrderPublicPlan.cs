@@ -5,7 +5,6 @@ namespace FuneralCRM.Domain.Orders
     /// <summary>
     /// Public order plan model is intentionally UI-independent.
     /// </summary>
-    public enum OrderPlanFieldKind { Text, Phone }
     /// <summary>
     /// Phone carries the dialable number for Phone fields, kept apart from Value; it defaults to
     /// null for Text.

@@ -6,7 +6,7 @@ namespace FuneralCRM.Domain.Orders;
 public static class OrdersProjection
 {
     public static OrdersFilter DefaultFilter(UserRole role) =>
-        role is UserRole.Operator or UserRole.Driver ? OrdersFilter.Confirmed : OrdersFilter.Active;
+        role is UserRole.Manager or UserRole.Worker ? OrdersFilter.Confirmed : OrdersFilter.Active;
 
     public static IReadOnlyList<OrdersFilter> AvailableFilters(UserRole role, bool hiddenSectionsUnlocked)
     {
@@ -15,7 +15,7 @@ public static class OrdersProjection
         // New, Active and Confirmed.
         if (role == UserRole.Admin && hiddenSectionsUnlocked)
             filters.Add(OrdersFilter.All);
-        if (role is UserRole.Operator or UserRole.Driver)
+        if (role is UserRole.Manager or UserRole.Worker)
             filters.Add(OrdersFilter.New);
         filters.Add(OrdersFilter.Active);
         filters.Add(OrdersFilter.Confirmed);

@@ -26,7 +26,7 @@ public static class OutboxFormat
         OutboxTypes.PenaltyReasonUpload => $"Штрафы: причина №{operation.AggregateId}",
         OutboxTypes.ContactUpsert => $"Контакт {operation.AggregateId} — телефон",
         OutboxTypes.TelegramMessage => "Сообщение в Telegram",
-        OutboxTypes.Pdf => "Документ в Telegram",
+        OutboxTypes.TelegramDocument => "Документ в Telegram",
         OutboxTypes.ProfileUpdate => "Профиль — телефон для АТС",
         _ => $"Операция {operation.Type} ({operation.AggregateId})"
     };

@@ -76,7 +76,7 @@ public static class AssignmentRules
 
     /// <summary>Returns true for roles that may manage order assignments.</summary>
     public static bool CanAssign(UserRole role)
-        => role is UserRole.Admin or UserRole.Dispatcher;
+        => role is UserRole.Admin or UserRole.Manager;
 
     /// <summary>Russian label for a service type.</summary>
     public static string TypeLabel(string type)

@@ -3,8 +3,6 @@ using FuneralCRM.Domain.Time;
 
 namespace FuneralCRM.Domain.Salary;
 
-public enum SalaryPeriodKind { Today, Week, Month, Current }
-
 public static class SalaryRules
 {
     public const string Personal = "PERSONAL";

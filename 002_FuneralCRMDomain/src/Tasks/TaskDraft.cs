@@ -4,15 +4,16 @@ namespace FuneralCRM.Domain.Tasks;
 /// Вводимые пользователем поля задачи без идентификаторов организации
 /// и пользователя, которые устанавливаются во время записи.
 /// </summary>
+/// <remarks>Параметры черновика задачи (диалог эталона), без RTDB.</remarks>
 public sealed record TaskDraft(
-    long Id,
+    long? Id,
     long? OrderId,
-    string Type,
-    string Status,
-    string Title,
+    string? Title,
+    string? Type,
+    string? Status,
     string? AssigneeUid,
     string? AssigneeName,
-    string? DueText,
-    string? Notes,
-    bool ReminderEnabled,
-    int? ReminderMinutes);
+    string? DueText = null,
+    string? Notes = null,
+    int? ReminderMinutes = null,
+    bool ReminderEnabled = false);

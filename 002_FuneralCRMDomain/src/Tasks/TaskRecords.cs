@@ -21,20 +21,6 @@ public sealed record TaskRecord(
     DateTimeOffset CreatedAt = default,
     DateTimeOffset? CompletedAt = null);
 
-/// <summary>Параметры черновика задачи (диалог эталона), без RTDB.</summary>
-public sealed record TaskDraft(
-    long? Id,
-    long? OrderId,
-    string? Title,
-    string? Type,
-    string? Status,
-    string? AssigneeUid,
-    string? AssigneeName,
-    string? DueText = null,
-    string? Notes = null,
-    int? ReminderMinutes = null,
-    bool ReminderEnabled = false);
-
 /// <summary>
 /// Task is set only when IsValid is true. ErrorMessage is set only when it is false.
 /// </summary>

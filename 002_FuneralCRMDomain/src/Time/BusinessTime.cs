@@ -19,7 +19,7 @@ public static class BusinessTime
     private static readonly TimeZoneInfo? Zone = Resolve();
 
     /// <summary>Переводит произвольный момент в местное время Минска с учётом действующего смещения.</summary>
-    public static DateTimeOffset ToBusiness(DateTimeOffset value) =>
+    public static DateTimeOffset ToBusiness(this DateTimeOffset value) =>
         Zone is not null
             ? TimeZoneInfo.ConvertTime(value, Zone)
             : value.ToOffset(FallbackOffset);
