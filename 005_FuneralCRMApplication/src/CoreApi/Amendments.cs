@@ -14,19 +14,6 @@ public enum CoreAmendmentQuoteIntent { Preserve, Reprice }
 
 public enum CoreStockOutcomeKind { Applied, Conflict, Rejected, Stuck, Blocked, Nothing }
 
-/// <summary>One persisted replacement. Display money is preserved exactly.</summary>
-public sealed record CoreStoredAmendment(
-    CoreDataScope Scope,
-    long Revision,
-    string? CurrentBaseOrderId,
-    string ProposedOrderId,
-    string Timezone,
-    CoreSnapshot Current,
-    CoreAmendmentBase? Base,
-    CoreCheckoutRawForm Form,
-    ImmutableArray<CoreAmendmentLineEdit> Lines,
-    bool CanEditPhones);
-
 /// <summary>
 /// Every write takes expectedRevision and must match the stored Revision, so a stale screen cannot
 /// overwrite newer edits.

@@ -3,7 +3,6 @@ namespace FuneralCRM.Application.CoreApi;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
-using FuneralCRM.Application.OrderCheckout;
 
 /// <summary>Titled group of rows shown on the order card.</summary>
 public sealed record CoreOrderPlanSection(

@@ -51,8 +51,6 @@ public static class CoreCheckoutDirectoryPick
     }
 }
 
-public enum CoreCheckoutPresence { Missing, Null, Value }
-
 /// Adapter-readable checkout text. Omission means absent; null deliberately clears;
 /// ImportedInstant preserves an unedited historical UTC value.
 public sealed record CoreCheckoutRawValue(

@@ -1,5 +1,4 @@
 #pragma warning disable CA2007
-using FuneralCRM.Contracts;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;

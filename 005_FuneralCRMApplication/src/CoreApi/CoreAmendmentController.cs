@@ -1,5 +1,4 @@
 using FuneralCRM.Application.Presentation;
-using FuneralCRM.Domain.Abstractions;
 using System.Collections.Immutable;
 using System.Threading;
 namespace FuneralCRM.Application.CoreApi

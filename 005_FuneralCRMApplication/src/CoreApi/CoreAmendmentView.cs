@@ -1,4 +1,3 @@
-using FuneralCRM.Contracts;
 
 namespace FuneralCRM.Application.CoreApi;
 
@@ -21,3 +20,9 @@ public sealed record CoreAmendmentCopy(string Id, CoreOrderAmendmentDraft Draft,
     DateTimeOffset CreatedAt, string? CommandId = null);
 
 public sealed record CoreUser(string Id, string Email, string DisplayName);
+
+/// <summary>
+/// A stored amendment as one caller may see it; NeedsRebind is set when the draft was bound under
+/// another session generation or body stamp.
+/// </summary>
+public sealed record CoreAmendmentPresentation(CoreAmendmentView View, string? FrozenCommandId, bool NeedsRebind);

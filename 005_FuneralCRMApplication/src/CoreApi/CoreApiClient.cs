@@ -4,8 +4,6 @@ namespace FuneralCRM.Application.CoreApi;
 using System.Collections.Concurrent;
 using System.Net.Http.Headers;
 using System.Text.Json;
-using FuneralCRM.Domain.Core;
-using FuneralCRM.Domain.Entities;
 
 // ── DTOs ───────────────────────────────────────────────────────────────────
 

@@ -1,6 +1,3 @@
-using FuneralCRM.Application.Services;
-using FuneralCRM.Contracts;
-using FuneralCRM.Domain.Entities;
 namespace FuneralCRM.Application.CoreApi;
 public sealed record CoreCatalogRef(long LocalId, string ServerId, int Version);
 /// <summary>

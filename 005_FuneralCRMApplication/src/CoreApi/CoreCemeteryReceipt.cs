@@ -1,7 +1,5 @@
 using System.Text.Json;
 using FuneralCRM.Application.CoreApi;
-using FuneralCRM.Domain.Core;
-using FuneralCRM.Domain.Library;
 
 namespace FuneralCRM.Application.CoreApi;
 

@@ -6,8 +6,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using FuneralCRM.Contracts.Api;
-using FuneralCRM.Contracts.Api.Catalogs;
 
 namespace FuneralCRM.Application.CoreApi;
 

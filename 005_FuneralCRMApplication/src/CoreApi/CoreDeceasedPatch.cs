@@ -16,14 +16,14 @@ public sealed record CoreDeceasedPatch
  private readonly CoreDirectoryField<bool> _deleted;
 
  public CoreDeceasedPatch(
-     CoreDirectoryField<string> FullName = null,
-     CoreDirectoryField<string> ClientId = null,
-     CoreDirectoryField<DateTimeOffset?> BirthDate = null,
-     CoreDirectoryField<DateTimeOffset?> DeathDate = null,
-     CoreDirectoryField<string> Religion = null,
-     CoreDirectoryField<string> RitualNotes = null,
-     CoreDirectoryField<string> Notes = null,
-     CoreDirectoryField<bool> Deleted = null)
+     CoreDirectoryField<string> FullName = default,
+     CoreDirectoryField<string> ClientId = default,
+     CoreDirectoryField<DateTimeOffset?> BirthDate = default,
+     CoreDirectoryField<DateTimeOffset?> DeathDate = default,
+     CoreDirectoryField<string> Religion = default,
+     CoreDirectoryField<string> RitualNotes = default,
+     CoreDirectoryField<string> Notes = default,
+     CoreDirectoryField<bool> Deleted = default)
  {
      _fullName = FullName;
      _clientId = ClientId;

@@ -1,7 +1,5 @@
 using System.Globalization;
 using System.Text.Json;
-using FuneralCRM.Application.CoreApi.Generated;
-using FuneralCRM.Application.Storage;
 
 namespace FuneralCRM.Application.CoreApi;
 

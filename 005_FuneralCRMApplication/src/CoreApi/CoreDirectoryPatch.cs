@@ -69,13 +69,3 @@ public sealed record CoreClientPatch(
         return data;
     }
 }
-
-public enum CorePhoneWriteKind
-{
-    /// <summary>Field not sent: the phone is left unchanged.</summary>
-    NoChange,
-    /// <summary>Explicit remove.</summary>
-    Clear,
-    /// <summary>Set the value that is already canonical E.164 on the wire.</summary>
-    Replace,
-}

@@ -1,5 +1,4 @@
 using System.Linq;
-using FuneralCRM.Contracts.Orders;
 using FuneralCRM.Domain.Orders;
 
 namespace FuneralCRM.Application.CoreApi;

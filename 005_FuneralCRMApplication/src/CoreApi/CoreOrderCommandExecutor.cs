@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Text;
 using System.Text.Json;
-using FuneralCRM.Application.OrderCheckout;
 using FuneralCRM.Application.Presentation;
 
 namespace FuneralCRM.Application.CoreApi;

@@ -1,4 +1,3 @@
-using FuneralCRM.Contracts;
 
 namespace FuneralCRM.Application.CoreApi;
 

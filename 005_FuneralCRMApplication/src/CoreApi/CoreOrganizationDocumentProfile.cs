@@ -29,7 +29,6 @@ using System.Text.Json.Serialization;
 using System.Text.Json.Serialization.Metadata;
 using System.Text.RegularExpressions;
 using System.Threading.Channels;
-using FuneralCRM.Domain.CoreDocuments;
 
 /// <summary>
 /// Реквизиты организации как отдельный CRUD-контракт.

@@ -27,7 +27,6 @@ using System.Text.Json.Serialization;
 using System.Text.Json.Serialization.Metadata;
 using System.Text.RegularExpressions;
 using System.Threading.Channels;
-using FuneralCRM.Domain.CoreDocuments;
 
 /// <summary>
 /// Проверка банковских реквизитов и подписанта, тексты сообщений и

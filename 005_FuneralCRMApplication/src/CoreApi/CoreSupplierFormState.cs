@@ -33,3 +33,8 @@ public sealed record CoreSupplierFormState(
     public bool CanRetry => Active && Ready && !Busy && Unresolved;
     public bool CanUseServer => Active && Ready && !Busy && !Unresolved && ServerChecked && (Dirty || VersionChanged);
 }
+
+/// <summary>
+/// The one journaled supplier submission; Applied is set once the server has confirmed it.
+/// </summary>
+public sealed record CoreSupplierPending(CoreSupplierSubmission Command, bool Applied = false);

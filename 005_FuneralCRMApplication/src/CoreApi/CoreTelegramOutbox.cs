@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
-using FuneralCRM.Contracts;
 
 namespace FuneralCRM.Application.CoreApi;
 

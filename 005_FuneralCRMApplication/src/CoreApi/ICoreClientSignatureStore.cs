@@ -20,3 +20,9 @@ public interface ICoreClientSignatureStore
     /// </summary>
     void Clear(string orderId);
 }
+
+/// <summary>
+/// A client-signature upload in flight for one order: the PNG's SHA-256 and the command that
+/// uploads it, kept so a retry after a crash sends the same upload again.
+/// </summary>
+public sealed record CoreClientSignaturePending(string OrderId, string Sha256, string UploadCommand);

@@ -29,3 +29,8 @@ public enum PresentationInvalidation
     /// </summary>
     AuthenticationExpired
 }
+
+/// <summary>
+/// The country setup a view opened under; compared by value when the context is validated.
+/// </summary>
+public sealed record PresentationCountry(string CountryCode, string CountryPackVersion, int SchemaVersion, string Currency, string Timezone);
