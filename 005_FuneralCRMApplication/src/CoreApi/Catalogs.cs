@@ -56,9 +56,9 @@ public sealed record CoreCatalogStoredCommand(
     string? LastError = null)
 {
     /// <summary>
-    /// Queued, Sending, Submitted and Unknown count as unresolved; any other state is settled.
+    /// Prepared, Unknown and CancelRequested count as unresolved; any other state is settled.
     /// </summary>
-    public bool Unresolved => State is CoreCatalogStoredState.Queued or CoreCatalogStoredState.Sending or CoreCatalogStoredState.Submitted or CoreCatalogStoredState.Unknown;
+    public bool Unresolved => State is CoreCatalogStoredState.Prepared or CoreCatalogStoredState.Unknown or CoreCatalogStoredState.CancelRequested;
     /// <summary>
     /// Commands with the same family name and entity id share one slot, for example
     /// "family/entity".

@@ -90,7 +90,7 @@ public sealed record CoreCheckoutRawForm(Dictionary<CoreCheckoutKey, CoreCheckou
         {
             // Missing fields are skipped outright, and protected keys are dropped when not
             // allowed, so they never reach the converted set even if the client sent them.
-            if (raw.Presence == CoreCheckoutPresence.Missing || !allowed && CoreCheckoutSchema.Protected(key)) continue;
+            if (raw.Presence == CoreCheckoutPresence.Omitted || !allowed && CoreCheckoutSchema.Protected(key)) continue;
             // Null presence clears the field and needs no text; a Value presence with null text is
             // rejected below.
             if (raw.Presence == CoreCheckoutPresence.Null) { converted[key] = new(CoreCheckoutSchema.Kind(key), true); continue; }

@@ -66,7 +66,7 @@ public sealed record CoreAmendmentBase(
             CoreOrderIntent.Id(line.Id);
             CoreOrderIntent.Id(line.ProductId);
             if (line.ProductVersion < 1 ||
-                CoreQuantity.Normalize(line.Quantity, negative: false) != line.Quantity ||
+                CoreQuantity.Normalize(line.Quantity, allowZero: false) != line.Quantity ||
                 line.UnitPriceCents is < 0 or > 100_000_000_000)
                 throw new CoreApiException("invalid_order_lines");
         }
@@ -129,7 +129,7 @@ public sealed record CoreAmendmentBase(
             CoreOrderIntent.Id(line.Id);
             CoreOrderIntent.Id(line.ProductId);
             if (!lines.Add(line.Id) || line.ProductVersion < 1 ||
-                CoreQuantity.Normalize(line.Quantity, negative: false) != line.Quantity ||
+                CoreQuantity.Normalize(line.Quantity, allowZero: false) != line.Quantity ||
                 line.UnitPriceCents is < 0 or > 100_000_000_000 ||
                 line.BaseUnitPriceCents is < 0 or > 100_000_000_000 ||
                 line.UnitCostCents is < 0 or > 100_000_000_000 || line.Note?.Length > 4000)

@@ -128,7 +128,7 @@ public sealed record CoreCatalogRelationDraft(
             values = basis.Fields.ToDictionary();
             foreach (var (key, raw) in Form.Fields)
             {
-                if (raw.Presence == CoreCheckoutPresence.Absent)
+                if (raw.Presence == CoreCheckoutPresence.Omitted)
                 {
                     values.Remove(key);
                 }

@@ -108,7 +108,7 @@ public sealed class CoreCatalogController
             // The journal moved during the readback, so the row and floor may not belong together
             // and the result is reported as unavailable.
             if (revision != journal.LocalRevision(Scope(s))) return new(publicReceipt, CoreCatalogReadbackState.Unavailable);
-            if (row is null) return new(publicReceipt, CoreCatalogWriteSchema.IsRecord(receipt.Command.Family) && floor.Archived == true ? CoreCatalogReadbackState.AbsentAfterArchive : CoreCatalogReadbackState.NotFound);
+            if (row is null) return new(publicReceipt, CoreCatalogWriteSchema.IsRecord(receipt.Command.Family) && floor.Archived == true ? CoreCatalogReadbackState.ArchivedConfirmed : CoreCatalogReadbackState.Unavailable);
             // A server row older than the local floor, or a record at the floor version that is
             // still live although archived locally, is stale.
             if (row.Version < floor.Version || (CoreCatalogWriteSchema.IsRecord(row.Family) && row.Version == floor.Version && floor.Archived == true && !row.Archived)) return new(publicReceipt, CoreCatalogReadbackState.Unavailable);

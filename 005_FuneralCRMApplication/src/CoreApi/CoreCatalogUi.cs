@@ -55,7 +55,7 @@ public static class CoreCatalogUi
     public static string Display(CoreCatalogKey key, CoreCheckoutRawValue value)
     {
         if (value.Presence == CoreCheckoutPresence.Null) return "Не указано";
-        if (value.Presence == CoreCheckoutPresence.Missing) return "Поле не задано";
+        if (value.Presence == CoreCheckoutPresence.Omitted) return "Поле не задано";
         if (CoreCatalogWriteSchema.Kind(key) == CoreCatalogValueKind.Money)
         {
             try
@@ -301,7 +301,7 @@ public static class CoreCatalogUi
     /// </summary>
     public static string FieldError(CoreCatalogDraftView view, CoreCatalogKey key, CoreCheckoutRawValue value)
     {
-        if (value.Presence == CoreCheckoutPresence.Missing) return "";
+        if (value.Presence == CoreCheckoutPresence.Omitted) return "";
         try
         {
             CoreCatalogWriteSchema.Parse(view.Original.Family, key, value, view.Original.Scope.TenantId);

@@ -73,7 +73,7 @@ public static class CoreCatalogWritePlan
             {
                 // An absent field removes the stored value, so the full data set sent on Save
                 // reflects the form exactly.
-                if (submitted.Value.Presence == CoreFieldPresence.Absent) data.Remove(submitted.Key);
+                if (submitted.Value.Presence == CoreCheckoutPresence.Omitted) data.Remove(submitted.Key);
                 else
                     data[submitted.Key] = CoreCatalogWriteSchema.Parse(basis.Family, submitted.Key, submitted.Value, basis.Scope.TenantId);
             }
@@ -101,7 +101,7 @@ public static class CoreCatalogWritePlan
         var data = new Dictionary<CoreCatalogKey,CoreCatalogValue>();
         foreach (var submitted in draft.Form.Fields)
         {
-            if (submitted.Value.Presence == CoreFieldPresence.Absent) continue;
+            if (submitted.Value.Presence == CoreCheckoutPresence.Omitted) continue;
             // Financial fields are skipped entirely for users who cannot see them, so they are
             // neither sent nor cleared; this is why products send a diff instead of overlaying
             // stored fields like categories do.
@@ -116,7 +116,7 @@ public static class CoreCatalogWritePlan
         if (basis.Version == 0) CoreCatalogWriteSchema.Required(basis.Family, data, true);
         // An update that changes nothing is refused instead of sending an empty command.
         if (data.Count == 0) throw new CoreApiException("catalog_no_changes");
-        return Build(basis, commandId, basis.Version == 0 ? CoreCatalogOperation.Create : CoreCatalogOperation.Update,
+        return Build(basis, commandId, basis.Version == 0 ? CoreCatalogOperation.Put : CoreCatalogOperation.Patch,
             data, initialQuantity);
     }
 

@@ -95,9 +95,9 @@ public sealed record CoreCheckoutFillPlan(
             {
                 // Invariant culture keeps the decimal point regardless of UI locale, e.g. 53.9
                 // rather than 53,9.
-                Text(CoreCheckoutKey.CemeteryLatitude,
+                Text(CoreCheckoutKey.GraveLat,
                     value.Latitude?.ToString(CultureInfo.InvariantCulture));
-                Text(CoreCheckoutKey.CemeteryLongitude,
+                Text(CoreCheckoutKey.GraveLon,
                     value.Longitude?.ToString(CultureInfo.InvariantCulture));
             }
         }

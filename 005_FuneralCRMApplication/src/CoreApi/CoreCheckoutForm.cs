@@ -84,7 +84,7 @@ public static class CoreCheckoutForm
 
     /// <summary>То, что реально уходит: только видимые пары; скрытое условное поле не блокирует отправку.</summary>
     public static CoreCheckoutRawForm Submittable(CoreCheckoutRawForm form, bool canSeePhones) =>
-        new(form.Fields.Where(p => Visible(p.Key, form, canSeePhones) && p.Value.Presence != CoreCheckoutPresence.Absent).ToDictionary(p => p.Key, p => p.Value));
+        new(form.Fields.Where(p => Visible(p.Key, form, canSeePhones) && p.Value.Presence != CoreCheckoutPresence.Omitted).ToDictionary(p => p.Key, p => p.Value));
 
     /// <summary>Текст для date-поля из даты и времени; для даты времени отсутствующее время — 10:00 по умолчанию.</summary>
     public static string Format(CoreCheckoutKey key, DateTime date, TimeSpan? time)

@@ -132,6 +132,20 @@ public sealed record CoreDirectoryIntent(
     }
 
     /// <summary>
+    /// Re-checks a stored intent by rebuilding it from its own body; a mismatch, a bad counter or a
+    /// recovery body other than the derived one marks the record corrupt.
+    /// </summary>
+    public void Validate()
+    {
+        CoreDirectoryIntent rebuilt;
+        try { rebuilt = Create(Scope, Family, EntityId, CommandId, Method, BodyBytes()); }
+        catch (Exception e) when (e is FormatException or JsonException) { throw new CoreApiException("intent_corrupt"); }
+        if (!SamePayload(rebuilt) || !Enum.IsDefined(State) || Attempts < 0 || Revision < 1
+            || (RecoveryBodyBase64 is not null && RecoveryBodyBase64 != Convert.ToBase64String(RecoveryBytes())))
+            throw new CoreApiException("intent_corrupt");
+    }
+
+    /// <summary>
     /// Compares everything except state, attempts, revision, timestamps and the receipt, so a
     /// retried intent matches its first try.
     /// </summary>

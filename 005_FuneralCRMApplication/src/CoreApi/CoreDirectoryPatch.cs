@@ -40,9 +40,9 @@ public sealed record CoreClientPatch(
         CoreDirectoryWriteFields.Text(data, "address", Address, 4000, required: false);
         CoreDirectoryWriteFields.Text(data, "note", Note, 4000, required: false);
         CoreDirectoryWriteFields.Add(data, "deleted", Deleted);
-        // A null Phone and NoChange both leave the key out of the data, so the stored phone stays
+        // A null Phone and Unchanged both leave the key out of the data, so the stored phone stays
         // untouched.
-        if (Phone is { Kind: not CorePhoneWriteKind.NoChange } phone)
+        if (Phone is { Kind: not CorePhoneWriteKind.Unchanged } phone)
         {
             // The permission check runs before the value is validated, so a caller without phone
             // rights gets a permission error even for a malformed number.

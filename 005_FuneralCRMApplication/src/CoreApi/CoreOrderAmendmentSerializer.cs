@@ -183,9 +183,9 @@ public static class CoreOrderAmendmentSerializer
                 // A repriced existing line that keeps its note resends the stored note,
                 // or null when it had none.
                 var note = edit.Note;
-                // A repriced line sends a complete note state, so Preserve becomes either the
+                // A repriced line sends a complete note state, so an omitted note becomes either the
                 // stored text or an explicit null.
-                if (!preservesPricing && existing is not null && note.Presence == CoreCheckoutPresence.Preserve)
+                if (!preservesPricing && existing is not null && note.Presence == CoreCheckoutPresence.Omitted)
                     note = existing.Note is null
                         ? new(CoreCheckoutPresence.Null, null)
                         : new(CoreCheckoutPresence.Value, existing.Note);

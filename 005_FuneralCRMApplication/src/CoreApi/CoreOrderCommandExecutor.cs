@@ -51,6 +51,59 @@ public sealed class CoreOrderCommandExecutor(CoreApiSession session, ICoreOrderI
             return await ResolveCancellationAsync(i,snapshot,token,true);
         } finally { gate.Release(); }
     }
+    /// <summary>
+    /// Sends a queued command, or settles one whose earlier send has no known outcome. A command
+    /// that was never sent goes out once; with <paramref name="retry"/> an unresolved command is
+    /// first looked up on the server by its id and resent only if the server does not know it,
+    /// so the same command is never applied twice.
+    /// </summary>
+    public async Task<CoreOrderIntent> ExecuteAsync(PresentationContext context,string commandId,bool retry=false,CancellationToken ct=default)
+    {
+        var snapshot=await session.SnapshotAsync(ct); context.Validate(snapshot);
+        var scope=new CoreDataScope(snapshot.Credentials.User.Id,snapshot.TenantId);
+        using var linked=CancellationTokenSource.CreateLinkedTokenSource(ct,snapshot.Lifetime); var token=linked.Token;
+        var initial=await store.GetAsync(scope,commandId,token) ?? throw new CoreApiException("intent_missing");
+        var gate=Gates.GetOrAdd(scope.DirectoryKey+"/"+initial.OrderId,_=>new SemaphoreSlim(1,1));
+        await gate.WaitAsync(token);
+        try{
+            await transport.ValidateAuthorityAsync(snapshot,token);
+            var intent=await store.GetAsync(scope,commandId,token) ?? throw new CoreApiException("intent_missing");
+            if(!intent.Unresolved) return intent;
+            // A cancellation already asked for is settled only through the cancel path.
+            if(intent.State==CoreIntentState.CancelRequested) return await ResolveCancellationAsync(intent,snapshot,token,false);
+            if(intent.State!=CoreIntentState.Pending)
+            {
+                // An earlier attempt may have reached the server: its status decides, and only a
+                // command the server does not know is sent again, and only on an explicit retry.
+                var status=await transport.StatusAsync(snapshot,intent.CommandId,token); await session.ValidateAsync(snapshot,ct);
+                if(String(status,"state")!="unknown") return await SettleAsync(intent,status,snapshot,token);
+                if(!retry) return intent;
+            }
+            RequireWrite(snapshot,intent.Operation);
+            CoreCheckoutSchema.RequireIntentPhonePermission(intent,snapshot.Context.Organization!.Role,snapshot.Context.Organization.Perms);
+            // Unknown is stored before the request, so a crash mid-send leaves a record that the
+            // command may have gone out.
+            intent=await SaveAsync(intent,intent with{State=CoreIntentState.Unknown,Attempts=intent.Attempts+1,Revision=intent.Revision+1,LastError=null},snapshot,token);
+            JsonElement receipt;
+            try{ receipt=await transport.SendAsync(snapshot,intent,token); }
+            catch(CoreApiException e) when(e.Status is >= 400 and < 500 and not 401)
+            {
+                // The server refused the command outright, so it did not apply.
+                return await SaveAsync(intent,intent with{State=e.Status is 409 or 412?CoreIntentState.Conflict:CoreIntentState.Rejected,Revision=intent.Revision+1,LastError=e.Code},snapshot,token);
+            }
+            await session.ValidateAsync(snapshot,ct);
+            return await SettleAsync(intent,receipt,snapshot,token);
+        } finally { gate.Release(); }
+    }
+    /// <summary>Applies a send or status receipt; an "unknown" receipt leaves the intent as it is.</summary>
+    async Task<CoreOrderIntent> SettleAsync(CoreOrderIntent intent,JsonElement receipt,CoreSnapshot snapshot,CancellationToken ct)
+    {
+        var state=String(receipt,"state");
+        if(state=="unknown") return intent;
+        if(String(receipt,"entityId")!=intent.OrderId || (state!="applied"&&state!="cancelled") || (state=="applied"&&Version(receipt)<=intent.BaseVersion))
+            throw new CoreApiException("invalid_receipt");
+        return await SaveAsync(intent,intent with{State=state=="applied"?CoreIntentState.Confirmed:CoreIntentState.Cancelled,Revision=intent.Revision+1,ReceiptJson=receipt.GetRawText(),LastError=null},snapshot,ct);
+    }
     async Task<CoreOrderIntent> ResolveCancellationAsync(CoreOrderIntent intent,CoreSnapshot snapshot,CancellationToken ct,bool send)
     {
         var receipt=await transport.StatusAsync(snapshot,intent.CommandId,ct); await session.ValidateAsync(snapshot,ct);

@@ -71,13 +71,13 @@ public static class CoreOrderDocuments
     /// contract alone.
     /// </summary>
     public static IReadOnlyList<DocumentKind> Menu(bool canSeeFinancials) =>
-        new[] { DocumentKind.Contract, DocumentKind.Invoice, DocumentKind.Act }
+        new[] { DocumentKind.Contract, DocumentKind.Invoice, DocumentKind.CompletionAct }
             .Where(k => Allowed(k, canSeeFinancials)).ToArray();
 
     // Which documents a signature signs: the act alone, or the contract — with the invoice
     // when financials are visible.
     public static IReadOnlyList<DocumentKind> SignedSet(bool act, bool canSeeFinancials) => act
-        ? [DocumentKind.Act]
+        ? [DocumentKind.CompletionAct]
         : canSeeFinancials
             ? [DocumentKind.Contract, DocumentKind.Invoice]
             : [DocumentKind.Contract];
@@ -194,26 +194,25 @@ public static class CoreOrderDocuments
     // the blank line.
     public static CompanyDetails Company(CoreOrderDocumentProfile p)
     {
-        // Every profile value goes through the renderer's escaping. DirectorDisplay is the
-        // constant blank line and is passed as it is.
+        // Every profile value goes through the renderer's escaping. The signer's genitive name
+        // goes into the «в лице …» clause and the nominative one under the signature.
         static string E(string v) => DocumentRenderer.Escape(v);
         var company = CompanyShort(p.LegalForm, p.LegalName);
         var signer = SignerValues(p, company);
         return new(
-            CounterpartyLine: E((p.LegalForm + " " + p.LegalName).Trim()),
-            CompanyShort: E(company),
-            HeadGenitive: E(signer.NameGenitive),
-            HeadName: E(signer.Name),
-            AddressDisplay: E(p.Address),
-            IbanDisplay: E(p.Iban.Length == 0 ? Blank : GroupIban(p.Iban)),
+            FullName: E((p.LegalForm + " " + p.LegalName).Trim()),
+            ShortName: E(company),
+            DirectorName: E(signer.NameGenitive),
+            DirectorShortName: E(signer.Name),
+            Address: E(p.Address),
+            BankAccount: E(p.Iban.Length == 0 ? Blank : GroupIban(p.Iban)),
             BankName: E(p.BankName.Length == 0 ? Blank : p.BankName),
-            Bic: E(p.Bic.Length == 0 ? Blank : p.Bic),
-            UnpDisplay: E(p.Unp),
-            PhoneDisplay: E(p.Phone),
-            DirectorDisplay: Blank,
-            HeadPosition: E(signer.Position),
-            HeadPositionGenitive: E(signer.PositionGenitive),
-            HeadAuthority: E(signer.Authority));
+            Bik: E(p.Bic.Length == 0 ? Blank : p.Bic),
+            Unp: E(p.Unp),
+            Phone: E(p.Phone),
+            SignerPosition: E(signer.Position),
+            SignerPositionGenitive: E(signer.PositionGenitive),
+            SignerAuthority: E(signer.Authority));
     }
 
     // The order's contact persons: each named entry becomes a row numbered from one, an

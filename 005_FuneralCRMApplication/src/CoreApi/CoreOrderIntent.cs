@@ -261,6 +261,26 @@ public sealed record CoreOrderIntent
     }
 
     /// <summary>
+    /// Re-checks a stored intent by rebuilding it from its own body: a body, path or hash that
+    /// Create would not produce, a bad counter or a cancel body that is not the one derived from
+    /// the command marks the record corrupt.
+    /// </summary>
+    public void Validate()
+    {
+        CoreOrderIntent rebuilt;
+        try
+        {
+            rebuilt = IsConvert
+                ? CreateConvert(Scope, OrderId, CommandId, RequestId!, BodyBytes())
+                : Create(Scope, OrderId, CommandId, Operation, BodyBytes());
+        }
+        catch (Exception e) when (e is FormatException or JsonException) { throw new CoreApiException("intent_corrupt"); }
+        if (!SamePayload(rebuilt) || !Enum.IsDefined(State) || Attempts < 0 || Revision < 1
+            || (CancelBodyBase64 is not null && CancelBodyBase64 != Convert.ToBase64String(CancellationBytes())))
+            throw new CoreApiException("intent_corrupt");
+    }
+
+    /// <summary>
     /// Compares identity and payload only; State, Attempts, Revision, CreatedAt, receipt and error
     /// are ignored, so a retried intent still matches its stored copy.
     /// </summary>

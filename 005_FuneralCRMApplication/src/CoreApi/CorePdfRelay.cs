@@ -28,7 +28,7 @@ public sealed record CorePdfRelayPending(
             || Revision is < 0 || StoreRevision < 0 || (FileId is not null && !Guid.TryParseExact(FileId, "D", out _))
             || Bytes is null || Bytes.Length is < 5 or > 15 * 1024 * 1024
             || !Bytes.AsSpan().StartsWith("%PDF-"u8)
-            || Convert.ToHexStringLower(SHA256.HashData(Bytes)) != Sha256)
+            || Convert.ToHexString(SHA256.HashData(Bytes)).ToLowerInvariant() != Sha256)
             throw new CoreApiException("document_journal_corrupt");
         // Journal states must follow the step order: a revision before a file id, a file id and
         // revision before an issue attempt, an attempt before a conflict, and issuance only after
@@ -108,7 +108,7 @@ public sealed class CorePdfRelay(
         // hash.
         var pending = new CorePdfRelayPending(Guid.NewGuid().ToString(),
             orderId, type, filename, pdf.ToArray(),
-            Convert.ToHexStringLower(SHA256.HashData(pdf)),
+            Convert.ToHexString(SHA256.HashData(pdf)).ToLowerInvariant(),
             Guid.NewGuid().ToString(), Guid.NewGuid().ToString(), Guid.NewGuid().ToString());
         pending.Validate();
         var stored = await store.PrepareAsync(Scope(s), pending, ct);

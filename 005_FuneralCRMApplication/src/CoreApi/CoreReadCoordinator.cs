@@ -24,71 +24,38 @@ public sealed class CoreReadCoordinator<T>
     }
 
     /// <summary>
-    /// Reads one snapshot-bound result. A cancellation requested by the caller surfaces as
-    /// that caller's own OperationCanceledException.
+    /// Reads one snapshot-bound result and keeps it in the store under the session's permission
+    /// stamp. When the read fails for any reason but the session's own authority (no connection, a
+    /// server error), the copy stored under the same rights is returned instead; without one the
+    /// failure stands. A cancellation requested by the caller surfaces as that caller's own
+    /// OperationCanceledException.
     /// </summary>
     public async Task<T> RefreshAsync(CancellationToken ct = default)
     {
-        // Cancellation is rechecked after every await, and each caught cancellation is rethrown
-        // with the caller's token, so a cancel from the caller is never reported as a store or
-        // session cancellation.
         ct.ThrowIfCancellationRequested();
-        CoreSnapshot snapshot;
+        var snapshot = await _session.SnapshotAsync(ct);
+        var scope = new CoreDataScope(snapshot.Credentials.User.Id, snapshot.TenantId ?? throw new CoreApiException("service_unavailable"));
+        using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct, snapshot.Lifetime);
+        T result;
         try
         {
-            snapshot = await _store.GetOrReadAsync(
-                    _collection,
-                    (s, innerCt) => _session.GetSnapshotAsync(s, _collection, innerCt),
-                    ct);
+            result = await _read(snapshot, linked.Token);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             throw new OperationCanceledException(ct);
         }
-
-        CoreDataScope scope;
-        // Without a cancellable caller token, the scope wait listens only to the session's global
-        // cancel and no linked source is created.
-        using var joined = ct.CanBeCanceled
-            ? CancellationTokenSource.CreateLinkedTokenSource(ct, _session.GlobalCancel)
-            : null;
-        try
+        catch (Exception error) when (error is not OperationCanceledException and not CoreApiException { Status: 401 or 403 })
         {
-            scope = await _session.AcquireDataScopeAsync(joined?.Token ?? _session.GlobalCancel);
+            var cached = await _store.ReadAsync(scope, _collection, snapshot.PermissionStamp, linked.Token);
+            if (cached is null) throw;
+            await _session.ValidateAsync(snapshot, ct);
+            return cached;
         }
-        catch (OperationCanceledException) when (ct.IsCancellationRequested)
-        {
-            throw new OperationCanceledException(ct);
-        }
-
-        using (scope)
-        {
-            if (ct.IsCancellationRequested)
-            {
-                throw new OperationCanceledException(ct);
-            }
-
-            T result;
-            try
-            {
-                // The read callback gets the scope's own cancellation rather than the caller
-                // token.
-                result = await _read(snapshot, scope.ReadCancellation);
-            }
-            catch (OperationCanceledException) when (ct.IsCancellationRequested)
-            {
-                throw new OperationCanceledException(ct);
-            }
-
-            // A result finished after the caller cancelled is discarded rather than returned.
-            if (ct.IsCancellationRequested)
-            {
-                throw new OperationCanceledException(ct);
-            }
-
-            // The store is trimmed only after a successful read, while the scope is still held.
-            _store.TrimTo(_store.Budget.MaxBytes);
-            return result;
-        }
+        // A result finished after the caller cancelled is discarded rather than returned.
+        if (ct.IsCancellationRequested) throw new OperationCanceledException(ct);
+        await _session.ValidateAsync(snapshot, ct);
+        await _store.WriteAsync(scope, _collection, snapshot.PermissionStamp, result, linked.Token);
+        return result;
     }
 }
