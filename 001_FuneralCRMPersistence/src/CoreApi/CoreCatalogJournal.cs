@@ -30,9 +30,8 @@ public sealed class CoreCatalogJournal(string root, ISessionDataProtector protec
 
     private static void RequireJournalFamily(CoreCatalogFamily family)
     {
-        // The unsigned cast also rejects negative enum values, so one comparison enforces the
-        // whole valid range.
-        if ((uint)family > (uint)CoreCatalogFamily.RelationSealedCard)
+        // Any value outside the declared families, negative ones included, is refused.
+        if (!Enum.IsDefined(family))
         {
             throw new CoreApiException("invalid_catalog_family");
         }
@@ -192,7 +191,7 @@ public sealed class CoreCatalogJournal(string root, ISessionDataProtector protec
         CoreSnapshot current,
         string id,
         long revision,
-        CancellationToken ct = default) => BindRestoreAsync(current, CoreCatalogFamily.Category, id, revision, ct);
+        CancellationToken ct = default) => BindRestoreAsync(current, CoreCatalogFamily.Categories, id, revision, ct);
 
     public Task<CoreCatalogStoredDraft> BindRestoreAsync(
         CoreSnapshot current,
@@ -216,7 +215,7 @@ public sealed class CoreCatalogJournal(string root, ISessionDataProtector protec
     public Task<CoreCatalogStoredCommand> FreezeAsync(CoreSnapshot current, CoreCatalogFamily family, string id, long revision,
         string commandId, CoreCatalogOperation operation, CancellationToken ct = default, decimal? initialQuantity = null)
     {
-        if (initialQuantity is not null && family != CoreCatalogFamily.Product)
+        if (initialQuantity is not null && family != CoreCatalogFamily.Products)
         {
             throw new CoreApiException("invalid_initial_quantity");
         }
@@ -277,10 +276,10 @@ public sealed class CoreCatalogJournal(string root, ISessionDataProtector protec
 
             var command = family switch
             {
-                CoreCatalogFamily.Category => CoreCatalogWritePlan.Category(current, new(new(original), draft.Revision, draft.Form), commandId, operation),
-                CoreCatalogFamily.Product => CoreCatalogWritePlan.Product(
+                CoreCatalogFamily.Categories => CoreCatalogWritePlan.Category(current, new(new(original), draft.Revision, draft.Form), commandId, operation),
+                CoreCatalogFamily.Products => CoreCatalogWritePlan.Product(
                     current, new(new(original), draft.Revision, draft.Form), commandId, initialQuantity),
-                _ when family >= CoreCatalogFamily.GroupScope && family <= CoreCatalogFamily.RelationSealedCard =>
+                _ when CoreCatalogWriteSchema.IsRelation(family) =>
                     new CoreCatalogRelationDraft(new(original), draft.Revision, draft.Form).Prepare(current, commandId, operation),
                 _ => throw new CoreApiException("invalid_catalog_family")
             };
@@ -320,7 +319,7 @@ public sealed class CoreCatalogJournal(string root, ISessionDataProtector protec
             {
                 throw new CoreApiException("invalid_catalog_state");
             }
-            return old with { State = CoreCatalogStoredState.Conflicted, Revision = old.Revision + 1 };
+            return old with { State = CoreCatalogStoredState.Conflict, Revision = old.Revision + 1 };
         }, ct);
 
     public Task<CoreCatalogStoredCommand> RequestCancelAsync(CoreCatalogStoredCommand expected, CancellationToken ct = default) =>
@@ -354,11 +353,11 @@ public sealed class CoreCatalogJournal(string root, ISessionDataProtector protec
             }
             var settled = old with
             {
-                State = proof.State == CoreCatalogProofState.Applied ? CoreCatalogStoredState.Applied : CoreCatalogStoredState.Rejected,
+                State = proof.State == CoreCatalogProofState.Applied ? CoreCatalogStoredState.Applied : CoreCatalogStoredState.Cancelled,
                 Revision = old.Revision + 1,
                 Proof = proof
             };
-            if (settled.State == CoreCatalogStoredState.Rejected)
+            if (settled.State == CoreCatalogStoredState.Cancelled)
             {
                 settled = settled with { RecoveryBase64 = Convert.ToBase64String(old.Command.RecoveryBytes()) };
             }
@@ -379,9 +378,9 @@ public sealed class CoreCatalogJournal(string root, ISessionDataProtector protec
         {
             var draft = Entry(j, Slot(family, id), revision);
             Authority(current, draft.Original);
-            // Only a rejected command releases its frozen draft. An applied or pending one keeps
+            // Only a cancelled command releases its frozen draft. An applied or pending one keeps
             // it frozen.
-            if (draft.FrozenCommandId != commandId || !j.Commands.TryGetValue(commandId, out var command) || command.State != CoreCatalogStoredState.Rejected)
+            if (draft.FrozenCommandId != commandId || !j.Commands.TryGetValue(commandId, out var command) || command.State != CoreCatalogStoredState.Cancelled)
             {
                 throw new CoreApiException("draft_frozen");
             }
@@ -609,12 +608,12 @@ public sealed class CoreCatalogJournal(string root, ISessionDataProtector protec
     private static CoreCatalogStoredCommand ArchiveProof(Journal j, string id)
     {
         var command = j.Commands.GetValueOrDefault(id) ?? throw new CoreApiException("catalog_archive_proof_required");
-        // Restore proof must be an applied delete on a record family that reported the record
+        // Restore proof must be an applied archive on a record family that reported the record
         // archived. It must also still be the latest applied command for its slot, so a later
         // write invalidates it.
         if (command.State != CoreCatalogStoredState.Applied
             || !CoreCatalogWriteSchema.IsRecord(command.Command.Family)
-            || command.Command.Operation != CoreCatalogOperation.Delete
+            || command.Command.Operation != CoreCatalogOperation.Archive
             || command.Proof?.Archived is not true
             || Latest(j, command.Slot)?.Command.CommandId != id)
         {
@@ -655,22 +654,22 @@ public sealed class CoreCatalogJournal(string root, ISessionDataProtector protec
         {
             throw new CoreApiException("catalog_journal_corrupt");
         }
-        // Cancel-requested and rejected commands always carry recovery bytes, because both
+        // Cancel-requested and cancelled commands always carry recovery bytes, because both
         // transitions set them.
-        if ((c.State is CoreCatalogStoredState.CancelRequested or CoreCatalogStoredState.Rejected) && c.RecoveryBase64 is null)
+        if ((c.State is CoreCatalogStoredState.CancelRequested or CoreCatalogStoredState.Cancelled) && c.RecoveryBase64 is null)
         {
             throw new CoreApiException("catalog_journal_corrupt");
         }
 
-        if (c.State is CoreCatalogStoredState.Applied or CoreCatalogStoredState.Rejected)
+        if (c.State is CoreCatalogStoredState.Applied or CoreCatalogStoredState.Cancelled)
         {
-            if (c.Proof is null || c.Proof.State != (c.State == CoreCatalogStoredState.Applied ? CoreCatalogProofState.Applied : CoreCatalogProofState.Rejected))
+            if (c.Proof is null || c.Proof.State != (c.State == CoreCatalogStoredState.Applied ? CoreCatalogProofState.Applied : CoreCatalogProofState.Cancelled))
             {
                 throw new CoreApiException("catalog_journal_corrupt");
             }
             // The stored proof is checked by rebuilding the reply body it implies and parsing it
             // again. This means a journal entry cannot hold a proof that the reader would not
-            // accept. A rejected state maps to "cancelled" here.
+            // accept.
             var body = new Dictionary<string, object?>
             {
                 ["state"] = c.State == CoreCatalogStoredState.Applied ? "applied" : "cancelled",

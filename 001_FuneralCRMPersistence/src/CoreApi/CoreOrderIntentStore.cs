@@ -257,7 +257,7 @@ public sealed class CoreOrderIntentStore(string root, ISessionDataProtector prot
 
     // ---- checkout drafts ----
 
-    // Copies a frozen draft whose checkout was rejected on its first attempt or left unconfirmed
+    // Copies a frozen draft whose checkout was rejected on its first attempt or cancelled
     // into a new editable draft at newOrderId with fresh line ids, in one locked journal write.
     public Task<CoreOrderDraft> CloneRejectedDraftAsync(CoreDataScope scope, string orderId,
         string commandId, string newOrderId, CancellationToken ct)
@@ -268,8 +268,8 @@ public sealed class CoreOrderIntentStore(string root, ISessionDataProtector prot
             var draft = j.Drafts!.GetValueOrDefault(orderId) ?? throw new CoreApiException("draft_missing");
             if (draft.FrozenCommandId != commandId
                 || !j.Intents!.TryGetValue(commandId, out var intent)
-                || (intent.State != CoreIntentState.RejectedByServer || intent.Attempts != 1)
-                    && intent.State != CoreIntentState.ConfirmationUnresolved)
+                || (intent.State != CoreIntentState.Rejected || intent.Attempts != 1)
+                    && intent.State != CoreIntentState.Cancelled)
                 throw new CoreApiException("draft_frozen");
             if (j.Drafts!.ContainsKey(newOrderId) || j.Amendments!.ContainsKey(newOrderId)
                 || j.Intents!.Values.Any(i => i.OrderId == newOrderId))
@@ -351,7 +351,7 @@ public sealed class CoreOrderIntentStore(string root, ISessionDataProtector prot
     public Task<CoreOrderIntent> EnqueueAsync(CoreOrderIntent intent, CancellationToken ct)
     {
         intent.Validate();
-        if (intent.State != CoreIntentState.Queued || intent.Attempts != 0 || intent.Revision != 1)
+        if (intent.State != CoreIntentState.Pending || intent.Attempts != 0 || intent.Revision != 1)
             throw new CoreApiException("invalid_intent_state");
         return LockedAsync(intent.Scope, j =>
         {
@@ -385,30 +385,14 @@ public sealed class CoreOrderIntentStore(string root, ISessionDataProtector prot
     public Task<bool> CompareExchangeAsync(CoreOrderIntent expected, CoreOrderIntent replacement, CancellationToken ct)
     {
         expected.Validate(); replacement.Validate();
-        // A failure before the request and its later settlement are record-only advances: the
-        // attempt count stays; every other transition follows the ordinary send lifecycle.
-        bool failedBeforeRequest =
-            replacement.State == CoreIntentState.SendFailedBeforeRequest
-            && expected.State is CoreIntentState.Queued or CoreIntentState.Sending
-                            or CoreIntentState.CatchUpNeeded;
-        bool settledAfterFailure =
-            expected.State == CoreIntentState.SendFailedBeforeRequest
-            && replacement.State is CoreIntentState.Confirmed or CoreIntentState.ConfirmationUnresolved;
-        bool recordOnlyAdvance = failedBeforeRequest || settledAfterFailure;
+        // A step leaves an unresolved command and never returns it to Pending; the attempt count
+        // grows by one only for a new send (Unknown) and is otherwise kept.
+        bool newAttempt = replacement.Attempts == expected.Attempts + 1;
         if (!expected.SamePayload(replacement) || expected.CreatedAt != replacement.CreatedAt
             || replacement.Revision != expected.Revision + 1 || !expected.Unresolved
             || expected.CancelBodyBase64 is not null && expected.CancelBodyBase64 != replacement.CancelBodyBase64
-            || !recordOnlyAdvance
-                && (replacement.Attempts < expected.Attempts || replacement.Attempts > expected.Attempts + 1
-                    || replacement.State == CoreIntentState.Queued
-                    || expected.State == CoreIntentState.SendFailedBeforeRequest
-                    || expected.State == CoreIntentState.Queued
-                        && (replacement.State != CoreIntentState.Sending || replacement.Attempts != 1)
-                    || expected.State == CoreIntentState.CatchUpNeeded
-                        && replacement.State != CoreIntentState.Confirmed
-                    || replacement.State == CoreIntentState.RejectedByServer && replacement.Attempts != 1
-                    || replacement.State == CoreIntentState.ConfirmationUnresolved)
-            || recordOnlyAdvance && replacement.Attempts != expected.Attempts)
+            || replacement.State == CoreIntentState.Pending
+            || (newAttempt ? replacement.State != CoreIntentState.Unknown : replacement.Attempts != expected.Attempts))
             throw new CoreApiException("invalid_intent_transition");
         return LockedAsync(expected.Scope, j =>
         {
@@ -582,8 +566,8 @@ public sealed class CoreOrderIntentStore(string root, ISessionDataProtector prot
         {
             var entry = Entry(j, orderId, expectedRevision);
             if (entry.FrozenCommandId != commandId || !j.Intents!.TryGetValue(commandId, out var intent)
-                || (intent.State != CoreIntentState.RejectedByServer || intent.Attempts != 1)
-                    && intent.State != CoreIntentState.ConfirmationUnresolved)
+                || (intent.State != CoreIntentState.Rejected || intent.Attempts != 1)
+                    && intent.State != CoreIntentState.Cancelled)
             {
                 throw new CoreApiException("draft_frozen");
             }
@@ -618,7 +602,7 @@ public sealed class CoreOrderIntentStore(string root, ISessionDataProtector prot
             NoUnresolved(j, original.OrderId);
             if (entry.FrozenCommandId is { } frozen
                 && j.Intents![frozen].State
-                    is not (CoreIntentState.RejectedByServer or CoreIntentState.ConfirmationUnresolved))
+                    is not (CoreIntentState.Rejected or CoreIntentState.Cancelled))
                 throw new CoreApiException("draft_frozen");
             if (original.Version < entry.Draft.Original.Version)
                 throw new CoreApiException("order_readback_stale");

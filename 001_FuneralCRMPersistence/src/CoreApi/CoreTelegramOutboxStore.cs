@@ -54,7 +54,7 @@ public sealed class CoreTelegramOutboxStore : ICoreTelegramStore
                     // Version 1 files lack RetryUncertain. Items with a RetryId that are still
                     // pending or ended with an unknown delivery are marked uncertain, so their
                     // delivery is not treated as settled.
-                    if (item.Version == 1) current = current with { Items = current.Items.Select(i => i.RetryId is not null && (i.ErrorCode == "telegram_delivery_unknown" || i.Status == CoreTelegramStatus.Pending) ? i with { RetryUncertain = true } : i).ToArray() };
+                    if (item.Version == 1) current = current with { Items = current.Items.Select(i => i.RetryId is not null && (i.ErrorCode == "telegram_delivery_unknown" || i.Status == CoreTelegramStatus.Queued) ? i with { RetryUncertain = true } : i).ToArray() };
                     current.Validate();
                 }
                 catch (JsonException) { throw new CoreApiException("telegram_journal_corrupt"); }
