@@ -14,7 +14,7 @@ public sealed class CoreClientSignatureWire : ICoreClientSignatureWire
     private string Tenant => session.TenantId ?? throw new CoreApiException("scope_mismatch");
     public Task<JsonElement> UploadAsync(IReadOnlyDictionary<string,string>query,byte[]png,CancellationToken ct)=>api.UploadFileAsync(session,query,"image/png",png,ct);
     public Task<JsonElement> PutAsync(string orderId,byte[]body,CancellationToken ct)=>api.RequestAsync<JsonElement>(CoreClientSignatureFlow.SignaturePath(Tenant,orderId),
-        HttpMethod.Put,JsonSerializer.Deserialize<JsonElement>(body),session,idempotency:null,ct);
+        HttpMethod.Put,JsonSerializer.Deserialize<JsonElement>(body),session,null,ct);
     public Task<JsonElement> GetAsync(string orderId,CancellationToken ct)=>api.RequestAsync<JsonElement>(CoreClientSignatureFlow.SignaturePath(Tenant,orderId),null,null,session,null,ct);
     public Task<byte[]> ContentAsync(string orderId,CancellationToken ct)=>api.ReadClientSignatureAsync(session,orderId,ct);
 }

@@ -41,35 +41,45 @@ public sealed class CoreOrderAssignmentWrites
     public void InvalidateStaff() { lock (gate) staff = null; }
     public async Task<string> AssignAsync(CoreSnapshot session, string orderId, string orderStatus, string staffId, IReadOnlyList<string> serviceTypes, bool isLead, string notes, CancellationToken ct)
     {
-        // Any status outside the four early states is keyed as "new", while the command body still
-        // gets the raw status.
-        var st = orderStatus is "new" or "pending_review" or "under_review" or "planning" ? orderStatus : "new";
-        var key = CoreOrderAssignments.AssignmentKey(st, staffId, serviceTypes, isLead, notes, 0);
-        return await SendAsync(session, orderId, "assignments", key, CoreOrderAssignments.AssignmentBody(CoreOrderAssignments.AssignmentCommand(orderId, key, orderStatus, staffId, serviceTypes, isLead, notes).AssignmentBody), 0, ct);
+        if (!CoreOrderAssignments.CanAssign(session.Context.Organization, orderStatus)) throw new CoreApiException("forbidden", 403);
+        // The key holds the order, the staff member and the whole assignment, so submitting the
+        // same assignment again reuses its command id.
+        var stable = CoreOrderAssignments.CreateBody("_", orderId, staffId, serviceTypes, isLead, notes);
+        stable.Remove("commandId");
+        var key = CoreTaskCommandLedger.Key(orderId, "assign", 0, stable);
+        return await SendAsync(session, "/v1/tenants/" + Tenant(session) + "/assignments", key,
+            CoreOrderAssignments.CreateBody(commands.CommandFor(key), orderId, staffId, serviceTypes, isLead, notes), ct);
     }
     public Task<string> ActAsync(CoreSnapshot session, CoreOrderAssignment a, string action, CancellationToken ct)
     {
         if (!CoreOrderAssignments.CanAct(session.Context.Organization, session.Credentials.User.Id, a, action)) throw new CoreApiException("forbidden", 403);
         // checked throws OverflowException if the version exceeds int range rather than wrapping
         // into a different key.
-        var key = CoreTaskCommandLedger.Key(a.Id, action, checked((int)a.Version), new JsonObject()); return SendAsync(session, a.Id, action, key, CoreOrderAssignments.ActionBody(commands.CommandFor(key), a.Version), a.Version, ct);
+        var key = CoreTaskCommandLedger.Key(a.Id, action, checked((int)a.Version), new JsonObject()); return SendAsync(session, CoreOrderAssignments.ActionPath(Tenant(session), a.Id, action), key, CoreOrderAssignments.ActionBody(commands.CommandFor(key), a.Version), ct);
     }
     public Task<string> RemoveAsync(CoreSnapshot session, string orderStatus, CoreOrderAssignment a, CancellationToken ct)
     {
         if (!CoreOrderAssignments.CanRemove(session.Context.Organization, orderStatus, a)) throw new CoreApiException("forbidden", 403);
         return ActAsync(session, a, "reject", ct);
     }
-    private async Task<string> SendAsync(CoreSnapshot session, string id, string action, string key, JsonObject body, long version, CancellationToken ct)
+    /// <summary>
+    /// Sends one assignment command and returns its id. The command is settled (forgotten) on an
+    /// answer or a definitive refusal; any other failure keeps it, so a retry resends the same id.
+    /// </summary>
+    private async Task<string> SendAsync(CoreSnapshot session, string path, string key, JsonObject body, CancellationToken ct)
     {
-        var req = new Dictionary<string, string?> { ["X-Organization-Id"] = session.Credentials.User.OrgId, ["X-Staff-Id"] = session.Credentials.User.StaffId, ["Idempotency-Key"] = key, ["X-Expected-Version"] = version.ToString() };
-        using var r = await client.RequestAsync<System.Text.Json.JsonDocument>("/v1/tenants/" + Tenant(session) + "/requests/" + id + "/" + action, HttpMethod.Post, body, session, req, ct);
-        // The response must echo the same key as command_id; any other value counts as not
-        // accepted.
-        var accepted = r.RootElement.TryGetProperty("command_id", out var ac) && ac.ValueKind == System.Text.Json.JsonValueKind.String && ac.GetString() == key;
-        // Only SUCCEEDED returns; a non-echoed key or any other final state throws
-        // service_unavailable.
-        if (!accepted || await client.AwaitCommandAsync(key, session, ct) != CoreOrderState.SUCCEEDED) throw new CoreApiException("service_unavailable");
-        return key;
+        using var document = System.Text.Json.JsonDocument.Parse(body.ToJsonString());
+        try
+        {
+            await client.RequestAsync<System.Text.Json.JsonElement>(path, HttpMethod.Post, document.RootElement.Clone(), session, ct: ct);
+        }
+        catch (CoreApiException f) when (CoreMutationFailure.IsDefinitive(f))
+        {
+            commands.Complete(key);
+            throw;
+        }
+        commands.Complete(key);
+        return body["commandId"]!.GetValue<string>();
     }
     /// <summary>
     /// A session without a tenant cannot build a path, so it fails as service_unavailable.

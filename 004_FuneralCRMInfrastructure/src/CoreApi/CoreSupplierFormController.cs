@@ -82,12 +82,12 @@ public sealed class CoreSupplierFormController : IDisposable
                     Server = application,
                     ServerChecked = true,
                     Error = null,
+                    Details = keep ? application?.Details
+                        ?? FuneralCRM.Application.CoreApi.CoreSupplierFormState.Empty.Details : value.Details,
+                    // With no application on the server yet, the base version is 0.
+                    BaseVersion = keep ? application?.Version ?? 0 : value.BaseVersion,
+                    Dirty = !keep && value.Dirty,
                 };
-                updated.Details = keep ? application?.Details
-                    ?? FuneralCRM.Application.CoreApi.CoreSupplierFormState.Empty.Details : value.Details;
-                // With no application on the server yet, the base version is 0.
-                updated.BaseVersion = keep ? application?.Version ?? 0 : value.BaseVersion;
-                updated.Dirty = !keep && value.Dirty;
                 return updated;
             });
         }
@@ -192,7 +192,7 @@ public sealed class CoreSupplierFormController : IDisposable
                     || snapshot?.Generation != current.Generation) return;
             Invalidate();
             // Only expiry is reported to the session; other causes just reset the form.
-            if (cause == FuneralCRM.Application.Presentation.PresentationInvalidation.Expired)
+            if (cause == FuneralCRM.Application.Presentation.PresentationInvalidation.AuthenticationExpired)
                 await session.ExpireAsync(current);
         }
         catch (OperationCanceledException) { }

@@ -134,7 +134,7 @@ public static class CoreCemeteryReceipt
         string[] allowed = recovery ? ["state", "family", "entityId", "version", "pending", "proposalId", "status", "unchanged", "deduplicated", "cemeteryId"]
             : ["id", "version", "pending", "proposalId", "status", "unchanged", "deduplicated", "cemeteryId"];
         if (row.EnumerateObject().Any(x => !allowed.Contains(x.Name))
-            || ((recovery ? Eqs("family") != "cemeteries" || Eqs("entityId") != intent.EntityId
+            || ((recovery ? Eqs("family") != intent.Family || Eqs("entityId") != intent.EntityId
                     || Eqs("state") is not ("applied" or "pending")
                 : Eqs("id") != intent.EntityId))
             || !row.TryGetProperty("version", out var version) || version.ValueKind != JsonValueKind.Number
@@ -147,7 +147,7 @@ public static class CoreCemeteryReceipt
         // null and fails.
         if (row.TryGetProperty("cemeteryId", out _) && !ValidMetadataId(cemeteryId)) throw new CoreApiException("invalid_receipt");
         var output = new Dictionary<string, object?> { ["state"] = pending ? "pending" : "applied",
-            ["family"] = "cemeteries", ["entityId"] = intent.EntityId, ["version"] = v };
+            ["family"] = intent.Family, ["entityId"] = intent.EntityId, ["version"] = v };
         if (pending)
         {
             // A pending proposal leaves the version at the base. The base must be 1 or more, and

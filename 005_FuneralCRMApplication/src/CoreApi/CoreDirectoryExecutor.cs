@@ -91,7 +91,7 @@ public sealed class CoreDirectoryExecutor(
                     linked.Token
                 );
             }
-            if (intent.Family == "cemeteries") result = CoreCemeteryReceipt.Normalize(intent, result, false);
+            result = CoreCemeteryReceipt.Normalize(intent, result, false);
             return await Resolve(intent, result, snapshot, linked.Token);
         } finally {
             gate.Release();
@@ -111,13 +111,10 @@ public sealed class CoreDirectoryExecutor(
         {
             return intent;
         }
-        if (
-            intent.Family == "cemeteries"
-            && state is "applied" or "pending"
-        )
+        if (state is "applied" or "pending")
         {
-            // Cemetery receipts are normalised and saved without the family, entity and version
-            // checks below, and a normalised pending state stays pending.
+            // Applied receipts are normalised (which checks family, entity and version against the
+            // intent) and saved; a normalised pending state, a cemetery proposal, stays pending.
             receipt = CoreCemeteryReceipt.Normalize(intent, receipt, true);
             state = State(receipt);
             return await Save(

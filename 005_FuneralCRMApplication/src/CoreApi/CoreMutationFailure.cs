@@ -30,4 +30,12 @@ public static class CoreMutationFailure
             return (CoreMutationOutcome.Rejected, rejected(api.Code));
         return (CoreMutationOutcome.Unknown, "Нет связи с сервером.");
     }
+
+    /// <summary>
+    /// True when the write certainly did not apply (a refusal or a conflict), so the command that
+    /// carried it is settled; false when the outcome is open and the same command must be retried.
+    /// </summary>
+    public static bool IsDefinitive(CoreApiException error) =>
+        error.Status is >= 400 and < 500 and not 401 and not 408 and not 429
+        || error.Status is null && !Transport.Contains(error.Code);
 }

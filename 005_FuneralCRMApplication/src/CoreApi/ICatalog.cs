@@ -156,7 +156,7 @@ public interface ICoreCatalogWire
     /// <summary>
     /// Reads back the current basis, which is used to prove an outcome or to reload.
     /// </summary>
-    Task<CoreCatalogBasis> ReadAsync(
+    Task<CoreCatalogBasis?> ReadAsync(
         CoreSnapshot snapshot,
         CoreCatalogFamily family,
         string id,
