@@ -12,7 +12,7 @@ public interface ICoreCredentialStore
     /// Returns the stored transport profile; the product passphrase is never the v2 bearer, so a
     /// read value must not be sent as one.
     /// </summary>
-    Task<CoreCredentials> ReadAsync(CancellationToken cancellationToken);
+    Task<CoreCredentials?> ReadAsync(CancellationToken cancellationToken);
     /// <summary>
     /// Replaces the whole stored profile in one write.
     /// </summary>
