@@ -46,13 +46,13 @@ public sealed class CoreApiClient
     /// </summary>
     public async Task<CoreContext> LoginAsync(string email,string password,CancellationToken ct=default){var (generation,attempt)=await Session.BeginAsync(ct);using var linked=CancellationTokenSource.CreateLinkedTokenSource(ct,attempt);var login=await SendAsync<CoreLogin>("/v1/auth/login",HttpMethod.Post,new{email,password},null,linked.Token);try{await Session.PublishAsync(generation,new CoreCredentials(login.Token,login.ExpiresAt,login.User,"core-api-v1"),login.Context,ct);if((await Session.SnapshotAsync(ct)).Generation!=generation)throw new CoreApiException("stale_session");return login.Context;}catch{try{await Session.ClearAttemptAsync(generation);}catch{}if(login.Token!=null&&login.Token.Length==43&&login.Token.All(x=>char.IsAsciiLetterOrDigit(x)||x=='_'||x=='-')){try{await SendAsync<JsonElement>("/v1/auth/logout",HttpMethod.Post,null,login.Token,CancellationToken.None);}catch{}}throw;}}
     /// <summary>
-    /// A restore succeeds only if the same user comes back, with the same tenant, the same
-    /// permission stamp and CanOpen set. Any other result expires the stored session and returns
+    /// A restore reads the stored credentials and succeeds only if the server still knows the same
+    /// user and the context can be opened. Any other result clears the stored session and returns
     /// null instead of throwing. A 401 or a 403 is handled the same way, while other failures still
-    /// propagate. Validating before publishing keeps a snapshot that went stale during the call
-    /// from being republished.
+    /// propagate. Publishing under the restore's own generation keeps a restore that lost to a
+    /// newer sign-in from overwriting it.
     /// </summary>
-    public async Task<CoreContext?> RestoreAsync(CancellationToken ct=default){var session=await Session.SnapshotAsync(ct);if(session.Credentials==null)return null;try{var me=await SendAsync<CoreMe>("/v1/me",HttpMethod.Get,null,session.Credentials.Token,ct);var updated=new CoreCredentials(session.Credentials.Token,me.ExpiresAt??session.Credentials.ExpiresAt,me.User,session.Credentials.Backend);var after=session with{Credentials=updated,Context=me.Context};if(me.User.Id!=session.Credentials.User.Id||me.Context.Organization?.TenantId!=session.TenantId||after.PermissionStamp!=session.PermissionStamp||!me.Context.CanOpen){await Session.ExpireAsync(session);return null;}await Session.ValidateAsync(session,ct);await Session.PublishAsync(session.Generation,updated,me.Context,ct);return me.Context;}catch(CoreApiException e) when(e.Status is 401 or 403){await Session.ExpireAsync(session);return null;}}
+    public async Task<CoreContext?> RestoreAsync(CancellationToken ct=default){var (generation,_,stored)=await Session.BeginRestoreAsync(ct);if(stored==null)return null;try{var me=await SendAsync<CoreMe>("/v1/me",HttpMethod.Get,null,stored.Token,ct);var updated=new CoreCredentials(stored.Token,me.ExpiresAt??stored.ExpiresAt,me.User,stored.Backend);if(me.User.Id!=stored.User.Id||!me.Context.CanOpen){await Session.ClearAttemptAsync(generation);return null;}await Session.PublishAsync(generation,updated,me.Context,ct);return me.Context;}catch(CoreApiException e) when(e.Status is 401 or 403){await Session.ClearAttemptAsync(generation);return null;}}
     /// <summary>
     /// This applies the same identity and authority checks as restore, but throws
     /// "authority_changed" with status 403. When the checks pass, it extends the session with the
