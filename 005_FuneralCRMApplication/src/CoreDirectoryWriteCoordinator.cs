@@ -16,5 +16,5 @@ var death=patch.DeathDate.IsSet?patch.DeathDate.Value:current.DeathDate;
 // Dates omitted from the patch fall back to the stored ones. A null on either side passes.
 if(birth>death)throw new CoreApiException("invalid_dates");
 // Each call creates a fresh idempotency key, so calling this again produces a separate intent.
-var idempotencyKey=Guid.NewGuid().ToString();return CoreDirectoryIntent.Create(scope,"deceased",entityId,idempotencyKey,"PATCH",JsonSerializer.SerializeToUtf8Bytes(new{idempotencyKey,expectedVersion,patch=patch.Data(false)}));}
+var idempotencyKey=Guid.NewGuid().ToString();return CoreDirectoryIntent.Create(scope,"deceased",entityId,idempotencyKey,"PATCH",JsonSerializer.SerializeToUtf8Bytes(new{commandId=idempotencyKey,version=expectedVersion,data=patch.Data(false)}));}
 }

@@ -99,6 +99,6 @@ public sealed record CoreDirectoryDraft(CoreDataScope Scope, string Family, stri
         // Clients and the deceased use PUT when creating and PATCH when editing, while cemeteries
         // always use POST because their data is a full replacement. The command id is generated
         // anew on every build, so two builds of the same draft yield different commands.
-        return CoreDirectoryIntent.Create(Scope, Family, EntityId, command, Family == "cemeteries" ? "POST" : creating ? "PUT" : "PATCH", JsonSerializer.SerializeToUtf8Bytes(new { commandId = command, baseVersion = BaseVersion, data }));
+        return CoreDirectoryIntent.Create(Scope, Family, EntityId, command, Family == "cemeteries" ? "POST" : creating ? "PUT" : "PATCH", JsonSerializer.SerializeToUtf8Bytes(new { commandId = command, version = BaseVersion, data }));
     }
 }
