@@ -72,6 +72,52 @@ public sealed class CoreCatalogExecutor
   }
 
   /// <summary>
+  /// Sends a frozen catalog command, or settles one whose outcome is open. A Prepared command is
+  /// sent once; any other unresolved command is first checked against the server ("status"), and
+  /// resent only on an explicit retry when the server does not know it. Cancel asks the server to
+  /// withdraw the command and settles it from the answer.
+  /// </summary>
+  public async Task<CoreCatalogStoredCommand> ExecuteAsync(
+    CoreSnapshot s,
+    string commandId,
+    bool retry = false,
+    bool cancel = false,
+    CancellationToken ct = default
+  )
+  {
+    await Guard(s, ct);
+    var scope = new CoreDataScope(s.Credentials.User.Id, s.TenantId ?? throw new CoreApiException("scope_mismatch"));
+    var command = (await journal.CommandsAsync(scope, ct)).SingleOrDefault(c => c.Command.CommandId == commandId)
+      ?? throw new CoreApiException("catalog_command_missing");
+    if (!command.Unresolved) return command;
+    if (cancel)
+    {
+      Rights(s, command.Command);
+      command = await journal.RequestCancelAsync(command, ct);
+      return await Settle(s, command, await wire.SendAsync(s, command, "cancel", ct), false, ct);
+    }
+    if (command.State != CoreCatalogStoredState.Prepared)
+    {
+      // Reading the outcome needs no write permission.
+      var status = await wire.SendAsync(s, command, "status", ct);
+      var settled = await Settle(s, command, status, false, ct);
+      if (settled.State != command.State || !retry || command.State == CoreCatalogStoredState.CancelRequested) return settled;
+    }
+    Rights(s, command.Command);
+    command = await journal.BeginAttemptAsync(command, ct);
+    JsonElement reply;
+    try
+    {
+      reply = await wire.SendAsync(s, command, null, ct);
+    }
+    catch (CoreApiException e) when (e.Status is 409 or 412)
+    {
+      return await journal.ConflictAsync(command, ct);
+    }
+    return await Settle(s, command, reply, true, ct);
+  }
+
+  /// <summary>
   /// Service-wide write access is checked first, so a read-only service gives "service_read_only"
   /// before any per-family permission is considered.
   /// </summary>

@@ -151,7 +151,7 @@ public interface ICoreCatalogWire
     Task<JsonElement> SendAsync(
         CoreSnapshot snapshot,
         CoreCatalogStoredCommand command,
-        string recovery,
+        string? recovery,
         CancellationToken ct);
     /// <summary>
     /// Reads back the current basis, which is used to prove an outcome or to reload.
