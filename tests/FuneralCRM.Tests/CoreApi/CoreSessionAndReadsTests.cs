@@ -62,6 +62,28 @@ public class CoreSessionAndReadsTests
     }
 
     [Fact]
+    public async Task Catalog_is_read_with_stock_and_prices_for_the_signed_in_role()
+    {
+        using var f = new CoreFixture();
+        await f.SignInAsync();
+        var t = $"/api/v1/tenants/{CoreFixture.TenantId}";
+        object Page(params object[] rows) => new { records = rows, nextCursor = (string?)null };
+        f.Server.On("GET", t + "/catalog/categories", Page(new { id = "cat-1", version = 1, name = "Гробы", itemType = "PRODUCT", sortOrder = 1, updatedAt = "2024-05-01T10:00:00Z" }));
+        f.Server.On("GET", t + "/catalog/subcategories", Page());
+        f.Server.On("GET", t + "/products", Page(new { id = "prod-1", version = 2, name = "Гроб сосновый", categoryId = "cat-1", unitPrice = 1500m }));
+        f.Server.On("GET", t + "/catalog/product_subcats", Page());
+        f.Server.On("GET", t + "/catalog/product_auto_add", Page());
+        f.Server.On("GET", t + "/inventory", new { inventory = new[] { new { productId = "prod-1", version = 5, tracked = true, quantity = 4 } }, nextCursor = (string?)null });
+        var reads = Reads(f);
+
+        var catalog = await reads.CatalogAsync(await reads.ContextAsync());
+
+        Assert.Equal("Гробы", Assert.Single(catalog.Categories).Name);
+        var product = Assert.Single(catalog.Products);
+        Assert.Equal(("Гроб сосновый", 150_000L, 4m), (product.Name, product.UnitPrice, product.StockQuantity));
+    }
+
+    [Fact]
     public async Task A_refused_token_ends_the_session_and_a_server_error_code_reaches_the_caller()
     {
         using var f = new CoreFixture();
