@@ -20,3 +20,7 @@ public sealed record ContactUpsertPayload(
     string? Phone,
     IReadOnlyList<string> AltPhones,
     long UpdatedAt);
+/// <summary>
+/// A change of the user's own call-back number, written to users/{Uid}.
+/// </summary>
+public sealed record ProfileUpdatePayload(string Uid, string Phone);

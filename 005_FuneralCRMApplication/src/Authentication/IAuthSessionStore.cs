@@ -25,7 +25,7 @@ public interface IAuthSessionStore
     /// cannot be read is behaving as though nothing were remembered, which is a
     /// logged-out first launch and is the correct outcome anyway.
     /// </summary>
-    Task<AuthSession> LoadAsync(CancellationToken cancellationToken);
+    Task<AuthSession?> LoadAsync(CancellationToken cancellationToken);
 
     /// <summary>
     /// After this, LoadAsync returns null, which is the same state as a logged-out first launch.

@@ -9,7 +9,7 @@ public interface ITenantDataMarkerStore
     /// Holds the tenant whose data is currently on the device. It is compared with the tenant just
     /// signed in to decide whether that data must be purged.
     /// </summary>
-    Task<string> LoadAsync(CancellationToken cancellationToken);
+    Task<string?> LoadAsync(CancellationToken cancellationToken);
 
     /// <summary>
     /// Save this only after a purge has finished, or the marker would claim data that was never

@@ -7,5 +7,5 @@ namespace FuneralCRM.Application.Authentication;
 /// </summary>
 public interface IUserProfileService
 {
-    Task<UserProfileDocument> GetAsync(string userId, string idToken, CancellationToken cancellationToken);
+    Task<UserProfileDocument?> GetAsync(string userId, string idToken, CancellationToken cancellationToken);
 }

@@ -73,7 +73,7 @@ public sealed class OutboxCoordinator
                 AggregateId: aggregateId,
                 DeviceId: device.DeviceId,
                 UserId: session.UserId,
-                ClientUpdatedAt: now,
+                UpdatedAt: now,
                 Sequence: sequence,
                 PayloadJson: payloadJson,
                 Status: OutboxStatus.Pending,

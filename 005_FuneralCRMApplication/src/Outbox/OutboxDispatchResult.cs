@@ -12,4 +12,4 @@ public sealed class OutboxSendException(
     public OutboxFailureKind Kind { get; } = kind;
 }
 
-public sealed record OutboxDispatchResult(int Attempted, int Sent, int Failed, bool Skipped, bool BacklogRemains);
+public sealed record OutboxDispatchResult(int Attempted, int Sent, int Failed, bool WasBusy, bool HasMore);

@@ -1,0 +1,65 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+using FuneralCRM.Application.Authentication;
+
+namespace FuneralCRM.Persistence.Authentication;
+
+/// <summary>
+/// The signed-in Firebase session in one protected file (tokens included), replaced whole and
+/// atomically. A file that cannot be unprotected or read counts as no session and is removed.
+/// </summary>
+public sealed class ProtectedFileAuthSessionStore(string path, ISessionDataProtector protector) : IAuthSessionStore
+{
+    private readonly SemaphoreSlim gate = new(1, 1);
+
+    public async Task SaveAsync(AuthSession session, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(session);
+        await gate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
+            var bytes = await protector.ProtectAsync(JsonSerializer.SerializeToUtf8Bytes(session), cancellationToken).ConfigureAwait(false);
+            var temporary = path + ".tmp";
+            await File.WriteAllBytesAsync(temporary, bytes, cancellationToken).ConfigureAwait(false);
+            File.Move(temporary, path, overwrite: true);
+        }
+        finally { gate.Release(); }
+    }
+
+    public async Task<AuthSession?> LoadAsync(CancellationToken cancellationToken)
+    {
+        await gate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            if (!File.Exists(path)) return null;
+            try
+            {
+                var plain = await protector.UnprotectAsync(await File.ReadAllBytesAsync(path, cancellationToken).ConfigureAwait(false), cancellationToken).ConfigureAwait(false);
+                return JsonSerializer.Deserialize<AuthSession>(plain);
+            }
+            catch (Exception e) when (e is JsonException or CryptographicException or IOException)
+            {
+                File.Delete(path);
+                return null;
+            }
+        }
+        finally { gate.Release(); }
+    }
+
+    public async Task ClearAsync(CancellationToken cancellationToken)
+    {
+        await gate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try { if (File.Exists(path)) File.Delete(path); }
+        finally { gate.Release(); }
+    }
+}
+
+/// <summary>
+/// The file (login-preferences.json under the app-data folder) where the sign-in screen keeps its
+/// preferences. No screen reads or writes it yet, so it holds only its location.
+/// </summary>
+public sealed class FileLoginPreferencesStore(string path)
+{
+    public string Path { get; } = path;
+}

@@ -1,0 +1,80 @@
+using FuneralCRM.Application.Authentication;
+
+namespace FuneralCRM.Persistence;
+
+/// <summary>
+/// Records which organisation the data on this device belongs to: one line holding the tenant id,
+/// replaced whole.
+/// </summary>
+public sealed class FileTenantDataMarkerStore(string path) : ITenantDataMarkerStore
+{
+    public async Task<string?> LoadAsync(CancellationToken cancellationToken)
+    {
+        if (!File.Exists(path)) return null;
+        var text = (await File.ReadAllTextAsync(path, cancellationToken).ConfigureAwait(false)).Trim();
+        return text.Length == 0 ? null : text;
+    }
+
+    public async Task SaveAsync(string tenantId, CancellationToken cancellationToken)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(tenantId);
+        await LocalFiles.WriteAtomicallyAsync(path, tenantId.Trim(), cancellationToken).ConfigureAwait(false);
+    }
+}
+
+/// <summary>
+/// Removes the organisation's data from the app-data folder when the device switches to another
+/// organisation: every cache and queue goes; the tenant marker, the diagnostics log, the login
+/// preferences and the Core API folder (which keeps each organisation apart itself) stay.
+/// </summary>
+public sealed class LocalTenantDataPurge(string root) : ITenantDataPurge
+{
+    private static readonly string[] Kept = ["data-tenant.v1", "ui-diagnostics.log", "login-preferences.json", "core-api-v1"];
+
+    public Task PurgeAsync(CancellationToken cancellationToken)
+    {
+        LocalFiles.DeleteChildren(root, Kept, cancellationToken);
+        return Task.CompletedTask;
+    }
+}
+
+/// <summary>
+/// Removes the signed-out user's data from the app-data folder: the saved session, the queue, the
+/// cart, the PIN and every cache. The diagnostics log and the Core API folder, which has its own
+/// sign-out, stay.
+/// </summary>
+public sealed class LocalDataPurge(string root) : ILocalDataPurge
+{
+    private static readonly string[] Kept = ["ui-diagnostics.log", "core-api-v1"];
+
+    public Task PurgeAsync(string userId, CancellationToken cancellationToken)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(userId);
+        LocalFiles.DeleteChildren(root, Kept, cancellationToken);
+        return Task.CompletedTask;
+    }
+}
+
+internal static class LocalFiles
+{
+    /// <summary>Writes through a temporary file and one rename, so a crash leaves old or new.</summary>
+    public static async Task WriteAtomicallyAsync(string path, string text, CancellationToken cancellationToken)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
+        var temporary = path + ".tmp";
+        await File.WriteAllTextAsync(temporary, text, cancellationToken).ConfigureAwait(false);
+        File.Move(temporary, path, overwrite: true);
+    }
+
+    public static void DeleteChildren(string root, IReadOnlyCollection<string> kept, CancellationToken cancellationToken)
+    {
+        if (!Directory.Exists(root)) return;
+        foreach (var entry in Directory.EnumerateFileSystemEntries(root))
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            if (kept.Contains(Path.GetFileName(entry), StringComparer.OrdinalIgnoreCase)) continue;
+            if (Directory.Exists(entry)) Directory.Delete(entry, recursive: true);
+            else File.Delete(entry);
+        }
+    }
+}
