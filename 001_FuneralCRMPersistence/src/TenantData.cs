@@ -66,6 +66,64 @@ internal static class LocalFiles
         File.Move(temporary, path, overwrite: true);
     }
 
+    private static readonly System.Text.Json.JsonSerializerOptions Json = new(System.Text.Json.JsonSerializerDefaults.Web);
+
+    /// <summary>The stored value, or null when the file is missing or unreadable.</summary>
+    public static async Task<T?> ReadJsonAsync<T>(string path, CancellationToken cancellationToken)
+        where T : class
+    {
+        if (!File.Exists(path)) return null;
+        try
+        {
+            await using var stream = File.OpenRead(path);
+            return await System.Text.Json.JsonSerializer.DeserializeAsync<T>(stream, Json, cancellationToken).ConfigureAwait(false);
+        }
+        catch (System.Text.Json.JsonException)
+        {
+            return null;
+        }
+    }
+
+    public static Task WriteJsonAsync<T>(string path, T value, CancellationToken cancellationToken)
+        => WriteAtomicallyAsync(path, System.Text.Json.JsonSerializer.Serialize(value, Json), cancellationToken);
+
+    /// <summary>
+    /// The value of a file written through the protector; null when it is missing, and a file that
+    /// cannot be unprotected or read is removed and counts as missing.
+    /// </summary>
+    public static async Task<T?> ReadProtectedJsonAsync<T>(string path, Authentication.ISessionDataProtector protector, CancellationToken cancellationToken)
+        where T : class
+    {
+        if (!File.Exists(path)) return null;
+        try
+        {
+            var plain = await protector.UnprotectAsync(await File.ReadAllBytesAsync(path, cancellationToken).ConfigureAwait(false), cancellationToken).ConfigureAwait(false);
+            return System.Text.Json.JsonSerializer.Deserialize<T>(plain, Json);
+        }
+        catch (Exception e) when (e is System.Text.Json.JsonException or System.Security.Cryptography.CryptographicException or IOException)
+        {
+            File.Delete(path);
+            return null;
+        }
+    }
+
+    public static async Task WriteProtectedJsonAsync<T>(string path, T value, Authentication.ISessionDataProtector protector, CancellationToken cancellationToken)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
+        var bytes = await protector.ProtectAsync(System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(value, Json), cancellationToken).ConfigureAwait(false);
+        var temporary = path + ".tmp";
+        await File.WriteAllBytesAsync(temporary, bytes, cancellationToken).ConfigureAwait(false);
+        File.Move(temporary, path, overwrite: true);
+    }
+
+    /// <summary>A file name for one user's data that carries no character of the id itself.</summary>
+    public static string UserFile(string root, string userId, string suffix)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(userId);
+        var hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(userId)));
+        return Path.Combine(root, hash[..32].ToLowerInvariant() + suffix);
+    }
+
     public static void DeleteChildren(string root, IReadOnlyCollection<string> kept, CancellationToken cancellationToken)
     {
         if (!Directory.Exists(root)) return;

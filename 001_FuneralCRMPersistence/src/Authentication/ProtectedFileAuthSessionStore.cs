@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-using System.Text.Json;
 using FuneralCRM.Application.Authentication;
 
 namespace FuneralCRM.Persistence.Authentication;
@@ -16,34 +14,14 @@ public sealed class ProtectedFileAuthSessionStore(string path, ISessionDataProte
     {
         ArgumentNullException.ThrowIfNull(session);
         await gate.WaitAsync(cancellationToken).ConfigureAwait(false);
-        try
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
-            var bytes = await protector.ProtectAsync(JsonSerializer.SerializeToUtf8Bytes(session), cancellationToken).ConfigureAwait(false);
-            var temporary = path + ".tmp";
-            await File.WriteAllBytesAsync(temporary, bytes, cancellationToken).ConfigureAwait(false);
-            File.Move(temporary, path, overwrite: true);
-        }
+        try { await LocalFiles.WriteProtectedJsonAsync(path, session, protector, cancellationToken).ConfigureAwait(false); }
         finally { gate.Release(); }
     }
 
     public async Task<AuthSession?> LoadAsync(CancellationToken cancellationToken)
     {
         await gate.WaitAsync(cancellationToken).ConfigureAwait(false);
-        try
-        {
-            if (!File.Exists(path)) return null;
-            try
-            {
-                var plain = await protector.UnprotectAsync(await File.ReadAllBytesAsync(path, cancellationToken).ConfigureAwait(false), cancellationToken).ConfigureAwait(false);
-                return JsonSerializer.Deserialize<AuthSession>(plain);
-            }
-            catch (Exception e) when (e is JsonException or CryptographicException or IOException)
-            {
-                File.Delete(path);
-                return null;
-            }
-        }
+        try { return await LocalFiles.ReadProtectedJsonAsync<AuthSession>(path, protector, cancellationToken).ConfigureAwait(false); }
         finally { gate.Release(); }
     }
 

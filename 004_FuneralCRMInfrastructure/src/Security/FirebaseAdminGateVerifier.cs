@@ -40,9 +40,9 @@ public sealed class FirebaseAdminGateVerifier : IAdminGateVerifier
             return Parse(response.StatusCode, body);
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { throw; }
-        catch (TaskCanceledException) { return Failed(AdminGateFailure.Unavailable); }
-        catch (HttpRequestException) { return Failed(AdminGateFailure.Unavailable); }
-        catch (Exception) { return Failed(AdminGateFailure.InvalidResponse); }
+        catch (TaskCanceledException) { return Failed(AdminGateFailure.Offline); }
+        catch (HttpRequestException) { return Failed(AdminGateFailure.Offline); }
+        catch (Exception) { return Failed(AdminGateFailure.Unknown); }
     }
 
     private static AdminGateVerification Failed(AdminGateFailure failure) => new(false, null, failure);
@@ -56,13 +56,13 @@ public sealed class FirebaseAdminGateVerifier : IAdminGateVerifier
         if (string.Equals(status, "PERMISSION_DENIED", StringComparison.Ordinal) || string.Equals(status, "UNAUTHENTICATED", StringComparison.Ordinal)) return Failed(AdminGateFailure.Forbidden);
         if (string.Equals(status, "FAILED_PRECONDITION", StringComparison.Ordinal)) return Failed(AdminGateFailure.NotConfigured);
         // With no recognised callable status, the HTTP status decides; any 5xx counts as
-        // Unavailable and unlisted codes as InvalidResponse.
+        // Offline and unlisted codes as Unknown.
         return statusCode switch {
             HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden => Failed(AdminGateFailure.Forbidden),
             HttpStatusCode.BadRequest => Failed(AdminGateFailure.NotConfigured),
-            HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests => Failed(AdminGateFailure.Unavailable),
-            _ when (int)statusCode >= 500 => Failed(AdminGateFailure.Unavailable),
-            _ => Failed(AdminGateFailure.InvalidResponse),
+            HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests => Failed(AdminGateFailure.Offline),
+            _ when (int)statusCode >= 500 => Failed(AdminGateFailure.Offline),
+            _ => Failed(AdminGateFailure.Unknown),
         };
     }
 
@@ -71,16 +71,16 @@ public sealed class FirebaseAdminGateVerifier : IAdminGateVerifier
         try
         {
             using var document = JsonDocument.Parse(body);
-            if (!document.RootElement.TryGetProperty("result", out JsonElement result)) return Failed(AdminGateFailure.InvalidResponse);
+            if (!document.RootElement.TryGetProperty("result", out JsonElement result)) return Failed(AdminGateFailure.Unknown);
             // A missing, false or non-boolean success flag is treated as a wrong password, not as
             // a malformed reply.
-            if (!(result.TryGetProperty("success", out JsonElement success) && success.ValueKind == JsonValueKind.True)) return Failed(AdminGateFailure.IncorrectPassword);
+            if (!(result.TryGetProperty("success", out JsonElement success) && success.ValueKind == JsonValueKind.True)) return Failed(AdminGateFailure.WrongPassword);
             // The duration is optional; a non-integer or out-of-range number leaves it null while
             // the unlock still succeeds.
             int? duration = result.TryGetProperty("unlockDurationMinutes", out JsonElement value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out int minutes) ? minutes : null;
             return new AdminGateVerification(true, duration, null);
         }
-        catch (JsonException) { return Failed(AdminGateFailure.InvalidResponse); }
+        catch (JsonException) { return Failed(AdminGateFailure.Unknown); }
     }
     /// <summary>
     /// Returns null when the body is not JSON or lacks error.status, so non-JSON gateway pages fall

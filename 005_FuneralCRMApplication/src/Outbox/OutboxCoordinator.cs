@@ -346,6 +346,10 @@ public sealed class OutboxCoordinator
         return removed;
     }
 
+    /// <summary>Drops the account's whole queue, sent or not; used when the account signs out.</summary>
+    public Task ClearAsync(AuthSession session, CancellationToken cancellationToken = default)
+        => MutateAsync(session, (_, _) => OutboxQueue.Empty, cancellationToken);
+
     public async Task<IReadOnlySet<long>> PendingOrderIdsAsync(AuthSession session, CancellationToken cancellationToken = default)
     {
         OutboxView view = await LoadAsync(session, cancellationToken).ConfigureAwait(false);

@@ -12,8 +12,8 @@ public interface IAppReleaseSource
     /// backend reads the app-version registry and builds the desktop's
     /// exact manifest shape — the same version comparison, the same
     /// preferFull pick and the same legacy file-name derivation, so the
-    /// existing client-side decision holds unchanged.
-    Task<AppRelease> LatestAsync(AuthSession session, CancellationToken cancellationToken);
+    /// existing client-side decision holds unchanged. Null when nothing is published.
+    Task<AppRelease?> LatestAsync(AuthSession session, CancellationToken cancellationToken);
 
     /// Streams the chosen installer to the given path (a partial
     /// download is the caller's problem to delete, as before).
