@@ -51,8 +51,8 @@ public sealed class FirestoreCatalogSource(
         var autoAdd = autoAddDocuments.Where(document => !document.IsDeleted).Select(ToAutoAdd)
             .OfType<CatalogAutoAddLink>().OrderBy(link => link.ChildProductId).ToArray();
         return new CatalogSnapshot(categories, subcategories, products, autoAdd,
-            AccessPolicy.Allows(session.Role, Permission.SyncCatalog),
-            AccessPolicy.Allows(session.Role, Permission.ManageCatalog), _timeProvider.GetUtcNow());
+            AccessPolicy.Allows(session.Role, Permission.EditCatalog),
+            AccessPolicy.Allows(session.Role, Permission.UseCart), _timeProvider.GetUtcNow());
     }
 
     private static CatalogCategory? ToCategory(FirestoreDocument document)
