@@ -11,5 +11,9 @@ public enum TaskFilter
     /// New and InProgress were appended after All, so numeric order is not display order.
     /// </summary>
     New = 4,
-    InProgress = 5
+    InProgress = 5,
+    /// <summary>The user's whole task list, as the list screen loads it before its chips narrow it.</summary>
+    Mine = 6,
+    /// <summary>One order's tasks, as the order screen shows them.</summary>
+    ByOrder = 7
 }
