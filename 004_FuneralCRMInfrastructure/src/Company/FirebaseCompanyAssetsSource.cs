@@ -82,8 +82,8 @@ public sealed class FirebaseCompanyAssetsSource : ICompanyAssetsRemoteSource
         // has a moment.
         return settings is null
             ? new CompanyAssetsState(default, default)
-            : new CompanyAssetsState(Moment(settings, CompanyAsset.CompanyLogo),
-                Moment(settings, CompanyAsset.ReportLogo));
+            : new CompanyAssetsState(Moment(settings, CompanyAsset.Signature),
+                Moment(settings, CompanyAsset.Stamp));
     }
 
     public async Task<byte[]> DownloadAsync(

@@ -20,7 +20,7 @@ public interface IDirectoryStore
     /// <summary>
     /// Loads the directory snapshot cached for this user.
     /// </summary>
-    Task<DirectorySnapshot> LoadAsync(string userId, CancellationToken cancellationToken);
+    Task<DirectorySnapshot?> LoadAsync(string userId, CancellationToken cancellationToken);
     /// <summary>
     /// Replaces this user's cached directory snapshot.
     /// </summary>
