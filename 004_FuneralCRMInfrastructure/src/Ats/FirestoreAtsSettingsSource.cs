@@ -41,19 +41,19 @@ public sealed class FirestoreAtsSettingsSource(
                 SecondAdminPhone: null,
                 ManagerPhone: null,
                 NoAnswerTimeout: 25,
-                UnknownCallerRoute: RouteTarget.None,
+                UnknownCallerRoute: RouteTarget.Admin,
                 UnknownCallerStaffId: null,
                 UnknownCallerPhone: null,
                 ManualOverrideEnabled: false,
-                ManualOverrideTarget: RouteTarget.None,
+                ManualOverrideTarget: RouteTarget.Admin,
                 ManualOverrideStaffId: null,
                 ManualOverridePhone: null,
-                FutureCallsMode: FutureCallsMode.AfterHours,
+                FutureCallsMode: FutureCallsMode.Admin,
                 CreateCallbackTaskOnMissed: true,
                 BlacklistEnabled: true,
                 PopupEnabled: true,
                 AsteriskBaseUrl: null,
-                HasAuthToken: false);
+                TokenConfigured: false);
         }
 
         // Only 404 is treated as "not configured"; any other error status throws.
@@ -88,7 +88,7 @@ public sealed class FirestoreAtsSettingsSource(
             PopupEnabled: raw.Boolean("popupEnabled") != false,
 
             AsteriskBaseUrl: raw.String("asteriskBaseUrl"),
-            HasAuthToken: !string.IsNullOrWhiteSpace(raw.String("asteriskAuthToken")) ||
+            TokenConfigured: !string.IsNullOrWhiteSpace(raw.String("asteriskAuthToken")) ||
                           !string.IsNullOrWhiteSpace(raw.String("authToken")));
     }
 
@@ -139,11 +139,11 @@ public sealed class FirestoreAtsSettingsSource(
 
     private static AtsSettings EmptySettings() => new(
         Enabled: false, AdminPhone: null, SecondAdminPhone: null, ManagerPhone: null,
-        NoAnswerTimeout: 25, UnknownCallerRoute: RouteTarget.None, UnknownCallerStaffId: null,
+        NoAnswerTimeout: 25, UnknownCallerRoute: RouteTarget.Admin, UnknownCallerStaffId: null,
         UnknownCallerPhone: null, ManualOverrideEnabled: false,
-        ManualOverrideTarget: RouteTarget.None, ManualOverrideStaffId: null, ManualOverridePhone: null,
-        FutureCallsMode: FutureCallsMode.AfterHours, CreateCallbackTaskOnMissed: true,
-        BlacklistEnabled: true, PopupEnabled: true, AsteriskBaseUrl: null, HasAuthToken: false);
+        ManualOverrideTarget: RouteTarget.Admin, ManualOverrideStaffId: null, ManualOverridePhone: null,
+        FutureCallsMode: FutureCallsMode.Admin, CreateCallbackTaskOnMissed: true,
+        BlacklistEnabled: true, PopupEnabled: true, AsteriskBaseUrl: null, TokenConfigured: false);
 
     private static object Value(object? value) => value switch
     {

@@ -835,7 +835,7 @@ public sealed class FirestoreOutboxSender : IOutboxSender
             or HttpStatusCode.RequestTimeout
             or HttpStatusCode.TooManyRequests
             || (int)status is >= 500
-                ? OutboxFailureKind.Retryable
+                ? OutboxFailureKind.Transient
                 : OutboxFailureKind.Permanent;
     }
 

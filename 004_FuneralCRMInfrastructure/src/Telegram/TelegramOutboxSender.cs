@@ -37,7 +37,7 @@ public sealed class TelegramOutboxSender : IOutboxSender
         if (!Domain.Telegram.TelegramRules.CanSend(view.Settings))
         {
             throw new OutboxSendException(
-                OutboxFailureKind.Fatal,
+                OutboxFailureKind.Permanent,
                 "Рассылка выключена или не задан токен бота.");
         }
 
@@ -51,8 +51,8 @@ public sealed class TelegramOutboxSender : IOutboxSender
         // A 4xx answer means this same request will fail again, so it is fatal; 5xx and anything
         // else can be retried.
         var kind = (int)response.StatusCode is >= 400 and < 500
-            ? OutboxFailureKind.Fatal
-            : OutboxFailureKind.Retryable;
+            ? OutboxFailureKind.Permanent
+            : OutboxFailureKind.Transient;
         throw new OutboxSendException(kind, $"Telegram ответил {(int)response.StatusCode}.");
     }
 
@@ -60,7 +60,7 @@ public sealed class TelegramOutboxSender : IOutboxSender
     {
         // A payload that cannot be read is fatal, because retrying reads the same stored JSON.
         var payload = OutboxPayloadJson.TryDeserialize<TelegramMessagePayload>(operation.PayloadJson)
-                      ?? throw new OutboxSendException(OutboxFailureKind.Fatal, "Повреждённое сообщение в очереди.");
+                      ?? throw new OutboxSendException(OutboxFailureKind.Permanent, "Повреждённое сообщение в очереди.");
 
         return new HttpRequestMessage(HttpMethod.Post, ApiUrl(settings, "sendMessage"))
         {
@@ -75,14 +75,14 @@ public sealed class TelegramOutboxSender : IOutboxSender
     private static HttpRequestMessage Document(OutboxOperation operation, Domain.Telegram.TelegramSettings settings)
     {
         var payload = OutboxPayloadJson.TryDeserialize<TelegramDocumentPayload>(operation.PayloadJson)
-                      ?? throw new OutboxSendException(OutboxFailureKind.Fatal, "Повреждённая операция в очереди.");
+                      ?? throw new OutboxSendException(OutboxFailureKind.Permanent, "Повреждённая операция в очереди.");
 
         // A missing file cannot appear by retrying, so the operation is dropped and the user is
         // asked to send again.
         if (!File.Exists(payload.FilePath))
         {
             throw new OutboxSendException(
-                OutboxFailureKind.Fatal,
+                OutboxFailureKind.Permanent,
                 $"Файл «{payload.FileName}» не найден — отправьте заново.");
         }
 
@@ -90,7 +90,7 @@ public sealed class TelegramOutboxSender : IOutboxSender
         if (new FileInfo(payload.FilePath).Length > MaxDocumentBytes)
         {
             throw new OutboxSendException(
-                OutboxFailureKind.Fatal,
+                OutboxFailureKind.Permanent,
                 $"Файл больше 50 МБ — Telegram его не примет.");
         }
 
