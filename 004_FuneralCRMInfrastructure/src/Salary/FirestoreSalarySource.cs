@@ -70,19 +70,19 @@ public sealed class FirestoreSalarySource : ISalaryRemoteSource
         var orderId = document.Long("orderId");
         var assignmentId = document.Long("assignmentId");
         return new SalaryRecord(
-            id: id.Value,
-            staffId: staffId,
-            staffName: document.String("staffName") ?? string.Empty,
-            type: document.String("type") ?? "WORK",
-            amount: document.Long("amount") ?? 0,
-            description: document.String("description") ?? string.Empty,
-            date: document.Timestamp("date") ?? DateTimeOffset.UnixEpoch,
-            createdBy: document.String("createdBy") ?? string.Empty,
-            createdAt: document.Timestamp("createdAt") ?? DateTimeOffset.UnixEpoch,
-            isPaid: document.Boolean("isPaid") ?? false,
-            paidAt: document.Timestamp("paidAt"),
-            orderId: orderId is null or <= 0 ? null : document.Long("orderId"),
-            assignmentId: assignmentId is null or <= 0 ? null : document.Long("assignmentId"));
+            Id: id.Value,
+            StaffId: staffId,
+            StaffName: document.String("staffName") ?? string.Empty,
+            Type: document.String("type") ?? "WORK",
+            Amount: document.Long("amount") ?? 0,
+            Description: document.String("description") ?? string.Empty,
+            Date: document.Timestamp("date") ?? DateTimeOffset.UnixEpoch,
+            CreatedBy: document.String("createdBy") ?? string.Empty,
+            CreatedAt: document.Timestamp("createdAt") ?? DateTimeOffset.UnixEpoch,
+            IsPaid: document.Boolean("isPaid") ?? false,
+            PaidAt: document.Timestamp("paidAt"),
+            OrderId: orderId is null or <= 0 ? null : document.Long("orderId"),
+            AssignmentId: assignmentId is null or <= 0 ? null : document.Long("assignmentId"));
     }
 
     private static SalaryConfig? ToConfig(FirestoreDocument document)
@@ -94,14 +94,14 @@ public sealed class FirestoreSalarySource : ISalaryRemoteSource
         }
 
         return new SalaryConfig(
-            id: id.Value,
-            serviceType: document.String("serviceType") ?? string.Empty,
-            displayName: document.String("displayName") ?? string.Empty,
-            fixedAmount: document.Long("fixedAmount") ?? 0,
-            percentOfOrder: document.Double("percentOfOrder") ?? 0,
-            percentOfService: document.Double("percentOfService") ?? 0,
-            isActive: document.Boolean("isActive") ?? true,
-            updatedAt: document.Timestamp("updatedAt") ?? DateTimeOffset.UnixEpoch);
+            Id: id.Value,
+            ServiceType: document.String("serviceType") ?? string.Empty,
+            DisplayName: document.String("displayName") ?? string.Empty,
+            FixedAmount: document.Long("fixedAmount") ?? 0,
+            PercentOfOrder: document.Double("percentOfOrder") ?? 0,
+            PercentOfService: document.Double("percentOfService") ?? 0,
+            IsActive: document.Boolean("isActive") ?? true,
+            UpdatedAt: document.Timestamp("updatedAt") ?? DateTimeOffset.UnixEpoch);
     }
 
     private static StaffSalarySettings? ToStaffSettings(FirestoreDocument document)
@@ -116,16 +116,16 @@ public sealed class FirestoreSalarySource : ISalaryRemoteSource
         }
 
         return new StaffSalarySettings(
-            staffId: identifier,
-            staffName: document.String("staffName") ?? string.Empty,
-            salaryType: document.String("salaryType") ?? "DEFAULT",
-            fixedAmount: document.Long("fixedAmount") ?? 0,
-            percentOfOrder: document.Double("percentOfOrder") ?? 0,
-            percentOfServices: document.Double("percentOfServices") ?? 0,
-            personalCoefficient: document.Double("personalCoefficient") ?? 1,
-            isActive: document.Boolean("isActive") ?? true,
-            notes: document.String("notes"),
-            updatedAt: document.Timestamp("updatedAt") ?? DateTimeOffset.UnixEpoch);
+            StaffId: identifier,
+            StaffName: document.String("staffName") ?? string.Empty,
+            SalaryType: document.String("salaryType") ?? "DEFAULT",
+            FixedAmount: document.Long("fixedAmount") ?? 0,
+            PercentOfOrder: document.Double("percentOfOrder") ?? 0,
+            PercentOfServices: document.Double("percentOfServices") ?? 0,
+            PersonalCoefficient: document.Double("personalCoefficient") ?? 1,
+            IsActive: document.Boolean("isActive") ?? true,
+            Notes: document.String("notes"),
+            UpdatedAt: document.Timestamp("updatedAt") ?? DateTimeOffset.UnixEpoch);
     }
 
     private static PenaltyReason? ToReason(FirestoreDocument document)
@@ -138,12 +138,12 @@ public sealed class FirestoreSalarySource : ISalaryRemoteSource
         }
 
         return new PenaltyReason(
-            id: id.Value,
-            name: name,
-            defaultAmount: document.Long("defaultAmount") ?? 0,
-            description: document.String("description"),
-            isActive: document.Boolean("isActive") ?? true,
-            updatedAt: document.Timestamp("updatedAt") ?? DateTimeOffset.UnixEpoch);
+            Id: id.Value,
+            Name: name,
+            DefaultAmount: document.Long("defaultAmount") ?? 0,
+            Description: document.String("description"),
+            IsActive: document.Boolean("isActive") ?? true,
+            UpdatedAt: document.Timestamp("updatedAt") ?? DateTimeOffset.UnixEpoch);
     }
 
     /// <summary>Lists every document of one collection together with its tombstones. Which documents are live

@@ -13,10 +13,9 @@ public interface IOrderSalarySource
     Task<ProductSalaryTotals> TotalsAsync(
         AuthSession session, long orderId, CancellationToken cancellationToken);
 
-    /// The order's crates amount and the timestamp it was CLOSED with
-    /// (null when still open): the idempotency and reopen signals for
-    /// the crate recount (#705 step 6).
-    Task<(long CratesAmount, DateTimeOffset? ClosedAt)> OrderAsync(
+    /// The order's total and its burial time (null when not set): the
+    /// base and the date of the percentage pay.
+    Task<(long TotalPrice, DateTimeOffset? BurialAt)> OrderAsync(
         AuthSession session, long orderId, CancellationToken cancellationToken);
 }
 
