@@ -20,6 +20,7 @@ public static class AccessPolicy
         Permission.DeletePayment => role is UserRole.Admin or UserRole.Manager,
         Permission.EditStock => role is UserRole.Admin,
         Permission.AddTask => role is UserRole.Admin or UserRole.Manager or UserRole.Employee,
+        Permission.OrdersRead => role is not UserRole.Unknown,
         _ => false,
     };
 

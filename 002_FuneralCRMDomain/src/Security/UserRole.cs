@@ -23,5 +23,6 @@ public enum Permission
     AddPayment,         // add a payment
     DeletePayment,      // delete / cancel a payment
     EditStock,          // adjust stock
-    AddTask             // create a task
+    AddTask,            // create a task
+    OrdersRead          // open the orders list
 }

@@ -8,8 +8,8 @@ internal static class FirestoreWriteBuilder
     public static object Update(
         string documentPath,
         IReadOnlyDictionary<string, object?> fields,
-        string? tenantId,
-        bool serverUpdatedAt = true)
+        string? tenantId = null,
+        bool replayIsIdempotent = true)
     {
         var documentFields = Stamped(fields, tenantId);
         var values = documentFields.ToDictionary(pair => pair.Key, pair => Value(pair.Value));
@@ -17,8 +17,9 @@ internal static class FirestoreWriteBuilder
         // key with a null value is written as an explicit null.
         var paths = documentFields.Keys.ToList();
 
-        // With serverUpdatedAt off, updatedAt is neither set nor masked.
-        return serverUpdatedAt
+        // A replayable write gets its updatedAt from the server. With the flag off, the write
+        // carries its own updatedAt (or none), and updatedAt is neither set nor masked here.
+        return replayIsIdempotent
             ? new
             {
                 update = new { name = documentPath, fields = values },

@@ -30,7 +30,7 @@ public sealed class OrderEditCoordinator(
     public async Task<OrderEditStart> BeginAsync(AuthSession session, OrderDetailsSnapshot snapshot, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(session); ArgumentNullException.ThrowIfNull(snapshot);
-        if (!AccessPolicy.Allows(session.Role, Permission.OrderEdit))
+        if (!AccessPolicy.Allows(session.Role, Permission.UseCart))
             return new(false, ErrorMessage: "Недостаточно прав для редактирования заказа.");
         var baseline = await BaselineAsync(session, snapshot, cancellationToken).ConfigureAwait(false);
         // The cart is overwritten with the baseline items, so any unrelated cart contents are lost
@@ -43,7 +43,7 @@ public sealed class OrderEditCoordinator(
     public async Task<CheckoutResult> SubmitAsync(AuthSession session, OrderDraft draft, OrderDetailsSnapshot snapshot, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(session); ArgumentNullException.ThrowIfNull(snapshot);
-        if (!AccessPolicy.Allows(session.Role, Permission.OrderEdit))
+        if (!AccessPolicy.Allows(session.Role, Permission.UseCart))
             return CheckoutResult.Invalid(["Недостаточно прав для редактирования заказа."]);
         // The baseline is rebuilt at submit time rather than reused from BeginAsync, so an upload
         // queued or finished in between changes what stock is reconciled against.
@@ -95,18 +95,18 @@ public sealed class OrderEditCoordinator(
     /// </summary>
     private static Domain.Cart.CartItem ToCartItem(OrderItemRecord item) => new(
         item.ProductId > 0 ? item.ProductId : -item.Id,
-        item.Name, item.UnitPrice, item.Unit, item.CoverUri, item.Quantity, item.Note);
+        item.Name, item.UnitPrice, item.Unit ?? string.Empty, item.CoverUri ?? string.Empty, item.Quantity, item.Note ?? string.Empty, 0);
 
     private static Domain.Cart.CartItem ToCartItem(OrderItemPayload item) => new(
         item.ProductId is > 0 ? item.ProductId.Value : -item.Id,
-        item.Name ?? string.Empty, item.UnitPrice, item.Unit, item.CoverUrl, item.Qty, item.Note);
+        item.Name ?? string.Empty, item.UnitPrice, item.Unit, item.CoverUrl, item.Qty, item.Note, 0);
 
     private async Task<OrderUploadPayload?> PendingUploadAsync(AuthSession session, long orderId, CancellationToken cancellationToken)
     {
         var queue = await outbox.LoadAsync(session, cancellationToken).ConfigureAwait(false);
         // Operations are ordered by Sequence before LastOrDefault, so the latest queued upload for
         // this order wins when several are pending.
-        return queue.Operations.Where(operation => operation.Status != OutboxStatus.Done)
+        return queue.Operations.Where(operation => operation.Status != OutboxStatus.Sent)
             .Where(operation => operation.Type == "ORDER_UPLOAD")
             .OrderBy(operation => operation.Sequence)
             .Select(operation => OutboxPayloadJson.TryDeserialize<OrderUploadPayload>(operation.PayloadJson))

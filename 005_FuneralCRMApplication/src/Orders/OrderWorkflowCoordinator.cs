@@ -49,7 +49,7 @@ public sealed class OrderWorkflowCoordinator
     {
         ArgumentNullException.ThrowIfNull(session);
         ArgumentNullException.ThrowIfNull(snapshot);
-        if (!AccessPolicy.Allows(session.Role, Permission.OrdersConfirm))
+        if (!AccessPolicy.Allows(session.Role, Permission.ConfirmOrder))
             return new OrderCommandResult(false, "Недостаточно прав для подтверждения заказа.");
         OrderRecord order = snapshot.Order;
         if (!OrderWorkflowRules.CanConfirm(order.Status))
@@ -101,7 +101,7 @@ public sealed class OrderWorkflowCoordinator
     {
         ArgumentNullException.ThrowIfNull(session);
         ArgumentNullException.ThrowIfNull(snapshot);
-        if (!AccessPolicy.Allows(session.Role, Permission.OrdersComplete))
+        if (!AccessPolicy.Allows(session.Role, Permission.CompleteOrder))
             return new OrderCommandResult(false, "Недостаточно прав для завершения заказа.");
         OrderRecord order = snapshot.Order;
         if (!OrderWorkflowRules.CanComplete(order.Status))
@@ -158,7 +158,7 @@ public sealed class OrderWorkflowCoordinator
         ArgumentNullException.ThrowIfNull(session);
         ArgumentNullException.ThrowIfNull(snapshot);
         // Unlike confirm and complete, delete does not check the order status.
-        if (!AccessPolicy.Allows(session.Role, Permission.OrdersDelete))
+        if (!AccessPolicy.Allows(session.Role, Permission.DeleteOrder))
             return new OrderCommandResult(false, "Удалять заказы может только администратор.");
         // Item ids from the snapshot and any extra ones are merged, duplicates dropped, so each
         // item appears once in the payload.
@@ -192,7 +192,7 @@ public sealed class OrderWorkflowCoordinator
         // should show, in queue order.
         OutboxOperation[] operations = (await _outbox.LoadAsync(session, cancellationToken).ConfigureAwait(false))
             .Operations
-            .Where(operation => operation.Status != OutboxStatus.Synced)
+            .Where(operation => operation.Status != OutboxStatus.Sent)
             .OrderBy(operation => operation.Sequence)
             .ToArray();
         // Payloads that fail to deserialize are skipped rather than failing the whole lookup.

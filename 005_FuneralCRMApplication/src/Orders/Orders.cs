@@ -43,7 +43,7 @@ public interface IOrdersStore
     /// <summary>
     /// Loads only this user's rows; the display filter is applied later by the list.
     /// </summary>
-    Task<OrdersSnapshot> LoadAsync(string userId, CancellationToken cancellationToken);
+    Task<OrdersSnapshot?> LoadAsync(string userId, CancellationToken cancellationToken);
     /// <summary>
     /// Replaces this user's cached snapshot.
     /// </summary>

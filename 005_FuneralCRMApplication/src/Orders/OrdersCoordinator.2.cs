@@ -5,6 +5,8 @@ using FuneralCRM.Domain.Security;
 
 namespace FuneralCRM.Application.Orders;
 
+public sealed record OrdersLoadResult(OrdersSnapshot Snapshot, OrdersDataSource Source, string? ErrorMessage = null);
+
 /// <summary>
 /// Loading for the orders list: the cached snapshot (it may be null on a fresh install),
 /// then remote — persisted before being returned, falling back to the stale local cache

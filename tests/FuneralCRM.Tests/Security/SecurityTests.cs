@@ -132,13 +132,13 @@ public class SecurityTests
                 FirebaseFixture.Doc("members/" + FirebaseFixture.UserId, new Dictionary<string, object?> { ["name"] = "Анна", ["role"] = "admin" }),
             },
         })
-        .On("GET", FirebaseFixture.TenantDocuments + "/permission_grants", new
+        .On("GET", FirebaseFixture.TenantDocuments + "/phone_permissions", new
         {
-            documents = new[]
-            {
-                FirebaseFixture.Doc("permission_grants/u-emp", new Dictionary<string, object?> { ["canSeeClientPhone"] = true }),
-                FirebaseFixture.Doc("permission_grants/u-gone", new Dictionary<string, object?> { ["canSeeFinancials"] = true }),
-            },
+            documents = new[] { FirebaseFixture.Doc("phone_permissions/u-emp", new Dictionary<string, object?> { ["canSeeClientPhone"] = true }) },
+        })
+        .On("GET", FirebaseFixture.TenantDocuments + "/financial_permissions", new
+        {
+            documents = new[] { FirebaseFixture.Doc("financial_permissions/u-gone", new Dictionary<string, object?> { ["canSeeFinancials"] = true }) },
         });
 
     [Fact]
@@ -158,11 +158,11 @@ public class SecurityTests
         Assert.False(view.FromCache || view.GrantsUnknown);
 
         Assert.True((await Rights(f).SetFinanceAsync(session, "u-work", true)).Success);
-        var write = Assert.Single(f.Server.To("POST", ":commit")).Json.GetProperty("writes")[0];
-        Assert.EndsWith("/tenants/tenant-1/permission_grants/u-work", write.GetProperty("update").GetProperty("name").GetString());
-        Assert.True(write.GetProperty("update").GetProperty("fields").GetProperty("canSeeFinancials").GetProperty("booleanValue").GetBoolean());
-        Assert.Contains("canSeeFinancials", write.GetProperty("updateMask").GetProperty("fieldPaths").EnumerateArray().Select(path => path.GetString()));
-        Assert.DoesNotContain("canSeeClientPhone", write.GetProperty("updateMask").GetProperty("fieldPaths").EnumerateArray().Select(path => path.GetString()));
+        Assert.True((await Rights(f).SetPhoneAsync(session, "u-emp", false)).Success);
+        var commits = f.Server.To("POST", ":commit").Select(request => request.Json.GetProperty("writes")[0]).ToArray();
+        Assert.EndsWith("/tenants/tenant-1/financial_permissions/u-work", commits[0].GetProperty("update").GetProperty("name").GetString());
+        Assert.True(commits[0].GetProperty("update").GetProperty("fields").GetProperty("canSeeFinancials").GetProperty("booleanValue").GetBoolean());
+        Assert.EndsWith("/tenants/tenant-1/phone_permissions/u-emp", commits[1].GetProperty("delete").GetString());
     }
 
     [Fact]
@@ -189,14 +189,15 @@ public class SecurityTests
         var session = f.SignedIn();
         var provider = new PermissionGrantsProvider(new FirestorePermissionGrantsSource(f.Http, f.Options),
             new ProtectedGrantsStore(f.Folder["grants.v1"], f.Protector));
-        f.Server.On("GET", FirebaseFixture.TenantDocuments + "/permission_grants/" + FirebaseFixture.UserId,
-            FirebaseFixture.Doc("permission_grants/" + FirebaseFixture.UserId, new Dictionary<string, object?> { ["canSeeClientPhone"] = true }));
+        f.Server.On("GET", FirebaseFixture.TenantDocuments + "/phone_permissions/" + FirebaseFixture.UserId,
+            FirebaseFixture.Doc("phone_permissions/" + FirebaseFixture.UserId, new Dictionary<string, object?> { ["canSeeClientPhone"] = true }));
+        f.Server.On("GET", FirebaseFixture.TenantDocuments + "/financial_permissions/" + FirebaseFixture.UserId, new { error = new { status = "NOT_FOUND" } }, 404);
 
         Assert.True((await provider.CurrentAsync(session)).CanSeeClientPhone);
         f.Server.Offline = true;
         Assert.True((await provider.CurrentAsync(session)).CanSeeClientPhone);
         f.Server.Offline = false;
-        f.Server.On("GET", FirebaseFixture.TenantDocuments + "/permission_grants/" + FirebaseFixture.UserId, new { error = new { status = "PERMISSION_DENIED" } }, 403);
+        f.Server.On("GET", FirebaseFixture.TenantDocuments + "/phone_permissions/" + FirebaseFixture.UserId, new { error = new { status = "PERMISSION_DENIED" } }, 403);
         Assert.Equal(PermissionGrants.None, await provider.CurrentAsync(session));
     }
 
