@@ -11,7 +11,7 @@ public interface IOrderDetailsRemoteSource
     /// <summary>
     /// Takes a long order id, unlike the string ids of the Core stores.
     /// </summary>
-    Task<OrderDetailsSnapshot> DownloadAsync(AuthSession session, long orderId, CancellationToken cancellationToken);
+    Task<OrderDetailsSnapshot?> DownloadAsync(AuthSession session, long orderId, CancellationToken cancellationToken);
 }
 
 /// <summary>
