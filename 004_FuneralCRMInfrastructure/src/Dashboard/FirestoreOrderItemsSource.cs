@@ -67,7 +67,7 @@ public sealed class FirestoreOrderItemsSource : IOrderItemsRemoteSource
             structuredQuery = new
             {
                 from = new[] { new { collectionId = "order_items" } },
-                where = new { fieldFilter = new { field = new { fieldPath = "orderId" }, op = "IN", value = new { arrayValue = new { values = orderIds.Select(id => new { stringValue = id.ToString(CultureInfo.InvariantCulture) }).ToArray() } } } }
+                where = new { fieldFilter = new { field = new { fieldPath = "orderId" }, op = "IN", value = new { arrayValue = new { values = orderIds.Select(id => new { integerValue = id.ToString(CultureInfo.InvariantCulture) }).ToArray() } } } }
             }
         };
         using HttpRequestMessage request = new(HttpMethod.Post, _options.Paths.RunQueryUrl("order_items"));
