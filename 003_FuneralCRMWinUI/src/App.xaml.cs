@@ -9,7 +9,6 @@ using FuneralCRM.Application.Orders;
 using FuneralCRM.Application.Outbox;
 using FuneralCRM.Application.Profile;
 using FuneralCRM.Application.Security;
-using FuneralCRM.Application.Sync;
 using FuneralCRM.Application.Tasks;
 using FuneralCRM.Application.Directories;
 using FuneralCRM.Application.Knowledge;
@@ -324,7 +323,7 @@ public partial class App : Microsoft.UI.Xaml.Application
     }
 
     /// <summary>
-    /// Without a project id, every remote part faults with a NetworkFailure access error. The local
+    /// Without a project id, every remote part faults with an Offline access error. The local
     /// staff store is still used, so cached staff can still be shown.
     /// </summary>
     public AccessRightsCoordinator CreateAccessRightsCoordinator()
@@ -678,7 +677,7 @@ public partial class App : Microsoft.UI.Xaml.Application
 
     /// <summary>
     /// A new restore coordinator is built for each call. Without an API key, token refresh faults
-    /// with NetworkFailure, so a saved session cannot be refreshed.
+    /// as transient, so a saved session cannot be refreshed.
     /// </summary>
     public Task<SessionRestoreResult> RestoreSessionAsync(
         CancellationToken cancellationToken = default)
@@ -870,7 +869,7 @@ public partial class App : Microsoft.UI.Xaml.Application
         return new OrdersCoordinator(
             remote,
             new JsonOrdersStore(storeRoot),
-            gate: Grants);
+            grants: Grants);
     }
 
     public OrderDetailsCoordinator CreateOrderDetailsCoordinator()
@@ -1125,7 +1124,7 @@ public partial class App : Microsoft.UI.Xaml.Application
     }
 
     /// <summary>
-    /// A missing configuration is reported as NetworkFailure, so callers treat it like being
+    /// A missing configuration is reported as transient, so callers treat it like being
     /// offline rather than like a rejected token.
     /// </summary>
     private sealed class MissingConfigurationTokenRefreshService
@@ -1135,7 +1134,7 @@ public partial class App : Microsoft.UI.Xaml.Application
             string refreshToken,
             CancellationToken cancellationToken) =>
             Task.FromException<TokenRefreshResult>(
-                new TokenRefreshException(TokenRefreshFailure.NetworkFailure));
+                new TokenRefreshException(TokenRefreshFailure.Transient));
     }
 
     private sealed class MissingHomeDashboardRemoteSource
@@ -1508,7 +1507,7 @@ public partial class App : Microsoft.UI.Xaml.Application
         /// This is the default for a tuple of (long, DateTimeOffset?), used because the return type
         /// is a named tuple.
         /// </summary>
-        public Task<(long OrderId, DateTimeOffset? DeliveredAt)> OrderAsync(
+        public Task<(long TotalPrice, DateTimeOffset? BurialAt)> OrderAsync(
             AuthSession session, long orderId, CancellationToken cancellationToken) =>
             NotConfigured<(long, DateTimeOffset?)>();
 
@@ -1606,7 +1605,7 @@ public partial class App : Microsoft.UI.Xaml.Application
     }
 
     /// <summary>
-    /// Returns a failed verification with NetworkFailure instead of throwing, so the admin gate
+    /// Returns a failed verification with Offline instead of throwing, so the admin gate
     /// reports it as a connection problem.
     /// </summary>
     private sealed class MissingAdminGateVerifier : IAdminGateVerifier
@@ -1619,7 +1618,7 @@ public partial class App : Microsoft.UI.Xaml.Application
                 new AdminGateVerification(
                     false,
                     FailureKind: FuneralCRM.Domain.Security
-                        .AdminGateFailure.NetworkFailure));
+                        .AdminGateFailure.Offline));
     }
 
     private sealed class MissingPermissionGrantsSource
@@ -1639,14 +1638,14 @@ public partial class App : Microsoft.UI.Xaml.Application
             CancellationToken cancellationToken) =>
             Task.FromException<IReadOnlySet<string>>(
                 new PermissionAccessException(
-                    PermissionAccessFailure.NetworkFailure));
+                    PermissionAccessFailure.Offline));
 
         public Task<IReadOnlySet<string>> ListFinanceGrantsAsync(
             AuthSession session,
             CancellationToken cancellationToken) =>
             Task.FromException<IReadOnlySet<string>>(
                 new PermissionAccessException(
-                    PermissionAccessFailure.NetworkFailure));
+                    PermissionAccessFailure.Offline));
     }
 
     private sealed class MissingPermissionGrantsWriter
@@ -1659,7 +1658,7 @@ public partial class App : Microsoft.UI.Xaml.Application
             CancellationToken cancellationToken) =>
             Task.FromException(
                 new PermissionAccessException(
-                    PermissionAccessFailure.NetworkFailure));
+                    PermissionAccessFailure.Offline));
 
         public Task SetFinanceAsync(
             AuthSession session,
@@ -1668,7 +1667,7 @@ public partial class App : Microsoft.UI.Xaml.Application
             CancellationToken cancellationToken) =>
             Task.FromException(
                 new PermissionAccessException(
-                    PermissionAccessFailure.NetworkFailure));
+                    PermissionAccessFailure.Offline));
     }
 
     private sealed class MissingStaffDirectorySource
@@ -1680,7 +1679,7 @@ public partial class App : Microsoft.UI.Xaml.Application
                 CancellationToken cancellationToken) =>
             Task.FromException<IReadOnlyList<FuneralCRM.Domain.Staff.StaffMember>>(
                 new PermissionAccessException(
-                    PermissionAccessFailure.NetworkFailure));
+                    PermissionAccessFailure.Offline));
     }
 
     /// <summary>

@@ -1,12 +1,9 @@
 #pragma warning restore CS8618, CS8600, CS1998
 using FuneralCRM.Application.CoreApi;
 using FuneralCRM.Application.Presentation;
-using FuneralCRM.Application.Projection;
 using FuneralCRM.Domain;
 using FuneralCRM.Domain.Orders;
 using FuneralCRM.Domain.Time;
-using FuneralCRM.WinUI.Frame;
-using FuneralCRM.WinUI.Support;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;

@@ -1,10 +1,5 @@
-using FuneralCRM.Application.Artifacts;
 using FuneralCRM.Application.CoreApi;
-using FuneralCRM.Application.Orders.DTOs;
-using FuneralCRM.Application.Orders.UseCases;
 using FuneralCRM.Application.Presentation;
-using FuneralCRM.Contracts.Constants;
-using FuneralCRM.Contracts.WebSockets.Messages;
 using System.Collections.Frozen;
 using System.Collections.Generic;
 using Microsoft.UI;

@@ -1,5 +1,4 @@
 namespace FuneralCRM.WinUI;
-using FuneralCRM.Application.Checkout;
 using FuneralCRM.Application.CoreApi;
 using FuneralCRM.Application.Presentation;
 using Microsoft.UI.Xaml;

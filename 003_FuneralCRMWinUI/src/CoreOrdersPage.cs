@@ -1,4 +1,3 @@
-using FuneralCRM.Application.Abstractions;
 using FuneralCRM.Application.CoreApi;
 using FuneralCRM.Application.Presentation;
 using FuneralCRM.Domain;

@@ -1,6 +1,5 @@
 using FuneralCRM.Application.CoreApi;
 using FuneralCRM.Application.Presentation;
-using FuneralCRM.Contracts.CoreApi;
 using FuneralCRM.Domain.Time;
 using FuneralCRM.Infrastructure.CoreApi;
 using Microsoft.UI.Xaml;

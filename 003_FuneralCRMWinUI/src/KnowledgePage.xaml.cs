@@ -2,7 +2,6 @@ using FuneralCRM.Application.Authentication;
 using FuneralCRM.Application.Knowledge;
 using FuneralCRM.Domain.Knowledge;
 using FuneralCRM.Domain.Security;
-using FuneralCRM.Persistence.Api;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
