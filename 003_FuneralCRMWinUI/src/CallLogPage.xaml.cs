@@ -40,7 +40,7 @@ namespace FuneralCRM.WinUI
             // bare AuthSession; anything else leaves the session null.
             _session = parameter?.Session ?? e.Parameter as AuthSession;
             // Without a session the check runs as the Coordination role.
-            var role = _session?.Role ?? FuneralCRM.Domain.Security.UserRole.Coordination;
+            var role = _session?.Role ?? FuneralCRM.Domain.Security.UserRole.Manager;
 
             if (!CallLogRules.CanOpen(role, Gate().IsOpen(role)))
             {

@@ -33,7 +33,7 @@ namespace FuneralCRM.WinUI
             // so no phone is prefilled.
             _session = e.Parameter as AuthSession;
             // If there is no session, the access check uses the Coordination role.
-            var role = _session?.Role ?? FuneralCRM.Domain.Security.UserRole.Coordination;
+            var role = _session?.Role ?? FuneralCRM.Domain.Security.UserRole.Manager;
 
             if (!AtsRules.CanOpen(role, Gate().IsOpen(role)))
             {

@@ -207,7 +207,7 @@ internal static class CallRowFactory
             await using (var local = File.Create(temporary))
             {
                 var downloader = ((App)Microsoft.UI.Xaml.Application.Current).CreateRecordingDownloader();
-                await downloader.DownloadAsync(session, url, local);
+                await downloader.DownloadAsync(session, url, local, CancellationToken.None);
             }
             // Overwrite is allowed because the cached file may have been empty or appeared
             // meanwhile.

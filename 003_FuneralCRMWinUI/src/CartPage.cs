@@ -53,10 +53,10 @@ public sealed partial class CartPage : Page
         base.OnNavigatedTo(e);
         _session = (e.Parameter as CartParameter)?.Session;
 
-        var role = _session?.Role ?? UserRole.None;
+        var role = _session?.Role ?? UserRole.Unknown;
         // Without OrderCreate the content and bottom bar are hidden and nothing is loaded, so no
         // cart data reaches a user who lacks the right.
-        if (!AccessPolicy.Allows(role, Permission.OrderCreate))
+        if (!AccessPolicy.Allows(role, Permission.UseCart))
         {
             AccessDeniedPanel.Visibility = Visibility.Visible;
             ContentPanel.Visibility = Visibility.Collapsed;
@@ -274,7 +274,7 @@ public sealed partial class CartPage : Page
 
         // The rights check is repeated on each change because the handlers can be reached without
         // passing through OnNavigatedTo again.
-        if (_session is null || !AccessPolicy.Allows(_session.Role, Permission.OrderCreate))
+        if (_session is null || !AccessPolicy.Allows(_session.Role, Permission.UseCart))
         {
             return;
         }
@@ -284,7 +284,7 @@ public sealed partial class CartPage : Page
 
     private void CheckoutButton_Click(object sender, RoutedEventArgs e)
     {
-        if (_session is null || !AccessPolicy.Allows(_session.Role, Permission.OrderCreate))
+        if (_session is null || !AccessPolicy.Allows(_session.Role, Permission.UseCart))
         {
             return;
         }
@@ -307,7 +307,7 @@ public sealed partial class CartPage : Page
     private bool CanMutate(object sender, out long productId)
     {
         productId = 0;
-        if (_session is null || !AccessPolicy.Allows(_session.Role, Permission.OrderCreate))
+        if (_session is null || !AccessPolicy.Allows(_session.Role, Permission.UseCart))
         {
             return false;
         }

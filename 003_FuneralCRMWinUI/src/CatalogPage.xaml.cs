@@ -189,15 +189,15 @@ public sealed partial class CatalogPage : Page
         }
 
         // The row height follows its most elongated card, meaning the smallest width-to-height
-        // ratio among its cells. For example, a Wide (3.2) card next to a Tall (2.4) card gives
+        // ratio among its cells. For example, a Wide (3.2) card next to a Feature (2.4) card gives
         // 2.4, so a 960-pixel-wide row gets 400 and is clamped down to 300.
         double ratio = row.Cells.Min(cell => cell.Style switch
         {
             CatalogCardStyle.Hero => 4.2,
             CatalogCardStyle.Wide => 3.2,
-            CatalogCardStyle.Tall => 2.4,
-            CatalogCardStyle.Square => 4.0,
-            CatalogCardStyle.SmallSquare => 3.0,
+            CatalogCardStyle.Feature => 2.4,
+            CatalogCardStyle.Half => 4.0,
+            CatalogCardStyle.Compact => 3.0,
             _ => 2.4,
         });
         grid.SizeChanged += (_, args) =>
@@ -284,7 +284,7 @@ public sealed partial class CatalogPage : Page
             TextWrapping = TextWrapping.Wrap,
             TextTrimming = TextTrimming.CharacterEllipsis,
             FontWeight = FontWeights.SemiBold,
-            FontSize = isHero ? 24 : cell.Style == CatalogCardStyle.Tall ? 15 : 16,
+            FontSize = isHero ? 24 : cell.Style == CatalogCardStyle.Feature ? 15 : 16,
             HorizontalAlignment = HorizontalAlignment.Left,
             VerticalAlignment = VerticalAlignment.Bottom,
             Margin = new Thickness(12)

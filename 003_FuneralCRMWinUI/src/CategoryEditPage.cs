@@ -53,9 +53,9 @@ public sealed partial class CategoryEditPage : Page
             _session = parameter.Session;
             _categoryId = parameter.CategoryId;
         }
-        // A missing session falls back to UserRole.None, so arriving without a parameter shows the
+        // A missing session falls back to UserRole.Unknown, so arriving without a parameter shows the
         // access notice rather than the form.
-        if (!AccessPolicy.Allows(_session?.Role ?? UserRole.None, Permission.CatalogManage))
+        if (!AccessPolicy.Allows(_session?.Role ?? UserRole.Unknown, Permission.EditCatalog))
         {
             AccessDeniedPanel.Visibility = Visibility.Visible;
             ContentPanel.Visibility = Visibility.Collapsed;

@@ -24,7 +24,7 @@ public sealed partial class CategoryProductsPage : Page
     private long _categoryId;
     private CatalogSnapshot? _snapshot;
     private long? _subcategoryId;
-    private ProductSort _sort=ProductSort.Name;
+    private ProductSort _sort=ProductSort.NameAsc;
     private CancellationTokenSource? _loadCancellation;
     private bool _pageActive;
     private bool _defaultSubcategoryApplied;
@@ -234,6 +234,20 @@ public sealed partial class CategoryProductsPage : Page
             });
         return surface;
     }
+    /// <summary>
+    /// The products of the category under the chosen subcategory, search, price range and sort,
+    /// from the session catalog or the core read.
+    /// </summary>
+    void RenderProducts()
+    {
+        ProductsPanel.Children.Clear();
+        var min=ParseRubToKopecks(MinPriceBox.Text);var max=ParseRubToKopecks(MaxPriceBox.Text);
+        var cards=_coreContext is null
+            ? (_snapshot is null ? [] : CatalogProjection.Products(_snapshot.Products,_categoryId,_subcategoryId,SearchBox.Text,min,max,_sort).Select(CreateProductCard).ToArray())
+            : (_coreSnapshot is null ? [] : _coreSnapshot.SelectProducts(_categoryId,_subcategoryId,SearchBox.Text,min,max,_sort).Select(CreateProductCard).ToArray());
+        foreach(var card in cards)ProductsPanel.Children.Add(card);
+        if(cards.Length==0 && (_snapshot is not null || _coreSnapshot is not null))ProductsPanel.Children.Add(new TextBlock{Text="Товары не найдены",FontSize=16});
+    }
     void SubcategoryChip_Click(object sender,RoutedEventArgs e)
     {
         if(sender is not Button chip)return;
@@ -290,7 +304,7 @@ public sealed partial class CategoryProductsPage : Page
     /// <summary>
     /// Index 1 and any unexpected index fall back to sorting by name.
     /// </summary>
-    void SortBox_SelectionChanged(object sender,SelectionChangedEventArgs e){_sort=SortBox.SelectedIndex switch{0=>ProductSort.NewFirst,2=>ProductSort.PriceAsc,_=>ProductSort.Name};RenderProducts();}
+    void SortBox_SelectionChanged(object sender,SelectionChangedEventArgs e){_sort=SortBox.SelectedIndex switch{0=>ProductSort.PriceDesc,2=>ProductSort.PriceAsc,_=>ProductSort.NameAsc};RenderProducts();}
     void SearchBox_TextChanged(object sender,TextChangedEventArgs e)=>RenderProducts();
     void PriceBox_TextChanged(object sender,TextChangedEventArgs e)=>RenderProducts();
     async Task FillCoreCoverAsync(Microsoft.UI.Xaml.Controls.Image target,string path,CancellationTokenSource? owner)

@@ -51,7 +51,7 @@ public sealed partial class CheckoutPage : Page
         // Without a session the check runs against Manager. The page then still shows, but every
         // loader below returns early because `_session` is null.
         var role = _session?.Role ?? UserRole.Manager;
-        if (!AccessPolicy.Allows(role, Permission.CreateOrders))
+        if (!AccessPolicy.Allows(role, Permission.UseCart))
         {
             AccessDeniedPanel.Visibility = Visibility.Visible;
             ContentPanel.Visibility = Visibility.Collapsed;
@@ -342,7 +342,7 @@ public sealed partial class CheckoutPage : Page
 
     private async void SubmitButton_Click(object sender, RoutedEventArgs e)
     {
-        if (_session is null || !AccessPolicy.Allows(_session.Role, Permission.CreateOrders))
+        if (_session is null || !AccessPolicy.Allows(_session.Role, Permission.UseCart))
         {
             return;
         }

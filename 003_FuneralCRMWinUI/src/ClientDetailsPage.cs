@@ -105,7 +105,7 @@ public sealed partial class ClientDetailsPage : Page
         StateText.Text = "Загрузка...";
         try
         {
-            var app = (App)Application.Current;
+            var app = (App)Microsoft.UI.Xaml.Application.Current;
             var grants = await app.Grants.CurrentAsync(_session, token);
             // The cached directory is used when present; only on a null cache result is a full
             // load awaited.
@@ -187,7 +187,7 @@ public sealed partial class ClientDetailsPage : Page
             ordersBody.Children.Add(new TextBlock
             {
                 Text = "— заказы отсутствуют —",
-                Style = (Style)Application.Current.Resources["BodyMutedTextStyle"]
+                Style = (Style)Microsoft.UI.Xaml.Application.Current.Resources["BodyMutedTextStyle"]
             });
         }
         else
@@ -208,7 +208,7 @@ public sealed partial class ClientDetailsPage : Page
         {
             Text = $"Заказ №{order.Id}",
             FontWeight = Microsoft.UI.Text.FontWeights.SemiBold,
-            Foreground = (Brush)Application.Current.Resources["PrimaryBrush"]
+            Foreground = (Brush)Microsoft.UI.Xaml.Application.Current.Resources["PrimaryBrush"]
         });
 
         if (!string.IsNullOrWhiteSpace(order.DeceasedName))
@@ -231,7 +231,7 @@ public sealed partial class ClientDetailsPage : Page
             HorizontalContentAlignment = HorizontalAlignment.Left,
             Padding = new Thickness(16, 12, 16, 12),
             Background = new SolidColorBrush(Colors.White),
-            BorderBrush = (Brush)Application.Current.Resources["BorderBrush"],
+            BorderBrush = (Brush)Microsoft.UI.Xaml.Application.Current.Resources["BorderBrush"],
             BorderThickness = new Thickness(1)
         };
         button.Click += OrderButton_Click;
@@ -272,7 +272,7 @@ public sealed partial class ClientDetailsPage : Page
             Padding = new Thickness(16),
             CornerRadius = new CornerRadius(8),
             Background = new SolidColorBrush(Colors.White),
-            BorderBrush = (Brush)Application.Current.Resources["BorderBrush"],
+            BorderBrush = (Brush)Microsoft.UI.Xaml.Application.Current.Resources["BorderBrush"],
             BorderThickness = new Thickness(1)
         };
     }
@@ -280,5 +280,5 @@ public sealed partial class ClientDetailsPage : Page
     /// <summary>
     /// Reads the gate from App each call rather than holding it on the page.
     /// </summary>
-    private static AdminGateCoordinator Gate() => ((App)Application.Current).AdminGate;
+    private static AdminGateCoordinator Gate() => ((App)Microsoft.UI.Xaml.Application.Current).AdminGate;
 }

@@ -41,7 +41,7 @@ public sealed partial class ClientsPage : Page
         _session = e.Parameter as AuthSession;
         // With no session the role falls back to Viewer, so the gate and CanOpen decide as for the
         // least privileged role instead of throwing.
-        UserRole role = _session?.Role ?? UserRole.Viewer;
+        UserRole role = _session?.Role ?? UserRole.Unknown;
         bool unlocked = Gate().IsOpen(role);
         if (!DirectoryRules.CanOpen(role, unlocked))
         {
@@ -151,7 +151,7 @@ public sealed partial class ClientsPage : Page
             FontWeight = Microsoft.UI.Text.FontWeights.SemiBold,
             Foreground = Brush("PrimaryBrush")
         });
-        body.Children.Add(new TextBlock { Text = "Телефон: " + DirectoryRules.PhoneTitle(client.Phone, _session?.Role ?? UserRole.Viewer, _grants) });
+        body.Children.Add(new TextBlock { Text = "Телефон: " + DirectoryRules.PhoneTitle(client.Phone, _session?.Role ?? UserRole.Unknown, _grants) });
         if (!string.IsNullOrWhiteSpace(client.Address))
         {
             body.Children.Add(new TextBlock { Text = "Адрес: " + client.Address, TextWrapping = TextWrapping.Wrap });

@@ -37,7 +37,7 @@ public sealed partial class DashboardPage : Page
         // A missing or mistyped parameter leaves the session null and falls back to Salesperson
         // for the access check, so the page never opens with more rights than a known role.
         _session = e.Parameter as AuthSession;
-        var role = _session?.Role ?? UserRole.Salesperson;
+        var role = _session?.Role ?? UserRole.Manager;
         // On denial the period box is left empty and no load starts, so nothing from the
         // coordinator reaches the page.
         if (!DashboardRules.CanOpen(role, Gate().IsOpen(role)))

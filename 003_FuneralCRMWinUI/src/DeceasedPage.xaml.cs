@@ -33,7 +33,7 @@ public sealed partial class DeceasedPage : Page
         _session = e.Parameter as AuthSession;
         // Without a session the gate is checked as QueueManager, and ReloadAsync then reports the
         // missing session.
-        var role = _session?.Role ?? UserRole.QueueManager;
+        var role = _session?.Role ?? UserRole.Manager;
         if (!DirectoryRules.CanOpen(role, Gate().IsOpen(role)))
         {
             AccessDeniedPanel.Visibility = Visibility.Visible;

@@ -82,7 +82,7 @@ public sealed partial class DispatchPage : Page
 
         // Administrators never create requests. CreateAsync checks the same rule again because it
         // can also be reached through a prefilled phone.
-        CreateButton.Visibility = role == UserRole.Administrator
+        CreateButton.Visibility = role == UserRole.Admin
             ? Visibility.Collapsed
             : Visibility.Visible;
         // The list is loaded before the dialog opens, so it already shows behind it.
@@ -236,7 +236,7 @@ public sealed partial class DispatchPage : Page
             actions.Children.Add(take);
         }
 
-        if (RequestRules.CanCreateOrder(request) && role != UserRole.Administrator)
+        if (RequestRules.CanCreateOrder(request) && role != UserRole.Admin)
         {
             var order = new Button { Content = "Оформить заказ", Tag = request };
             order.Click += OrderButton_Click;
@@ -343,7 +343,7 @@ public sealed partial class DispatchPage : Page
     private async Task CreateAsync(string? phone = null)
     {
         // Administrators and sessionless pages return silently without showing the dialog.
-        if (_session is null || _session.Role == UserRole.Administrator)
+        if (_session is null || _session.Role == UserRole.Admin)
         {
             return;
         }

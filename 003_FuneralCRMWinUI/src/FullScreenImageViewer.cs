@@ -452,7 +452,7 @@ internal static class FullScreenImageViewer
             // When Swipe returns true, the model has moved to another photo and that photo must be
             // loaded.
             if (pointerTicket == renderTicket &&
-                model.Swipe(point.X - mouseStart.X, point.Y - mouseStart.Y, true, startedAtBase))
+                model.Swipe(point.X - mouseStart.X, point.Y - mouseStart.Y, true, startedAtBase, false))
                 _ = Render();
             e.Handled = true;
         };

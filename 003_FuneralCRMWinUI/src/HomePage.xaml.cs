@@ -63,7 +63,7 @@ public sealed partial class HomePage : Page
         _session = e.Parameter as AuthSession;
         // With no session, the default role maps to the generic label.
         RoleText.Text = RoleLabel(_session?.Role ?? default);
-        StockSection.Visibility = _session?.Role == FuneralCRM.Domain.Security.UserRole.Administrator
+        StockSection.Visibility = _session?.Role == FuneralCRM.Domain.Security.UserRole.Admin
             ? Visibility.Visible : Visibility.Collapsed;
         RefreshConnectivity();
         // Clears whatever the previous visit rendered and shows the empty states until data
@@ -221,16 +221,16 @@ public sealed partial class HomePage : Page
             NotificationCountText.Text = result.Snapshot.ActiveTasks.Count.ToString();
             // A remote result shows when it was synced; a saved result shows the timestamp of the
             // stored snapshot.
-            LastSyncText.Text = result.Source == HomeDashboardSource.RemoteSynchronization
+            LastSyncText.Text = result.Source == HomeDashboardSource.Remote
                 ? "синхронизировано " + FormatRelativeTime(result.Snapshot.SynchronizedAtUtc)
                 : "сохранено " + FormatRelativeTime(result.Snapshot.SynchronizedAtUtc);
-            SyncValueText.Text = result.Source == HomeDashboardSource.RemoteSynchronization ? "OK" : "--";
+            SyncValueText.Text = result.Source == HomeDashboardSource.Remote ? "OK" : "--";
             SyncErrorText.Text = result.ErrorMessage ?? string.Empty;
             SyncErrorText.Visibility = string.IsNullOrWhiteSpace(result.ErrorMessage)
                 ? Visibility.Collapsed
                 : Visibility.Visible;
             // Подгрузка для офлайн-работы идёт в фоне и не блокирует экран.
-            if (result.Source == HomeDashboardSource.RemoteSynchronization)
+            if (result.Source == HomeDashboardSource.Remote)
             {
                 PrefetchForOffline();
                 if (!_updateChecked)
@@ -445,7 +445,7 @@ public sealed partial class HomePage : Page
     /// </summary>
     private static string RoleLabel(FuneralCRM.Domain.Security.UserRole role) => role switch
     {
-        FuneralCRM.Domain.Security.UserRole.Administrator => "Администратор",
+        FuneralCRM.Domain.Security.UserRole.Admin => "Администратор",
         FuneralCRM.Domain.Security.UserRole.Manager => "Менеджер",
         FuneralCRM.Domain.Security.UserRole.Employee => "Сотрудник",
         FuneralCRM.Domain.Security.UserRole.Worker => "Работник",

@@ -28,7 +28,7 @@ public sealed partial class KbAdminPage : Page
         _session = e.Parameter as AuthSession;
         // Without a session the role falls back to Agent, and CanEdit then decides whether the
         // page opens.
-        var role = _session?.Role ?? UserRole.Agent;
+        var role = _session?.Role ?? UserRole.Employee;
         // Denied users get the notice panel with Refresh disabled. The add-category button is
         // never created for them and no load is started.
         if (!KnowledgeRules.CanEdit(role))
@@ -263,7 +263,7 @@ public sealed partial class KbAdminPage : Page
         // 1. Unparseable or non-positive input falls back to index 0. Input larger than the number
         // of answers is passed on unchanged.
         int correctIndex = Math.Max(0, ParseOrder(correct.Text) - 1);
-        var result = await Coordinator().SaveQuestionAsync(_session, new KbQuizQuestion(0, articleId, question.Text, "SINGLE_CHOICE", answers, correctIndex));
+        var result = await Coordinator().SaveQuestionAsync(_session, new KbQuizQuestion(0, articleId, question.Text, "SINGLE_CHOICE", answers, correctIndex, string.Empty));
         await AfterCommandAsync(result);
     }
 

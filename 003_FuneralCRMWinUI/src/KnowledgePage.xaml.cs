@@ -44,7 +44,7 @@ public sealed partial class KnowledgePage : Page
         contactsButton.Click += (_, _) => ContactsRequested?.Invoke(this, EventArgs.Empty);
         ToolsPanel.Children.Add(contactsButton);
         // With no session, the page falls back to the User role for the editor check.
-        if (KnowledgeRules.CanEdit(_session?.Role ?? UserRole.User))
+        if (KnowledgeRules.CanEdit(_session?.Role ?? UserRole.Employee))
         {
             var adminButton = new Button { Content = "Управление" };
             adminButton.Click += (_, _) => AdminRequested?.Invoke(this, EventArgs.Empty);
@@ -125,7 +125,7 @@ public sealed partial class KnowledgePage : Page
     /// used when no snapshot has loaded yet.
     /// </summary>
     private System.Collections.Generic.IReadOnlyList<KbCategory> Visible() =>
-        KnowledgeRules.Visible(_snapshot?.Categories ?? Array.Empty<KbCategory>(), _session?.Role ?? UserRole.User);
+        KnowledgeRules.Visible(_snapshot?.Categories ?? Array.Empty<KbCategory>(), _session?.Role ?? UserRole.Employee);
 
     private void Render()
     {

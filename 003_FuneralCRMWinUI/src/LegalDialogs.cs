@@ -149,7 +149,7 @@ internal static class LegalDialogs
         p.Children.Add(Header("Реквизиты компании"));
         foreach (var (k, v) in CoreLegal.CompanyLines) p.Children.Add(Body($"{k}: {v}"));
         p.Children.Add(Header("Обращения по персональным данным"));
-        p.Children.Add(new HyperlinkButton { Content = CoreLegal.SupportEmail, NavigateUri = new Uri($"mailto:{CoreLegal.SupportEmail}") });
+        p.Children.Add(new HyperlinkButton { Content = CoreLegal.PdEmail, NavigateUri = new Uri($"mailto:{CoreLegal.PdEmail}") });
         p.Children.Add(Header("Удаление аккаунта"));
         p.Children.Add(new HyperlinkButton { Content = "Удаление аккаунта на сайте", NavigateUri = new Uri(CoreLegal.AccountDeletionUrl) });
 

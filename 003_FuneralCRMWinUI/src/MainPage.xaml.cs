@@ -89,7 +89,7 @@ public sealed partial class MainPage : Microsoft.UI.Xaml.Controls.Page
     {
         // Acceptance hook: unlock the role gate for the route.
         var gatePassword = Environment.GetEnvironmentVariable("FUNERALCRM_GATE_PASSWORD");
-        if (!string.IsNullOrWhiteSpace(gatePassword) && _session?.Role == UserRole.Administrator)
+        if (!string.IsNullOrWhiteSpace(gatePassword) && _session?.Role == UserRole.Admin)
         {
             var result = await ((App)Microsoft.UI.Xaml.Application.Current).AdminGate.UnlockAsync(_session, gatePassword);
             UiDiagnostics.Write("acceptance gate: " + (result.Opened
@@ -804,7 +804,7 @@ public sealed partial class MainPage : Microsoft.UI.Xaml.Controls.Page
 
     private void NavigateToCheckoutFromRequest(FuneralCRM.Domain.Dispatch.OrderRequestRecord request)
     {
-        if (_session is null || !AccessPolicy.Allows(_session.Role, Permission.ManageOrders)) return;
+        if (_session is null || !AccessPolicy.Allows(_session.Role, Permission.UseCart)) return;
         ContentFrame.Navigate(typeof(CheckoutPage), new CheckoutParameter(_session));
         if (ContentFrame.Content is CheckoutPage page)
         {
@@ -862,7 +862,7 @@ public sealed partial class MainPage : Microsoft.UI.Xaml.Controls.Page
 
     private void NavigateToTaskEditor(TaskEditorParameter parameter, Action back)
     {
-        if (_session is null || !AccessPolicy.Allows(_session.Role, Permission.ManageTasks)) return;
+        if (_session is null || !AccessPolicy.Allows(_session.Role, Permission.AddTask)) return;
         ContentFrame.Navigate(typeof(TaskEditorPage), parameter);
         if (ContentFrame.Content is TaskEditorPage page)
         {
@@ -901,7 +901,7 @@ public sealed partial class MainPage : Microsoft.UI.Xaml.Controls.Page
 
     private void NavigateToCategoryEdit(long? categoryId)
     {
-        if (_session is null || !AccessPolicy.Allows(_session.Role, Permission.ManageCategories)) return;
+        if (_session is null || !AccessPolicy.Allows(_session.Role, Permission.EditCatalog)) return;
         ContentFrame.Navigate(typeof(CategoryEditPage), new CategoryEditParameter(_session, categoryId));
         if (ContentFrame.Content is CategoryEditPage page)
         {
@@ -912,7 +912,7 @@ public sealed partial class MainPage : Microsoft.UI.Xaml.Controls.Page
 
     private void NavigateToSubcategoryEdit(long? subcategoryId, long categoryId)
     {
-        if (_session is null || !AccessPolicy.Allows(_session.Role, Permission.ManageCategories)) return;
+        if (_session is null || !AccessPolicy.Allows(_session.Role, Permission.EditCatalog)) return;
         ContentFrame.Navigate(typeof(SubcategoryEditPage), new SubcategoryEditParameter(_session, subcategoryId, categoryId));
         if (ContentFrame.Content is SubcategoryEditPage page)
         {
@@ -935,7 +935,7 @@ public sealed partial class MainPage : Microsoft.UI.Xaml.Controls.Page
 
     private async Task AddToCartAsync(long productId, string? note = null)
     {
-        if (_session is null || !AccessPolicy.Allows(_session.Role, Permission.ManageOrders)) return;
+        if (_session is null || !AccessPolicy.Allows(_session.Role, Permission.UseCart)) return;
         var catalog = await ((App)Microsoft.UI.Xaml.Application.Current).CreateCatalogCoordinator().LoadAsync(_session);
         var product = catalog.Snapshot.Products.FirstOrDefault(item => item.Id == productId);
         if (product is null || product.RestockBlocked) return;
@@ -946,7 +946,7 @@ public sealed partial class MainPage : Microsoft.UI.Xaml.Controls.Page
     private void NavigateToCartRoot()
     {
         if (_session is null) return;
-        if (!AccessPolicy.Allows(_session.Role, Permission.ManageOrders))
+        if (!AccessPolicy.Allows(_session.Role, Permission.UseCart))
         {
             SelectTab(ShellTab.Home);
             return;
@@ -964,7 +964,7 @@ public sealed partial class MainPage : Microsoft.UI.Xaml.Controls.Page
 
     private void NavigateToCheckout(OrderDetailsSnapshot? editing)
     {
-        if (_session is null || !AccessPolicy.Allows(_session.Role, Permission.ManageOrders)) return;
+        if (_session is null || !AccessPolicy.Allows(_session.Role, Permission.UseCart)) return;
         ContentFrame.Navigate(typeof(CheckoutPage), new CheckoutParameter(_session, editing));
         if (ContentFrame.Content is CheckoutPage page)
         {

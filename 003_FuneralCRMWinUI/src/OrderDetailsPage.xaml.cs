@@ -251,7 +251,7 @@ public sealed partial class OrderDetailsPage : Page
             actions.Children.Add(complete);
         }
 
-        if (AccessPolicy.Allows(role, Permission.UpdateOrder))
+        if (AccessPolicy.Allows(role, Permission.UseCart))
         {
             var edit = new Button { Content = "Редактировать" };
             edit.Click += EditOrderButton_Click;
@@ -368,7 +368,7 @@ public sealed partial class OrderDetailsPage : Page
             return;
         }
 
-        if (!AccessPolicy.Allows(_session.Role, Permission.UpdateOrder))
+        if (!AccessPolicy.Allows(_session.Role, Permission.UseCart))
         {
             return;
         }
@@ -631,7 +631,7 @@ public sealed partial class OrderDetailsPage : Page
         }
 
         var role = _session?.Role ?? default;
-        if (AccessPolicy.Allows(role, Permission.CreatePayment))
+        if (AccessPolicy.Allows(role, Permission.AddPayment))
         {
             var add = new Button
             {
@@ -716,7 +716,7 @@ public sealed partial class OrderDetailsPage : Page
             return;
         }
 
-        if (!AccessPolicy.Allows(_session.Role, Permission.CreatePayment))
+        if (!AccessPolicy.Allows(_session.Role, Permission.AddPayment))
         {
             return;
         }

@@ -53,7 +53,7 @@ public sealed partial class OrdersPage : Page
         _coreContext = e.Parameter as PresentationContext;
         // The role comes from the core context first, then the session, then GUEST when neither
         // was passed.
-        _filter = OrdersProjection.DefaultFilter(_coreContext?.Role ?? _session?.Role ?? UserRole.GUEST);
+        _filter = OrdersProjection.DefaultFilter(_coreContext?.Role ?? _session?.Role ?? UserRole.Unknown);
         RenderFilters();
         await ReloadAsync();
     }
@@ -184,7 +184,7 @@ public sealed partial class OrdersPage : Page
     private void RenderFilters()
     {
         FiltersPanel.Children.Clear();
-        var role = _coreContext?.Role ?? _session?.Role ?? UserRole.GUEST;
+        var role = _coreContext?.Role ?? _session?.Role ?? UserRole.Unknown;
         // The admin gate is consulted only on the session path. With a core context, adminOpen is
         // always false.
         var adminOpen = _coreContext is null && ((App)Microsoft.UI.Xaml.Application.Current).AdminGate.IsOpen(role);

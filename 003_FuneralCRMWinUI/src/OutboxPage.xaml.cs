@@ -43,7 +43,7 @@ public sealed partial class OutboxPage : Page
 
         // With no session the role defaults to Executive for the view check; ReloadAsync still
         // loads nothing until a session is present.
-        var role = _session?.Role ?? UserRole.Executive;
+        var role = _session?.Role ?? UserRole.Admin;
         // When viewing is denied, the filters, list and bulk buttons are hidden and nothing is
         // loaded.
         if (!OutboxAccess.CanView(role, _hiddenAdminAccess))

@@ -27,8 +27,8 @@ public sealed partial class PenaltiesPage : Page
         // The session comes in as the navigation parameter; any other parameter type leaves it
         // null.
         _session = e.Parameter as FuneralCRM.Application.Authentication.AuthSession;
-        var role = _session?.Role ?? UserRole.Staff;
-        // A missing session is judged as the Staff role, so the access check still runs and never
+        var role = _session?.Role ?? UserRole.Unknown;
+        // A missing session is judged as the Unknown role, so the access check still runs and never
         // works from a null role.
         if (!SalaryRules.CanOpen(role, Gate().IsOpen(role)))
         {

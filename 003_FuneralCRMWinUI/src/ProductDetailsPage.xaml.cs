@@ -51,13 +51,13 @@ public sealed partial class ProductDetailsPage : Page
 
         // With no session, permissions are checked as Operator, but ReloadAsync then stops at its
         // own null-session check.
-        var role = _session?.Role ?? UserRole.Operator;
+        var role = _session?.Role ?? UserRole.Manager;
         // The delete button is hidden for every role; its click handler does nothing.
         DeleteButton.Visibility = Visibility.Collapsed;
-        NotePanel.Visibility = AccessPolicy.Allows(role, Permission.OperateCatalog)
+        NotePanel.Visibility = AccessPolicy.Allows(role, Permission.UseCart)
             ? Visibility.Visible
             : Visibility.Collapsed;
-        CartButton.Visibility = AccessPolicy.Allows(role, Permission.OperateCatalog)
+        CartButton.Visibility = AccessPolicy.Allows(role, Permission.UseCart)
             ? Visibility.Visible
             : Visibility.Collapsed;
         await ReloadAsync();
@@ -262,7 +262,7 @@ public sealed partial class ProductDetailsPage : Page
 
         // Cost and margin are added last and only for roles with ViewPrices. ReloadAsync has
         // already returned for a null session, so the session is not null here.
-        if (!AccessPolicy.Allows(_session!.Role, Permission.ViewPrices))
+        if (!AccessPolicy.Allows(_session!.Role, Permission.EditCatalog))
         {
             return;
         }

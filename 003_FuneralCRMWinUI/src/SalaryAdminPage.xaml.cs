@@ -36,7 +36,7 @@ public sealed partial class SalaryAdminPage : Page
         base.OnNavigatedTo(e);
         _session = e.Parameter as AuthSession;
         // A missing or non-session parameter is checked as the Viewer role.
-        var role = _session?.Role ?? UserRole.Viewer;
+        var role = _session?.Role ?? UserRole.Unknown;
         // Without access the period list is never filled and nothing is loaded, so the salary data
         // stays empty for this role.
         if (!SalaryRules.CanOpen(role, Gate().IsOpen(role)))

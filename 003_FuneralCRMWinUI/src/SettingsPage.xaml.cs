@@ -56,9 +56,9 @@ public sealed partial class SettingsPage : Page
         // The gate is asked per role, so an open gate still renders closed for a role it does not
         // cover.
         bool gateOpen = Gate().IsOpen(role);
-        // Only SuperAdmin may unlock; for other roles the title stays disabled and is drawn as not
+        // Only Admin may unlock; for other roles the title stays disabled and is drawn as not
         // clickable.
-        bool canUnlockGate = role == UserRole.SuperAdmin;
+        bool canUnlockGate = role == UserRole.Admin;
 
         TitleButton.IsEnabled = canUnlockGate;
         TitleButton.ShowAsClickable(canUnlockGate);
@@ -210,7 +210,7 @@ public sealed partial class SettingsPage : Page
 
     private async void TitleButton_Click(object sender, RoutedEventArgs e)
     {
-        if (_session is null || _session.Role != UserRole.SuperAdmin) return;
+        if (_session is null || _session.Role != UserRole.Admin) return;
 
         var password = new PasswordBox
         {

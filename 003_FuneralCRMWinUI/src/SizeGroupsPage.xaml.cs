@@ -25,7 +25,7 @@ public sealed partial class SizeGroupsPage : Page
     {
         base.OnNavigatedTo(e);
         _session = e.Parameter as AuthSession;
-        var role = _session?.Role ?? UserRole.Administrator;
+        var role = _session?.Role ?? UserRole.Admin;
 
         // Without edit rights the whole content panel is hidden and no load is started. Refresh
         // stays disabled, so nothing can trigger ReloadAsync later.

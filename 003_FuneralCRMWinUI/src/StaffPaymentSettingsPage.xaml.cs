@@ -38,7 +38,7 @@ public sealed partial class StaffPaymentSettingsPage : Page
         base.OnNavigatedTo(e);
         _session = e.Parameter as AuthSession;
         // With no session the role falls back to Staff, and the access check runs on that role.
-        var role = _session?.Role ?? UserRole.Staff;
+        var role = _session?.Role ?? UserRole.Unknown;
         if (!SalaryRules.CanOpen(role, Gate().IsOpen(role)))
         {
             AccessDeniedPanel.Visibility = Visibility.Visible;

@@ -81,8 +81,8 @@ public sealed partial class StockPage : Page
 
         // Для облачного входа права берутся из контекста core.
         var accessAllowed = _core is not null
-            ? AccessPolicy.Allows(_core.Role, Permission.ManageCatalog) || _core.Permissions.Contains("canManageCatalog")
-            : AccessPolicy.Allows(_session?.Role ?? UserRole.Driver, Permission.ManageCatalog);
+            ? AccessPolicy.Allows(_core.Role, Permission.EditStock) || _core.Permissions.Contains("canManageCatalog")
+            : AccessPolicy.Allows(_session?.Role ?? UserRole.Worker, Permission.EditStock);
 
         // Доступ проверяется прямо при открытии страницы; меняется только
         // содержимое страницы.
@@ -398,7 +398,7 @@ public sealed partial class StockPage : Page
         // Действия с остатком — прямо в строке товара.
         var canAdjust = _core is not null
             ? CanWriteCore
-            : AccessPolicy.Allows(_session?.Role ?? UserRole.Driver, Permission.ManageCatalog);
+            : AccessPolicy.Allows(_session?.Role ?? UserRole.Worker, Permission.EditStock);
         if (canAdjust)
         {
             var writeAllowed = StockWriteGate.AllowsManualWrites(Backend);

@@ -39,9 +39,9 @@ public sealed partial class SubcategoryEditPage : Page
             _categoryId = parameter.CategoryId;
         }
 
-        // A missing session or unexpected parameter falls back to UserRole.None, so the page shows
+        // A missing session or unexpected parameter falls back to UserRole.Unknown, so the page shows
         // the access-denied panel and hides the editing controls and bottom bar.
-        if (!FsAccessPolicy.Allows(_session?.Role ?? UserRole.None, Permission.Core))
+        if (!FsAccessPolicy.Allows(_session?.Role ?? UserRole.Unknown, Permission.EditCatalog))
         {
             AccessDeniedPanel.Visibility = Visibility.Visible;
             ContentPanel.Visibility = Visibility.Collapsed;

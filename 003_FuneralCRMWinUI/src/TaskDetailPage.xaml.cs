@@ -50,10 +50,10 @@ public sealed partial class TaskDetailPage : Page
             _taskId = parameter.TaskId;
         }
 
-        var role = _session?.Role ?? UserRole.None;
-        // A missing session counts as UserRole.None, so the content column is hidden before any
+        var role = _session?.Role ?? UserRole.Unknown;
+        // A missing session counts as UserRole.Unknown, so the content column is hidden before any
         // load is attempted.
-        if (role == UserRole.None)
+        if (role == UserRole.Unknown)
         {
             AccessDeniedPanel.Visibility = Visibility.Visible;
             ContentPanel.Visibility = Visibility.Collapsed;
@@ -218,7 +218,7 @@ public sealed partial class TaskDetailPage : Page
 
     private void RenderActions(TaskRecord task)
     {
-        var role = _session?.Role ?? UserRole.None;
+        var role = _session?.Role ?? UserRole.Unknown;
         var panel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
         if (TaskRules.CanAccept(task))
         {
@@ -238,7 +238,7 @@ public sealed partial class TaskDetailPage : Page
 
         // Edit and delete are both gated on EditOrder; accept and complete depend only on the
         // task's own state.
-        if (AccessPolicy.Allows(role, Permission.EditOrder))
+        if (AccessPolicy.Allows(role, Permission.UseCart))
         {
             var edit = new Button { Content = "Изменить", Tag = task };
             edit.Click += EditButton_Click;
@@ -300,7 +300,7 @@ public sealed partial class TaskDetailPage : Page
         }
         // The role is checked again at click time, since the buttons were built for an earlier
         // session state.
-        if (_session.Role == UserRole.None)
+        if (_session.Role == UserRole.Unknown)
         {
             return;
         }
@@ -330,7 +330,7 @@ public sealed partial class TaskDetailPage : Page
         {
             return;
         }
-        if (_session.Role == UserRole.None)
+        if (_session.Role == UserRole.Unknown)
         {
             return;
         }
@@ -366,7 +366,7 @@ public sealed partial class TaskDetailPage : Page
         }
         // Delete re-checks EditOrder because the role could have changed since the button was
         // rendered.
-        if (!AccessPolicy.Allows(_session.Role, Permission.EditOrder))
+        if (!AccessPolicy.Allows(_session.Role, Permission.UseCart))
         {
             return;
         }
@@ -404,7 +404,7 @@ public sealed partial class TaskDetailPage : Page
         {
             return;
         }
-        if (!AccessPolicy.Allows(_session.Role, Permission.EditOrder))
+        if (!AccessPolicy.Allows(_session.Role, Permission.UseCart))
         {
             return;
         }

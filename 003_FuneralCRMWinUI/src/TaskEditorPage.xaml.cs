@@ -54,8 +54,8 @@ namespace FuneralCRM.WinUI
 
             // Without a session, access is checked as Executor, so the page opens only if that
             // role may edit tasks.
-            var role = _session?.Role ?? UserRole.Executor;
-            if (!AccessPolicy.Allows(role, Permission.EditTasks))
+            var role = _session?.Role ?? UserRole.Worker;
+            if (!AccessPolicy.Allows(role, Permission.AddTask))
             {
                 AccessDeniedPanel.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
                 ContentPanel.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
@@ -381,7 +381,7 @@ namespace FuneralCRM.WinUI
                 return;
             }
 
-            if (!AccessPolicy.Allows(_session.Role, Permission.EditTasks))
+            if (!AccessPolicy.Allows(_session.Role, Permission.AddTask))
             {
                 return;
             }

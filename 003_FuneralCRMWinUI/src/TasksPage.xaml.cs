@@ -43,12 +43,12 @@ public sealed partial class TasksPage : Page
             _session = p.Session;
             _orderId = p.OrderId;
         }
-        // A missing session is treated as the Staff role, so navigating without a TasksParameter
+        // A missing session is treated as the Unknown role, so navigating without a TasksParameter
         // shows the denied panel instead of an empty page.
-        var role = _session?.Role ?? UserRole.Staff;
-        // Staff see nothing here: content, filters and the create button are hidden, and no load
+        var role = _session?.Role ?? UserRole.Unknown;
+        // Unknown roles see nothing here: content, filters and the create button are hidden, and no load
         // is started.
-        if (role == UserRole.Staff)
+        if (role == UserRole.Unknown)
         {
             AccessDeniedPanel.Visibility = Visibility.Visible;
             ContentPanel.Visibility = Visibility.Collapsed;
@@ -60,7 +60,7 @@ public sealed partial class TasksPage : Page
         // Filter chips apply only to the all-tasks view; for a single order every task of that
         // order is listed and RenderFilters adds no chips.
         FiltersScroll.Visibility = _orderId is null ? Visibility.Visible : Visibility.Collapsed;
-        CreateTaskButton.Visibility = AccessPolicy.Allows(role, Permission.ManageOrderTasks)
+        CreateTaskButton.Visibility = AccessPolicy.Allows(role, Permission.AddTask)
             ? Visibility.Visible : Visibility.Collapsed;
         await ReloadAsync();
     }
@@ -239,7 +239,7 @@ public sealed partial class TasksPage : Page
 
     private StackPanel CreateRowActions(TaskRecord task)
     {
-        var role = _session?.Role ?? UserRole.Staff;
+        var role = _session?.Role ?? UserRole.Unknown;
         var actions = new StackPanel
         {
             Orientation = Orientation.Horizontal,
@@ -258,7 +258,7 @@ public sealed partial class TasksPage : Page
             complete.Click += CompleteButton_Click;
             actions.Children.Add(complete);
         }
-        if (AccessPolicy.Allows(role, Permission.ManageOrderTasks))
+        if (AccessPolicy.Allows(role, Permission.AddTask))
         {
             var edit = ActionButton("Изменить", task);
             edit.Click += EditButton_Click;
@@ -331,7 +331,7 @@ public sealed partial class TasksPage : Page
         // The task comes from the button Tag set in ActionButton; a button without it, or a lost
         // session, makes the click a no-op.
         if (sender is not Button button || button.Tag is not TaskRecord task || _session is null) return;
-        if (_session.Role == UserRole.Staff) return;
+        if (_session.Role == UserRole.Unknown) return;
         // The button stays disabled for the call and the following reload so a double click cannot
         // send two accepts; it is re-enabled even when the call throws.
         button.IsEnabled = false;
@@ -350,7 +350,7 @@ public sealed partial class TasksPage : Page
     private async void CompleteButton_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not Button button || button.Tag is not TaskRecord task || _session is null) return;
-        if (_session.Role == UserRole.Staff) return;
+        if (_session.Role == UserRole.Unknown) return;
         // Confirmation is asked before the button is disabled, so cancelling the dialog leaves the
         // row unchanged.
         if (!await AskAsync("Завершить задачу?", "Задача перейдёт в «Выполнено».", "Завершить")) return;
@@ -372,7 +372,7 @@ public sealed partial class TasksPage : Page
         if (sender is not Button button || button.Tag is not TaskRecord task || _session is null) return;
         // Permission is rechecked at click time, not only when the button was rendered, because
         // the session role is read again here.
-        if (!AccessPolicy.Allows(_session.Role, Permission.ManageOrderTasks)) return;
+        if (!AccessPolicy.Allows(_session.Role, Permission.AddTask)) return;
         if (!await AskAsync("Удалить задачу?", "Задача исчезнет у всех сотрудников. Отменить это действие нельзя.", "Удалить"))
             return;
         button.IsEnabled = false;
@@ -393,13 +393,13 @@ public sealed partial class TasksPage : Page
     private void EditButton_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not Button { Tag: TaskRecord task } || _session is null) return;
-        if (!AccessPolicy.Allows(_session.Role, Permission.ManageOrderTasks)) return;
+        if (!AccessPolicy.Allows(_session.Role, Permission.AddTask)) return;
         EditorRequested?.Invoke(new TaskEditorParameter(_session, task.OrderId, task));
     }
 
     private void CreateTaskButton_Click(object sender, RoutedEventArgs e)
     {
-        if (_session is null || !AccessPolicy.Allows(_session.Role, Permission.ManageOrderTasks)) return;
+        if (_session is null || !AccessPolicy.Allows(_session.Role, Permission.AddTask)) return;
         // With no order open, a null order id is passed, so the editor is started without a
         // preselected order.
         EditorRequested?.Invoke(new TaskEditorParameter(_session, _orderId, null));

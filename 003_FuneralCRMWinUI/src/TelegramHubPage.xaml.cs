@@ -35,7 +35,7 @@ public sealed partial class TelegramHubPage : Page
 
         // With no session the page falls back to the crew role, so a missing or wrong parameter
         // shows the access-denied panel instead of the content.
-        var role = _session?.Role ?? UserRole.Crew;
+        var role = _session?.Role ?? UserRole.Worker;
         // Both the role rule and the admin gate must pass; either one alone denies access.
         if (!TelegramRules.CanEdit(role) || !Gate().IsOpen(role))
         {

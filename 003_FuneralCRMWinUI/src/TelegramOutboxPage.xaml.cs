@@ -32,7 +32,7 @@ public sealed partial class TelegramOutboxPage : Page
 
         // With no session the role falls back to crew, so a missing parameter ends on the
         // access-denied panel.
-        var role = _session?.Role ?? UserRole.Crew;
+        var role = _session?.Role ?? UserRole.Worker;
         // Same check as the hub: the role must be allowed to edit and the admin gate must be open
         // for it.
         if (!TelegramRules.CanEdit(role) || !Gate().IsOpen(role))

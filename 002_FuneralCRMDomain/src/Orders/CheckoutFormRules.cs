@@ -24,6 +24,18 @@ public static class CheckoutFormRules
     /// <summary>"иВаНоВ ИвАн" → "Иванов Иван"; blank text gives null.</summary>
     public static string? FormatPersonName(string? raw) => DocumentRenderer.PersonName(raw);
 
+    /// <summary>
+    /// The mourning halls the form offers: the products of the catalog's halls category
+    /// («Траурные залы»), by name, each once.
+    /// </summary>
+    public static IReadOnlyList<string> HallOptions(Catalog.CatalogSnapshot catalog)
+    {
+        ArgumentNullException.ThrowIfNull(catalog);
+        var halls = catalog.Categories.Where(category => Catalog.CatalogLayout.LayoutKey(category.Name) == "halls").Select(category => category.Id).ToHashSet();
+        return catalog.Products.Where(product => halls.Contains(product.CategoryId) && !string.IsNullOrWhiteSpace(product.Name))
+            .Select(product => product.Name.Trim()).Distinct(StringComparer.CurrentCultureIgnoreCase).Order(StringComparer.CurrentCultureIgnoreCase).ToArray();
+    }
+
     /// <summary>An order needs at least the client's or the deceased's name.</summary>
     public static bool HasMinimumIdentity(OrderDraft draft)
     {
