@@ -18,8 +18,8 @@ public sealed partial class AtsSettingsPage : Page
     /// fallback Collect uses.
     /// </summary>
     private AtsSettings _settings = new(false, null, null, null, 25,
-        RouteTarget.None, null, null, false, RouteTarget.None, null, null,
-        FutureCallsMode.LastResponsible, true, true, true, null, false);
+        RouteTarget.Admin, null, null, false, RouteTarget.Admin, null, null,
+        FutureCallsMode.Responsible, true, true, true, null, false);
 
     private readonly ToggleSwitch _enabled = new() { Header = "АТС включена" };
     private readonly TextBox _adminPhone = new() { Header = "Телефон администратора" };

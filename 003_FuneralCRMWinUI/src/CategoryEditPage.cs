@@ -158,7 +158,7 @@ public sealed partial class CategoryEditPage : Page
         {
             return;
         }
-        var result = await SystemClients.Instance!.CatalogLoader.LoadAsync(_session, default);
+        var result = await ((App)Microsoft.UI.Xaml.Application.Current).CreateCatalogCoordinator().LoadAsync(_session, default);
         if (!result.Success || result.Snapshot is null)
         {
             StateText.Text = result.ErrorMessage ?? "Не удалось загрузить категории.";

@@ -75,7 +75,7 @@ public sealed partial class MainPage : Microsoft.UI.Xaml.Controls.Page
             }
         }
 
-        ApplyRole(_session?.Role ?? UserRole.Technologist);
+        ApplyRole(_session?.Role ?? UserRole.Unknown);
         var route = Environment.GetEnvironmentVariable("FUNERALCRM_UI_ROUTE");
         var startupTab = ShellStartupRoute.Resolve(route, _visibleTabs);
         SelectTab(startupTab ?? ShellTab.Home);
@@ -1012,7 +1012,7 @@ public sealed partial class MainPage : Microsoft.UI.Xaml.Controls.Page
             else NavigateToTasks();
         }
         else if (StockProjection.FromHomeRoute(e.Route) is { } stock)
-            NavigateToStock(stock.ShortageOnly, stock.HighlightProductId);
+            NavigateToStock(stock.ShortageOnly, stock.ProductId);
         else if (e.Route == "Catalog") { SelectTab(ShellTab.Catalog); }
         else if (e.Route == "Services")
         {

@@ -192,7 +192,7 @@ public sealed partial class OrdersPage : Page
         // If the current filter is not offered for this role, fall back to CONFIRMED.
         if (!filters.Contains(_filter))
         {
-            _filter = OrdersFilter.CONFIRMED;
+            _filter = OrdersFilter.Confirmed;
         }
         foreach (var filter in filters)
         {
@@ -208,7 +208,7 @@ public sealed partial class OrdersPage : Page
             FiltersPanel.Children.Add(button);
         }
         // The search box is shown only for the ALL filter.
-        SearchBox.Visibility = _filter == OrdersFilter.ALL ? Visibility.Visible : Visibility.Collapsed;
+        SearchBox.Visibility = _filter == OrdersFilter.All ? Visibility.Visible : Visibility.Collapsed;
     }
 
     private void RenderOrders()
@@ -237,7 +237,7 @@ public sealed partial class OrdersPage : Page
         {
             OrdersPanel.Children.Add(new TextBlock
             {
-                Text = _filter == OrdersFilter.ALL && SearchBox.Text.Length > 0 ? "Ничего не найдено" : "Нет заказов",
+                Text = _filter == OrdersFilter.All && SearchBox.Text.Length > 0 ? "Ничего не найдено" : "Нет заказов",
                 FontSize = 18,
                 Margin = new Thickness(8, 24, 8, 24)
             });
@@ -412,9 +412,9 @@ public sealed partial class OrdersPage : Page
     {
         return filter switch
         {
-            OrdersFilter.ALL => "Все",
-            OrdersFilter.NEW => "Новые",
-            OrdersFilter.ACTIVE => "Активные",
+            OrdersFilter.All => "Все",
+            OrdersFilter.New => "Новые",
+            OrdersFilter.Active => "Активные",
             _ => "Подтверждённые"
         };
     }

@@ -47,7 +47,7 @@ public sealed partial class StockPage : Page
     private readonly HashSet<string> _coreCleared = new(StringComparer.Ordinal);
 
     private FuneralCRM.Application.Stock.StockBackend Backend =>
-        _core is not null ? StockBackend.Core : StockBackend.Local;
+        _core is not null ? StockBackend.CoreApi : StockBackend.Firestore;
     // Критический остаток выделяется ярким красным цветом.
     private readonly SolidColorBrush _critical = new(Microsoft.UI.ColorHelper.FromArgb(255, 179, 38, 30));
     // Товары, пополненные в этом сеансе, убираются из фильтра «Нет в наличии».
@@ -690,7 +690,7 @@ public sealed partial class StockPage : Page
                 break;
             // A queued change stays stuck until a later reload retries it or the operator retries
             // or discards it; the row shows this after the next reload.
-            case CoreStockOutcomeKind.RetryQueued:
+            case CoreStockOutcomeKind.Stuck:
                 break;
             default:
                 await ReloadAsync();

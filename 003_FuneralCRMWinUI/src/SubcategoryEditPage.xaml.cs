@@ -62,6 +62,25 @@ public sealed partial class SubcategoryEditPage : Page
         await LoadAsync();
     }
 
+    private async System.Threading.Tasks.Task LoadAsync()
+    {
+        if (_session is null)
+        {
+            return;
+        }
+        var result = await ((App)Microsoft.UI.Xaml.Application.Current).CreateCatalogCoordinator().LoadAsync(_session, default);
+        if (!result.Success)
+        {
+            StateText.Text = result.ErrorMessage ?? "Не удалось загрузить подкатегории.";
+            return;
+        }
+        _subcategory = result.Snapshot.Subcategories.FirstOrDefault(subcategory => subcategory.Id == _subcategoryId);
+        _name.Text = _subcategory?.Name ?? string.Empty;
+        _sortOrder.Text = (_subcategory?.SortOrder ?? 0).ToString();
+        RenderCover(_subcategory?.CoverUrl, _subcategoryId is not null);
+        StateText.Text = string.Empty;
+    }
+
     /// <summary>
     /// Rebuilds the cover area from scratch each time; an empty, null or relative URL shows the "no
     /// cover" text instead of an image.

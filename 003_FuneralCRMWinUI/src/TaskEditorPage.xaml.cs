@@ -436,7 +436,7 @@ namespace FuneralCRM.WinUI
                 Status: SelectedStatus(),
                 Title: TitleBox.Text,
                 AssigneeUid: assigneeUid,
-                Assignee: AssigneeNameFor(assigneeUid),
+                AssigneeName: AssigneeNameFor(assigneeUid),
                 DueText: DueBox.Text,
                 Notes: NotesBox.Text,
                 ReminderEnabled: ReminderSwitch.IsOn,

@@ -169,7 +169,7 @@ public sealed partial class TelegramOutboxPage : Page
     /// </summary>
     private static string Status(OutboxOperation operation) => operation.Status switch
     {
-        OutboxStatus.Succeeded => "Отправлено",
+        OutboxStatus.Sent => "Отправлено",
         OutboxStatus.Failed => $"Не отправлено, попыток: {operation.Attempts}",
         _ => operation.Attempts > 0 ? $"Ожидает отправки, попыток: {operation.Attempts}" : "Ожидает отправки"
     };

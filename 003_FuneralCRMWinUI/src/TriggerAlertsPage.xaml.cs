@@ -135,7 +135,7 @@ public sealed partial class TriggerAlertsPage : Page
                 ? "Срабатывание" : "«" + alert.TriggerWord + "»",
             FontSize = 17,
             FontWeight = Microsoft.UI.Text.FontWeights.SemiBold,
-            Foreground = (Microsoft.UI.Xaml.Media.Brush)(alert.Severity == TriggerSeverity.Urgent
+            Foreground = (Microsoft.UI.Xaml.Media.Brush)(alert.Severity == TriggerSeverity.High
                 ? Microsoft.UI.Xaml.Application.Current.Resources["ErrorBrush"]
                 : Microsoft.UI.Xaml.Application.Current.Resources["PrimaryBrush"]),
             TextWrapping = TextWrapping.Wrap,

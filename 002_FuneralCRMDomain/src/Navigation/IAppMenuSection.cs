@@ -74,6 +74,18 @@ public enum SettingsItem
     DeleteAccount = 25,
     PushNotifications = 26,
     LegalInfo = 27,
+
+    // Names the shell and the settings page use for the items above.
+    Messenger = Telegram,
+    LegalContacts = CompanyContacts,
+    DocumentPrintSettings = DocumentPrinting,
+    PinSettings = Pin,
+    CallRouting = RoutingRules,
+    WhisperSettings = Whisper,
+    Salary = SalaryAdmin,
+    StaffPaymentSettings = StaffPayments,
+    PushPreferences = PushNotifications,
+    DeleteAccountInfo = LegalInfo,
 }
 
 /// <summary>
@@ -85,7 +97,7 @@ public enum ShellDeepRoute
     // ---- Top-level tabs / standalone top-level pages ----
     Tasks = 0,
     /// <summary>
-    /// Numbering runs across all groups; a new route takes the next free number, currently 44,
+    /// Numbering runs across all groups; a new route takes the next free number, currently 45,
     /// whatever group it belongs to.
     /// </summary>
     Stock = 1,
@@ -138,6 +150,29 @@ public enum ShellDeepRoute
     Report = 41,
     Document = 42,
     OrderFiles = 43,
+    ContractAttachmentsList = 44,
+
+    // Route names the shell reads for the destinations above.
+    StockAlerts = Stock,
+    SettingsProfile = Profile,
+    SettingsAccessRights = AccessRights,
+    TaskAdd = TaskEditor,
+    CheckoutAdd = Checkout,
+    StaffPaymentSettings = SalaryStaff,
+    ProductAdd = ProductEditor,
+    CategoryEdit = CategoryEditor,
+    Size = SizeGroups,
+    LegalContacts = CompanyContacts,
+    DocumentPrintSettings = DocumentPrinting,
+    AtsSettings = Ats,
+    CallRouting = AtsRouting,
+    WhisperSettings = Whisper,
+    PinLock = Lock,
+    OrderAssignment = OrderWorkers,
+    ReportPreview = Report,
+    DocumentPreview = Document,
+    OrderDocuments = OrderFiles,
+    ContractAttachmentsPicker = OrderFiles,
 }
 
 /// <summary>

@@ -108,7 +108,7 @@ public static class OutboxProjection
     }
     public static IReadOnlyList<OutboxOperation> Apply(
         IEnumerable<OutboxOperation> operations, OutboxStatusFilter status,
-        OutboxChannel? channel) => operations
+        OutboxChannel? channel = null) => operations
         .Where(operation => !channel.HasValue ||
             OutboxTypes.Channel(operation.Type) == channel.Value)
         .Where(operation => status switch

@@ -31,7 +31,7 @@ public static class BusinessTime
     /// Переводит местное [datetime-local] в момент. Смещение определяется правилами зоны
     /// на эту дату.
     /// </summary>
-    public static DateTimeOffset FromBusiness(DateTime wallClock) =>
+    public static DateTimeOffset FromBusiness(this DateTime wallClock) =>
         new(DateTime.SpecifyKind(wallClock, DateTimeKind.Unspecified), OffsetAt(wallClock));
 
     /// <summary>Календарная дата в Минске.</summary>

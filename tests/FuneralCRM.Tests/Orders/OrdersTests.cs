@@ -217,12 +217,16 @@ public class OrdersTests
     public void An_order_document_is_filled_from_the_order_card()
     {
         var snapshot = Snapshot(40, "CONFIRMED");
+        // The template the program ships beside itself (Assets/Templates).
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(root.FullName, "FuneralCRM.sln"))) root = root.Parent!;
         var html = FuneralCRM.Domain.Documents.DocumentRenderer.Render(FuneralCRM.Domain.Documents.DocumentKind.Invoice,
-            "<h2>Счёт</h2><p>{{CLIENT_NAME}}</p><table>{{INVOICE_ROWS}}</table><p>{{GRAND_TOTAL}}</p><p>{{UNKNOWN}}</p>",
+            File.ReadAllText(Path.Combine(root.FullName, "003_FuneralCRMWinUI", "Assets", "Templates", "invoice.html")),
             snapshot.Order, snapshot.Items, snapshot.Contacts, new HashSet<long>(), new FuneralCRM.Domain.Documents.DocumentAssets(), DateTimeOffset.UtcNow);
 
         Assert.Contains("Иванова Мария", html);
         Assert.Contains("Венок", html);
+        Assert.Contains("<th class=\"sum\">руб.</th>", html);
         Assert.DoesNotContain("{{", html);
     }
 
@@ -383,7 +387,7 @@ public class OrdersTests
     }
 
     [Fact]
-    public async Task A_request_is_created_taken_and_closed_into_an_order()
+    public async Task A_request_is_created_taken_put_into_work_and_closed_into_an_order()
     {
         using var f = new FirebaseFixture();
         var session = f.SignedIn(UserRole.Employee);
@@ -402,6 +406,11 @@ public class OrdersTests
         Assert.True((await requests.TakeAsync(session, row.Request)).Success);
         var taken = Assert.Single((await requests.ViewAsync(session, null)).Rows).Request;
         Assert.Equal((FirebaseFixture.UserId, AssignmentStatuses.Accepted), (taken.AssignedToId, taken.AssignmentStatus));
+        Assert.False(RequestRules.CanCreateOrder(taken));
+        Assert.False((await requests.DeclineAsync(session, taken, null)).Success);
+        Assert.True((await requests.StartWorkAsync(session, taken)).Success);
+        taken = Assert.Single((await requests.ViewAsync(session, null)).Rows).Request;
+        Assert.True(RequestRules.CanCreateOrder(taken));
         Assert.True((await requests.LinkOrderAsync(session, taken, 40)).Success);
         Assert.Empty((await requests.ViewAsync(session, null)).Rows);
         var closed = OutboxPayloadJson.TryDeserialize<RequestUploadPayload>((await f.Outbox.LoadAsync(session)).Operations.Last().PayloadJson)!;
