@@ -279,7 +279,7 @@ public sealed partial class CoreCatalogEditorPage : Page
         rows.Children.Add(status);
         status.Text = "";
         var captured = route!;
-        Button("Каталог", () => Go(captured with { Mode = "browse", Family = CoreCatalogFamily.Category, Id = null }));
+        Button("Каталог", () => Go(captured with { Mode = "browse", Family = CoreCatalogFamily.Categories, Id = null }));
         Button("Сохранённые изменения каталога", () => Go(captured with { Mode = "saved", Id = null }));
         try
         {
@@ -312,9 +312,9 @@ public sealed partial class CoreCatalogEditorPage : Page
     private async Task Browse(CoreSnapshot snapshot, long v, CancellationToken ct)
     {
         var captured = route!;
-        Button("Новая категория", () => Go(captured with { Mode = "edit", Family = CoreCatalogFamily.Category, Id = null }), CoreCatalogUi.CanWrite(snapshot, CoreCatalogFamily.Category));
-        Button("Новый товар", () => Go(captured with { Mode = "edit", Family = CoreCatalogFamily.Product, Id = null }), CoreCatalogUi.CanWrite(snapshot, CoreCatalogFamily.Product));
-        foreach (var family in new[] { CoreCatalogFamily.Subcategory, CoreCatalogFamily.SizeGroup, CoreCatalogFamily.SizeOption, CoreCatalogFamily.SizeEquivalence, CoreCatalogFamily.ProductSize, CoreCatalogFamily.BundleRule })
+        Button("Новая категория", () => Go(captured with { Mode = "edit", Family = CoreCatalogFamily.Categories, Id = null }), CoreCatalogUi.CanWrite(snapshot, CoreCatalogFamily.Categories));
+        Button("Новый товар", () => Go(captured with { Mode = "edit", Family = CoreCatalogFamily.Products, Id = null }), CoreCatalogUi.CanWrite(snapshot, CoreCatalogFamily.Products));
+        foreach (var family in new[] { CoreCatalogFamily.Subcategories, CoreCatalogFamily.SizeGroups, CoreCatalogFamily.SizeOptions, CoreCatalogFamily.ProductSubcategories, CoreCatalogFamily.ProductSizeGroupLinks, CoreCatalogFamily.ProductAutoAdd })
         {
             Button(CoreCatalogUi.Family(family) + ": список", () => Go(captured with { Mode = "browse", Family = family, Id = null }));
             Button("Создать: " + CoreCatalogUi.Family(family), () => Go(captured with { Mode = "edit", Family = family, Id = null }), CoreCatalogUi.CanWrite(snapshot, family));
@@ -338,13 +338,13 @@ public sealed partial class CoreCatalogEditorPage : Page
         {
             if (!Current(v)) return;
             matches.Children.Clear();
-            var all = data.Categories.Select(c => (CoreCatalogFamily.Category, c.Record.ServerId, c.Name))
-                .Concat(data.Products.Select(p => (CoreCatalogFamily.Product, p.Record.ServerId, p.Name)))
-                .Concat(data.Subcategories.Select(p => (CoreCatalogFamily.Subcategory, p.Record.ServerId, p.Name)))
-                .Concat(data.SizeGroups.Select(p => (CoreCatalogFamily.SizeGroup, p.Record.ServerId, p.Name)))
-                .Concat(data.SizeOptions.Select(p => (CoreCatalogFamily.SizeOption, p.Record.ServerId, p.Name)))
+            var all = data.Categories.Select(c => (CoreCatalogFamily.Categories, c.Record.ServerId, c.Name))
+                .Concat(data.Products.Select(p => (CoreCatalogFamily.Products, p.Record.ServerId, p.Name)))
+                .Concat(data.Subcategories.Select(p => (CoreCatalogFamily.Subcategories, p.Record.ServerId, p.Name)))
+                .Concat(data.SizeGroups.Select(p => (CoreCatalogFamily.SizeGroups, p.Record.ServerId, p.Name)))
+                .Concat(data.SizeOptions.Select(p => (CoreCatalogFamily.SizeOptions, p.Record.ServerId, p.Name)))
                 .Concat(linkRows.Select(p => (p.Family, p.Id, p.Name)));
-            var selected = all.Where(x => CoreCatalogWriteSchema.IsRelation(captured.Family) ? x.Item1 == captured.Family : x.Item1 is CoreCatalogFamily.Category or CoreCatalogFamily.Product)
+            var selected = all.Where(x => CoreCatalogWriteSchema.IsRelation(captured.Family) ? x.Item1 == captured.Family : x.Item1 is CoreCatalogFamily.Categories or CoreCatalogFamily.Products)
                 .Where(x => { var link = linkRows.FirstOrDefault(l => l.Family == x.Item1 && l.Id == x.Item2); return CoreCatalogUi.Matches(search.Text, x.Item3, x.Item2, link?.ProductId, link?.ParentId); })
                 .Take(50);
             foreach (var item in selected)
@@ -411,7 +411,7 @@ public sealed partial class CoreCatalogEditorPage : Page
 
     private string DraftName(CoreCatalogDraftView value) => CoreCatalogUi.IsLink(value.Original.Family)
         ? CoreCatalogUi.LinkTitle(value.Original.Family, value.Form, ParentName)
-        : value.Form.Fields.GetValueOrDefault(CoreCatalogKey.SearchName)?.Text ?? value.Original.Fields.GetValueOrDefault(CoreCatalogKey.SearchName)?.Text ?? CoreCatalogUi.Family(value.Original.Family);
+        : value.Form.Fields.GetValueOrDefault(CoreCatalogKey.Name)?.Text ?? value.Original.Fields.GetValueOrDefault(CoreCatalogKey.Name)?.Text ?? CoreCatalogUi.Family(value.Original.Family);
 
     private async Task Copy(CoreSnapshot s, string id, long v, CancellationToken ct)
     {
@@ -422,7 +422,7 @@ public sealed partial class CoreCatalogEditorPage : Page
         Text(CoreAmendmentUiProjection.CopyLabel(copy.Reason) + ": " + DraftName(copy.Draft), 22);
         foreach (var field in copy.Draft.Form.Fields)
         {
-            Text(CoreCatalogUi.Label(field.Key) + ": " + (field.Key == CoreCatalogKey.ImageReference ? "Сохранённое изображение" : CoreCatalogUi.IsEndpoint(field.Key) ? ParentName(field.Key, field.Value.Text) : CoreCatalogUi.Display(field.Key, field.Value)), 16);
+            Text(CoreCatalogUi.Label(field.Key) + ": " + (field.Key == CoreCatalogKey.CoverUri ? "Сохранённое изображение" : CoreCatalogUi.IsEndpoint(field.Key) ? ParentName(field.Key, field.Value.Text) : CoreCatalogUi.Display(field.Key, field.Value)), 16);
         }
         Button("Вернуться к этой копии", async () =>
         {
@@ -432,7 +432,7 @@ public sealed partial class CoreCatalogEditorPage : Page
         }, CoreCatalogUi.CanWrite(s, copy.Draft.Original.Family));
     }
 
-    private static string Display(CoreCheckoutRawValue value) => value.Presence == CoreCheckoutPresence.Null ? "Не указано" : value.Presence == CoreCheckoutPresence.Unchanged ? "Без изменения" : value.Text == "true" ? "Да" : value.Text == "false" ? "Нет" : value.Text ?? "";
+    private static string Display(CoreCheckoutRawValue value) => value.Presence == CoreCheckoutPresence.Null ? "Не указано" : value.Presence == CoreCheckoutPresence.Omitted ? "Без изменения" : value.Text == "true" ? "Да" : value.Text == "false" ? "Нет" : value.Text ?? "";
 
     /// <summary>
     /// Builds the edit form. An edit buffer is created only when the draft is writable, not frozen
@@ -486,7 +486,7 @@ public sealed partial class CoreCatalogEditorPage : Page
         {
             var g = CoreCatalogUi.Group(key);
             if (group != g) { Text(g, 20); group = g; }
-            var value = form.Fields.GetValueOrDefault(key) ?? new CoreCheckoutRawValue(CoreCheckoutPresence.Unchanged, null, null);
+            var value = form.Fields.GetValueOrDefault(key) ?? new CoreCheckoutRawValue(CoreCheckoutPresence.Omitted, null, null);
             var panel = new StackPanel { Spacing = 4 };
             rows.Children.Add(panel);
             var enabled = writable && !restore;
@@ -513,9 +513,9 @@ public sealed partial class CoreCatalogEditorPage : Page
                 if (value.Text != null) _ = RefreshParentLabel(key, label, value.Text, v, ct,
                     () => linkError.Text = CoreCatalogUi.LinkMismatch(view.Original.Family, form!, productCategories, subcategoryCategories));
             }
-            else if (key == CoreCatalogKey.Tracking || CoreCatalogWriteSchema.Kind(key) == CoreCatalogValueKind.Enum)
+            else if (key == CoreCatalogKey.ItemType || CoreCatalogWriteSchema.Kind(key) == CoreCatalogValueKind.Boolean)
             {
-                var choices = (key == CoreCatalogKey.Tracking
+                var choices = (key == CoreCatalogKey.ItemType
                     ? new[] { ("Не указано", (string?)null), ("Товар", "PRODUCT"), ("Услуга", "SERVICE") }
                     : new[] { ("Не указано", (string?)null), ("Да", "true"), ("Нет", "false") });
                 var choice = new ComboBox { Header = CoreCatalogUi.Label(key), IsEnabled = enabled, HorizontalAlignment = HorizontalAlignment.Stretch };
@@ -550,22 +550,14 @@ public sealed partial class CoreCatalogEditorPage : Page
             // draft.
             clear.Click += async (_, __) => { try { SetValue(key, CoreCheckoutRawValue.Null); await Load(); } catch (Exception e) { if (Current(v)) status.Text = CoreCatalogUi.Error(e); } };
             var reset = new Button { Content = "Как в исходной записи" };
-            reset.Click += async (_, __) => { try { SetValue(key, view.Original.Fields.TryGetValue(key, out var o) ? o.Raw() : new CoreCheckoutRawValue(CoreCheckoutPresence.Unchanged, null, null)); await Load(); } catch (Exception e) { if (Current(v)) status.Text = CoreCatalogUi.Error(e); } };
+            reset.Click += async (_, __) => { try { SetValue(key, view.Original.Fields.TryGetValue(key, out var o) ? o.Raw() : new CoreCheckoutRawValue(CoreCheckoutPresence.Omitted, null, null)); await Load(); } catch (Exception e) { if (Current(v)) status.Text = CoreCatalogUi.Error(e); } };
             actions.Children.Add(clear); actions.Children.Add(reset);
-            // For record families, VAT fields have a third state, Unchanged, which is different
-            // from an explicit null.
-            if (CoreCatalogWriteSchema.IsRecord(view.Original.Family) && key is CoreCatalogKey.Vat or CoreCatalogKey.WithoutVatGroup)
-            {
-                var other = new Button { Content = "Не указывать" };
-                other.Click += async (_, __) => { try { SetValue(key, new CoreCheckoutRawValue(CoreCheckoutPresence.Unchanged, null, null)); await Load(); } catch (Exception e) { if (Current(v)) status.Text = CoreCatalogUi.Error(e); } };
-                actions.Children.Add(other);
-            }
             panel.Children.Add(actions);
         }
         // The initial stock quantity is offered only for a product that has never been created
         // (version 0). Whether the panel is shown depends on the selected category's tracking
         // flag.
-        if (view.Original.Family == CoreCatalogFamily.Product && view.Original.Version == 0 && writable && !restore)
+        if (view.Original.Family == CoreCatalogFamily.Products && view.Original.Version == 0 && writable && !restore)
         {
             initialQuantityBox = new TextBox { Header = "Количество на складе", PlaceholderText = "Не указано", InputScope = new InputScope { Names = { new InputScopeName(InputScopeNameValue.Number) } }, MaxLength = 16 };
             initialQuantityPanel = new StackPanel { Spacing = 4, Visibility = Visibility.Collapsed };
@@ -573,7 +565,7 @@ public sealed partial class CoreCatalogEditorPage : Page
             rows.Children.Add(initialQuantityPanel);
             UpdateInitialQuantity();
         }
-        if (CoreCatalogWriteSchema.Allowed(view.Original.Family).Contains(CoreCatalogKey.ImageReference)) Text("Изображение сохраняется без изменений. Загрузка изображений будет добавлена отдельно.");
+        if (CoreCatalogWriteSchema.Allowed(view.Original.Family).Contains(CoreCatalogKey.CoverUri)) Text("Изображение сохраняется без изменений. Загрузка изображений будет добавлена отдельно.");
         if (buffer != null) Button("Сохранить черновик", async () =>
         {
             await buffer!.FlushAsync();
@@ -613,8 +605,8 @@ public sealed partial class CoreCatalogEditorPage : Page
             // Record families always upsert. Other families create at version 0 and update
             // otherwise.
             var operation = restore ? CoreCatalogOperation.Restore
-                : CoreCatalogWriteSchema.IsRecord(target.Original.Family) ? CoreCatalogOperation.Upsert
-                : target.Original.Version == 0 ? CoreCatalogOperation.Create : CoreCatalogOperation.Update;
+                : CoreCatalogWriteSchema.IsRecord(target.Original.Family) ? CoreCatalogOperation.Save
+                : target.Original.Version == 0 ? CoreCatalogOperation.Put : CoreCatalogOperation.Patch;
             await Send(s, target, operation, v, ct);
         }, writable);
         Button("Проверить актуальность перед отправкой", async () =>
@@ -639,11 +631,11 @@ public sealed partial class CoreCatalogEditorPage : Page
                 await Load();
             }, writable);
             if (CoreCatalogWriteSchema.IsRecord(view.Original.Family))
-            Button(view.Original.Family == CoreCatalogFamily.BundleRule ? "Архивировать правило" : CoreCatalogUi.IsLink(view.Original.Family) ? "Архивировать связь" : view.Original.Family == CoreCatalogFamily.Category ? "Удалить категорию?".TrimEnd('?') : "Переместить запись в архив", async () =>
+            Button(view.Original.Family == CoreCatalogFamily.ProductAutoAdd ? "Архивировать правило" : CoreCatalogUi.IsLink(view.Original.Family) ? "Архивировать связь" : view.Original.Family == CoreCatalogFamily.Categories ? "Удалить категорию?".TrimEnd('?') : "Переместить запись в архив", async () =>
             {
                 if (buffer != null) await buffer.FlushAsync();
                 await Guard(v, ct);
-                if (!await Confirm(view.Original.Family == CoreCatalogFamily.Category ? "Удалить категорию?" : "Архивировать «" + DraftName(view) + "»?", "Запись исчезнет из активного списка. Сервер может отклонить архивирование при наличии связанных записей. Введённые правки полей этой операцией не сохраняются; черновик останется в копиях.")) return;
+                if (!await Confirm(view.Original.Family == CoreCatalogFamily.Categories ? "Удалить категорию?" : "Архивировать «" + DraftName(view) + "»?", "Запись исчезнет из активного списка. Сервер может отклонить архивирование при наличии связанных записей. Введённые правки полей этой операцией не сохраняются; черновик останется в копиях.")) return;
                 await Send(s, draft!, CoreCatalogOperation.Archive, v, ct);
             }, writable);
         }
@@ -762,8 +754,8 @@ public sealed partial class CoreCatalogEditorPage : Page
     private async Task Send(CoreSnapshot s, CoreCatalogDraftView view, CoreCatalogOperation operation, long v, CancellationToken ct)
     {
         decimal? initialQuantity = null;
-        if (operation == CoreCatalogOperation.Create && initialQuantityPanel?.Visibility == Visibility.Visible
-            && !CoreCatalogUi.TryParseInitialQuantity(initialQuantityBox?.Text, ref initialQuantity))
+        if (operation == CoreCatalogOperation.Put && initialQuantityPanel?.Visibility == Visibility.Visible
+            && !CoreCatalogUi.TryParseInitialQuantity(initialQuantityBox?.Text, out initialQuantity))
         {
             status.Text = "Количество на складе: введите число не меньше 0."; return;
         }
@@ -798,7 +790,7 @@ public sealed partial class CoreCatalogEditorPage : Page
     private void Recovery(CoreSnapshot s, CoreCatalogStoredCommand command, long v, CancellationToken ct)
     {
         Button(command.State == CoreCatalogStoredState.Prepared ? "Отправить сохранённые изменения" : "Проверить результат", () => Run(false), command.State != CoreCatalogStoredState.Prepared || CoreCatalogUi.CanWrite(s, command.Command.Family));
-        if (command.State == CoreCatalogStoredState.Ambiguous) Button("Повторить без изменений", () => Run(true), CoreCatalogUi.CanWrite(s, command.Command.Family));
+        if (command.State == CoreCatalogStoredState.Unknown) Button("Повторить без изменений", () => Run(true), CoreCatalogUi.CanWrite(s, command.Command.Family));
         Button("Прекратить попытку", () => Run(false, true));
         async Task Run(bool retry, bool cancel = false)
         {
@@ -822,8 +814,8 @@ public sealed partial class CoreCatalogEditorPage : Page
     private string CategoryName(string id) => ParentName(CoreCatalogKey.CategoryId, id);
     private string ParentName(CoreCatalogKey key, string id) => CoreCatalogUi.ParentLabel(key, id, key switch
     {
-        CoreCatalogKey.SizeGroupId => groupLabels,
-        CoreCatalogKey.ProductId or CoreCatalogKey.OptionA or CoreCatalogKey.OptionB => productLabels,
+        CoreCatalogKey.GroupId => groupLabels,
+        CoreCatalogKey.ProductId or CoreCatalogKey.ParentProductId or CoreCatalogKey.ChildProductId => productLabels,
         CoreCatalogKey.SubcategoryId => subcategoryLabels,
         _ => categoryLabels,
     });

@@ -60,7 +60,7 @@ public sealed partial class CoreDirectoryEditorPage : Page
         // A parameter that is not a CoreDirectoryNavigation, or whose family has no editor, leaves
         // route null, and nothing is loaded.
         route = e.Parameter is CoreDirectoryNavigation value &&
-            CoreDirectoryRules.EditorAvailable(value.Family, previewEntityCreation: false)
+            CoreDirectoryRules.EditorAvailable(value.Family, debugBuild: false)
             ? value : null;
         active = true;
         App.CoreClient.Session.SessionEnded += OnSessionEnded;
@@ -132,7 +132,7 @@ public sealed partial class CoreDirectoryEditorPage : Page
         // receipt is settled, the route switches to its entity id, so a newly created cemetery
         // reopens under its server id.
         CoreCemeteryOutcome? receipt = result?.Family == "cemeteries" &&
-            result.State is CoreDirectoryIntentState.Committed or CoreDirectoryIntentState.Archived
+            result.State is CoreDirectoryIntentState.Applied or CoreDirectoryIntentState.Pending
             ? CoreCemeteryReceipt.Describe(result) : null;
         if (receipt is { Pending: false } && route?.Family == "cemeteries")
             route = route with { EntityId = receipt.EntityId };
@@ -179,7 +179,7 @@ public sealed partial class CoreDirectoryEditorPage : Page
             {
                 if (snapshot is null)
                 {
-                    Text(result?.State == CoreDirectoryIntentState.Committed
+                    Text(result?.State == CoreDirectoryIntentState.Applied
                         ? "Изменение сохранено, список обновить не удалось."
                         : "Не удалось загрузить запись. Сохранённые изменения доступны отдельно.");
                     Button("Повторить загрузку", Load);
@@ -215,7 +215,7 @@ public sealed partial class CoreDirectoryEditorPage : Page
             await Guard(version, ct);
             status.Text = receipt is not null
                 ? receipt.Message + (refreshFailed ? " Список обновить не удалось." : "")
-                : result?.State == CoreDirectoryIntentState.Committed
+                : result?.State == CoreDirectoryIntentState.Applied
                     ? (refreshFailed ? "Изменение сохранено, список обновить не удалось." : "Изменение сохранено.")
                     : refreshFailed ? "Справочник недоступен. Показан сохранённый ввод; результат отправки можно проверить." : "";
         }
@@ -302,9 +302,9 @@ public sealed partial class CoreDirectoryEditorPage : Page
             // Only deceased records carry clientId. A null value is written when no client is
             // linked.
             if (draft.Family == "deceased") fields["clientId"] = clientSelection!;
-            // Without phone permission the phone is always sent as Preserve, whatever the combo
+            // Without phone permission the phone is always sent as Unchanged, whatever the combo
             // box shows. The combo box index maps directly onto CorePhoneWriteKind.
-            var form = new CoreDirectoryForm(fields, Phone && phoneMode is not null ? (CorePhoneWriteKind)phoneMode.SelectedIndex : CorePhoneWriteKind.Preserve, archive);
+            var form = new CoreDirectoryForm(fields, Phone && phoneMode is not null ? (CorePhoneWriteKind)phoneMode.SelectedIndex : CorePhoneWriteKind.Unchanged, archive);
             // The stored revision is the expected revision for an optimistic check, and the saved
             // copy is one higher. For example, revision 3 is saved as 4 only if the store still
             // holds 3.
@@ -372,10 +372,10 @@ public sealed partial class CoreDirectoryEditorPage : Page
             // or several match, it throws and the load fails.
             var intent = intents.Single(i => i.CommandId == command);
             Text("Ввод сохранён. До подтверждения результата изменять его нельзя.");
-            if (intent.State == CoreDirectoryIntentState.Archived)
+            if (intent.State == CoreDirectoryIntentState.Pending)
                 Text(CoreCemeteryReceipt.Describe(intent).Message);
             if (intent.Unresolved) Recovery(intent, version, ct);
-            else if (intent.State is CoreDirectoryIntentState.RejectedChangedOnServer or CoreDirectoryIntentState.RejectedRecordMissing)
+            else if (intent.State == CoreDirectoryIntentState.Rejected)
                 Button("Продолжить исправление", async () =>
                 {
                     await Services.DirectoryEditor.ReopenAsync(Context, draft, ct); await Guard(version, ct); await Load();
@@ -400,16 +400,16 @@ public sealed partial class CoreDirectoryEditorPage : Page
     {
         Text(intent.State switch
         {
-            CoreDirectoryIntentState.Applicable => "Изменения ожидают отправки.",
-            CoreDirectoryIntentState.ConflictingCompare => "Запись изменилась на сервере. Проверьте результат или прекратите эту попытку.",
-            CoreDirectoryIntentState.RecoveryApplicable => "Ожидается прекращение попытки.",
+            CoreDirectoryIntentState.Prepared => "Изменения ожидают отправки.",
+            CoreDirectoryIntentState.Conflict => "Запись изменилась на сервере. Проверьте результат или прекратите эту попытку.",
+            CoreDirectoryIntentState.CancelRequested => "Ожидается прекращение попытки.",
             _ => "Результат отправки пока неизвестен."
         });
-        Button(intent.State == CoreDirectoryIntentState.Applicable ? "Отправить сохранённые изменения" : "Проверить результат", async () =>
+        Button(intent.State == CoreDirectoryIntentState.Prepared ? "Отправить сохранённые изменения" : "Проверить результат", async () =>
         {
             var outcome = await Services.DirectoryCommands.ExecuteAsync(Context, intent.CommandId, false, false, ct); await Guard(version, ct); await LoadResult(outcome);
-        }, intent.State != CoreDirectoryIntentState.Applicable || Writable);
-        if (intent.State == CoreDirectoryIntentState.Ambiguous)
+        }, intent.State != CoreDirectoryIntentState.Prepared || Writable);
+        if (intent.State == CoreDirectoryIntentState.Unknown)
             Button("Повторить без изменений", async () =>
             {
                 // Passing true for the first flag retries the same command unchanged, and is

@@ -174,14 +174,14 @@ public sealed partial class CoreHomePage : Page
         // title.
         tasksHeader.Visibility = tasksPanel.Visibility = state == CoreHomeTasksState.Hidden ? Visibility.Collapsed : Visibility.Visible;
         // A count is shown only once tasks have loaded. Loading and error states pass null.
-        tasksCount.Text = CoreHomeBlocks.TasksTrailing(state == CoreHomeTasksState.Loaded ? tasks?.Count : null);
+        tasksCount.Text = CoreHomeBlocks.TasksTrailing(state == CoreHomeTasksState.Ready ? tasks?.Count : null);
         tasksCount.Foreground = Brush("MutedBrush");
         tasksPanel.Children.Clear();
         if (state == CoreHomeTasksState.Loading) tasksPanel.Children.Add(InfoCard("\uE9D5", "Загружаем задачи…", "Подождите немного", null));
-        else if (state == CoreHomeTasksState.Unavailable) tasksPanel.Children.Add(InfoCard("\uE9D5", "Не удалось загрузить задачи", "Повторим автоматически при следующем обновлении", null));
-        else if (state == CoreHomeTasksState.Loaded && tasks is { Count: > 0 })
+        else if (state == CoreHomeTasksState.Failed) tasksPanel.Children.Add(InfoCard("\uE9D5", "Не удалось загрузить задачи", "Повторим автоматически при следующем обновлении", null));
+        else if (state == CoreHomeTasksState.Ready && tasks is { Count: > 0 })
             foreach (var task in tasks.Take(2)) tasksPanel.Children.Add(TaskCard(task, now));
-        else if (state == CoreHomeTasksState.Loaded) tasksPanel.Children.Add(InfoCard("\uE9D5", "Активных задач нет", "Новые задачи появятся здесь", null));
+        else if (state == CoreHomeTasksState.Ready) tasksPanel.Children.Add(InfoCard("\uE9D5", "Активных задач нет", "Новые задачи появятся здесь", null));
 
         // Decided by whether the host wires the handler, not by session privileges.
         if (knowledgeOpen is not null) knowledgeOpen.Visibility = KnowledgeRequested is null ? Visibility.Collapsed : Visibility.Visible;
@@ -269,7 +269,7 @@ public sealed partial class CoreHomePage : Page
         // list is replaced.
         var target = task.Id;
         // The banner is decoration: the whole card stays one tap target, headers and all.
-        return Card(CoreTaskArtworkView.WithBanner(task.Type, task.Title, grid, bannerHeight: 100),
+        return Card(CoreTaskArtworkView.WithBanner(task.Type, task.Title, grid, height: 100),
             TaskRequested is null ? null : () => TaskRequested?.Invoke(target));
     }
 

@@ -310,7 +310,7 @@ public sealed partial class CoreKnowledgePage : Microsoft.UI.Xaml.Controls.Page
         var ticket = 0L;
         // The ticket makes this the only mutation the activity accepts; a second click while one
         // is running returns here.
-        if (!activity.TryBeginMutation(ref ticket)) return;
+        if (!activity.TryBeginMutation(out ticket)) return;
         button.IsEnabled = false;
         CoreSnapshot? current = null;
         // A result may be applied only if this ticket is still current, the page has not been
@@ -539,7 +539,7 @@ public sealed partial class CoreKnowledgePage : Microsoft.UI.Xaml.Controls.Page
                 upload.Click += async (_, _) =>
                 {
                     var ticket = 0L;
-                    if (!activity.TryBeginUpload(ref ticket)) return;
+                    if (!activity.TryBeginUpload(out ticket)) return;
                     // Enabled states are saved before everything is disabled so they can be
                     // restored exactly; controls added during the upload default to enabled.
                     var previous = inputs.ToDictionary(input => input, input => input.IsEnabled);
@@ -686,7 +686,7 @@ public sealed partial class CoreKnowledgePage : Microsoft.UI.Xaml.Controls.Page
             dialog.PrimaryButtonClick += async (_, args) => {
                 var ticket = 0L;
                 bool Applies() => activity.CanApplyMutation(ticket) && active && generation == epoch && !scope.Lifetime.IsCancellationRequested;
-                if (!activity.TryBeginMutation(ref ticket)) { args.Cancel = true; return; }
+                if (!activity.TryBeginMutation(out ticket)) { args.Cancel = true; return; }
                 var deferral = args.GetDeferral();
                 bool submitted = true;
                 dialog.IsPrimaryButtonEnabled = false;
@@ -818,7 +818,7 @@ public sealed partial class CoreKnowledgePage : Microsoft.UI.Xaml.Controls.Page
             dialog.PrimaryButtonClick += async (_, args) => {
                 var ticket = 0L;
                 bool Applies() => activity.CanApplyMutation(ticket) && active && generation == epoch && !scope.Lifetime.IsCancellationRequested;
-                if (!activity.TryBeginMutation(ref ticket)) { args.Cancel = true; return; }
+                if (!activity.TryBeginMutation(out ticket)) { args.Cancel = true; return; }
                 var deferral = args.GetDeferral();
                 dialog.IsPrimaryButtonEnabled = false;
                 try

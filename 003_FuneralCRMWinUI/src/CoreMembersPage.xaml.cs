@@ -115,7 +115,7 @@ public sealed partial class CoreMembersPage : Page {
     if(busy)return;long id=epoch;busy=true;body.IsHitTestVisible=false;status.Text="Проверка доступа…";
     try { await action(); }
     catch(OperationCanceledException){}
-    catch(Exception error){ if(active&&epoch==id){var outcome=CoreMemberPolicy.MutationFailure(error);status.Text=outcome.Message;if(outcome.Outcome==CoreMemberMutationOutcome.Retry){busy=false;body.IsHitTestVisible=true;return;}if(outcome.Outcome==CoreMemberMutationOutcome.Refresh){busy=false;body.IsHitTestVisible=true;await Load();if(!active)return;status.Text=outcome.Message;return;}body.Children.Clear();snapshot=null;} }
+    catch(Exception error){ if(active&&epoch==id){var outcome=CoreMemberPolicy.MutationFailure(error);status.Text=outcome.Text;if(outcome.Outcome==CoreMemberMutationOutcome.Rejected){busy=false;body.IsHitTestVisible=true;return;}if(outcome.Outcome==CoreMemberMutationOutcome.Conflict){busy=false;body.IsHitTestVisible=true;await Load();if(!active)return;status.Text=outcome.Text;return;}body.Children.Clear();snapshot=null;} }
     finally { if(active){body.IsHitTestVisible=true;if(epoch==id)busy=false;} }
   }
 }

@@ -118,7 +118,7 @@ public sealed partial class CoreNotificationsPage : Page
             // The snapshot is checked against the context before any tenant path is built from it.
             context.Validate(snapshot);
             items = CoreNotifications.FromArray(await Host.CoreClient.RequestAsync<JsonElement>(
-                CoreNotifications.ListPath(snapshot.TenantId), HttpMethod.Get, token: next.Token));
+                CoreNotifications.ListPath(snapshot.TenantId), HttpMethod.Get, ct: next.Token));
             // A reload started later (or leaving the page) replaces or clears load, so this stale
             // result must not overwrite the newer list or a page no longer shown.
             if (!active || load != next) return;
@@ -213,7 +213,7 @@ public sealed partial class CoreNotificationsPage : Page
                 case CoreNotificationTarget.Order:
                     IReadOnlyDictionary<string, long> orders = await Host.CoreIds.MapAsync(
                         new CoreDataScope(snapshot.Credentials.User.Id, snapshot.TenantId),
-                        "orders", [n.OrderId]);
+                        "orders", [n.OrderId], CancellationToken.None);
                     // The order id is translated to a local long id; if no mapping exists or the
                     // page was left, the list is reloaded instead of opening anything.
                     if (active && orders.TryGetValue(n.OrderId, out long orderId))

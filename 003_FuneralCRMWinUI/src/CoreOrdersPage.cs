@@ -18,10 +18,10 @@ public sealed partial class CoreOrderPage : Page
     async Task<CoreDraftSizeChange?> SizeChangeAsync(CoreDetailProduct product, CoreCatalogDetailsSnapshot catalog, long version, CancellationToken ct)
     {
         var sizes = new ComboBox { Header = "Размер и цена", HorizontalAlignment = HorizontalAlignment.Stretch };
-        sizes.Items.Add(new ComboBoxItem { Content = "Без размера · " + Money.Format(product.UnitPriceCents), Tag = new CoreDraftSizeChange(CoreSizeChangeKind.UsePriceless, null, null) });
+        sizes.Items.Add(new ComboBoxItem { Content = "Без размера · " + Money.Format(product.UnitPriceCents), Tag = new CoreDraftSizeChange(CoreSizeChangeKind.Clear, null, null) });
         foreach (var group in catalog.ProductDetails(product.Record.LocalId).SizeGroups)
             foreach (var size in group.Options)
-                sizes.Items.Add(new ComboBoxItem { Content = group.Group.Name + " / " + size.Name + " · " + Money.Format(checked(product.UnitPriceCents + (size.ExtraPriceCents ?? 0))), Tag = new CoreDraftSizeChange(CoreSizeChangeKind.UseSize, size.Record.ServerId, size.Record.Version) });
+                sizes.Items.Add(new ComboBoxItem { Content = group.Group.Name + " / " + size.Name + " · " + Money.Format(checked(product.UnitPriceCents + (size.ExtraPriceCents ?? 0))), Tag = new CoreDraftSizeChange(CoreSizeChangeKind.Select, size.Record.ServerId, size.Record.Version) });
         // The sizeless option is always first and preselected, so a selected item always exists.
         sizes.SelectedIndex = 0;
         // Close is the default button, so pressing Enter cancels and returns null.

@@ -219,7 +219,7 @@ public sealed partial class CoreReportPage : Page
                 context.TenantName,
                 loaded.Range,
                 loaded.Kind is { } kind ? CoreReportRules.Title(kind) : "Период",
-                signature: signature);
+                signatureDataUri: signature);
             await CoreDocumentPreview.ShowAsync(
                 XamlRoot,
                 "Отчёт за период",

@@ -218,9 +218,9 @@ public sealed partial class CoreRequisitesPage : Page
                 if (!active || epoch != id) return;
                 var (outcome, message) = CoreRequisitesRules.SaveFailure(failure);
                 busy = false; body.IsHitTestVisible = true;
-                if (outcome == CoreRequisitesSaveOutcome.Refresh)
+                if (outcome == CoreRequisitesSaveOutcome.Conflict)
                 { await Load().ConfigureAwait(true); status.Text = message; }
-                else if (outcome == CoreRequisitesSaveOutcome.Conflict)
+                else if (outcome == CoreRequisitesSaveOutcome.Unknown)
                 { body.Children.Clear(); status.Text = message; }
                 else { status.Text = ""; error.Text = message; }
             }

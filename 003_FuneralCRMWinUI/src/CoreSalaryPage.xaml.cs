@@ -208,7 +208,7 @@ public sealed partial class CoreSalaryPage : Page
         catch (Exception exception)
         {
             var (outcome, text) = CoreSalaryWriteRules.WriteFailure(exception);
-            if (outcome == CoreMutationOutcome.Committed && active && ReferenceEquals(captured, context))
+            if (outcome == CoreMutationOutcome.Conflict && active && ReferenceEquals(captured, context))
             {
                 // busy is cleared before the reload so the page is redrawn in a usable state; the
                 // finally block clears it again in any case.

@@ -26,7 +26,7 @@ internal static class CoreTaskEditorDialog
         // first entry rather than leaving nothing selected.
         type.SelectedIndex = Math.Max(0, CoreTaskRules.AllTaskTypes.IndexOf(source?.Type ?? "TASK"));
 
-        var name = new TextBox { Header = "Task", Text = source?.Name ?? string.Empty, Width = 300 };
+        var name = new TextBox { Header = "Task", Text = source?.Title ?? string.Empty, Width = 300 };
         var notes = new TextBox
         {
             Header = "Notes", Text = source?.Notes ?? string.Empty, Width = 300,
@@ -42,7 +42,7 @@ internal static class CoreTaskEditorDialog
         };
         // With no stored due date, the pickers start at the current moment in business time, so
         // ticking the box offers a sensible default.
-        var local = BusinessTime.FromUtc(source?.DueAt ?? DateTimeOffset.UtcNow);
+        var local = BusinessTime.ToBusiness(source?.DueAt ?? DateTimeOffset.UtcNow);
         var dueBox = new StackPanel
         {
             Orientation = Orientation.Horizontal, Spacing = 10,
@@ -90,14 +90,14 @@ internal static class CoreTaskEditorDialog
         var hasReminder = new CheckBox
         {
             Content = "Remind me before it is due",
-            IsChecked = source?.RemindBeforeMinutes is not null
+            IsChecked = source?.ReminderMinutes is not null
         };
         var period = new ComboBox
         {
             Width = 300, Header = "Remind me this long before",
             Visibility = hasReminder.IsChecked == true ? Visibility.Visible : Visibility.Collapsed
         };
-        var wanted = source?.RemindBeforeMinutes ?? 1440;
+        var wanted = source?.ReminderMinutes ?? 1440;
         // Only whole-number options are offered; a stored value that is not one of them
         // falls back to one day.
         (string Label, int Minutes)[] options =

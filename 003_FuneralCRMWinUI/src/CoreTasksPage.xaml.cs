@@ -28,7 +28,7 @@ public sealed partial class CoreTasksPage : Page
     private readonly StackPanel chips = new() { Orientation = Orientation.Horizontal, Spacing = 8 };
     private readonly Button create = new() { Content = "Новая задача", Visibility = Visibility.Collapsed };
     private PresentationContext? context;
-    private CoreTaskFilter filter = CoreTaskFilter.Active;
+    private CoreTaskFilter filter = CoreTaskFilter.All;
     private IReadOnlyList<CoreHomeTask> all = [];
     private string? highlight;
     private string? orderFilter;
@@ -220,7 +220,7 @@ public sealed partial class CoreTasksPage : Page
             var (outcome, message) = CoreTaskRules.WriteFailure(ex, "Нет связи с сервером — повторите создание (повтор безопасен).");
             // A stale write reloads first so the list matches the server. The failure message is
             // set afterwards because the reload's render would otherwise overwrite it.
-            if (outcome == CoreMutationOutcome.Stale && active) await ReloadAsync();
+            if (outcome == CoreMutationOutcome.Conflict && active) await ReloadAsync();
             if (active) state.Text = message;
         }
         finally

@@ -181,7 +181,7 @@ public sealed partial class CoreTelegramOutboxPage : Page
                 details.Children.Add(new TextBlock { Text = item.CreatedAt.ToLocalTime().ToString("dd.MM.yyyy HH:mm") + " · " + Status(item.Status) });
                 if (item.Document is { } document) details.Children.Add(new TextBlock { Text = "Файл: " + document.Filename, TextWrapping = TextWrapping.Wrap });
                 if (item.ErrorCode is not null) details.Children.Add(new TextBlock { Text = Error(item.ErrorCode), TextWrapping = TextWrapping.Wrap });
-                if (item.Status == CoreTelegramStatus.Failed)
+                if (item.Status == CoreTelegramStatus.Error)
                 {
                     var retry = new Button { Content = "Повторить" };
                     retry.Click += async (_, _) => await Retry(item);
@@ -280,7 +280,7 @@ public sealed partial class CoreTelegramOutboxPage : Page
     /// </summary>
     static string Status(CoreTelegramStatus s)=>s switch
     {
-        CoreTelegramStatus.Pending=>"Ожидает отправки",
+        CoreTelegramStatus.Queued=>"Ожидает отправки",
         CoreTelegramStatus.Sending=>"Проверяется результат отправки",
         CoreTelegramStatus.Sent=>"Отправлено",
         _=>"С ошибкой"

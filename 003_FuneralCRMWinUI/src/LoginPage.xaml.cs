@@ -38,7 +38,7 @@ public sealed partial class LoginPage : Page
     {
         // A 401 while restoring just means there is no valid saved session, so the form is left
         // quietly as it is. Cancellation means the page unloaded.
-        try { if (!skipRestore) ShowContext(await client.ApplicationContextAsync(lifetime.Token)); }
+        try { if (!skipRestore && await client.RestoreAsync(lifetime.Token) is { } context) ShowContext(context); }
         catch (OperationCanceledException) { }
         catch (CoreApiException exception) when (exception.Status == 401) { }
         catch { ShowError("network"); }

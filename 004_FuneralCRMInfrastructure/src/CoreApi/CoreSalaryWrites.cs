@@ -15,7 +15,7 @@ public sealed class CoreSalaryWrites
     public CoreTaskCommandLedger Ledger => commands;
 
     /// <summary>Core settlement base only.</summary>
-    public async Task<CoreAgentConfig?> AgentConfigAsync(CoreSnapshot session, CancellationToken ct)
+    public async Task<CoreAgentConfig?> AgentConfigAsync(CoreSnapshot session, CancellationToken ct = default)
     {
         JsonElement c;
         try { c = await Api.RequestAsync<JsonElement>("/v1/tenants/" + Tenant(session) + "/salary/config/AGENT", session: session, ct: ct); }
@@ -29,7 +29,7 @@ public sealed class CoreSalaryWrites
     }
 
     /// <summary>Immutable Core payroll versions; each row is the complete current settlement basis.</summary>
-    public async Task<IReadOnlyList<CoreStaffPayroll>> StaffPayrollAsync(CoreSnapshot session, CancellationToken ct)
+    public async Task<IReadOnlyList<CoreStaffPayroll>> StaffPayrollAsync(CoreSnapshot session, CancellationToken ct = default)
     {
         // Reads at most 50 pages of 200 items, so anything past 10,000 rows is silently dropped.
         var result = new List<CoreStaffPayroll>(); string? after = null;
@@ -58,7 +58,7 @@ public sealed class CoreSalaryWrites
         return result;
     }
 
-    public async Task<string> CreatePenaltyAsync(CoreSnapshot session, string staffId, long amountCents, string description, CancellationToken ct)
+    public async Task<string> CreatePenaltyAsync(CoreSnapshot session, string staffId, long amountCents, string description, CancellationToken ct = default)
     {
         Require(session);
         var tenant = Tenant(session);
@@ -77,7 +77,7 @@ public sealed class CoreSalaryWrites
         try { await SendAsync(session, "salary/records/" + id, id, key, body, 0, ct); commands.CompleteCreate(formKey); return id; }
         catch (CoreApiException f) when (CoreMutationFailure.IsDefinitive(f)) { commands.CompleteCreate(formKey); throw; }
     }
-    public Task<long> MarkPaidAsync(CoreSnapshot session, CoreSalaryRecord r, string? reference, CancellationToken ct)
+    public Task<long> MarkPaidAsync(CoreSnapshot session, CoreSalaryRecord r, string? reference, CancellationToken ct = default)
     {
         Require(session); Safe(r.Id);
         var stable = CoreSalaryWriteRules.PaidBody("_", r, reference);
@@ -87,7 +87,7 @@ public sealed class CoreSalaryWrites
         var key = CoreTaskCommandLedger.Key(r.Id, "paid", checked((int)r.Version), stable);
         return SendAsync(session, "salary/records/" + r.Id + "/paid", r.Id, key, CoreSalaryWriteRules.PaidBody(commands.CommandFor(key), r, reference), r.Version, ct);
     }
-    public Task<long> SaveAgentConfigAsync(CoreSnapshot session, CoreAgentConfig c, CancellationToken ct)
+    public Task<long> SaveAgentConfigAsync(CoreSnapshot session, CoreAgentConfig c, CancellationToken ct = default)
     {
         Require(session);
         var stable = CoreSalaryWriteRules.AgentConfigBody("_", c);
@@ -95,7 +95,7 @@ public sealed class CoreSalaryWrites
         var key = CoreTaskCommandLedger.Key("AGENT", "config", checked((int)c.Version), stable);
         return SendAsync(session, "salary/config/AGENT", "AGENT", key, CoreSalaryWriteRules.AgentConfigBody(commands.CommandFor(key), c), c.Version, ct);
     }
-    public Task<long> SaveStaffPayrollAsync(CoreSnapshot session, CoreStaffPayroll p, CancellationToken ct)
+    public Task<long> SaveStaffPayrollAsync(CoreSnapshot session, CoreStaffPayroll p, CancellationToken ct = default)
     {
         Require(session);
         // The staff id is lowercased for both the path and the key, so ids that differ only in

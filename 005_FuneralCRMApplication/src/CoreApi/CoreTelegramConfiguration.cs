@@ -82,6 +82,46 @@ public sealed class CoreTelegramConfigurationController
         }
         finally { gate.Release(); }
     }
+    /// <summary>
+    /// Sends the pending save. The body kept in memory goes out as it was frozen; after a restart a
+    /// replaced token must be entered again and must rebuild exactly that body. A definitive answer
+    /// settles the pending record; an open one keeps it for a later resend or reconcile.
+    /// </summary>
+    public async Task<CoreTelegramConfiguration> SendPendingAsync(CoreSnapshot s, string? token, CancellationToken ct=default)
+    {
+        await Guard(s,ct);
+        var pending=await store.ReadAsync(Key(s),ct) ?? throw new CoreApiException("telegram_configuration_missing");
+        byte[]? frozen; lock(memoryGate) frozen=secrets.TryGetValue(s.Scope+"/"+pending.CommandId,out var kept)?kept.ToArray():null;
+        var body=frozen ?? Body(pending,token);
+        try
+        {
+            if(Hash(body)!=pending.BodyHash) throw new CoreApiException("telegram_token_reentry_mismatch");
+            await store.BeginAttemptAsync(Key(s),pending.CommandId,ct);
+            CoreTelegramConfiguration value;
+            try { value=await wire.SaveAsync(s,body,ct); }
+            catch(CoreApiException e) when(CoreMutationFailure.IsDefinitive(e)) { await SettleAsync(s,pending,ct); throw; }
+            ValidateSettlement(value,pending);
+            await SettleAsync(s,pending,ct);
+            return value;
+        }
+        finally { CryptographicOperations.ZeroMemory(body); }
+    }
+    /// <summary>
+    /// Settles a save that was sent but never answered: the server's record of the command says
+    /// whether it was applied. Returns the configuration it produced, or null when nothing was
+    /// settled as applied.
+    /// </summary>
+    public async Task<CoreTelegramConfiguration?> ReconcileAsync(CoreSnapshot s, CancellationToken ct=default)
+    {
+        await Guard(s,ct);
+        if(await store.ReadAsync(Key(s),ct) is not { Attempted: true } pending) return null;
+        var status=await wire.CommandAsync(s,pending.CommandId,ct);
+        var state=status.ValueKind==JsonValueKind.Object&&status.TryGetProperty("state",out var value)&&value.ValueKind==JsonValueKind.String?value.GetString():null;
+        if(state is null or "unknown") return null;
+        await SettleAsync(s,pending,ct);
+        return state=="applied"?await ReadAsync(s,ct):null;
+    }
+    async Task SettleAsync(CoreSnapshot s, CoreTelegramConfigurationPending pending, CancellationToken ct) { await store.RemoveAsync(Key(s),pending.CommandId,ct); Forget(s,pending.CommandId); }
     static void ValidateSettlement(CoreTelegramConfiguration value, CoreTelegramConfigurationPending pending)
     {
         ValidateReceipt(value);

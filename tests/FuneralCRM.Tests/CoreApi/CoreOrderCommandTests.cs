@@ -115,3 +115,28 @@ public class CoreOrderCommandTests
         Assert.Equal("invalid_quantity", bad.Code);
     }
 }
+
+public class CoreSignatureRasterTests
+{
+    [Fact]
+    public void The_signature_strokes_become_a_png_with_ink_only_along_the_line()
+    {
+        Assert.False(CoreSignatureRaster.HasInk([new List<(double X, double Y)>()]));
+        var strokes = new List<IReadOnlyList<(double X, double Y)>> { new List<(double X, double Y)> { (2, 5), (17, 5) } };
+        Assert.True(CoreSignatureRaster.HasInk(strokes));
+
+        var png = CoreSignatureRaster.Encode(strokes, 20, 10, 2);
+
+        Assert.True(CoreClientSignatureFlow.IsPng(png));
+        Assert.Equal(20, System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(16)));
+        // The pixel rows follow the IHDR chunk (8 + 25 bytes) and the IDAT length and type.
+        using var rows = new System.IO.Compression.ZLibStream(new MemoryStream(png, 41, System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(33))), System.IO.Compression.CompressionMode.Decompress);
+        var pixels = new MemoryStream();
+        rows.CopyTo(pixels);
+        byte Alpha(int x, int y) => pixels.ToArray()[y * (1 + 20 * 4) + 1 + x * 4 + 3];
+        Assert.Equal(255, Alpha(10, 4));
+        Assert.Equal(255, Alpha(10, 5));
+        Assert.Equal(0, Alpha(10, 8));
+        Assert.Equal(0, Alpha(19, 5));
+    }
+}

@@ -122,3 +122,45 @@ public class CoreTelegramOutboxTests
         Assert.Equal(CoreTelegramStatus.Sent, Assert.Single((await outbox.LoadAsync(snapshot)).Items).Status);
     }
 }
+
+public class CoreTelegramConfigurationTests
+{
+    private static object Configuration(int version, bool enabled, string? admins) => new
+    {
+        version, enabled, botTokenConfigured = false, adminsChatId = admins, crewChatId = (string?)null, secretStorageReady = false,
+    };
+
+    [Fact]
+    public async Task A_prepared_save_is_sent_as_frozen_and_an_unanswered_one_settles_from_the_command_record()
+    {
+        using var f = new CoreFixture();
+        await f.SignInAsync();
+        var root = $"/api/v1/tenants/{CoreFixture.TenantId}";
+        var controller = new CoreTelegramConfigurationController(f.Api.Session,
+            new CoreTelegramConfigurationStore(f.Folder["telegram-configuration"], f.Protector), new CoreTelegramConfigurationWire(f.Api));
+        var snapshot = await f.Api.Session.SnapshotAsync();
+        f.Server.On("GET", root + "/telegram/configuration", Configuration(3, false, null));
+        f.Server.On("POST", root + "/telegram/configuration", Configuration(4, true, "-100"));
+
+        var pending = await controller.PrepareAsync(snapshot, 3, new CoreTelegramConfigurationDraft(true, "-100", null), null, false);
+        var saved = await controller.SendPendingAsync(snapshot, null);
+
+        Assert.Equal((4, "-100"), (saved.Version, saved.AdminsChatId));
+        Assert.Equal(pending.CommandId, Assert.Single(f.Server.To("POST", "/telegram/configuration")).Json.GetProperty("commandId").GetString());
+        Assert.Null(await controller.PendingAsync(snapshot));
+
+        // The answer to the next save is lost; the server's command record later says it applied.
+        f.Server.On("GET", root + "/telegram/configuration", Configuration(4, true, "-100"));
+        f.Server.On("POST", root + "/telegram/configuration", _ => throw new HttpRequestException("offline"));
+        var second = await controller.PrepareAsync(snapshot, 4, new CoreTelegramConfigurationDraft(false, "-100", null), null, false);
+        await Assert.ThrowsAnyAsync<Exception>(() => controller.SendPendingAsync(snapshot, null));
+        Assert.NotNull(await controller.PendingAsync(snapshot));
+        f.Server.On("GET", root + "/commands/" + second.CommandId, new { state = "applied" });
+        f.Server.On("GET", root + "/telegram/configuration", Configuration(5, false, "-100"));
+
+        var reconciled = await controller.ReconcileAsync(snapshot);
+
+        Assert.Equal((5, false), (reconciled!.Version, reconciled.Enabled));
+        Assert.Null(await controller.PendingAsync(snapshot));
+    }
+}
