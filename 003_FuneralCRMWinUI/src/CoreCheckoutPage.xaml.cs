@@ -271,11 +271,11 @@ public sealed partial class CoreCheckoutPage : Page
             draftRevision = draft.Revision;
 
             // Funeral is picked by default, never committed silently.
-            var kind = form.Fields.GetValueOrDefault(CoreCheckoutKey.FUNERAL_KIND);
+            var kind = form.Fields.GetValueOrDefault(CoreCheckoutKey.OrderType);
             // The default is placed only in the local form. It reaches the buffer, and so the
             // server, only when the user edits something or submits.
             if (kind is null || kind.Presence != CoreCheckoutPresence.Value)
-                form = With(form, CoreCheckoutKey.FUNERAL_KIND, CoreCheckoutRawValue.Value("FUNERAL"));
+                form = With(form, CoreCheckoutKey.OrderType, CoreCheckoutRawValue.Value("FUNERAL"));
 
             if (editable)
             {
@@ -356,7 +356,7 @@ public sealed partial class CoreCheckoutPage : Page
         buffer?.Capture(form);
         // Only toggles and the funeral kind change which fields and sections are visible, so other
         // keys skip the relayout.
-        if (CoreCheckoutForm.IsToggle(key) || key == CoreCheckoutKey.FUNERAL_KIND) ApplyVisibility();
+        if (CoreCheckoutForm.IsToggle(key) || key == CoreCheckoutKey.OrderType) ApplyVisibility();
     }
 
     /// <summary>
@@ -439,19 +439,19 @@ public sealed partial class CoreCheckoutPage : Page
         {
             var toggle = new ToggleSwitch
             {
-                Header = key == CoreCheckoutKey.HALL_REQUESTED ? "Нужен траурный зал" : key == CoreCheckoutKey.PRIEST_REQUESTED ? "Священник нужен" : label,
+                Header = key == CoreCheckoutKey.HallNeeded ? "Нужен траурный зал" : key == CoreCheckoutKey.PriestRequired ? "Священник нужен" : label,
                 IsOn = Raw(key) == "true",
                 IsEnabled = editable,
             };
             toggle.Toggled += (_, _) => Capture(key, CoreCheckoutRawValue.Value(toggle.IsOn ? "true" : "false"), version);
             return toggle;
         }
-        if (CoreCheckoutSchema.Kind(key) == CoreCheckoutKind.EnumChoice)
+        if (CoreCheckoutSchema.Kind(key) == CoreCheckoutKind.Choice)
         {
             var select = new ComboBox { Header = label, IsEnabled = editable, MinWidth = 260 };
             // Every choice field except the funeral kind gets an empty "not specified" option. The
             // funeral kind always has a concrete value.
-            if (key != CoreCheckoutKey.FUNERAL_KIND)
+            if (key != CoreCheckoutKey.OrderType)
                 select.Items.Add(new ComboBoxItem { Content = "Не указано", Tag = "" });
             foreach (var (wire, title) in CoreCheckoutPresentation.Choices(key))
                 select.Items.Add(new ComboBoxItem { Content = title, Tag = wire });
@@ -491,7 +491,7 @@ public sealed partial class CoreCheckoutPage : Page
             pick.Click += async (_, _) => await PickDateAsync(key, input);
             return Row(input, pick);
         }
-        if (key == CoreCheckoutKey.CEMETERY_NAME)
+        if (key == CoreCheckoutKey.Cemetery)
         {
             var pick = new Button { Content = "Из справочника", VerticalAlignment = VerticalAlignment.Bottom, IsEnabled = editable };
             pick.Click += async (_, _) => await PickCemeteryAsync(input, version);
@@ -516,7 +516,7 @@ public sealed partial class CoreCheckoutPage : Page
         // A field's own error takes priority. The crematorium window error is shown only on its
         // two endpoints and only when both are individually valid.
         view.Text = CoreCheckoutValidation.FieldError(key, input, Timezone)
-            ?? (key is CoreCheckoutKey.CREMATION_FROM or CoreCheckoutKey.CREMATION_TO
+            ?? (key is CoreCheckoutKey.CrematoriumTime or CoreCheckoutKey.CrematoriumTimeEnd
                 ? CoreCheckoutValidation.CrematoriumWindowError(form, Timezone) ?? ""
                 : "");
     }
@@ -581,7 +581,7 @@ public sealed partial class CoreCheckoutPage : Page
         catch (OperationCanceledException) { return; }
         catch
         {
-            if (fieldErrors.TryGetValue(CoreCheckoutKey.CEMETERY_NAME, out var cemeteryError))
+            if (fieldErrors.TryGetValue(CoreCheckoutKey.Cemetery, out var cemeteryError))
                 cemeteryError.Text = "Справочник кладбищ недоступен. Введите название вручную.";
             return;
         }
@@ -608,14 +608,14 @@ public sealed partial class CoreCheckoutPage : Page
         if (await dialog.ShowAsync() != ContentDialogResult.Primary || list.SelectedItem is not ListViewItem item || !Current(version)) return;
         try
         {
-            // overwrite is false, and only the name is taken from the plan. It goes through
+            // Only the name is taken from the plan. It goes through
             // field.Text so that the normal TextChanged capture stores it.
-            var plan = CoreCheckoutFillPlan.From(Scope, snapshot, "cemeteries", (string)item.Tag, CanSeePhones, Timezone, overwrite: false);
-            field.Text = plan.Values[CoreCheckoutKey.CEMETERY_NAME].Text ?? "";
+            var plan = CoreCheckoutFillPlan.From(Scope, snapshot, "cemeteries", (string)item.Tag, CanSeePhones, Timezone);
+            field.Text = plan.Values[CoreCheckoutKey.Cemetery].Text ?? "";
         }
         catch (CoreApiException)
         {
-            if (fieldErrors.TryGetValue(CoreCheckoutKey.CEMETERY_NAME, out var error))
+            if (fieldErrors.TryGetValue(CoreCheckoutKey.Cemetery, out var error))
                 error.Text = "Не удалось выбрать кладбище. Введите название вручную.";
         }
     }
@@ -625,7 +625,7 @@ public sealed partial class CoreCheckoutPage : Page
         if (XamlRoot is null || busy || !Current(version)) return;
         var ct = stop?.Token ?? CancellationToken.None;
         // Directory errors are shown under the name field of the section being filled.
-        var errorKey = family == "clients" ? CoreCheckoutKey.CLIENT_NAME : CoreCheckoutKey.DECEASED_NAME;
+        var errorKey = family == "clients" ? CoreCheckoutKey.ClientName : CoreCheckoutKey.DeceasedName;
         CoreDirectoriesSnapshot snapshot;
         try
         {
@@ -810,13 +810,13 @@ public sealed partial class CoreCheckoutPage : Page
                 // again.
                 if (!Current(version)) break;
             }
-            var phase = result is null ? CoreCheckoutSubmitPhase.Unknown : CoreCheckoutForm.Phase(result.State);
-            if (phase == CoreCheckoutSubmitPhase.Succeeded)
+            var phase = result is null ? CoreCheckoutSubmitPhase.Checking : CoreCheckoutForm.Phase(result.State);
+            if (phase == CoreCheckoutSubmitPhase.Done)
             {
                 await SucceededAsync(result!, version, ct);
                 return;
             }
-            if (phase == CoreCheckoutSubmitPhase.Rejected)
+            if (phase == CoreCheckoutSubmitPhase.Failed)
             {
                 await RejectedAsync(version, ct);
                 return;

@@ -26,7 +26,7 @@ public sealed partial class CoreOrderDetailsPage : Page
         await Services.Commands.PrepareAsync(Context, orderId, submission, operation, bytes, cancellation);
         await Guard(generation, cancellation);
         Exception? failure = null;
-        try { await Services.Commands.ExecuteAsync(Context, submission, cancellationToken: cancellation); }
+        try { await Services.Commands.ExecuteAsync(Context, submission, ct: cancellation); }
         catch (Exception caught) { failure = caught; }
         // The order is reloaded even when execution failed, so the screen shows the server state,
         // but only if the page is still active and no newer load has started.

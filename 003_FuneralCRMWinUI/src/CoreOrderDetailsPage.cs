@@ -121,7 +121,7 @@ public sealed partial class CoreOrderDetailsPage : Page
                 head.Children.Add(add);
                 // The handler reuses the snapshot, order id, status and staff list from this load,
                 // so it acts on the state that was on screen when the button was made.
-                add.Click += async (_, _) => await AssignAsync(snapshot, id, status, staff);
+                add.Click += async (_, _) => await Run(add, () => Assign(staff, snapshot, id!, status));
             }
             target.Children.Add(Card(head));
             if (rows.Count == 0)
@@ -142,13 +142,13 @@ public sealed partial class CoreOrderDetailsPage : Page
                 foreach (var (text, action) in CoreOrderAssignments.OwnActions(organization, actorId, a))
                 {
                     var button = new Button { Content = text };
-                    button.Click += async (_, _) => await AssignmentActionAsync(snapshot, a, action, "");
+                    button.Click += async (_, _) => await Run(button, () => Act(a, action, status));
                     actions.Children.Add(button);
                 }
                 if (CoreOrderAssignments.CanRemove(organization, status, a))
                 {
                     var remove = new Button { Content = "Снять назначение", Foreground = Hex("#E53935") };
-                    remove.Click += async (_, _) => await AssignmentActionAsync(snapshot, a, CoreOrderAllocationCommands.Remove, "Назначение снято");
+                    remove.Click += async (_, _) => await Run(remove, () => Act(a, null, status));
                     actions.Children.Add(remove);
                 }
                 if (actions.Children.Count > 0) stack.Children.Add(actions);
@@ -176,22 +176,15 @@ public sealed partial class CoreOrderDetailsPage : Page
             var amount = new TextBox { Header = "Сумма, руб.", PlaceholderText = "Например: 150 или 150,50" };
             form.Children.Add(amount);
             var method = new ComboBox { Header = "Способ оплаты", MinWidth = 200 };
-            foreach (var option in CoreOrderCard.PaymentMethods) method.Items.Add(new ComboBoxItem { Content = option.Text, Tag = option.Value });
+            foreach (var option in CoreOrderCard.PaymentMethods) method.Items.Add(new ComboBoxItem { Content = option.Name, Tag = option.Code });
             method.SelectedIndex = 0;
             form.Children.Add(method);
             var add = new Button { Content = "Добавить платёж", Background = Brush("PrimaryBrush"), Foreground = White };
             form.Children.Add(add);
             target.Children.Add(Card(form));
-            add.Click += (_, _) => ShowAction("Создаётся платёж…", null, async snapshot =>
-            {
-                var fingerprint = new CoreOrderFingerprint(snapshot.Credentials.Organization.Id, snapshot.Credentials.User.Id, snapshot);
-                // The expected major and version of the state go with the request. The amount is
-                // sent as the raw text from the box, whether it uses a comma or a point. If no
-                // method is selected, the first payment method is used.
-                await Services.Payments.CreateAsync(fingerprint, new ExpectedCoreState(snapshot.State.Major, snapshot.State.Version), amount.Text, method.SelectedItem is ComboBoxItem item ? (string)item.Tag : CoreOrderCard.PaymentMethods[0].Value, [], snapshot.Catalogue, snapshot.State, Ct);
-                // Records which load was current when the payment was created.
-                refreshAfterClose = loadToken;
-            });
+            // The amount is checked here; an unselected method falls back to the first one.
+            add.Click += async (_, _) => await Run(add, () => Pay(null, null, null, ParseMoney(amount.Text),
+                method.SelectedItem is ComboBoxItem item ? (string)item.Tag : CoreOrderCard.PaymentMethods[0].Code, "payments"));
         }
         // Voided payments are left out and the newest comes first. A missing payments block counts
         // as an empty list.

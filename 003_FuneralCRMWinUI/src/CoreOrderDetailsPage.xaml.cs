@@ -95,7 +95,7 @@ public sealed partial class CoreOrderDetailsPage : Page
                 // The handler uses the order id captured when the list was built, not the current
                 // orderId, so a click after navigation still opens the file of the order it was
                 // listed for.
-                open.Click += async (_, _) => await OpenFileAsync(id, captured);
+                open.Click += async (_, _) => await Run(open, () => OpenAttachment(id, captured));
                 list.Children.Add(row);
             }
         }
@@ -129,10 +129,10 @@ public sealed partial class CoreOrderDetailsPage : Page
             : intent.Path.EndsWith("/complete") ? "Завершение заказа" : "Изменение заказа";
         var status = intent.State switch
         {
-            CoreIntentState.Queued => "ожидает отправки",
-            CoreIntentState.Ambiguous => "результат пока неизвестен",
+            CoreIntentState.Pending => "ожидает отправки",
+            CoreIntentState.Unknown => "результат пока неизвестен",
             CoreIntentState.Conflict => "конфликт версии",
-            CoreIntentState.DiscardRequested => "ожидается прекращение попытки",
+            CoreIntentState.CancelRequested => "ожидается прекращение попытки",
             _ => "не завершена",
         };
         panel.Children.Add(new TextBlock
@@ -142,11 +142,10 @@ public sealed partial class CoreOrderDetailsPage : Page
         });
         var check = new Button
         {
-            Content = intent.State == CoreIntentState.Queued
+            Content = intent.State == CoreIntentState.Pending
                 ? "Продолжить отправку" : "Проверить статус",
         };
-        check.Click += async (_, _) =>
-            await Run(check, () => RestoreAsync(intent.Id, true, ct, version));
+        check.Click += IntentHandler(check, intent, version, ct);
         panel.Children.Add(check);
         return panel;
     }
@@ -183,7 +182,7 @@ public sealed partial class CoreOrderDetailsPage : Page
         {
             menu.Items.Add(new MenuFlyoutSeparator());
             var contract = new MenuFlyoutItem { Text = "Подписать договор" };
-            contract.Click += async (_, _) => await SignAsync(current);
+            contract.Click += async (_, _) => await CaptureCustomerSignature(current);
             menu.Items.Add(contract);
             // The act can be signed only when finance is visible, matching its place in the
             // documents menu.
@@ -234,19 +233,18 @@ public sealed partial class CoreOrderDetailsPage : Page
                 : [];
             // A signature drawn just now takes precedence over the stored one; with neither, no
             // client signature goes into the assets.
-            var client = signedPng ?? (current == null ? null : await Task.Run(() =>
-                source.Files.Read(current.Datafile, current.Filename)));
-            var logo = await Task.Run(() => source.Logo());
-            var stamp = await Task.Run(() => source.Stamp());
+            var client = signedPng ?? (current == null ? null : await TryBytesAsync(ClientSignatureImage(snapshot, id, ct)));
+            var stamp = await TryBytesAsync(SourceImage(source, snapshot, "stamp", ct));
+            var signature = await TryBytesAsync(SourceImage(source, snapshot, "signature", ct));
             var assets = new FuneralCRM.Domain.Documents.DocumentAssets(
-                CoreOrderDocuments.DataUri(logo),
                 CoreOrderDocuments.DataUri(stamp),
+                CoreOrderDocuments.DataUri(signature),
                 CoreOrderDocuments.DataUri(client));
             // All data is gathered before this second check, so nothing is rendered for an order
             // that is no longer current.
             await Guard(version, ct);
             var fields = read.Checkout?.Fields;
-            string Field(CoreCheckoutKey key) => fields?.ShortValue(key, "") ?? "";
+            var Field = CheckoutField(fields);
             var pages = new List<(
                 FuneralCRM.Domain.Documents.DocumentKind Kind, string Html)>();
             foreach (var kind in kinds)
@@ -254,9 +252,9 @@ public sealed partial class CoreOrderDetailsPage : Page
                 var model = CoreOrderDocuments.Build(
                     kind, read, route.LocalId, profile, contacts,
                     assets.ClientSignatureUrl != null,
-                    Field(CoreCheckoutKey.Notes),
-                    Field(CoreCheckoutKey.Relationship),
-                    Field(CoreCheckoutKey.Place));
+                    Field(CoreCheckoutKey.ClientName),
+                    Field(CoreCheckoutKey.DeceasedName),
+                    Field(CoreCheckoutKey.Address));
                 var template = await System.IO.File.ReadAllTextAsync(
                     System.IO.Path.Combine(System.AppContext.BaseDirectory,
                         "Assets", "Templates",
@@ -394,8 +392,7 @@ public sealed partial class CoreOrderDetailsPage : Page
             var entry = new MenuFlyoutItem { Text = CoreOrderMenu.Label(item) };
             var glyph = item switch
             {
-                CoreOrderMenuItem.Update => "\uE7C1",
-                CoreOrderMenuItem.ShowInList => "\uE8FD",
+                CoreOrderMenuItem.Tasks => "\uE8FD",
                 CoreOrderMenuItem.Complete => "\uE74D",
                 _ => null,
             };
@@ -403,38 +400,7 @@ public sealed partial class CoreOrderDetailsPage : Page
                 entry.Icon = new FontIcon { Glyph = glyph };
             if (item == CoreOrderMenuItem.Complete)
                 entry.Foreground = Hex("#E53935");
-            // Any item not matched explicitly is treated as Complete in all four switches, so a
-            // new menu item must be added to each of them.
-            entry.Click += async (_, _) => await CommandAsync(
-                item switch
-                {
-                    CoreOrderMenuItem.Update => "update",
-                    CoreOrderMenuItem.ShowInList => "show-in-list",
-                    CoreOrderMenuItem.Delete => "delete",
-                    _ => "complete",
-                },
-                item switch
-                {
-                    CoreOrderMenuItem.Update => "Изменения заказа",
-                    CoreOrderMenuItem.ShowInList => "Показать в списке заказов?",
-                    CoreOrderMenuItem.Delete => "Удалить заказ?",
-                    _ => "Завершить заказ?",
-                },
-                item switch
-                {
-                    CoreOrderMenuItem.Update => "Изменить состав заказа.",
-                    CoreOrderMenuItem.ShowInList => "Заказ вернётся в основной список заказов.",
-                    CoreOrderMenuItem.Delete => "Заказ будет удалён.",
-                    _ => "Заказ перейдёт в «Выполнен».",
-                },
-                item switch
-                {
-                    CoreOrderMenuItem.Update => "Открыть",
-                    CoreOrderMenuItem.ShowInList => "Показать",
-                    CoreOrderMenuItem.Delete => "Удалить",
-                    _ => "Завершить",
-                },
-                null);
+            entry.Click += MenuHandler(item, status, serverId);
             menu.Items.Add(entry);
         }
         // With no items the button is hidden and has no flyout, rather than opening an empty menu.
@@ -443,9 +409,7 @@ public sealed partial class CoreOrderDetailsPage : Page
     }
 
     System.Threading.Tasks.Task ConfirmAsync() =>
-        CommandAsync(
-            "confirm", "Подтвердить заказ?",
-            "Заказ перейдёт в «Подтверждён».", "Подтвердить");
+        Pay("Подтвердить заказ?", "Заказ перейдёт в «Подтверждён».", "Подтвердить", null, "CASH", "confirm");
 
     async System.Threading.Tasks.Task Run(Button button, Func<System.Threading.Tasks.Task> action)
     {

@@ -50,6 +50,7 @@ public sealed class CoreOrderWorkspace
         Catalog = new CoreCatalogDetailsReader(api.Session, new CoreCatalogDetailsSource(api, Ids), new CoreSnapshotStore<CoreCatalogDetailsSnapshot>(Path.Combine(root, "cache"), protector));
         // Amendments depends on Details and Commands, so it is built last.
         Details = new CoreOrderDetailsSource(api, Ids); Amendments = new CoreAmendmentController(api.Session, Journal, orderTransport, Details, Commands);
+        ActiveOrder = new CoreActiveOrderFileStore(Path.Combine(root, "active-order.txt"));
     }
     private readonly CoreSupplierJournal supplierJournal;
     private readonly CoreSupplierApplicationsClient supplierClient;
@@ -72,6 +73,7 @@ public sealed class CoreOrderWorkspace
     public CoreDirectoryExecutor DirectoryCommands { get; }
     public CoreDirectoriesReader Directories { get; }
     public CoreOrderDetailsSource Details { get; }
+    public ICoreActiveOrderStore ActiveOrder { get; }
     /// <summary>
     /// A new source is built on every read. Callers should keep the instance if they need one.
     /// </summary>

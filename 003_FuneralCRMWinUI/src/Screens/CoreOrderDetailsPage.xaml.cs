@@ -4,7 +4,7 @@ using FuneralCRM.Infrastructure.CoreApi;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 
-namespace FuneralCRM.WinUI.Screens;
+namespace FuneralCRM.WinUI;
 
 public sealed partial class CoreOrderDetailsPage : Page
 {
@@ -22,10 +22,10 @@ public sealed partial class CoreOrderDetailsPage : Page
         async (_, _) => await Run(open, () => SignDocumentAsync(person, current));
 
     RoutedEventHandler SignHandler(Button open, CoreClientSignature current) =>
-        async (_, _) => await Run(open, () => SignAsync(current));
+        async (_, _) => await Run(open, () => CaptureCustomerSignature(current));
 
     RoutedEventHandler DocumentsHandler(Button open, CoreClientSignature current, DocumentKind kind) =>
-        async (_, _) => await Run(open, () => DocumentsAsync(new Optional<DocumentKind>(kind), current, null, null));
+        async (_, _) => await Run(open, () => DocumentsAsync([kind], current, null, null));
 
     Func<Task<byte[]>> ClientSignatureImage(CoreSnapshot snapshot, string id, CancellationToken ct) =>
         () => Services.ClientSignature(snapshot, Scope).ImageAsync(id, ct);
@@ -61,12 +61,12 @@ public sealed partial class CoreOrderDetailsPage : Page
             switch (item)
             {
                 case CoreOrderMenuItem.Complete:
-                    await Run(more, () => CommandAsync("complete", "Завершить заказ?", "Заказ перейдёт в «Завершён».", "Завершить", null, "CASH"));
+                    await Run(more, () => Pay("Завершить заказ?", "Заказ перейдёт в «Завершён».", "Завершить", null, "CASH", "complete"));
                     break;
                 case CoreOrderMenuItem.Tasks:
                     TasksRequested?.Invoke(serverId);
                     break;
-                case CoreOrderMenuItem.SetActive:
+                case CoreOrderMenuItem.MakeActive:
                 case CoreOrderMenuItem.ClearActive:
                     CoreActiveOrder.Toggle(activeStore, serverId);
                     // The menu is rebuilt after toggling so the item flips between set and clear.
