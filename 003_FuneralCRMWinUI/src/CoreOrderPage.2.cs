@@ -19,7 +19,7 @@ public sealed partial class CoreOrderPage
     }
 
     private static bool IsFrozenCommandCompleted(CoreOrderIntent intent, CoreOrderDraft saved) =>
-        intent.CommandId == saved.FrozenCommandId && intent.State == CoreIntentState.Completed;
+        intent.CommandId == saved.FrozenCommandId && intent.State == CoreIntentState.Confirmed;
 
     private Task OpenCartAsync(CoreOrderDraft saved)
     {
@@ -101,7 +101,7 @@ public sealed partial class CoreOrderPage
             {
                 var executed = await Services.Commands.ExecuteAsync(Context, intent.CommandId, false, ct);
                 await Guard(version, ct);
-                if (executed.State == CoreIntentState.Completed)
+                if (executed.State == CoreIntentState.Confirmed)
                 {
                     Open("order", draft.OrderId);
                 }

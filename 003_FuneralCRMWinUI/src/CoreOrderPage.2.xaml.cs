@@ -29,9 +29,9 @@ public sealed partial class CoreOrderPage : Page
     }
 
     /// <summary>
-    /// A missing invitation-number field yields null text rather than throwing.
+    /// A missing deceased-name field yields null text rather than throwing.
     /// </summary>
-    internal static string AmendmentNumber(FuneralCRM.Application.CoreApi.CoreAmendmentView v) => FuneralCRM.Application.CoreApi.CoreOrderNumber.Human(v.Original.OriginalCreatedAt, v.Form.Fields.GetValueOrDefault(FuneralCRM.Application.CoreApi.CoreCheckoutKey.InvitationNumber)?.Text);
+    internal static string AmendmentNumber(FuneralCRM.Application.CoreApi.CoreAmendmentView v) => FuneralCRM.Application.CoreApi.CoreOrderNumber.Human(v.Original.OriginalCreatedAt, v.Form.Fields.GetValueOrDefault(FuneralCRM.Application.CoreApi.CoreCheckoutKey.DeceasedName)?.Text);
 
     private void ClearClicked(object sender, RoutedEventArgs e) => Clear();
 }

@@ -27,13 +27,13 @@ public sealed partial class CoreOrderPage : Page
                 // SingleOrDefault throws InvalidOperationException when two original lines share
                 // an id, which is the broken-structure case in the exception doc. A null result
                 // marks a line added in this amendment.
-                var original = entry.View.Original.Lines.SingleOrDefault(line => line.Id == captured.LineId);
+                var original = entry.View.Original.Lines.SingleOrDefault(line => line.Id == captured.Id);
                 var panel = new StackPanel { Spacing = 6 };
                 linesPanel.Children.Add(panel);
                 panel.Children.Add(new TextBlock
                 {
                     Text = original?.Name
-                        ?? dev.amendmentCatalog?.Products.SingleOrDefault(product => product.Record.ServerId == captured.ServerId)?.Name
+                        ?? dev.amendmentCatalog?.Products.SingleOrDefault(product => product.Record.ServerId == captured.ProductId)?.Name
                         ?? "Добавленная позиция",
                     FontSize = 20,
                     TextWrapping = TextWrapping.Wrap
@@ -46,7 +46,7 @@ public sealed partial class CoreOrderPage : Page
                     });
                 panel.Children.Add(new TextBlock
                 {
-                    Text = row.Quote == CoreAmendmentQuoteIntent.Current
+                    Text = row.Quote == CoreAmendmentQuoteIntent.Reprice
                         ? "Запрошена актуальная цена. Сервер проверит выбранный вариант."
                         : "Сохранить цену из заказа",
                     TextWrapping = TextWrapping.Wrap
@@ -63,7 +63,7 @@ public sealed partial class CoreOrderPage : Page
                 var note = new TextBox
                 {
                     Header = "Примечание",
-                    Text = row.Note.Presence == CoreCheckoutPresence.Missing ? original?.Note ?? "" : row.Note.Text ?? "",
+                    Text = row.Note.Presence == CoreCheckoutPresence.Omitted ? original?.Note ?? "" : row.Note.Text ?? "",
                     IsEnabled = editable
                 };
                 note.TextChanged += async (_, _) =>
@@ -78,9 +78,9 @@ public sealed partial class CoreOrderPage : Page
                     "Очистить примечание",
                     () =>
                     {
-                        // Present with "" records an explicit clear, which is different from
-                        // Missing, which keeps the original note.
-                        dev.amendmentView = dev.amendmentView with { Lines = dev.amendmentView.Lines.Replace(captured, captured with { Note = new CoreAmendmentNote(CoreCheckoutPresence.Present, "") }) };
+                        // A value of "" records an explicit clear, which is different from
+                        // Omitted, which keeps the original note.
+                        dev.amendmentView = dev.amendmentView with { Lines = dev.amendmentView.Lines.Replace(captured, captured with { Note = new CoreAmendmentNote(CoreCheckoutPresence.Value, "") }) };
                         // The whole panel is rebuilt from amendmentView after every edit, so the
                         // controls never hold state of their own.
                         Rebuild();
@@ -99,7 +99,7 @@ public sealed partial class CoreOrderPage : Page
                         "Сохранить прежнюю цену и размер",
                         () =>
                         {
-                            dev.amendmentView = dev.amendmentView with { Lines = dev.amendmentView.Lines.Replace(captured, captured with { Quote = CoreAmendmentQuoteIntent.Current }) };
+                            dev.amendmentView = dev.amendmentView with { Lines = dev.amendmentView.Lines.Replace(captured, captured with { Quote = CoreAmendmentQuoteIntent.Reprice }) };
                             Rebuild();
                             return Task.CompletedTask;
                         });
@@ -109,7 +109,7 @@ public sealed partial class CoreOrderPage : Page
                     {
                         // SelectedSize is cleared so the size comes from the current product
                         // rather than the kept one.
-                        dev.amendmentView = dev.amendmentView with { Lines = dev.amendmentView.Lines.Replace(captured, captured with { Quote = CoreAmendmentQuoteIntent.Current, SizeAction = CoreDraftSizeActionKind.SetFromCurrentProduct, SelectedSize = null }) };
+                        dev.amendmentView = dev.amendmentView with { Lines = dev.amendmentView.Lines.Replace(captured, captured with { Quote = CoreAmendmentQuoteIntent.Reprice, Size = new CoreDraftSizeChange(CoreSizeChangeKind.Preserve, null, null) }) };
                         Rebuild();
                         return Task.CompletedTask;
                     });
@@ -140,19 +140,16 @@ public sealed partial class CoreOrderPage : Page
             {
                 options.Items.Clear();
                 // Trimmed, normalized and upper-cased text gives a case-insensitive match. An
-                // empty pattern lists every active product.
+                // empty pattern lists every product.
                 var pattern = query.Text.Trim().Normalize().ToUpperInvariant();
                 foreach (var item in loaded.Products
-                             .Where(item => !item.Archived && !item.Stale)
                              .Where(item =>
                                  pattern.Length == 0
-                                 || item.Name.Normalize().ToUpperInvariant().Contains(pattern)
-                                 || item.Sku.Normalize().ToUpperInvariant().Contains(pattern)
-                                 || item.Barcode.Normalize().ToUpperInvariant().Contains(pattern))
+                                 || item.Name.Normalize().ToUpperInvariant().Contains(pattern))
                              .Take(500))
                     options.Items.Add(new ComboBoxItem
                     {
-                        Content = item.Name + " · " + item.Sku,
+                        Content = item.Name,
                         Tag = item
                     });
                 // The first match is preselected so that pressing the primary button returns an
@@ -182,16 +179,16 @@ public sealed partial class CoreOrderPage : Page
                 // changed while it was open.
                 await this.dev.Guard(this.version, this.ct);
                 var product = selected;
-                var draft = await this.dev.AmendmentSize(product, loaded, this.version, this.ct);
+                var draft = await this.dev.SizeChangeAsync(product, loaded, this.version, this.ct);
                 // A null size draft means nothing is added.
                 if (draft is null) return;
                 var capturedDraft = draft;
                 {
                     var lines = this.dev.amendmentView.Lines;
-                    // A new line gets a fresh Guid id, quantity "1", a Present note with null text
-                    // and the current quote.
-                    this.ReplaceLines(lines.Add(new CoreAmendmentLineEdit(Guid.NewGuid().ToString(), product.Record.ServerId, product.Record.Version, "1", new CoreAmendmentNote(CoreCheckoutPresence.Present, null), capturedDraft, CoreAmendmentQuoteIntent.Current)));
-                    this.Rebuild();
+                    // A new line gets a fresh Guid id, quantity "1", a note with null text
+                    // and a repriced quote.
+                    this.ReplaceLines(lines.Add(new CoreAmendmentLineEdit(Guid.NewGuid().ToString(), product.Record.ServerId, product.Record.Version, "1", new CoreAmendmentNote(CoreCheckoutPresence.Value, null), capturedDraft, CoreAmendmentQuoteIntent.Reprice)));
+                    this.lines.Rebuild();
                 }
             }
         }
@@ -206,7 +203,7 @@ public sealed partial class CoreOrderPage : Page
         internal async Task OnIntentResolved(CoreOrderIntent result)
         {
             // An applied intent opens the order itself; any other state reloads this page.
-            if (result.State == CoreIntentState.Applied)
+            if (result.State == CoreIntentState.Confirmed)
             {
                 dev.Open("order", orderId);
                 return;
@@ -218,7 +215,7 @@ public sealed partial class CoreOrderPage : Page
         {
             // The reopen is sent with the revision the view was loaded at. After the version
             // check, the page reloads.
-            await dev.Services.Amendments.ReopenAsync(context, orderId, entry.View.Revision, frozen, ct);
+            await dev.Services.Amendments.ReopenAsync(context, orderId, entry.View.Revision, frozen!, ct);
             await dev.Guard(version, ct);
             await dev.Load();
         }

@@ -20,7 +20,7 @@ private sealed partial class AmendmentSession
 {
 internal async Task SaveAmendmentAsync()
 {
-        buffer.Commit();
+        dev.CaptureAmendment(buffer);
         await buffer.FlushAsync();
         // Every await is followed by Guard so a session superseded or cancelled meanwhile stops
         // before touching the page or the server.
@@ -34,7 +34,7 @@ internal async Task SaveAmendmentAsync()
 
     internal async Task FreezeAndSubmitAmendmentAsync()
     {
-        buffer.Commit();
+        dev.CaptureAmendment(buffer);
         await buffer.FlushAsync();
         await dev.Guard(version, ct);
         // Compares the edited form, not the stored one, so fields typed since the last save show
@@ -54,13 +54,13 @@ internal async Task SaveAmendmentAsync()
             var productName = original?.Name ?? dev.amendmentCatalog?.Products.SingleOrDefault(p => p.Record.ServerId == line.ProductId)?.Name ?? "Добавленная позиция";
             var sizeName = line.Size.Kind switch
             {
-                CoreSizeChangeKind.Remove => "Без размера",
-                CoreSizeChangeKind.Choose => dev.amendmentCatalog?.SizeOptions.SingleOrDefault(o => o.Record.ServerId == line.Size.OptionId)?.Name ?? "Выбранный размер",
+                CoreSizeChangeKind.Clear => "Без размера",
+                CoreSizeChangeKind.Select => dev.amendmentCatalog?.SizeOptions.SingleOrDefault(o => o.Record.ServerId == line.Size.OptionId)?.Name ?? "Выбранный размер",
                 _ => original?.SizeSelection?.Name ?? "Без размера"
             };
             // The kept price is shown only when the line existed before; new lines always defer to
             // the server quote.
-            var price = line.Quote == CoreAmendmentQuoteIntent.KeepOriginal && original != null
+            var price = line.Quote == CoreAmendmentQuoteIntent.Preserve && original != null
                 ? $"прежняя цена {Money.Format(original.UnitPriceCents)}"
                 : "актуальная цена, проверит сервер";
             summary.Children.Add(new TextBlock { Text = $"{productName} · {line.Quantity} · {sizeName} · {price}", TextWrapping = TextWrapping.Wrap });
@@ -78,9 +78,9 @@ internal async Task SaveAmendmentAsync()
         {
             // Recovery without delivery only reports the intent state; anything short of Completed
             // reloads the editor.
-            var result = await dev.Services.Amendments.RecoverAsync(context, intent.CommandId, deliver: false, ct);
+            var result = await dev.Services.Amendments.RecoverAsync(context, intent.CommandId, ct: ct);
             await dev.Guard(version, ct);
-            if (result.State == CoreIntentState.Completed) dev.Open("order", orderId); else await dev.Load();
+            if (result.State == CoreIntentState.Confirmed) dev.Open("order", orderId); else await dev.Load();
         }
         catch (OperationCanceledException) { throw; }
         catch (Exception ex)
@@ -94,7 +94,7 @@ internal async Task SaveAmendmentAsync()
 
     internal async Task CancelEditAsync()
     {
-        buffer.Commit();
+        dev.CaptureAmendment(buffer);
         await buffer.FlushAsync();
         await dev.Guard(version, ct);
         await dev.Services.Amendments.DiscardAsync(context, orderId, Interlocked.Read(ref dev.amendmentRevision), ct);

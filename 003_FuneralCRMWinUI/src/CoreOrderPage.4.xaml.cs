@@ -72,7 +72,7 @@ public sealed partial class CoreOrderPage
             if (index >= 0) rowScope.scope.dfl(rowScope.scope.dev.amendmentView.Lines.SetItem(index, change(rowScope.scope.dev.amendmentView.Lines[index])));
         }
         internal void OnQuantityChanged(object a, TextChangedEventArgs b) => UpdateLine(l => l with { Quantity = qty.Text });
-        internal void OnNoteChanged(object a, TextChangedEventArgs b) => UpdateLine(l => l with { Note = new CoreAmendmentNote(CoreCheckoutPresence.Present, note.Text) });
+        internal void OnNoteChanged(object a, TextChangedEventArgs b) => UpdateLine(l => l with { Note = new CoreAmendmentNote(CoreCheckoutPresence.Value, note.Text) });
         internal void AddAction(string title, Func<Task> action) {
             Button b = new() { Content = title, IsEnabled = rowScope.scope.editable };
             // Row input is blocked while an action runs so actions cannot overlap, and the buffer
@@ -80,13 +80,13 @@ public sealed partial class CoreOrderPage
             b.Click += async (_, _) => { if (!rowScope.scope.dff()) return; rowScope.scope.dev.rows.IsHitTestVisible = false; try { await rowScope.scope.buffer.FlushAsync(); await action(); } catch (Exception failure) { if (rowScope.scope.dff()) rowScope.scope.dev.status.Text = Message(failure); } finally { if (rowScope.scope.dff()) rowScope.scope.dev.rows.IsHitTestVisible = true; } };
             panel.Children.Add(b);
         }
-        internal Task ClearNote() { UpdateLine(l => l with { Note = new(CoreCheckoutPresence.Explicit, null) }); rowScope.scope.dfm(); return Task.CompletedTask; }
+        internal Task ClearNote() { UpdateLine(l => l with { Note = new(CoreCheckoutPresence.Null, null) }); rowScope.scope.dfm(); return Task.CompletedTask; }
         internal Task RemoveLine() { rowScope.scope.dfl(rowScope.scope.dev.amendmentView.Lines.Where(l => l.Id != captured.Id).ToImmutableArray()); rowScope.scope.dfm(); return Task.CompletedTask; }
         /// <summary>
         /// Restoring the original version also clears the size and asks for the quote to be
         /// recalculated.
         /// </summary>
-        internal Task RestoreOriginal() { UpdateLine(l => l with { ProductVersion = original.ProductVersion, Size = new(CoreSizeChangeKind.Clear, null, null), Quote = CoreAmendmentQuoteIntent.Recalculate }); rowScope.scope.dfm(); return Task.CompletedTask; }
+        internal Task RestoreOriginal() { UpdateLine(l => l with { ProductVersion = original.ProductVersion, Size = new(CoreSizeChangeKind.Clear, null, null), Quote = CoreAmendmentQuoteIntent.Reprice }); rowScope.scope.dfm(); return Task.CompletedTask; }
         internal async Task ChooseSize() {
             SizeChoiceScope selection = new();
             await CoreAmendmentUiProjection.PublishReadAsync<CoreCatalogDetailsSnapshot>(rowScope.scope.dfn, rowScope.scope.dfo, fresh => rowScope.scope.dev.amendmentCatalog = fresh);
@@ -94,7 +94,7 @@ public sealed partial class CoreOrderPage
             // A product with no match is reported as a catalog conflict. More than one match makes
             // SingleOrDefault throw.
             CoreDetailProduct product = selection.catalog.Products.SingleOrDefault(MatchesProduct) ?? throw new CoreApiException("catalog_version_conflict", null);
-            selection.choice = await rowScope.scope.dev.AmendmentSize(product, selection.catalog, rowScope.scope.version, rowScope.scope.ct);
+            selection.choice = await rowScope.scope.dev.SizeChangeAsync(product, selection.catalog, rowScope.scope.version, rowScope.scope.ct);
             // A null choice leaves the line unchanged.
             if (selection.choice is not null) { UpdateLine(selection.ApplyChoice); rowScope.scope.dfm(); }
         }

@@ -19,7 +19,7 @@ public sealed partial class CoreOrderPage
         // latest form, not an older copy.
         await checkoutBuffer.FlushAsync();
         await Guard(version, ct);
-        var directories = await Services.Directories.RefreshAsync(context, ct);
+        var directories = await Services.Directories.RefreshAsync(Context, ct);
         await Guard(version, ct);
         var query = new TextBox { Header = "Поиск" };
         var choices = new ComboBox { Header = "Запись", HorizontalAlignment = HorizontalAlignment.Stretch };
@@ -69,7 +69,7 @@ public sealed partial class CoreOrderPage
         await Guard(version, ct);
         var scope = Scope;
         var plan = CoreCheckoutFillPlan.From(scope, directories, pair.ApiName,
-            (string)selected.Tag, allowed, context.Country.Timezone,
+            (string)selected.Tag, CoreCheckoutSchema.CanSeeProtected(Context.ServerRole, Context.Permissions), Context.Country.Timezone,
             copyCemetery.IsChecked == true);
         // Confirmation is only asked when the plan would replace fields that already hold values;
         // the dialog defaults to Close so Enter keeps the data.
@@ -88,13 +88,13 @@ public sealed partial class CoreOrderPage
                 return;
             await Guard(version, ct);
         }
-        // The new form is captured and flushed before Rebuild so the rebuilt controls show the
+        // The new form is captured and flushed before the reload so the redrawn controls show the
         // stored values.
         checkoutForm = plan.Apply(checkoutForm, true);
         checkoutCapture(checkoutForm);
         await checkoutBuffer.FlushAsync();
         await Guard(version, ct);
-        Rebuild();
+        await Load();
         status.Text = "Поля заполнены. Проверьте их перед оформлением.";
     }
 
@@ -113,8 +113,8 @@ public sealed partial class CoreOrderPage
             detail.Product.Record.Version, detail.Product.Name, quantity,
             checked(detail.Product.UnitPriceCents + (size?.ExtraPriceCents ?? 0)),
             size is null
-                ? new CoreDraftSizeChange(CoreSizeChangeKind.Unchanged, null, null)
-                : new CoreDraftSizeChange(CoreSizeChangeKind.Changed, size.Record.ServerId, size.Record.Version),
+                ? new CoreDraftSizeChange(CoreSizeChangeKind.Clear, null, null)
+                : new CoreDraftSizeChange(CoreSizeChangeKind.Select, size.Record.ServerId, size.Record.Version),
             size?.Name, noteBox.Text);
         await Services.Cart.UpdateAsync(Context, orderId!, d => d with
         {

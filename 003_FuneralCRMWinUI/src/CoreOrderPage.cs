@@ -160,7 +160,7 @@ public sealed partial class CoreOrderPage : Page
         var quantity = new TextBox { Header = "Количество", Text = "1" }; rows.Children.Add(quantity);
         var note = new TextBox { Header = "Примечание" }; rows.Children.Add(note);
         Text("Цена предварительная. Итог и доступность размера подтверждает сервер при оформлении.");
-        Button("Добавить в корзину", async () => await Save(CoreCommandFactory.DraftLineData(Context.Scope.Environment, Context.Scope.AccountId, Context.Scope.UserId, detail, ((sizes!.SelectedItem as ComboBoxItem)?.Tag as CoreDetailSizeOption)?.Id, ParseQuantity(quantity!.Text), string.IsNullOrWhiteSpace(note!.Text) ? null : note.Text.Trim()), null), CanWrite);
+        Button("Добавить в корзину", () => AddLineAsync(detail, quantity, sizes, note, ct, version), CanWrite);
     }
 
     private async Task Carts(long version, CancellationToken ct)
@@ -173,11 +173,11 @@ public sealed partial class CoreOrderPage : Page
         // With no requested id, the first unfrozen draft is shown. A requested id must match at
         // most one draft, because SingleOrDefault throws on duplicates.
         var draft = requested is null ? drafts.FirstOrDefault(d => d.FrozenCommandId is null)
-            : drafts.SingleOrDefault(d => d.Id == requested);
+            : drafts.SingleOrDefault(d => d.OrderId == requested);
         // A frozen draft is listed only when its owner has no other unfrozen draft, so each user
         // gets one button per live cart.
-        foreach (var saved in drafts.Where(d => d.FrozenCommandId is null || !drafts.Any(candidate => candidate.FrozenCommandId is null && candidate.OwnerUserId == saved.OwnerUserId && candidate.Id != saved.Id)))
-            Button((saved.FrozenCommandId is null ? "Корзина: " : intents.Any(i => i.CommandId == saved.FrozenCommandId && i.Accepted) ? "Заказ оформлен: " : "Оформление: ") + (saved.EffectiveForm().Fields.GetValueOrDefault(CoreCheckoutKey.ClientName)?.Text ?? "Без имени"), async () => { if (saved.FrozenCommandId is null) route = new CoreOrderNavigation(Context, "draft", FallbackId: saved.Id); else if (intents.Any(i => i.CommandId == saved.FrozenCommandId)) Open("order", await Services.Ids.ResolveAsync(Scope, "orders", saved.FrozenCommandId.Value, ct)); else Open("order-intent", intents.Single(i => i.CommandId == saved.FrozenCommandId).Id.ToString()); });
+        foreach (var saved in drafts.Where(d => d.FrozenCommandId is null || !drafts.Any(candidate => candidate.FrozenCommandId is null && candidate.Scope == d.Scope && candidate.OrderId != d.OrderId)))
+            Button((saved.FrozenCommandId is null ? "Корзина: " : intents.Any(i => IsFrozenCommandCompleted(i, saved)) ? "Заказ оформлен: " : "Оформление: ") + (saved.EffectiveForm().Fields.GetValueOrDefault(CoreCheckoutKey.ClientName)?.Text ?? "Без имени"), async () => { if (saved.FrozenCommandId is null) await OpenCartAsync(saved); else Open("order", saved.OrderId); });
         if (draft is null) Text("Добавьте товар из каталога.");
         else
         {
@@ -201,18 +201,18 @@ public sealed partial class CoreOrderPage : Page
             Text("Предварительно: " + Money.Format(draft.Lines.Sum(l => (long)decimal.Round(l.UnitPriceCents * l.Quantity, 0, MidpointRounding.AwayFromZero))));
             // Quantities are read when the button is pressed. A comma is treated as a decimal
             // point, and text that does not parse throws from decimal.Parse.
-            Button("Сохранить изменения", async () => await Save(CoreCommandFactory.DraftModification(Context.Scope.Environment, Context.Scope.UserId, draft, fields.Select(f => (f.Line.Id, decimal.Parse(f.Quantity.Text.Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture), f.Remove.IsChecked == true, string.IsNullOrWhiteSpace(f.Note.Text) ? null : f.Note.Text.Trim()))), null), editable);
-            Button("Оформить заказ", () => { route = new CoreOrderNavigation(Context, "checkout", default, draft!.Id); _ = Load(); return Task.CompletedTask; }, editable && draft.Lines.Count > 0);
+            Button("Сохранить изменения", () => SaveAllAsync(draft, fields, version, ct), editable);
+            Button("Оформить заказ", () => CheckoutAsync(draft, fields, version, ct), editable && draft.Lines.Count > 0);
             if (draft.FrozenCommandId is not null)
             {
-                Text(intents.Any(i => i.CommandId == draft!.FrozenCommandId && i.Accepted) ? "Заказ оформлен. Данные корзины сохранены."
-                    : intents.Any(i => i.CommandId == draft!.FrozenCommandId && i.BusinessMismatch) ? "Оформление отклонено. Можно создать исправленную корзину."
-                    : intents.Any(i => i.CommandId == draft!.FrozenCommandId && i.Terminal) ? "Попытка прекращена. Можно создать исправленную корзину."
+                Text(intents.Any(i => IsFrozenCommandCompleted(i, draft!)) ? "Заказ оформлен. Данные корзины сохранены."
+                    : intents.Any(i => i.CommandId == draft!.FrozenCommandId && i.State == CoreIntentState.Rejected) ? "Оформление отклонено. Можно создать исправленную корзину."
+                    : intents.Any(i => i.CommandId == draft!.FrozenCommandId && i.State == CoreIntentState.Cancelled) ? "Попытка прекращена. Можно создать исправленную корзину."
                     : "Оформление ещё не подтверждено. Сначала проверьте результат.");
                 // A new cart is offered only after the frozen attempt was rejected or ended; a
                 // pending result blocks it.
-                if (intents.Any(i => i.CommandId == draft!.FrozenCommandId && (i.BusinessMismatch || i.Terminal))) Button("Создать исправленную корзину", async () => await ReopenFrozenDraft(draft!), CanWrite);
-                Button("Открыть заказ", () => { Open("order-intent", intents.Single(i => i.CommandId == draft!.FrozenCommandId).Id.ToString()); return Task.CompletedTask; });
+                if (intents.Any(i => i.CommandId == draft!.FrozenCommandId && i.State is CoreIntentState.Rejected or CoreIntentState.Cancelled)) Button("Создать исправленную корзину", () => SaveCheckoutAsync(draft!, version, ct), CanWrite);
+                Button("Открыть заказ", () => { Open("order", draft!.OrderId); return Task.CompletedTask; });
             }
         }
         foreach (var intent in intents.Where(i => i.Unresolved)) ShowIntent(intent, version, ct);
@@ -220,13 +220,12 @@ public sealed partial class CoreOrderPage : Page
     private void ShowIntent(CoreOrderIntent intent, long version, CancellationToken ct, Func<CoreOrderIntent, Task>? completed = null)
     {
         var name = intent.IsConvert ? "Оформление заказа из заявки" : intent.Path.EndsWith("/checkout") ? intent.BaseVersion > 0 ? "Изменение заказа" : "Оформление заказа" : intent.Path.EndsWith("/payments") ? "Платёж" : intent.Path.EndsWith("/confirm") ? "Подтверждение заказа" : "Завершение заказа";
-        var state = intent.State switch { CoreIntentState.Staged => "ожидает отправки", CoreIntentState.Pending => "результат пока неизвестен", CoreIntentState.Conflict => "конфликт версии", CoreIntentState.Accepted => "подтверждена", CoreIntentState.CancellationPending => "ожидается прекращение попытки", CoreIntentState.Cancelled => "попытка прекращена", _ => "отклонена" };
+        var state = intent.State switch { CoreIntentState.Pending => "ожидает отправки", CoreIntentState.Unknown => "результат пока неизвестен", CoreIntentState.Conflict => "конфликт версии", CoreIntentState.Confirmed => "подтверждена", CoreIntentState.CancelRequested => "ожидается прекращение попытки", CoreIntentState.Cancelled => "попытка прекращена", _ => "отклонена" };
         Text(name + ": " + state);
-        Button(intent.State == CoreIntentState.Staged ? "Продолжить отправку" : "Проверить статус", async () => { if (completed is not null) await completed(await Services.Recovery.RecoverAsync(intent.Id, Context, ct)); else Open("order-intent", intent.Id.ToString()); }, intent.State != CoreIntentState.Staged || CanWrite);
-        // A resubmit uses a fresh Guid and a fresh "W-" key on each press but sends the same
-        // stored data.
-        if (intent.State == CoreIntentState.Pending) Button("Повторить отправку без изменений", async () => { await AcceptTerminal(await Services.Recovery.ResubmitAsync(intent.Id, Context.Scope.Environment, Context.Scope.AccountId, Context.Scope.UserId, Guid.NewGuid(), Context.RouteFingerprint, "W-" + Guid.NewGuid().ToString("N"), ct)); }, CanWrite);
-        if (!intent.IsConvert) Button(intent.State == CoreIntentState.CancellationPending ? "Повторить запрос прекращения" : "Прекратить попытку", async () => { var r = await Services.Recovery.CancelAsync(intent.Id, ct); if (r.Advisory is not null) Text(r.Advisory.Code + ": " + r.Advisory.Action); else await AcceptTerminal(r); });
+        Button(intent.State == CoreIntentState.Pending ? "Продолжить отправку" : "Проверить статус", async () => { if (completed is not null) await completed(await Services.Commands.ExecuteAsync(Context, intent.CommandId, false, ct)); else Open("order", intent.OrderId); }, intent.State != CoreIntentState.Pending || CanWrite);
+        // A resubmit sends the same stored command again.
+        if (intent.State == CoreIntentState.Unknown) Button("Повторить отправку без изменений", async () => { await Services.Commands.ExecuteAsync(Context, intent.CommandId, true, ct); await Load(); }, CanWrite);
+        if (!intent.IsConvert) Button(intent.State == CoreIntentState.CancelRequested ? "Повторить запрос прекращения" : "Прекратить попытку", async () => { await Services.Commands.CancelAsync(Context, intent.CommandId, ct); await Load(); });
         if (intent.State == CoreIntentState.Conflict) Text("Данные на сервере изменились. Отправленные данные сохранены; сначала нужно разрешить расхождение.");
     }
 
@@ -239,8 +238,8 @@ public sealed partial class CoreOrderPage : Page
         Button("Сохранённые изменения", () => { Open("amendments"); return Task.CompletedTask; });
         var amendments = await Services.Amendments.DiscoverAsync(Context, ct);
         await Guard(version, ct);
-        var amendment = amendments.SingleOrDefault(s => s.OrderId == orderId);
-        if (amendment is not null) Button("Продолжить изменения заказа", () => { Open("amendment", amendment.DraftId.ToString()); return Task.CompletedTask; });
+        var amendment = amendments.SingleOrDefault(s => s.View.Original.OrderId == orderId);
+        if (amendment is not null) Button("Продолжить изменения заказа", () => { Open("amendment", orderId); return Task.CompletedTask; });
         var intents = await Services.Journal.ListAsync(Scope, ct);
         // The floor is the lowest version that must be read back, based on the journaled intents
         // for this order. A read below it counts as failed.
@@ -255,8 +254,8 @@ public sealed partial class CoreOrderPage : Page
             await Guard(version, ct);
             // When a checkout was already accepted, the wording says the order is saved even
             // though its details could not be read.
-            Text(floor > 1 || intents.Any(p => p.BaseResource == "orders" && p.BaseId == orderId && p.Accepted) ? "Заказ сохранён. Подробности загрузить не удалось." : "Подробности заказа загрузить не удалось.");
-            Button("Повторить загрузку", Load);foreach (var unresolved in intents.Where(p=>p.BaseResource=="orders"&&p.BaseId==orderId&&p.Unresolved)) ShowIntent(unresolved,version,ct);return;
+            Text(floor > 1 || intents.Any(p => p.OrderId == orderId && p.State == CoreIntentState.Confirmed) ? "Заказ сохранён. Подробности загрузить не удалось." : "Подробности заказа загрузить не удалось.");
+            Button("Повторить загрузку", Load);foreach (var unresolved in intents.Where(p=>p.OrderId==orderId&&p.Unresolved)) ShowIntent(unresolved,version,ct);return;
         }
         await Guard(version, ct);
         Text(CoreOrderNumber.Human(details.Order), 26); Text(details.Order.Text("clientName") ?? "Клиент"); Text("Статус: " + details.Order.Text("status"));
@@ -267,9 +266,9 @@ public sealed partial class CoreOrderPage : Page
             if (details.Order.Cents("totalPrice") is { } total) Text("Итого: " + Money.Format(total));
             if (details.Payments is { } pay) Text("Оплачено: " + Money.Format(pay.PaidAmountCents));
         }
-        var unresolvedOperations = intents.Where(i => i.BaseResource == "orders" && i.BaseId == orderId && i.Unresolved).ToArray();
+        var unresolvedOperations = intents.Where(i => i.OrderId == orderId && i.Unresolved).ToArray();
         foreach (var operation in unresolvedOperations) ShowIntent(operation, version, ct);
-        Button(amendment is null ? "Изменить заказ" : "Продолжить изменения", async () => { await Edit(details.Order, details.Checkout); }, CanWrite || amendment is not null);
+        Button(amendment is null ? "Изменить заказ" : "Продолжить изменения", () => { Open("amendment", orderId); return Task.CompletedTask; }, CanWrite || amendment is not null);
         if (amendment is not null) Text("Сначала завершите или отложите черновик изменений, чтобы подтвердить заказ или принять платёж.");
         // Confirm, pay and complete need write access, no unresolved operation on this order and
         // no open amendment draft. This keeps them from racing a pending change.
@@ -277,16 +276,16 @@ public sealed partial class CoreOrderPage : Page
         var status = details.Order.Text("status");
         // The expected version comes from the details just read, so the server can reject the
         // change if the order moved since then.
-        Button("Подтвердить", async () => await Server(new(OrderConfirmUri(orderId), HttpMethod.Patch, JsonSerializer.SerializeToElement(new { expectedVersion = details.Order.Version })), "orders", orderId), operationsComplete && status == "NEW");
+        Button("Подтвердить", () => Command(orderId, "confirm", details.Order.Version, null, version, ct), operationsComplete && status == "NEW");
         if (Context.Permissions.Contains("canSeeFinancials"))
         {
             var payment = new TextBox { Header = "Сумма наличного платежа, руб.", IsEnabled = operationsComplete };
             rows.Children.Add(payment);
             // The amount text is converted only when the button is pressed; bad input surfaces
             // through Message.
-            Button("Принять наличный платёж", () => { var p = CoreCommandFactory.PaymentCreate(Context.Scope.Environment, Context.Scope.UserId, orderId, details.Order.Version, Money.CentsFromCanonicalText(payment.Text)); return Mutate(p, "orders", orderId); }, operationsComplete);
+            Button("Принять наличный платёж", () => Command(orderId, "payments", details.Order.Version, ParseMoney(payment.Text), version, ct), operationsComplete);
         }
-        Button("Завершить", async () => await Server(new(OrderCompletionUri(orderId), HttpMethod.Patch, JsonSerializer.SerializeToElement(new { expectedVersion = details.Order.Version })), "orders", orderId), operationsComplete && status == "CONFIRMED");
+        Button("Завершить", () => Command(orderId, "complete", details.Order.Version, null, version, ct), operationsComplete && status == "CONFIRMED");
     }
     /// <summary>
     /// Only a decimal point is allowed, with no sign, thousands separators or spaces, so negative

@@ -31,10 +31,10 @@ var copies=await Services.Amendments.CopiesAsync(Context,ct);
 await Guard(version,ct);
 // A draft with no frozen command is still editable. One with a frozen command has been sent and is
 // waiting for its outcome.
-foreach(var draft in pending)Button((draft.FrozenCommandId==null?"Черновик: ":"Ожидает результата: ")+AmendmentLabel(draft.View),()=>{
+foreach(var draft in pending)Button((draft.FrozenCommandId==null?"Черновик: ":"Ожидает результата: ")+AmendmentNumber(draft.View),()=>{
 Open("amendment",draft.View.Original.OrderId);return Task.CompletedTask;},true);
 foreach(var copy in copies.OrderByDescending(c=>c.CreatedAt))
-Button(CoreAmendmentUiProjection.CopyLabel(copy.Reason)+" · "+BusinessTime.ToBusiness(copy.CreatedAt).ToString("dd.MM.yyyy HH:mm")+" · "+AmendmentLabel(copy.View),()=>{
+Button(CoreAmendmentUiProjection.CopyLabel(copy.Reason)+" · "+BusinessTime.ToBusiness(copy.CreatedAt).ToString("dd.MM.yyyy HH:mm")+" · "+AmendmentNumber(copy.View),()=>{
 Open("amendment-copy",copy.Id);return Task.CompletedTask;},true);
 if(route!.Mode!="amendment-copy")return;
 // The route may name a copy that no longer exists. That case is raised as draft_missing, not shown
@@ -58,27 +58,27 @@ Open("amendment",selected.View.Original.OrderId);},CanWrite&&pending.All(p=>p.Vi
 }
 async Task Amendment(long version,CancellationToken ct){
 string orderId=route!.ServerId??throw new CoreApiException("draft_missing");
-Button("Все сохранённые изменения",()=>Navigate("amendments","Изменения заказов",orderId),true);
+Button("Все сохранённые изменения",()=>{Open("amendments");return Task.CompletedTask;},true);
 var entry=await Services.Amendments.OpenAsync(Context,orderId,ct);
 await Guard(version,ct);
 amendmentView=entry.View;amendmentRevision=entry.View.Revision;amendmentOriginalForm=entry.View.Original.Form(Context.Country.Timezone);
 checkoutForm=entry.View.Form;amendmentCatalog=null;
-Text("Изменение заказа "+CoreOrderNumber.Human(entry.View.Original.OriginalCreatedAt,entry.View.Original.Fields.GetValueOrDefault(CoreCheckoutKey.ErpOrderNumber)?.Text),26);
+Text("Изменение заказа "+CoreOrderNumber.Human(entry.View.Original.OriginalCreatedAt,entry.View.Original.Fields.GetValueOrDefault(CoreCheckoutKey.DeceasedName)?.Text),26);
 Text("Исходная версия: "+entry.View.Original.Version+". Изменения попадут в заказ только после отправки.",16);
 // A frozen command means the change was already submitted, so the form becomes read-only even for
 // users who can write.
 bool editable=CanWrite&&entry.FrozenCommandId==null;
-var context=Context;var pageStop=stop;
+var context=Context;
 CoreAmendmentEditBuffer? amendmentBuffer=null;
+var linesPanel=new StackPanel{Spacing=10};
+var lines=new mq{dev=this,panel=linesPanel,editable=editable,version=version,ct=ct,context=context,orderId=orderId};
 // savedRevision starts at the opened revision and goes up by one after each successful save. Each
 // save is sent with the revision it expects the server to hold; with revision 4, the first save
 // sends 4 and the next sends 5.
 if(editable){var savedRevision=entry.View.Revision;
-amendmentBuffer=new CoreAmendmentEditBuffer(async capture=>{
-await Guard(version,ct);await capture.BeforeSubmitAsync(ct);
-await Services.Amendments.SaveAsync(context,orderId,savedRevision,capture.Request,ct);await Guard(version,ct);savedRevision++;},
-()=>active&&version==generation&&!Context.Connection.IsOffline&&(pageStop?.IsCancellationRequested??true));
-checkoutBuffer=amendmentBuffer;checkoutCapture=amendmentBuffer.CaptureCheckoutForm;
+amendmentBuffer=new CoreAmendmentEditBuffer(new SaveScope{savedRevision=savedRevision,scope=lines}.SaveCapture,lines.dff);
+lines.buffer=amendmentBuffer;
+checkoutBuffer=amendmentBuffer;checkoutCapture=form=>amendmentBuffer.Capture(new CoreAmendmentEditCapture(form,amendmentView!.Lines));
 // Buffer events can arrive off the UI thread, so they are marshalled to the dispatcher. Status is
 // updated only while this buffer still belongs to the current load, so a stale buffer cannot
 // overwrite messages for a newer one.
@@ -90,27 +90,29 @@ var original=new StackPanel{Spacing=5};
 foreach(var field in entry.View.Original.Fields)original.Children.Add(new TextBlock{Text=CoreCheckoutPresentation.Label(field.Key)+": "+CoreCheckoutPresentation.Display(field.Key,field.Value,Context.Country.Timezone),TextWrapping=TextWrapping.Wrap});
 rows.Children.Add(new Expander{Header="Данные заказа до изменений",Content=original,HorizontalAlignment=HorizontalAlignment.Stretch});
 RenderCheckoutFields(editable,version,ct,true);
-var linesPanel=new StackPanel{Spacing=10};rows.Children.Add(linesPanel);
-RenderAmendmentLines(linesPanel,amendmentBuffer,editable,version,ct);
-Button("Добавить позицию",()=>AddAmendmentLine(linesPanel,amendmentBuffer,version,ct),editable);
-Button("Сохранить черновик",()=>SaveAmendmentDraft(amendmentBuffer,version,ct),editable);
+rows.Children.Add(linesPanel);
+lines.Rebuild();
+var frozen=entry.FrozenCommandId;
+var session=new AmendmentSession{dev=this,buffer=amendmentBuffer!,entry=entry,context=context,orderId=orderId,version=version,ct=ct};
+var picker=new AmendmentPickerController{dev=this,lines=lines,buffer=amendmentBuffer!,entry=entry,linesPanel=linesPanel,context=context,orderId=orderId,frozen=frozen,editable=editable,version=version,ct=ct};
+Button("Добавить позицию",picker.PublishChanges,editable);
+Button("Сохранить черновик",picker.SaveDraft,editable);
 if(entry.NeedsRebind&&editable){
 Text("После входа нужно проверить актуальность исходного заказа. Черновик сохранён.",16);
-Button("Проверить актуальность заказа",()=>RebindAmendment(orderId,amendmentBuffer,version,ct),true);
+Button("Проверить актуальность заказа",session.SaveAmendmentAsync,true);
 }
 // Submitting stays disabled until the original is rebound after sign-in, so changes are never sent
 // against an unverified base version.
-Button("Отправить изменения",()=>SubmitAmendment(entry,amendmentBuffer,context,version,ct),editable&&!entry.NeedsRebind);
-Button("Отложить изменения и закрыть",()=>DeferAmendment(orderId,amendmentBuffer,version,ct),editable);
-Button("Загрузить новую версию заказа",()=>ReloadAmendmentOriginal(orderId,amendmentBuffer,version,ct),editable);
-var frozen=entry.FrozenCommandId;
+Button("Отправить изменения",session.FreezeAndSubmitAmendmentAsync,editable&&!entry.NeedsRebind);
+Button("Отложить изменения и закрыть",session.CancelEditAsync,editable);
+Button("Загрузить новую версию заказа",()=>lines.ReloadFromOrder(this,new RoutedEventArgs()),editable);
 if(frozen!=null){
 var intent=await Services.Journal.GetAsync(Scope,frozen,ct)??throw new CoreApiException("intent_missing");
 await Guard(version,ct);
 // An unresolved intent offers status resolution. A rejected or failed one offers repair of the
 // saved draft, and any other state shows only the note below.
-if(intent.Unresolved)ShowIntent(intent,version,ct,resolved=>ResolveAmendmentIntent(resolved,orderId,version,ct));
-else if(intent.State is CoreIntentState.Rejected or CoreIntentState.Failed)Button("Исправить сохранённый черновик",()=>RepairAmendmentDraft(orderId,frozen,version,ct),CanWrite);
+if(intent.Unresolved)ShowIntent(intent,version,ct,picker.OnIntentResolved);
+else if(intent.State is CoreIntentState.Rejected or CoreIntentState.Cancelled)Button("Исправить сохранённый черновик",picker.Reopen,CanWrite);
 Text("Отправленные данные сохранены без изменений. Проверка статуса доступна без загрузки заказа.",16);
 }
 }
@@ -177,7 +179,7 @@ rows.Children.Add(new Expander{Header=group.Title,Content=panel,IsExpanded=group
 RenderCheckoutInputs(containers,context,allowed,editable,amendment,version,ct);
 Text(amendment&&editable?"Поля и позиции сохраняются в черновик автоматически. Перед отправкой проверьте все изменения.":editable?"Поля заказа сохраняются автоматически. Изменения позиций сохраните кнопкой «Сохранить изменения». Перед оформлением проверьте заполненные разделы.":"Данные формы доступны для просмотра.",16);
 foreach(var pair in new[]{("clients","Заполнить из клиента"),("deceased","Заполнить из умершего"),("cemeteries","Выбрать кладбище")})
-Button(pair.Item2,()=>FillCheckoutFrom(pair.Item1,containers,context,allowed,editable,amendment,version,ct),editable);
+Button(pair.Item2,()=>FillFromDirectoryAsync(pair,version,ct),editable);
 }
 void CheckoutReadback(CoreOrderCheckoutReadback? readback){
 if(readback==null)return;
