@@ -884,7 +884,7 @@ public sealed partial class MainPage : Microsoft.UI.Xaml.Controls.Page
         {
             page.BackRequested += (_, _) => SelectTab(ShellTab.Home);
             page.CategoryRequested += NavigateToCategoryProducts;
-            page.EditCategoryRequested += categoryId => ContentFrame.Navigate(typeof(ShellPlaceholderPage), categoryId is null ? "Новая категория" : $"Категория №{categoryId}");
+            page.EditCategoryRequested += NavigateToCategoryEdit;
         }
     }
 

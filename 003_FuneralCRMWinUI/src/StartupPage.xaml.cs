@@ -1,3 +1,4 @@
+using FuneralCRM.Application.Authentication;
 using Microsoft.UI.Xaml.Controls;
 
 namespace FuneralCRM.WinUI;
@@ -11,10 +12,16 @@ public sealed partial class StartupPage : Page
         Loaded += OnLoaded;
     }
 
-    private void OnLoaded(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    private async void OnLoaded(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
     {
         // Unsubscribes first so navigation happens once even if Loaded fires again.
         Loaded -= OnLoaded;
-        Frame.Navigate(typeof(LoginPage));
+        // A saved Firebase session opens its shell; without one (or when it cannot be restored)
+        // the sign-in opens.
+        AuthSession? session = null;
+        try { session = (await ((App)Microsoft.UI.Xaml.Application.Current).RestoreSessionAsync()).Session; }
+        catch (Exception error) { UiDiagnostics.Write("StartupPage restore: " + error.GetType().Name); }
+        if (session is not null) Frame.Navigate(typeof(MainPage), session);
+        else Frame.Navigate(typeof(LoginPage));
     }
 }
