@@ -14,7 +14,9 @@ namespace FuneralCRM.WinUI;
 public sealed partial class CoreOrderPage
 {
     /// <summary>The lines of the draft being amended; every edit goes to the draft's buffer.</summary>
+#pragma warning disable CS8981 // the helper's name is the first commit's
     private sealed partial class mq
+#pragma warning restore CS8981
     {
         public CoreOrderPage dev = null!;
         public CoreAmendmentEditBuffer? buffer;
