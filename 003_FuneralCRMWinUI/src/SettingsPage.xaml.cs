@@ -33,6 +33,14 @@ public sealed partial class SettingsPage : Page
     public event Action<string>? PlaceholderRequested;
     public event EventHandler? LoggedOut;
 
+    protected override async void OnNavigatedTo(NavigationEventArgs e)
+    {
+        base.OnNavigatedTo(e);
+        _session = e.Parameter as AuthSession;
+        Render();
+        await RefreshPinAsync();
+    }
+
     /// <summary>
     /// Re-renders only when the PIN state has actually changed, so repeated calls with the same
     /// state leave the built rows untouched.
