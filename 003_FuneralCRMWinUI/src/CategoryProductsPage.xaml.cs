@@ -32,6 +32,7 @@ public sealed partial class CategoryProductsPage : Page
     public event EventHandler? BackRequested;
     public event Action<long>? ProductRequested;
     public event Action<long>? AddToCartRequested;
+    public event Action<long?>? EditSubcategoryRequested;
     protected override async void OnNavigatedTo(NavigationEventArgs e)
     {
         base.OnNavigatedTo(e);
@@ -131,10 +132,14 @@ public sealed partial class CategoryProductsPage : Page
             // RenderSubcategories runs.
             _subcategoryId ??= FuneralCRM.Domain.Catalog.CatalogDefaultSubcategory.Pick(TitleText.Text ?? string.Empty,subcategories);
         }
-        if(subcategories.Count==0){SubcategoriesPanel.Visibility=Visibility.Collapsed;return;}
+        var canEdit=_coreContext is null && _snapshot?.CanEditCatalog==true;
+        if(subcategories.Count==0 && !canEdit){SubcategoriesPanel.Visibility=Visibility.Collapsed;return;}
         SubcategoriesPanel.Visibility=Visibility.Visible;
         SubcategoriesPanel.Children.Add(CreateChip("Все",null));
         foreach(var child in subcategories)SubcategoriesPanel.Children.Add(CreateChip(child.Name,child.Id));
+        if(!canEdit)return;
+        var add=new Button{Content="+",Foreground=Brush("PrimaryBrush"),Background=new SolidColorBrush(Colors.White)};
+        add.Click+=EditSubcategory_Click;SubcategoriesPanel.Children.Add(add);
     }
     Button CreateChip(string title,long? subcategoryId)
     {
@@ -148,6 +153,11 @@ public sealed partial class CategoryProductsPage : Page
             Foreground=selected ? new SolidColorBrush(Colors.White) : Brush("PrimaryBrush")
         };
         chip.Click+=SubcategoryChip_Click;
+        if(subcategoryId is {} id && _coreContext is null && _snapshot?.CanEditCatalog==true)
+        {
+            var edit=new MenuFlyoutItem{Text="Изменить",Tag=id};edit.Click+=EditSubcategory_Click;
+            chip.ContextFlyout=new MenuFlyout{Items={edit}};
+        }
         return chip;
     }
     Grid CreateProductCard(CatalogProduct product)
@@ -305,6 +315,8 @@ public sealed partial class CategoryProductsPage : Page
     /// Index 1 and any unexpected index fall back to sorting by name.
     /// </summary>
     void SortBox_SelectionChanged(object sender,SelectionChangedEventArgs e){_sort=SortBox.SelectedIndex switch{0=>ProductSort.PriceDesc,2=>ProductSort.PriceAsc,_=>ProductSort.NameAsc};RenderProducts();}
+    // The "+" chip carries no tag and asks for a new subcategory.
+    void EditSubcategory_Click(object sender,RoutedEventArgs e){if(_coreContext is null && _snapshot?.CanEditCatalog==true)EditSubcategoryRequested?.Invoke((sender as FrameworkElement)?.Tag as long?);}
     void SearchBox_TextChanged(object sender,TextChangedEventArgs e)=>RenderProducts();
     void PriceBox_TextChanged(object sender,TextChangedEventArgs e)=>RenderProducts();
     async Task FillCoreCoverAsync(Microsoft.UI.Xaml.Controls.Image target,string path,CancellationTokenSource? owner)

@@ -930,6 +930,7 @@ public sealed partial class MainPage : Microsoft.UI.Xaml.Controls.Page
             page.BackRequested += (_, _) => NavigateToCatalogRoot();
             page.ProductRequested += productId => NavigateToProductDetails(productId, categoryId);
             page.AddToCartRequested += async productId => await AddToCartAsync(productId);
+            page.EditSubcategoryRequested += subcategoryId => NavigateToSubcategoryEdit(subcategoryId, categoryId);
         }
     }
 

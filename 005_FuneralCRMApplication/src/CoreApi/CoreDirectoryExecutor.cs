@@ -139,7 +139,7 @@ public sealed class CoreDirectoryExecutor(
             throw new CoreApiException("invalid_receipt");
         }
         // A cancellation not yet requested locally is first recorded as CancelRequested together
-        // with a recovery body, then marked cancelled.
+        // with a recovery body, then marked rejected.
         if (state == "cancelled" && intent.State != CoreDirectoryIntentState.CancelRequested)
         {
             intent = await Save(
@@ -158,7 +158,7 @@ public sealed class CoreDirectoryExecutor(
             intent with {
                 State = state == "applied"
                     ? CoreDirectoryIntentState.Applied
-                    : CoreDirectoryIntentState.Cancelled,
+                    : CoreDirectoryIntentState.Rejected,
                 Revision = intent.Revision + 1,
                 ReceiptJson = receipt.GetRawText()
             },

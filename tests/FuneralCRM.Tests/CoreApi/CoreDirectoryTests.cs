@@ -59,7 +59,8 @@ public class CoreDirectoryTests
 
         f.Server.On("POST", $"/api/v1/cancellation-commands/{intent.CommandId}", new { state = "cancelled", family = "clients", entityId = intent.EntityId });
         var cancelled = await p.Commands.ExecuteAsync(p.Context, intent.CommandId, cancel: true);
-        Assert.Equal(CoreDirectoryIntentState.Cancelled, cancelled.State);
+        // A withdrawn write ends rejected, the state the editor page offers to reopen.
+        Assert.Equal(CoreDirectoryIntentState.Rejected, cancelled.State);
         var body = Assert.Single(f.Server.To("POST", "/cancellation-commands/")).Json;
         Assert.Equal("PUT", body.GetProperty("method").GetString());
 
