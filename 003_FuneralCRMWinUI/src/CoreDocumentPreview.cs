@@ -7,19 +7,41 @@ namespace FuneralCRM.WinUI;
 
 /// <summary>
 /// Shows a rendered document in the hardened in-app viewer (<see cref="SafeHtmlPreview"/>) with a
-/// PDF export and, for an order document whose caller can store one, the client's signature.
+/// PDF export and, for an order document whose caller can store one, the client's signature or
+/// the PDF sent to Telegram.
 /// </summary>
 internal static class CoreDocumentPreview
 {
     public static async Task ShowAsync(
         XamlRoot root, string title, string html, string fileName, string? warning = null,
-        string? orderId = null, Func<byte[], Task>? saveSignature = null, CancellationToken ct = default)
+        string? orderId = null, Func<byte[], Task>? saveSignature = null, CancellationToken ct = default,
+        Func<byte[], Task>? uploadPdf = null)
     {
         var view = new WebView2 { MinWidth = 720, MinHeight = 560 };
         var status = new TextBlock { Text = warning ?? "", TextWrapping = TextWrapping.Wrap };
         var content = new StackPanel { Spacing = 8 };
         content.Children.Add(status);
         content.Children.Add(view);
+        if (uploadPdf != null)
+        {
+            var send = new Button { Content = "Отправить в Telegram" };
+            send.Click += async (_, _) =>
+            {
+                send.IsEnabled = false;
+                try
+                {
+                    if (view.CoreWebView2 is null) return;
+                    using var pdf = (await view.CoreWebView2.PrintToPdfStreamAsync(null)).AsStreamForRead();
+                    using var bytes = new MemoryStream();
+                    await pdf.CopyToAsync(bytes, ct);
+                    await uploadPdf(bytes.ToArray());
+                    status.Text = "Документ поставлен в очередь Telegram.";
+                }
+                catch (Exception error) { status.Text = "Документ не отправлен в Telegram."; UiDiagnostics.Write("CoreDocumentPreview telegram: " + error.GetType().Name); }
+                finally { send.IsEnabled = true; }
+            };
+            content.Children.Insert(1, send);
+        }
         var dialog = new ContentDialog
         {
             XamlRoot = root,

@@ -20,9 +20,9 @@ public sealed partial class CoreOrderDetailsPage : Page
         await Guard(generation, cancellation);
         var submission = Guid.NewGuid().ToString();
         // A payment body adds a fresh paymentId and rejects an unknown payment type before
-        // anything is prepared; without an amount only the submission id and order version are
+        // anything is prepared; without an amount only the command id and order version are
         // sent.
-        var bytes = amount == null ? JsonSerializer.SerializeToUtf8Bytes(new { submissionId = submission, version = details.Order.Version }) : JsonSerializer.SerializeToUtf8Bytes(new { submissionId = submission, version = details.Order.Version, paymentId = Guid.NewGuid().ToString(), amount = amount.GetValueOrDefault(), paymentType = CoreOrderCard.IsPaymentMethod(paymentType) ? paymentType : throw new CoreApiException("invalid_payment") });
+        var bytes = amount == null ? JsonSerializer.SerializeToUtf8Bytes(new { commandId = submission, version = details.Order.Version }) : JsonSerializer.SerializeToUtf8Bytes(new { commandId = submission, version = details.Order.Version, paymentId = Guid.NewGuid().ToString(), amount = amount.GetValueOrDefault(), paymentType = CoreOrderCard.IsPaymentMethod(paymentType) ? paymentType : throw new CoreApiException("invalid_payment") });
         await Services.Commands.PrepareAsync(Context, orderId, submission, operation, bytes, cancellation);
         await Guard(generation, cancellation);
         Exception? failure = null;

@@ -297,7 +297,8 @@ public sealed partial class CoreOrderDetailsPage : Page
                     : null;
                 await CoreDocumentPreview.ShowAsync(
                     XamlRoot, CoreOrderDocuments.Title(page.Kind), page.Html,
-                    filename, warning, id, save, ct);
+                    filename, warning, id, save, ct,
+                    Context.Service.CanWrite ? PdfUpload(id, version, signedPng, page, filename, ct) : null);
             }
         }
         catch (OperationCanceledException) { throw; }

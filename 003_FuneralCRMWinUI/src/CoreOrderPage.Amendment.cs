@@ -185,8 +185,8 @@ public sealed partial class CoreOrderPage
     {
         var submission = Guid.NewGuid().ToString();
         var body = amount is { } money
-            ? System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new { submissionId = submission, version = orderVersion, paymentId = Guid.NewGuid().ToString(), amount = money, paymentType = "CASH" })
-            : System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new { submissionId = submission, version = orderVersion });
+            ? System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new { commandId = submission, version = orderVersion, paymentId = Guid.NewGuid().ToString(), amount = money, paymentType = "CASH" })
+            : System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new { commandId = submission, version = orderVersion });
         await Services.Commands.PrepareAsync(Context, orderId, submission, operation, body, ct);
         await Guard(version, ct);
         await Services.Commands.ExecuteAsync(Context, submission, false, ct);

@@ -62,6 +62,10 @@ public sealed partial class MainPage : Microsoft.UI.Xaml.Controls.Page
         _navigationParameter = e.Parameter;
         CoreLegal.ConsentRequiredReceived -= Core_ConsentRequired;
         CoreLegal.ConsentRequiredReceived += Core_ConsentRequired;
+        var outbox = ((App)Microsoft.UI.Xaml.Application.Current).Outbox;
+        outbox.CountersChanged -= Outbox_CountersChanged;
+        outbox.CountersChanged += Outbox_CountersChanged;
+        UpdateOrdersBadge(outbox.LastKnownCounters);
         // Acceptance hook: the role may be overridden from the environment.
         // Mutates only the in-memory session.
         if (_session is { } authSession)
@@ -989,7 +993,10 @@ public sealed partial class MainPage : Microsoft.UI.Xaml.Controls.Page
         }
         ContentFrame.Navigate(typeof(OutboxPage), new OutboxParameter(_session, HiddenAdminAccess()));
         if (ContentFrame.Content is OutboxPage page)
+        {
             page.BackRequested += (_, _) => SelectTab(ShellTab.Home);
+            page.CountersChanged += UpdateOrdersBadge;
+        }
     }
 
     private void NavigateToStock(bool shortageOnly = false, long? highlightProductId = null)
@@ -1003,6 +1010,16 @@ public sealed partial class MainPage : Microsoft.UI.Xaml.Controls.Page
     {
         CartBadgeText.Text = CartProjection.ShortMoney(totalCents);
         CartBadge.Visibility = totalCents > 0 ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    private void Outbox_CountersChanged(OutboxCounters counters) => DispatcherQueue.TryEnqueue(() => UpdateOrdersBadge(counters));
+
+    /// <summary>The Orders tab shows what is not sent yet: waiting and failed operations.</summary>
+    private void UpdateOrdersBadge(OutboxCounters counters)
+    {
+        var unsent = counters.Waiting + counters.Failed;
+        OrdersBadgeText.Text = unsent.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        OrdersBadge.Visibility = unsent > 0 ? Visibility.Visible : Visibility.Collapsed;
     }
 
     private void HomePage_NavigationRequested(object? sender, HomeNavigationRequestedEventArgs e)
@@ -1111,6 +1128,7 @@ public sealed partial class MainPage : Microsoft.UI.Xaml.Controls.Page
     protected override void OnNavigatedFrom(NavigationEventArgs e)
     {
         CoreLegal.ConsentRequiredReceived -= Core_ConsentRequired;
+        ((App)Microsoft.UI.Xaml.Application.Current).Outbox.CountersChanged -= Outbox_CountersChanged;
         base.OnNavigatedFrom(e);
     }
 

@@ -90,8 +90,10 @@ public static class OrderDraftRules
     public static OrderRecord ToRecord(OrderDraft draft, long orderId, long totalPrice, string status)
     {
         ArgumentNullException.ThrowIfNull(draft);
+        draft = ResolveBurialPlace(draft);
         var (guideName, guidePhone) = ResolveGuide(draft);
         var (hallName, hallTime) = ResolveHall(draft);
+        var (crematoriumTime, crematoriumTimeEnd) = ResolveCrematorium(draft);
         // Positional arguments in this call must stay in constructor order; inserting a named
         // field elsewhere shifts every unnamed slot after it.
         return new OrderRecord(
@@ -115,7 +117,7 @@ public static class OrderDraftRules
             GravePlace: draft.GravePlace,
             GraveLat: null,
             GraveLon: null,
-            null,
+            ClientPassportSeries: draft.PassportData,
             null,
             null,
             null,
@@ -140,8 +142,8 @@ public static class OrderDraftRules
             HallNeeded: draft.HallNeeded,
             HallName: hallName,
             HallTime: Moment(hallTime),
-            null,
-            null,
+            CrematoriumTime: Moment(crematoriumTime),
+            CrematoriumTimeEnd: Moment(crematoriumTimeEnd),
             null,
             null,
             null);

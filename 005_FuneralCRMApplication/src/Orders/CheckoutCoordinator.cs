@@ -85,7 +85,7 @@ public sealed class CheckoutCoordinator(
 
         var payload = new OrderUploadPayload(
             orderId,
-            Fields(order),
+            Fields(order, context is not null),
             itemRecords.Select(item => new OrderItemPayload(item.Id, orderId, item.ProductId > 0 ? item.ProductId : null, item.Name, item.UnitPrice,
                 item.UnitCost, item.Quantity, item.Unit ?? string.Empty, item.CoverUri ?? string.Empty, item.Note ?? string.Empty)).ToArray(),
             contactRecords.Select(contact => new OrderContactPayload(contact.Id, orderId, contact.Name, contact.Phone, contact.Relation ?? string.Empty, string.Empty)).ToArray(),
@@ -97,7 +97,7 @@ public sealed class CheckoutCoordinator(
 
         if (context is null)
         {
-            if (tasks is not null) await QueueAutoTasksAsync(session, orderId, items, products, now, cancellationToken).ConfigureAwait(false);
+            if (tasks is not null) await QueueAutoTasksAsync(session, orderId, items, products, now, order.FarewellAt, cancellationToken).ConfigureAwait(false);
             if (notifier is not null)
             {
                 // The order is queued already; a notice that cannot be queued does not undo it.
@@ -117,22 +117,25 @@ public sealed class CheckoutCoordinator(
     /// <summary>One task per ordered product that asks for one, due when the ceremony is.</summary>
     private async Task QueueAutoTasksAsync(
         AuthSession session, long orderId, IReadOnlyList<CartItem> items, IReadOnlyDictionary<long, CatalogProduct> products,
-        DateTimeOffset now, CancellationToken cancellationToken)
+        DateTimeOffset now, DateTimeOffset? dueAt, CancellationToken cancellationToken)
     {
         foreach (var item in items)
         {
             if (!products.TryGetValue(item.ProductId, out var product) || !product.AutoTaskEnabled) continue;
             var title = string.IsNullOrWhiteSpace(product.AutoTaskText) ? product.Name : product.AutoTaskText.Trim();
             await tasks!.SaveAsync(session, new TaskRecord(0, orderId, "CUSTOM", TaskStatuses.New, title,
-                ReminderMinutes: product.AutoTaskReminderMinutes, CreatedBy: session.UserId, CreatedAt: now), cancellationToken).ConfigureAwait(false);
+                DueAt: dueAt, ReminderMinutes: product.AutoTaskReminderMinutes, CreatedBy: session.UserId, CreatedAt: now), cancellationToken).ConfigureAwait(false);
         }
     }
 
-    /// <summary>The order document's fields: the set values under their stored names; times in Unix milliseconds.</summary>
-    private static IReadOnlyDictionary<string, OutboxFieldValue> Fields(OrderRecord order)
+    /// <summary>
+    /// The order document's fields: the set values under their stored names; times in Unix milliseconds.
+    /// An edit also sends blank texts, as empty ones, so a field the user cleared is cleared on the server.
+    /// </summary>
+    private static IReadOnlyDictionary<string, OutboxFieldValue> Fields(OrderRecord order, bool editing)
     {
         var fields = new Dictionary<string, OutboxFieldValue>(StringComparer.Ordinal);
-        void Text(string key, string? value) { if (!string.IsNullOrWhiteSpace(value)) fields[key] = new OutboxFieldValue.Text(value.Trim()); }
+        void Text(string key, string? value) { if (!string.IsNullOrWhiteSpace(value) || editing) fields[key] = new OutboxFieldValue.Text(value?.Trim() ?? string.Empty); }
         void Time(string key, DateTimeOffset? value) { if (value is { } moment) fields[key] = new OutboxFieldValue.Integer(moment.ToUnixTimeMilliseconds()); }
         void Number(string key, double? value) { if (value is { } number) fields[key] = new OutboxFieldValue.Number(number); }
         void Flag(string key, bool? value) { if (value is { } flag) fields[key] = new OutboxFieldValue.Flag(flag); }
@@ -140,6 +143,7 @@ public sealed class CheckoutCoordinator(
         Text("clientName", order.ClientName);
         Text("address", order.Address);
         Text("comment", order.Comment);
+        Text("clientPassportSeries", order.ClientPassportSeries);
         fields["totalPrice"] = new OutboxFieldValue.Integer(order.TotalPrice);
         Text("status", order.Status);
         Time("createdAt", order.CreatedAt);
@@ -171,6 +175,8 @@ public sealed class CheckoutCoordinator(
         Flag("hallNeeded", order.HallNeeded);
         Text("hallName", order.HallName);
         Time("hallTime", order.HallTime);
+        Time("crematoriumTime", order.CrematoriumTime);
+        Time("crematoriumTimeEnd", order.CrematoriumTimeEnd);
         return fields;
     }
 }

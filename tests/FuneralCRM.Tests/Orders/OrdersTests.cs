@@ -97,11 +97,11 @@ public class OrdersTests
         f.Server.On("POST", "/botbot-token/sendMessage", new { ok = true });
     }
 
-    private static async Task<long> CheckOutAsync(FirebaseFixture f, Shell shell, AuthSession session)
+    private static async Task<long> CheckOutAsync(FirebaseFixture f, Shell shell, AuthSession session, OrderDraft? draft = null)
     {
         var catalog = (await shell.Catalog.LoadAsync(session)).Snapshot;
         await f.Cart.AddOrIncrementAsync(session, catalog.Products.Single(), "Любимой маме", catalog.AutoAdd, catalog.Products);
-        var draft = new OrderDraft(ClientName: "иванова мария", ClientPhone: "+375 29 111-22-33", DeceasedName: "Иванов Пётр",
+        draft ??= new OrderDraft(ClientName: "иванова мария", ClientPhone: "+375 29 111-22-33", DeceasedName: "Иванов Пётр",
             Contacts: [new OrderContactDraft("Олег", "+375331112233", "SON")]);
         var result = await shell.Checkout.SubmitAsync(session, draft, null);
         Assert.True(result.Success, string.Join(" ", result.Errors));
@@ -140,6 +140,28 @@ public class OrdersTests
             && update.GetProperty("fields").GetProperty("phone").GetProperty("stringValue").GetString() == "+375291112233");
         var notice = Assert.Single(f.Server.To("POST", "/sendMessage")).Json;
         Assert.Equal("-200", notice.GetProperty("chat_id").GetString());
+    }
+
+    [Fact]
+    public async Task A_cremation_is_queued_with_the_passport_and_crematorium_times_and_its_task_due_at_the_farewell()
+    {
+        using var f = new FirebaseFixture();
+        var session = f.SignedIn(UserRole.Manager);
+        Server(f);
+        var shell = new Shell(f);
+        const long farewell = 1_797_000_000_000, arrival = 1_797_003_600_000, arrivalEnd = 1_797_007_200_000;
+
+        await CheckOutAsync(f, shell, session, new OrderDraft(OrderType: "CREMATION", ClientName: "Иванова Мария", ClientPhone: "+375291112233",
+            PassportData: "MP1234567", Cemetery: "Северное", CeremonyAt: farewell, CrematoriumTime: arrival, CrematoriumTimeEnd: arrivalEnd));
+
+        var queued = (await f.Outbox.LoadAsync(session)).Operations;
+        var order = OutboxPayloadJson.TryDeserialize<OrderUploadPayload>(queued[0].PayloadJson)!.Order;
+        Assert.Equal(new OutboxFieldValue.Text("MP1234567"), order["clientPassportSeries"]);
+        Assert.Equal((new OutboxFieldValue.Integer(arrival), new OutboxFieldValue.Integer(arrivalEnd)), (order["crematoriumTime"], order["crematoriumTimeEnd"]));
+        // A cremation without urn burial has no grave.
+        Assert.False(order.ContainsKey("cemetery"));
+        var task = OutboxPayloadJson.TryDeserialize<TaskUploadPayload>(queued.Single(operation => operation.Type == OutboxTypes.TaskUpload).PayloadJson)!;
+        Assert.Equal(farewell, task.DueAt);
     }
 
     [Fact]
@@ -200,7 +222,7 @@ public class OrdersTests
         Assert.True(start.Success);
         Assert.Equal(2d, Assert.Single((await f.Cart.LoadAsync(session)).Items).Quantity);
         await f.Cart.DecrementAsync(session, 7);
-        var result = await shell.Edit.SubmitAsync(session, start.Draft!, snapshot);
+        var result = await shell.Edit.SubmitAsync(session, start.Draft! with { Comment = "  " }, snapshot);
 
         Assert.True(result.Success, string.Join(" ", result.Errors));
         Assert.Equal(40, result.OrderId);
@@ -208,6 +230,8 @@ public class OrdersTests
         var upload = OutboxPayloadJson.TryDeserialize<OrderUploadPayload>(queued[0].PayloadJson)!;
         Assert.Equal([11L], upload.RemovedItemIds);
         Assert.Equal(new OutboxFieldValue.Text("CONFIRMED"), upload.Order["status"]);
+        // An emptied text is sent empty, so the edit clears it on the server.
+        Assert.Equal(new OutboxFieldValue.Text(""), upload.Order["comment"]);
         var back = OutboxPayloadJson.TryDeserialize<StockMovePayload>(queued.Single(operation => operation.Type == OutboxTypes.StockMove).PayloadJson)!;
         Assert.Equal((7L, 1, "ORDER_EDIT"), (back.ProductId, back.Delta, back.Reason));
         Assert.DoesNotContain(queued, operation => operation.Type == OutboxTypes.TaskUpload);
