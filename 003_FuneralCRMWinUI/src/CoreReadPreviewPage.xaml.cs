@@ -10,15 +10,19 @@ namespace FuneralCRM.WinUI;
 /// The shell of the Core API mode: one frame for the Core pages, given the presentation context
 /// the sign-in produced, and the routes between them. Each page's host events are wired whenever
 /// it is shown, so going back to a page wires it again. An ended session returns to the sign-in.
+/// While the shell is shown it asks for consent where the server requires it and sends the Core
+/// Telegram queue.
 /// </summary>
 public sealed partial class CoreReadPreviewPage : Page
 {
     private PresentationContext? _context;
+    private readonly DispatcherTimer _telegramTimer = new() { Interval = TimeSpan.FromSeconds(30) };
 
     public CoreReadPreviewPage()
     {
         InitializeComponent();
         ContentFrame.Navigated += ContentFrame_Navigated;
+        _telegramTimer.Tick += async (_, _) => await SendTelegramAsync();
     }
 
     private static App CurrentApp => (App)Microsoft.UI.Xaml.Application.Current;
@@ -29,18 +33,27 @@ public sealed partial class CoreReadPreviewPage : Page
         _context = e.Parameter as PresentationContext;
         CurrentApp.CoreClient.Session.SessionEnded -= Session_Ended;
         CurrentApp.CoreClient.Session.SessionEnded += Session_Ended;
-        if (_context is not null) Go(typeof(CoreHomePage), _context);
+        CoreLegal.ConsentRequiredReceived -= Core_ConsentRequired;
+        CoreLegal.ConsentRequiredReceived += Core_ConsentRequired;
+        if (_context is null) return;
+        Go(typeof(CoreHomePage), _context);
+        _ = EnsureConsentAsync();
+        _ = RecoverTelegramAsync();
+        _telegramTimer.Start();
     }
 
     protected override void OnNavigatedFrom(NavigationEventArgs e)
     {
         CurrentApp.CoreClient.Session.SessionEnded -= Session_Ended;
+        CoreLegal.ConsentRequiredReceived -= Core_ConsentRequired;
+        _telegramTimer.Stop();
         base.OnNavigatedFrom(e);
     }
 
     private void Session_Ended() => DispatcherQueue.TryEnqueue(() =>
     {
         _context = null;
+        _telegramTimer.Stop();
         Frame.Navigate(typeof(LoginPage), new LoginNavigation(SkipRestore: true));
         Frame.BackStack.Clear();
     });
@@ -61,7 +74,7 @@ public sealed partial class CoreReadPreviewPage : Page
         }
     }
 
-    private void SettingsItem_Click(object sender, RoutedEventArgs e)
+    private async void SettingsItem_Click(object sender, RoutedEventArgs e)
     {
         if (_context is null || sender is not FrameworkElement { Tag: string tag }) return;
         switch (tag)
@@ -72,7 +85,58 @@ public sealed partial class CoreReadPreviewPage : Page
             case "TelegramOutbox": Go(typeof(CoreTelegramOutboxPage), _context); break;
             case "Report": Go(typeof(CoreReportPage), _context); break;
             case "Salary": Go(typeof(CoreSalaryPage), _context); break;
+            case "LegalInfo": await LegalDialogs.ShowLegalInfoAsync(XamlRoot, DeleteAccountAsync); break;
+            case "PushPreferences": await LegalDialogs.ShowPushPreferencesAsync(XamlRoot, CurrentApp.CoreClient); break;
+            case "DeleteAccount": await DeleteAccountAsync(); break;
+            case "Logout": await SignOutAsync(); break;
         }
+    }
+
+    /// <summary>A confirmed deletion signs out inside the dialog; the ended session returns to the sign-in.</summary>
+    private async Task DeleteAccountAsync() => await LegalDialogs.DeleteAccountAsync(XamlRoot, CurrentApp.CoreClient);
+
+    /// <summary>Signing out ends the session, and <see cref="Session_Ended"/> returns to the sign-in.</summary>
+    private static async Task SignOutAsync()
+    {
+        try { await CurrentApp.CoreClient.LogoutAsync(); }
+        catch (Exception error) { UiDiagnostics.Write("CoreReadPreviewPage logout: " + error.GetType().Name); }
+    }
+
+    private async Task EnsureConsentAsync() =>
+        await HandleConsentOutcomeAsync(await LegalDialogs.EnsureConsentAsync(XamlRoot!, CurrentApp.CoreClient));
+
+    private void Core_ConsentRequired() => DispatcherQueue.TryEnqueue(async () =>
+    {
+        if (XamlRoot is null) return;
+        await HandleConsentOutcomeAsync(await LegalDialogs.RequireConsentAsync(XamlRoot, CurrentApp.CoreClient));
+    });
+
+    /// <summary>A declined consent signs the Core user out.</summary>
+    private static async Task HandleConsentOutcomeAsync(LegalDialogs.ConsentOutcome outcome)
+    {
+        if (outcome == LegalDialogs.ConsentOutcome.Declined) await SignOutAsync();
+    }
+
+    /// <summary>Foreground recovery, once on arrival: confirmed orders not yet in the Telegram queue are queued.</summary>
+    private static async Task RecoverTelegramAsync()
+    {
+        try
+        {
+            var snapshot = await CurrentApp.CoreClient.Session.SnapshotAsync();
+            await CurrentApp.CoreOrders.Telegram.RecoverAsync(snapshot, CurrentApp.CoreOrders.Journal);
+        }
+        catch (Exception error) { UiDiagnostics.Write("CoreReadPreviewPage telegram recovery: " + error.GetType().Name); }
+    }
+
+    /// <summary>One pass over the Telegram queue; a failed pass is tried again on the next tick.</summary>
+    private static async Task SendTelegramAsync()
+    {
+        try
+        {
+            var snapshot = await CurrentApp.CoreClient.Session.SnapshotAsync();
+            await CurrentApp.CoreOrders.Telegram.ProcessAsync(snapshot);
+        }
+        catch (Exception error) { UiDiagnostics.Write("CoreReadPreviewPage telegram: " + error.GetType().Name); }
     }
 
     private void Go(Type page, object parameter) => ContentFrame.Navigate(page, parameter);

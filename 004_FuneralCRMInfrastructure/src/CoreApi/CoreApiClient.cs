@@ -48,11 +48,12 @@ public sealed class CoreApiClient
     /// <summary>
     /// A restore reads the stored credentials and succeeds only if the server still knows the same
     /// user and the context can be opened. Any other result clears the stored session and returns
-    /// null instead of throwing. A 401 or a 403 is handled the same way, while other failures still
+    /// null instead of throwing. A 401 or a 403, and stored credentials that fail validation (an
+    /// expired session), are handled the same way, while other failures still
     /// propagate. Publishing under the restore's own generation keeps a restore that lost to a
     /// newer sign-in from overwriting it.
     /// </summary>
-    public async Task<CoreContext?> RestoreAsync(CancellationToken ct=default){var (generation,_,stored)=await Session.BeginRestoreAsync(ct);if(stored==null)return null;try{var me=await SendAsync<CoreMe>("/v1/me",HttpMethod.Get,null,stored.Token,ct);var updated=new CoreCredentials(stored.Token,me.ExpiresAt??stored.ExpiresAt,me.User,stored.Backend);if(me.User.Id!=stored.User.Id||!me.Context.CanOpen){await Session.ClearAttemptAsync(generation);return null;}await Session.PublishAsync(generation,updated,me.Context,ct);return me.Context;}catch(CoreApiException e) when(e.Status is 401 or 403){await Session.ClearAttemptAsync(generation);return null;}}
+    public async Task<CoreContext?> RestoreAsync(CancellationToken ct=default){long generation;CoreCredentials? stored;try{(generation,_,stored)=await Session.BeginRestoreAsync(ct);}catch(CoreApiException e)when(e.Code=="invalid_credentials"){return null;}if(stored==null)return null;try{var me=await SendAsync<CoreMe>("/v1/me",HttpMethod.Get,null,stored.Token,ct);var updated=new CoreCredentials(stored.Token,me.ExpiresAt??stored.ExpiresAt,me.User,stored.Backend);if(me.User.Id!=stored.User.Id||!me.Context.CanOpen){await Session.ClearAttemptAsync(generation);return null;}await Session.PublishAsync(generation,updated,me.Context,ct);return me.Context;}catch(CoreApiException e) when(e.Status is 401 or 403){await Session.ClearAttemptAsync(generation);return null;}}
     /// <summary>
     /// This applies the same identity and authority checks as restore, but throws
     /// "authority_changed" with status 403. When the checks pass, it extends the session with the

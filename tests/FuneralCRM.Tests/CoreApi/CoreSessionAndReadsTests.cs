@@ -43,6 +43,19 @@ public class CoreSessionAndReadsTests
     }
 
     [Fact]
+    public async Task A_restore_of_expired_stored_credentials_returns_no_session_and_forgets_them()
+    {
+        using var f = new CoreFixture();
+        var store = new ProtectedFileCoreCredentialStore(f.Folder["credentials.v1"], f.Protector);
+        await store.WriteAsync(new CoreCredentials(CoreFixture.Token, DateTimeOffset.UtcNow.AddMinutes(-1), new CoreUser(CoreFixture.UserId, "owner@example.org", "Иван Петров")), default);
+        var client = new CoreApiClient(new HttpClient(f.Server), new CoreApiSession(store));
+
+        Assert.Null(await client.RestoreAsync());
+        Assert.Null(await store.ReadAsync(default));
+        Assert.Empty(f.Server.Requests);
+    }
+
+    [Fact]
     public async Task Orders_list_is_read_from_the_server_and_served_from_the_cache_offline()
     {
         using var f = new CoreFixture();
