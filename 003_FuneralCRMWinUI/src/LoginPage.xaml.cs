@@ -1,6 +1,8 @@
+using FuneralCRM.Application.Authentication;
 using FuneralCRM.Application.CoreApi;
 using FuneralCRM.Application.Presentation;
 using FuneralCRM.Infrastructure.CoreApi;
+using FuneralCRM.Persistence.Authentication;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
@@ -38,6 +40,7 @@ public sealed partial class LoginPage : Page
     {
         // A 401 while restoring just means there is no valid saved session, so the form is left
         // quietly as it is. Cancellation means the page unloaded.
+        await FillPreferencesAsync();
         try { if (!skipRestore && await client.RestoreAsync(lifetime.Token) is { } context) ShowContext(context); }
         catch (OperationCanceledException) { }
         catch (CoreApiException exception) when (exception.Status == 401) { }
@@ -56,6 +59,13 @@ public sealed partial class LoginPage : Page
     {
         if (busy) return;
         ErrorText.Visibility = Visibility.Collapsed;
+        // With a UNP the form signs in to the organisation's Firebase mode; without one, to the
+        // Core API.
+        if (!string.IsNullOrWhiteSpace(UnpBox.Text))
+        {
+            await SignInFirebaseAsync();
+            return;
+        }
         // An empty email or password gets the same message as a server rejection and never reaches
         // the server.
         if (string.IsNullOrWhiteSpace(EmailBox.Text) || PasswordBox.Password.Length == 0)
@@ -75,6 +85,43 @@ public sealed partial class LoginPage : Page
         }
         catch { ShowError("network"); }
         finally { PasswordBox.Password = ""; SetBusy(false); }
+    }
+    /// <summary>
+    /// The coordinator validates the UNP, email and password itself and gives the message for any
+    /// failure; a success opens the Firebase shell and remembers the UNP and email.
+    /// </summary>
+    async Task SignInFirebaseAsync()
+    {
+        var app = (App)Microsoft.UI.Xaml.Application.Current;
+        var coordinator = app.CreateLoginCoordinator();
+        SetBusy(true);
+        try
+        {
+            var result = await coordinator.SignInAsync(UnpBox.Text, EmailBox.Text, PasswordBox.Password, lifetime.Token);
+            if (result.Outcome != LoginOutcome.Success || result.Session is not { } session)
+            {
+                ShowMessage(coordinator.State.ErrorMessage ?? string.Empty);
+                return;
+            }
+            try { await app.CreateLoginPreferencesStore().SaveAsync(new LoginPreferences(UnpBox.Text.Trim(), EmailBox.Text.Trim()), lifetime.Token); }
+            catch (Exception error) when (error is not OperationCanceledException) { UiDiagnostics.Write("LoginPage preferences: " + error.GetType().Name); }
+            if (lifetime.IsCancellationRequested) return;
+            Frame.Navigate(typeof(MainPage), session);
+            Frame.BackStack.Clear();
+        }
+        catch (OperationCanceledException) { }
+        catch { ShowError("network"); }
+        finally { PasswordBox.Password = ""; SetBusy(false); }
+    }
+    async Task FillPreferencesAsync()
+    {
+        try
+        {
+            if (await ((App)Microsoft.UI.Xaml.Application.Current).CreateLoginPreferencesStore().LoadAsync(lifetime.Token) is not { } saved || lifetime.IsCancellationRequested) return;
+            UnpBox.Text = saved.Unp;
+            EmailBox.Text = saved.Email;
+        }
+        catch (Exception error) { UiDiagnostics.Write("LoginPage preferences: " + error.GetType().Name); }
     }
     void ShowContext(FuneralCRM.Application.CoreApi.CoreContext context)
     {
@@ -149,6 +196,7 @@ public sealed partial class LoginPage : Page
     void SetBusy(bool value)
     {
         busy = value;
+        UnpBox.IsEnabled = !value;
         EmailBox.IsEnabled = !value;
         PasswordBox.IsEnabled = !value;
         LoginButton.IsEnabled = !value;

@@ -33,11 +33,20 @@ public sealed class ProtectedFileAuthSessionStore(string path, ISessionDataProte
     }
 }
 
+/// <summary>What the sign-in screen fills in: the UNP and email of the last successful Firebase sign-in.</summary>
+public sealed record LoginPreferences(string Unp, string Email);
+
 /// <summary>
 /// The file (login-preferences.json under the app-data folder) where the sign-in screen keeps its
-/// preferences. No screen reads or writes it yet, so it holds only its location.
+/// preferences, as plain JSON; a missing or unreadable file counts as none.
 /// </summary>
 public sealed class FileLoginPreferencesStore(string path)
 {
     public string Path { get; } = path;
+
+    public Task<LoginPreferences?> LoadAsync(CancellationToken cancellationToken) =>
+        LocalFiles.ReadJsonAsync<LoginPreferences>(Path, cancellationToken);
+
+    public Task SaveAsync(LoginPreferences preferences, CancellationToken cancellationToken) =>
+        LocalFiles.WriteJsonAsync(Path, preferences, cancellationToken);
 }
