@@ -167,12 +167,12 @@ public sealed partial class CoreReadPreviewPage : Page
         }
     }
 
-    /// <summary>There is no task card in this program: the task is shown highlighted in the task list.</summary>
+    /// <summary>A task id opens the task card; without one, the task list.</summary>
     private void OpenTask(string? taskId)
     {
         if (_context is null) return;
         if (string.IsNullOrEmpty(taskId)) Go(typeof(CoreTasksPage), _context);
-        else Go(typeof(CoreTasksPage), new CoreTasksNavigation(_context, taskId));
+        else Go(typeof(CoreTaskDetailPage), new CoreTaskDetailNavigation(_context, taskId));
     }
 
     private void ShowUnread(int count) =>
@@ -235,6 +235,7 @@ public sealed partial class CoreReadPreviewPage : Page
             case CoreDirectoriesPage directories:
                 directories.OrderRequested += OpenOrder;
                 break;
+            case CoreTaskDetailPage task: task.BackRequested += Back; break;
             case CoreKnowledgePage knowledge: knowledge.BackRequested += Back; break;
             case StockPage stock: stock.BackRequested += Back; break;
             case CoreRequisitesPage requisites: requisites.BackRequested += Back; break;

@@ -207,7 +207,7 @@ public sealed partial class CoreTasksPage : Page
             IReadOnlyList<CoreStaffMember>? staff = null;
             if (CoreTaskRules.CanAssign(org))
                 try { staff = await app.CoreTasks.StaffAsync(first); } catch (Exception) { staff = null; }
-            var draft = await CoreTaskEditorDialog.ShowAsync(XamlRoot, "Новая задача", null, staff);
+            var draft = await CoreTaskEditorDialog.ShowAsync(XamlRoot, "Новая задача", null, staff ?? []);
             // The dialog is awaited, and the user may navigate away meanwhile. Nothing is created
             // once the page is inactive.
             if (draft is null || !active) return;

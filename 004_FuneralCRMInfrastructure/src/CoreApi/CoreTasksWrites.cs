@@ -64,6 +64,42 @@ public sealed class CoreTasksWrites
         }
     }
 
+    /// <summary>The edited form of a task, sent with the version it was read at; returns the version committed.</summary>
+    public Task<int> UpdateAsync(CoreSnapshot session, CoreTaskDetail task, CoreTaskDraft draft, CancellationToken ct = default) =>
+        CommandAsync(session, task, "PATCH", Data(draft), ct);
+
+    /// <summary>A status action (start, complete) on a task, sent with its version; returns the version committed.</summary>
+    public Task<int> ActAsync(CoreSnapshot session, CoreTaskDetail task, CoreTaskAction action, CancellationToken ct = default) =>
+        CommandAsync(session, task, action.Target, null, ct);
+
+    /// <summary>
+    /// One change to an existing task, keyed like a create so a resend after a lost answer reuses
+    /// its command id; a receipt for another task or without a newer version is refused.
+    /// </summary>
+    private async Task<int> CommandAsync(CoreSnapshot session, CoreTaskDetail task, string action, JsonObject? data, CancellationToken ct)
+    {
+        var tenant = Tenant(session);
+        var key = CoreTaskCommandLedger.Key(task.Id, action, task.Version, data ?? new JsonObject());
+        var body = new JsonObject { ["commandId"] = commands.CommandFor(key), ["version"] = task.Version };
+        if (data is not null) body["data"] = data.DeepClone();
+        var path = "/v1/tenants/" + tenant + "/tasks/" + task.Id + (data is null ? "/" + action : "");
+        try
+        {
+            using var document = JsonDocument.Parse(body.ToJsonString());
+            var receipt = await api.RequestAsync<JsonElement>(path, data is null ? HttpMethod.Post : HttpMethod.Patch, document.RootElement.Clone(), session, ct: ct);
+            if (receipt.ValueKind != JsonValueKind.Object || Text(receipt, "id") != task.Id
+                || !receipt.TryGetProperty("version", out var v) || !v.TryGetInt32(out var version) || version <= task.Version)
+                throw new CoreApiException("command_receipt_mismatch");
+            commands.Complete(key);
+            return version;
+        }
+        catch (CoreApiException f) when (CoreMutationFailure.IsDefinitive(f))
+        {
+            commands.Complete(key);
+            throw;
+        }
+    }
+
     private static JsonObject Data(CoreTaskDraft draft)
     {
         var data = new JsonObject

@@ -20,6 +20,14 @@ public static class CoreTaskRules
     public static bool CanAssign(CoreOrganization? organization) =>
         CanCreate(organization) && organization!.Perms.Contains("canAssignWorkers");
 
+    /// <summary>The status actions a task allows: a new task can be started, a started one completed (asked first).</summary>
+    public static IReadOnlyList<CoreTaskAction> Actions(string status) => status?.Trim().ToUpperInvariant() switch
+    {
+        "NEW" => [new CoreTaskAction("Начать", "start", false)],
+        "IN_PROGRESS" => [new CoreTaskAction("Завершить", "complete", true)],
+        _ => [],
+    };
+
     /// <summary>Throws a <see cref="CoreApiException"/> naming the first thing wrong with the form.</summary>
     public static void Validate(CoreTaskDraft draft)
     {

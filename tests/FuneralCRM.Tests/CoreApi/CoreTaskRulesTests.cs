@@ -1,4 +1,5 @@
 using FuneralCRM.Application.CoreApi;
+using FuneralCRM.Infrastructure.CoreApi;
 using FuneralCRM.Persistence.CoreApi;
 using FuneralCRM.Tests.Support;
 
@@ -50,5 +51,35 @@ public class CoreActiveOrderTests
 
         CoreActiveOrder.Toggle(store, "order-2");
         Assert.False(CoreActiveOrder.IsActive(store, "order-2"));
+    }
+}
+
+public class CoreTaskWritesTests
+{
+    [Fact]
+    public async Task A_read_task_is_edited_and_started_at_its_version_a_resend_reuses_its_command_and_a_foreign_receipt_is_refused()
+    {
+        using var f = new CoreFixture();
+        await f.SignInAsync();
+        var snapshot = await f.Api.Session.SnapshotAsync();
+        var path = $"/api/v1/tenants/{CoreFixture.TenantId}/tasks/task-1";
+        f.Server.On("GET", path, new { id = "task-1", version = 3, title = "Заказать венок", type = "CUSTOM", status = "NEW", notes = "С лентой" });
+        var task = await new CoreHomeTasksSource(f.Api, new CoreOpaqueIds(f.Folder["ids"])).TaskAsync(snapshot, "task-1", default);
+        var writes = new CoreTasksWrites(f.Api);
+        var draft = new CoreTaskDraft("Заказать венок", "CUSTOM", "Лента: «Любимой маме»", null, "", "");
+
+        // The first answer is lost; the resend carries the same command.
+        f.Server.On("PATCH", path, new { error = "unavailable" }, 503);
+        await Assert.ThrowsAsync<CoreApiException>(() => writes.UpdateAsync(snapshot, task, draft));
+        f.Server.On("PATCH", path, new { id = "task-1", version = 4 });
+        Assert.Equal(4, await writes.UpdateAsync(snapshot, task, draft));
+        var edits = f.Server.To("PATCH", path).Select(request => request.Json).ToArray();
+        Assert.Single(edits.Select(body => body.GetProperty("commandId").GetString()).Distinct());
+        Assert.Equal((3, "Лента: «Любимой маме»"), (edits[^1].GetProperty("version").GetInt32(), edits[^1].GetProperty("data").GetProperty("notes").GetString()));
+
+        var start = Assert.Single(CoreTaskRules.Actions(task.Status));
+        f.Server.On("POST", path + "/start", new { id = "task-2", version = 4 });
+        Assert.Equal("command_receipt_mismatch", (await Assert.ThrowsAsync<CoreApiException>(() => writes.ActAsync(snapshot, task, start))).Code);
+        Assert.Equal(3, Assert.Single(f.Server.To("POST", path + "/start")).Json.GetProperty("version").GetInt32());
     }
 }
