@@ -102,8 +102,18 @@ public sealed partial class CoreReadPreviewPage : Page
         catch (Exception error) { UiDiagnostics.Write("CoreReadPreviewPage logout: " + error.GetType().Name); }
     }
 
-    private async Task EnsureConsentAsync() =>
+    private async Task EnsureConsentAsync()
+    {
+        if (XamlRoot is null)
+        {
+            var ready = new TaskCompletionSource();
+            RoutedEventHandler? h = null;
+            h = (_, _) => { Loaded -= h; ready.TrySetResult(); };
+            Loaded += h;
+            await ready.Task;
+        }
         await HandleConsentOutcomeAsync(await LegalDialogs.EnsureConsentAsync(XamlRoot!, CurrentApp.CoreClient));
+    }
 
     private void Core_ConsentRequired() => DispatcherQueue.TryEnqueue(async () =>
     {
