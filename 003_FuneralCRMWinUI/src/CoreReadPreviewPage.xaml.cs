@@ -17,6 +17,7 @@ public sealed partial class CoreReadPreviewPage : Page
 {
     private PresentationContext? _context;
     private readonly DispatcherTimer _telegramTimer = new() { Interval = TimeSpan.FromSeconds(30) };
+    private bool _endedByUser;
 
     public CoreReadPreviewPage()
     {
@@ -50,13 +51,18 @@ public sealed partial class CoreReadPreviewPage : Page
         base.OnNavigatedFrom(e);
     }
 
-    private void Session_Ended() => DispatcherQueue.TryEnqueue(() =>
+    /// <summary>A session the user ended opens the sign-in plainly; any other end, as a dropped session.</summary>
+    private void Session_Ended()
     {
-        _context = null;
-        _telegramTimer.Stop();
-        Frame.Navigate(typeof(LoginPage), new LoginNavigation(SkipRestore: true));
-        Frame.BackStack.Clear();
-    });
+        var byUser = _endedByUser;
+        DispatcherQueue.TryEnqueue(() =>
+        {
+            _context = null;
+            _telegramTimer.Stop();
+            Frame.Navigate(typeof(LoginPage), byUser ? null : new LoginNavigation(SkipRestore: true));
+            Frame.BackStack.Clear();
+        });
+    }
 
     private void NavigationButton_Click(object sender, RoutedEventArgs e)
     {
@@ -93,13 +99,20 @@ public sealed partial class CoreReadPreviewPage : Page
     }
 
     /// <summary>A confirmed deletion signs out inside the dialog; the ended session returns to the sign-in.</summary>
-    private async Task DeleteAccountAsync() => await LegalDialogs.DeleteAccountAsync(XamlRoot, CurrentApp.CoreClient);
+    private async Task DeleteAccountAsync()
+    {
+        _endedByUser = true;
+        try { await LegalDialogs.DeleteAccountAsync(XamlRoot, CurrentApp.CoreClient); }
+        finally { _endedByUser = false; }
+    }
 
     /// <summary>Signing out ends the session, and <see cref="Session_Ended"/> returns to the sign-in.</summary>
-    private static async Task SignOutAsync()
+    private async Task SignOutAsync()
     {
+        _endedByUser = true;
         try { await CurrentApp.CoreClient.LogoutAsync(); }
         catch (Exception error) { UiDiagnostics.Write("CoreReadPreviewPage logout: " + error.GetType().Name); }
+        finally { _endedByUser = false; }
     }
 
     private async Task EnsureConsentAsync()
@@ -122,7 +135,7 @@ public sealed partial class CoreReadPreviewPage : Page
     });
 
     /// <summary>A declined consent signs the Core user out.</summary>
-    private static async Task HandleConsentOutcomeAsync(LegalDialogs.ConsentOutcome outcome)
+    private async Task HandleConsentOutcomeAsync(LegalDialogs.ConsentOutcome outcome)
     {
         if (outcome == LegalDialogs.ConsentOutcome.Declined) await SignOutAsync();
     }

@@ -11,7 +11,7 @@ public sealed partial class CoreOrderDetailsPage : Page
     RoutedEventHandler IntentHandler(Button check, CoreOrderIntent intent, long version, CancellationToken ct) =>
         async (_, _) => await Run(check, async () =>
         {
-            await Services.Commands.ExecuteAsync(Context, intent.CommandId, false, ct);
+            await Services.Commands.ExecuteAsync(Context, intent.CommandId, true, ct);
             // Re-checks the version after the command, so a reload is skipped when the page has
             // moved on while the command ran.
             await Guard(version, ct);

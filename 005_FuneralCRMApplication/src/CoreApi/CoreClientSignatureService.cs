@@ -27,6 +27,8 @@ public sealed class CoreClientSignatureService(ICoreClientSignatureWire wire, IC
                 ["filename"] = "client-signature.png",
                 ["commandId"] = pending.UploadCommand,
                 ["purpose"] = "client_signature",
+                ["folder"] = orderId,
+                ["category"] = "client_signature",
             }, png, ct);
             var fileId = uploaded.ValueKind == JsonValueKind.Object && uploaded.TryGetProperty("id", out var id) && id.ValueKind == JsonValueKind.String
                 ? id.GetString()! : throw new CoreApiException("invalid_response");

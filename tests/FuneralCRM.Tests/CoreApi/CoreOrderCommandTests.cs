@@ -139,4 +139,26 @@ public class CoreSignatureRasterTests
         Assert.Equal(0, Alpha(10, 8));
         Assert.Equal(0, Alpha(19, 5));
     }
+
+    [Fact]
+    public async Task A_client_signature_is_uploaded_to_the_order_folder_and_the_order_points_at_the_file()
+    {
+        const string OrderId = "order-1";
+        using var f = new CoreFixture();
+        await f.SignInAsync();
+        var session = await f.Api.Session.SnapshotAsync();
+        var service = new CoreClientSignatureService(new CoreClientSignatureWire(f.Api, session),
+            new CoreClientSignatureFileStore(f.Folder.Path, new CoreDataScope(CoreFixture.UserId, CoreFixture.TenantId)));
+        var fileId = Guid.NewGuid().ToString();
+        f.Server.On("POST", $"/api/v1/tenants/{CoreFixture.TenantId}/files", new { id = fileId });
+        f.Server.On("PUT", $"/api/v1/tenants/{CoreFixture.TenantId}/orders/{OrderId}/client-signature", new { });
+        var strokes = new List<IReadOnlyList<(double X, double Y)>> { new List<(double X, double Y)> { (2, 5), (17, 5) } };
+
+        await service.SaveAsync(OrderId, CoreSignatureRaster.Encode(strokes, 20, 10, 2), null);
+
+        var upload = Assert.Single(f.Server.To("POST", "/files")).Query;
+        Assert.Contains("folder=" + OrderId, upload);
+        Assert.Contains("category=client_signature", upload);
+        Assert.Equal(fileId, Assert.Single(f.Server.To("PUT", "/client-signature")).Json.GetProperty("fileId").GetString());
+    }
 }
