@@ -40,12 +40,12 @@ public sealed class LocalTenantDataPurge(string root) : ITenantDataPurge
 
 /// <summary>
 /// Removes the signed-out user's data from the app-data folder: the saved session, the queue, the
-/// cart, the PIN and every cache. The diagnostics log and the Core API folder, which has its own
-/// sign-out, stay.
+/// cart, the PIN and every cache. The diagnostics log, the login preferences (the UNP and email of
+/// the last sign-in) and the Core API folder, which has its own sign-out, stay.
 /// </summary>
 public sealed class LocalDataPurge(string root) : ILocalDataPurge
 {
-    private static readonly string[] Kept = ["ui-diagnostics.log", "core-api-v1"];
+    private static readonly string[] Kept = ["ui-diagnostics.log", "login-preferences.json", "core-api-v1"];
 
     public Task PurgeAsync(string userId, CancellationToken cancellationToken)
     {

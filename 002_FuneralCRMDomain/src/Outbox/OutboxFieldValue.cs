@@ -11,6 +11,7 @@ namespace FuneralCRM.Domain.Outbox;
 [JsonDerivedType(typeof(Integer), "integer")]
 [JsonDerivedType(typeof(Number), "number")]
 [JsonDerivedType(typeof(Flag), "flag")]
+[JsonDerivedType(typeof(Null), "null")]
 public abstract record OutboxFieldValue
 {
     public sealed record Text(string Value) : OutboxFieldValue;
@@ -20,4 +21,7 @@ public abstract record OutboxFieldValue
     public sealed record Number(double Value) : OutboxFieldValue;
 
     public sealed record Flag(bool Value) : OutboxFieldValue;
+
+    /// <summary>A cleared value, written as null.</summary>
+    public sealed record Null : OutboxFieldValue;
 }

@@ -85,7 +85,7 @@ public sealed class FirestoreAttachmentsSource(
         {
             ["id"] = attachment.Id,
             ["ownerType"] = AttachmentRules.OwnerField(attachment.Owner),
-            ["ownerId"] = attachment.OwnerId,
+            ["ownerId"] = Text(attachment.OwnerId),
             ["displayName"] = attachment.DisplayName,
             ["mime"] = attachment.Mime ?? "application/octet-stream",
             ["sizeBytes"] = attachment.SizeBytes,

@@ -80,8 +80,14 @@ public sealed class CheckoutCoordinator(
             item.Quantity, item.Unit, item.CoverUrl, item.Note)).ToArray();
         var contacts = OrderDraftRules.ResolveContacts(draft);
         var contactIds = await ids.NextBlockAsync(Math.Max(1, contacts.Count), cancellationToken).ConfigureAwait(false);
-        var contactRecords = contacts.Select((contact, index) => new OrderContactRecord(
-            contactIds + index, orderId, contact.Name ?? string.Empty, contact.Phone ?? string.Empty, contact.Relation)).ToArray();
+        // In an edit, a contact still there (same name and phone) keeps its id, so its stored phone stays with it.
+        var earlier = context?.Contacts.ToList() ?? [];
+        var contactRecords = contacts.Select((contact, index) =>
+        {
+            var kept = earlier.FirstOrDefault(old => old.Name == (contact.Name ?? string.Empty) && old.Phone == (contact.Phone ?? string.Empty));
+            if (kept is not null) earlier.Remove(kept);
+            return new OrderContactRecord(kept?.Id ?? contactIds + index, orderId, contact.Name ?? string.Empty, contact.Phone ?? string.Empty, contact.Relation);
+        }).ToArray();
 
         var payload = new OrderUploadPayload(
             orderId,
@@ -90,7 +96,7 @@ public sealed class CheckoutCoordinator(
                 item.UnitCost, item.Quantity, item.Unit ?? string.Empty, item.CoverUri ?? string.Empty, item.Note ?? string.Empty)).ToArray(),
             contactRecords.Select(contact => new OrderContactPayload(contact.Id, orderId, contact.Name, contact.Phone, contact.Relation ?? string.Empty, string.Empty)).ToArray(),
             context?.ItemIds ?? [],
-            context?.ContactIds ?? [],
+            context?.ContactIds.Except(contactRecords.Select(contact => contact.Id)).ToArray() ?? [],
             order.ClientPhone);
         await outbox.EnqueueAsync(session, OutboxTypes.OrderUpload, orderId.ToString(CultureInfo.InvariantCulture),
             OutboxPayloadJson.Serialize(payload), cancellationToken: cancellationToken).ConfigureAwait(false);
@@ -130,13 +136,14 @@ public sealed class CheckoutCoordinator(
 
     /// <summary>
     /// The order document's fields: the set values under their stored names; times in Unix milliseconds.
-    /// An edit also sends blank texts, as empty ones, so a field the user cleared is cleared on the server.
+    /// An edit also sends blank texts, as empty ones, and emptied times, as nulls, so a field the user
+    /// cleared is cleared on the server.
     /// </summary>
     private static IReadOnlyDictionary<string, OutboxFieldValue> Fields(OrderRecord order, bool editing)
     {
         var fields = new Dictionary<string, OutboxFieldValue>(StringComparer.Ordinal);
         void Text(string key, string? value) { if (!string.IsNullOrWhiteSpace(value) || editing) fields[key] = new OutboxFieldValue.Text(value?.Trim() ?? string.Empty); }
-        void Time(string key, DateTimeOffset? value) { if (value is { } moment) fields[key] = new OutboxFieldValue.Integer(moment.ToUnixTimeMilliseconds()); }
+        void Time(string key, DateTimeOffset? value) { if (value is { } moment) fields[key] = new OutboxFieldValue.Integer(moment.ToUnixTimeMilliseconds()); else if (editing) fields[key] = new OutboxFieldValue.Null(); }
         void Number(string key, double? value) { if (value is { } number) fields[key] = new OutboxFieldValue.Number(number); }
         void Flag(string key, bool? value) { if (value is { } flag) fields[key] = new OutboxFieldValue.Flag(flag); }
 

@@ -1,10 +1,12 @@
 using FuneralCRM.Application.Authentication;
+using FuneralCRM.Domain.Outbox;
 
 namespace FuneralCRM.Application.Outbox;
 
 /// <summary>
 /// Sends the signed-in account's queue: after sign-in (claims left by an earlier run are put back
-/// first), whenever new work is queued, and when a screen asks with <see cref="Kick"/>. Each run
+/// first), whenever new work is queued, when a screen asks with <see cref="Kick"/>, and every
+/// <see cref="OutboxRules.DispatchInterval"/> after sign-in, so failed sends are retried. Each run
 /// sends batch after batch until nothing more can go now; failures are reported, not thrown.
 /// </summary>
 public sealed class OutboxDispatcher : IPostLoginTask
@@ -13,6 +15,7 @@ public sealed class OutboxDispatcher : IPostLoginTask
     private readonly IOutboxSender sender;
     private readonly IBackgroundFailureSink failures;
     private AuthSession? session;
+    private Timer? timer;
 
     public OutboxDispatcher(OutboxCoordinator outbox, IOutboxSender sender, IBackgroundFailureSink failures)
     {
@@ -31,6 +34,7 @@ public sealed class OutboxDispatcher : IPostLoginTask
     {
         ArgumentNullException.ThrowIfNull(session);
         Volatile.Write(ref this.session, session);
+        timer ??= new Timer(_ => Kick(), null, OutboxRules.DispatchInterval, OutboxRules.DispatchInterval);
         await outbox.RecoverClaimsAsync(session, startup: true, cancellationToken).ConfigureAwait(false);
         await DrainAsync(session, cancellationToken).ConfigureAwait(false);
     }

@@ -206,7 +206,8 @@ public class OrdersTests
         Assert.Equal((-40L, 14_000L), (balance.PaymentId, balance.Amount));
         Assert.Equal("DONE", await shell.Workflow.PendingStatusAsync(session, 40));
         var notices = (await shell.Telegram.PendingAsync(session)).Select(item => item.Audience).ToArray();
-        Assert.Equal([FuneralCRM.Domain.Telegram.TelegramAudience.Crew, FuneralCRM.Domain.Telegram.TelegramAudience.Warehouse, FuneralCRM.Domain.Telegram.TelegramAudience.Admins], notices);
+        // No warehouse or admin chat is set, so only the crew is told.
+        Assert.Equal([FuneralCRM.Domain.Telegram.TelegramAudience.Crew], notices);
     }
 
     [Fact]
@@ -217,12 +218,13 @@ public class OrdersTests
         Server(f);
         var shell = new Shell(f);
         var snapshot = Snapshot(40, "CONFIRMED");
+        snapshot = snapshot with { Contacts = [.. snapshot.Contacts, new OrderContactRecord(32, 40, "Анна", "+375291234567", "DAUGHTER")] };
 
         var start = await shell.Edit.BeginAsync(session, snapshot);
         Assert.True(start.Success);
         Assert.Equal(2d, Assert.Single((await f.Cart.LoadAsync(session)).Items).Quantity);
         await f.Cart.DecrementAsync(session, 7);
-        var result = await shell.Edit.SubmitAsync(session, start.Draft! with { Comment = "  " }, snapshot);
+        var result = await shell.Edit.SubmitAsync(session, start.Draft! with { Comment = "  ", Contacts = start.Draft.Contacts!.Take(1).ToArray() }, snapshot);
 
         Assert.True(result.Success, string.Join(" ", result.Errors));
         Assert.Equal(40, result.OrderId);
@@ -232,6 +234,10 @@ public class OrdersTests
         Assert.Equal(new OutboxFieldValue.Text("CONFIRMED"), upload.Order["status"]);
         // An emptied text is sent empty, so the edit clears it on the server.
         Assert.Equal(new OutboxFieldValue.Text(""), upload.Order["comment"]);
+        Assert.Equal(new OutboxFieldValue.Null(), upload.Order["farewellAt"]);
+        // The contact still there keeps its id; only the dropped one is removed.
+        Assert.Equal(31, Assert.Single(upload.Contacts).Id);
+        Assert.Equal([32L], upload.RemovedContactIds);
         var back = OutboxPayloadJson.TryDeserialize<StockMovePayload>(queued.Single(operation => operation.Type == OutboxTypes.StockMove).PayloadJson)!;
         Assert.Equal((7L, 1, "ORDER_EDIT"), (back.ProductId, back.Delta, back.Reason));
         Assert.DoesNotContain(queued, operation => operation.Type == OutboxTypes.TaskUpload);
@@ -392,7 +398,7 @@ public class OrdersTests
         f.Server.On("PATCH", Tenant + "/*", new { });
         f.Server.On("POST", Tenant + ":runQuery", new object[]
         {
-            new { document = FirebaseFixture.Doc("attachments/1", F(("id", 1L), ("ownerType", "ORDER"), ("ownerId", 40L), ("displayName", "договор.pdf"), ("path", "vps:f-1"), ("fileId", "f-1"))) },
+            new { document = FirebaseFixture.Doc("attachments/1", F(("id", 1L), ("ownerType", "ORDER"), ("ownerId", "40"), ("displayName", "договор.pdf"), ("path", "vps:f-1"), ("fileId", "f-1"))) },
         });
         var attachments = new AttachmentsCoordinator(new FirestoreAttachmentsSource(f.Http, f.Options), new VpsAttachmentStorage(f.Http, "https://files.test"),
             new MonotonicIdFactory(new JsonIdWatermarkStore(f.Folder["watermark.txt"])));
@@ -404,6 +410,9 @@ public class OrdersTests
         Assert.Equal("application/pdf", saved.GetProperty("mime").GetProperty("stringValue").GetString());
 
         var attachment = Assert.Single((await attachments.LoadAsync(session, 40)).Attachments);
+        // The owner is written as the value the list filters on, so the file appears in its list.
+        var filter = Assert.Single(f.Server.To("POST", ":runQuery")).Json.GetProperty("structuredQuery").GetProperty("where").GetProperty("fieldFilter");
+        Assert.Equal(filter.GetProperty("value").GetRawText(), saved.GetProperty("ownerId").GetRawText());
         using var file = new MemoryStream();
         Assert.Null(await attachments.DownloadAsync(session, attachment, file));
         Assert.Equal("PDF!"u8.ToArray(), file.ToArray());

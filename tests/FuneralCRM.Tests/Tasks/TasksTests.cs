@@ -50,12 +50,13 @@ public class TasksTests
         Assert.Equal([1L], TaskRules.Apply(view.Scope, TaskFilter.Active, DateTimeOffset.UtcNow).Select(task => task.Id));
         Assert.Equal([2L], (await Tasks(f).ViewAsync(session, TaskFilter.Done)).Rows.Select(row => row.Task.Id));
         Assert.Equal("Позвонить", (await Tasks(f).FindAsync(session, 1)).Row!.Task.Title);
+        // A task that no longer exists is no row and no error: the load did not fail.
+        Assert.True(await Tasks(f).FindAsync(session, 99) is { Row: null, ErrorMessage: null });
 
         f.Server.Offline = true;
         var offline = await Tasks(f).ViewAsync(session, TaskFilter.Mine);
         Assert.Equal((TasksDataSource.LocalCache, TasksCoordinator.CachedMessage), (offline.Source, offline.ErrorMessage));
         Assert.Equal(2, offline.Rows.Count);
-        Assert.Equal("Задача не найдена.", (await Tasks(f).FindAsync(session, 99)).ErrorMessage);
     }
 
     [Fact]
