@@ -93,7 +93,7 @@ public sealed class FirestoreCompanySettingsSource(
         ArgumentNullException.ThrowIfNull(session);
         ArgumentNullException.ThrowIfNull(links);
         return PatchAsync(
-            "review_links/" + Uri.EscapeDataString(links.Slug),
+            "review_links/" + links.Slug,
             new Dictionary<string, object?>
             {
                 ["district"] = links.District,

@@ -129,6 +129,7 @@ public class DirectoriesTests
         Assert.Equal("https://ya.example/1", district.Yandex);
         Assert.Equal("Ссылка должна начинаться с http:// или https://.", (await reviews.SaveLinksAsync(session, district with { Google = "ftp://x" })).ErrorMessage);
         Assert.True((await reviews.SaveLinksAsync(session, district with { Google = "https://g.example" })).Success);
+        Assert.Single(f.Server.To("PATCH", Tenant + "/review_links/" + Uri.EscapeDataString("Минский")));
         Assert.False((await reviews.SaveConfigAsync(session, view.Config with { MessageTemplate = "без ссылок" })).Success);
 
         var printing = new DocumentSettingsCoordinator(new FileDocumentSettingsStore(f.Folder["document-settings.json"]));
