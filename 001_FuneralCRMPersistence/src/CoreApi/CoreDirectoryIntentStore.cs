@@ -29,7 +29,7 @@ public sealed class CoreDirectoryIntentStore:ICoreDirectoryIntentStore,ICoreDire
   /// Unlike SaveDraftAsync, the base fields may change, but the draft must already exist and must
   /// not be frozen.
   /// </summary>
-  public Task<CoreDirectoryDraft> ReplaceBaseAsync(CoreDirectoryDraft replacement,long expectedRevision,CancellationToken ct){replacement.Validate();return Locked(replacement.Scope,j=>{var old=j.Drafts.GetValueOrDefault(replacement.Domain)??throw new CoreApiException("draft_missing");if(old.Revision!=expectedRevision||replacement.Revision!=expectedRevision+1||replacement.FrozenCommandId!=null)throw new CoreApiException("draft_conflict");if(j.Intents.Values.Any(i=>i.Domain==replacement.Domain&&i.Unresolved))throw new CoreApiException("draft_frozen");j.Drafts[replacement.Domain]=replacement;return(replacement,true);},ct);}
+  public Task<CoreDirectoryDraft> ReplaceBaseAsync(CoreDirectoryDraft replacement,long expectedRevision,CancellationToken ct){replacement.Validate();return Locked(replacement.Scope,j=>{var old=j.Drafts.GetValueOrDefault(replacement.Domain)??throw new CoreApiException("draft_missing");if(old.Revision!=expectedRevision||replacement.Revision!=expectedRevision+1||replacement.FrozenCommandId!=null)throw new CoreApiException("draft_conflict");if(old.FrozenCommandId!=null||j.Intents.Values.Any(i=>i.Domain==replacement.Domain&&i.Unresolved))throw new CoreApiException("draft_frozen");j.Drafts[replacement.Domain]=replacement;return(replacement,true);},ct);}
   /// <summary>
   /// Reopening is allowed only for the command this draft is frozen to, and only once that command
   /// ended as Rejected or Cancelled; any other state keeps the draft frozen.
