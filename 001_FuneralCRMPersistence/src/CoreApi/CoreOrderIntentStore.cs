@@ -203,8 +203,16 @@ public sealed class CoreOrderIntentStore(string root, ISessionDataProtector prot
                             DateTimeOffset.UtcNow, element.GetRawText()));
                     }
 
-                    journal = new Journal(scope, intents, drafts,
-                        raw.Amendments ?? new Dictionary<string, CoreStoredAmendment>(),
+                    var amendments = raw.Amendments ?? new Dictionary<string, CoreStoredAmendment>();
+                    foreach (var (key, amendment) in amendments
+                        .Where(a => a.Value.FrozenCommandId is { } f && lostCommands.Contains(f)).ToList())
+                    {
+                        amendments.Remove(key);
+                        quarantined.Add(new QuarantineEntry("amendment", key, key,
+                            "CoreApiException:frozen_intent_quarantined", DateTimeOffset.UtcNow,
+                            JsonSerializer.Serialize(amendment)));
+                    }
+                    journal = new Journal(scope, intents, drafts, amendments,
                         raw.AmendmentCopies ?? new Dictionary<string, CoreAmendmentCopy>());
                     ValidateAmendments(journal);
                     foreach (var (key, draft) in journal.Drafts!)
