@@ -53,8 +53,8 @@ public static partial class CemeterySearch
         ArgumentNullException.ThrowIfNull(cemetery);
         var query = Prepare(input);
         if (query is null) return false;
-        var name = Normalize(cemetery.Name);
-        var nameWithDistrict = Join(name, Normalize(cemetery.District));
+        var name = WithoutStopWords(Normalize(cemetery.Name));
+        var nameWithDistrict = Join(name, WithoutStopWords(Normalize(cemetery.District)));
         // Only an exact normalized match counts, either the name alone or the name followed by its
         // district.
         return query.Core == name || query.Core == nameWithDistrict;
@@ -112,6 +112,9 @@ public static partial class CemeterySearch
     }
 
     private static string[] Words(string value) => value.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+
+    private static string WithoutStopWords(string normalized) =>
+        string.Join(' ', Words(normalized).Where(word => !StopWords.Contains(word)));
 
     /// <summary>
     /// Empty parts are dropped so a missing district or address leaves no double or trailing space.
