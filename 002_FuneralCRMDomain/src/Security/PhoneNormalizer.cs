@@ -112,9 +112,9 @@ public static class PhoneNormalizer
         if (digits.Length < 7) return "***";
         // For non-375 numbers the code is every digit before the last nine; with exactly 9 digits
         // this leaves a bare "+".
-        var code = digits.StartsWith(CountryCode, StringComparison.Ordinal) ? "+375" : "+" + Slice(digits, 0, digits.Length - 9);
+        var code = digits.StartsWith(CountryCode, StringComparison.Ordinal) ? "+375" : "+" + Slice(digits, 0, Math.Max(0, digits.Length - 9));
         // Example: "+375291234567" gives "+375 29 ***-**-67".
-        return $"{code} {Slice(digits, digits.Length - 9, digits.Length - 7)} ***-**-{digits[^2..]}";
+        return $"{code} {Slice(digits, Math.Max(0, digits.Length - 9), Math.Max(0, digits.Length - 7))} ***-**-{digits[^2..]}";
     }
 
     /// <summary>
