@@ -41,6 +41,12 @@ public sealed partial class AccessRightsPage : Page
     private async Task ReloadAsync()
     {
         if (_session is null) return;
+        if (_session.Role != UserRole.Admin || !Gate().IsOpen(_session.Role))
+        {
+            _loadCancellation?.Cancel();
+            AccessDeniedPanel.Visibility = Visibility.Visible; ContentPanel.Visibility = Visibility.Collapsed;
+            RefreshButton.IsEnabled = false; return;
+        }
         // Cancels any load still in flight so that only the latest request can render.
         _loadCancellation?.Cancel(); _loadCancellation?.Dispose();
         _loadCancellation = new CancellationTokenSource(); var token = _loadCancellation.Token;
@@ -128,8 +134,8 @@ public sealed partial class AccessRightsPage : Page
     {
         if (sender is not ToggleSwitch toggle || toggle.Tag is not GrantTarget target || _session is null) return;
         // The role and gate are checked again on every toggle, because the gate can close after
-        // the page has loaded. A closed gate triggers a reload, which returns early for any role
-        // that is not Admin.
+        // the page has loaded. A closed gate triggers a reload, which hides the content and returns
+        // early when the role is not Admin or the gate is closed.
         if (_session.Role != UserRole.Admin || !Gate().IsOpen(_session.Role))
         { StateText.Text = "Скрытый раздел закрыт. Откройте его заново."; await ReloadAsync(); return; }
         // Blocks further toggles on this switch until the request finishes. The finally block
