@@ -18,6 +18,7 @@ public sealed partial class AnalyticsPage : Page
 {
     private AuthSession? _session;
     private AnalyticsPeriod _period = AnalyticsPeriod.Month;
+    private int _loadVersion;
     private readonly ComboBox _periodBox;
 
     public AnalyticsPage()
@@ -76,11 +77,16 @@ public sealed partial class AnalyticsPage : Page
         }
         // Disabling refresh during a load prevents overlapping reloads from the button. The
         // finally block re-enables it even if LoadAsync throws; the exception still propagates.
+        var version = ++_loadVersion;
         RefreshButton.IsEnabled = false;
         StateText.Text = "Считаю...";
         try
         {
             var view = await Coordinator().LoadAsync(_session, _period);
+            if (version != _loadVersion)
+            {
+                return;
+            }
             Render(view.Snapshot);
             // When the load reports an error, the message replaces the period title, but the
             // returned snapshot has already been rendered.
@@ -88,7 +94,10 @@ public sealed partial class AnalyticsPage : Page
         }
         finally
         {
-            RefreshButton.IsEnabled = true;
+            if (version == _loadVersion)
+            {
+                RefreshButton.IsEnabled = true;
+            }
         }
     }
 
