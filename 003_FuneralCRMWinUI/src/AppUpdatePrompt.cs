@@ -108,6 +108,7 @@ internal static class AppUpdatePrompt
         // The progress dialog must be closed before another ContentDialog is shown on the same
         // root, since only one can be open at a time.
         progressDialog.Hide();
+        await showing;
 
         // A missing installer path counts as failure even when Success is set; the fallback text
         // covers a null error message.
