@@ -205,7 +205,7 @@ public sealed partial class CategoryEditPage : Page
             Saved?.Invoke(id);
             return;
         }
-        StateText.Text = result.ErrorMessage ?? "Не удалось сохранить категорию.";
+        StateText.Text = result?.ErrorMessage ?? "Не удалось сохранить категорию.";
     }
 
     private void DeleteButton_Click(object sender, RoutedEventArgs e)
