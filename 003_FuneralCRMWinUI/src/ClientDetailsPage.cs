@@ -74,6 +74,8 @@ public sealed partial class ClientDetailsPage : Page
             return;
         }
 
+        AccessDeniedPanel.Visibility = Visibility.Collapsed;
+        ContentHost.Visibility = Visibility.Visible;
         await LoadAsync();
     }
 
