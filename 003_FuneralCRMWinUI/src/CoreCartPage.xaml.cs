@@ -170,7 +170,7 @@ public sealed partial class CoreCartPage : Page
         {
             // Checkout rechecks activity, non-empty lines and role at click time, because the role
             // can change after the button was enabled.
-            if (active && draft is { Lines.Count: > 0 } current && CanWrite)
+            if (active && !busy && draft is { Lines.Count: > 0 } current && CanWrite)
             {
                 CheckoutRequested?.Invoke(current.OrderId);
             }
