@@ -54,6 +54,11 @@ public sealed partial class CoreCatalogEditorPage : Page
     {
         base.OnNavigatedTo(e);
         Clear();
+        if (e.Parameter is not CoreCatalogNavigation next) return;
+        route = next;
+        stop = new CancellationTokenSource();
+        active = true;
+        _ = Load();
     }
 
     protected override void OnNavigatedFrom(NavigationEventArgs e)
