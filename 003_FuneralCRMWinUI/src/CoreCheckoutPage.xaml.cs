@@ -876,7 +876,11 @@ public sealed partial class CoreCheckoutPage : Page
             catch (OperationCanceledException) { return; }
             if (Current(version)) OrderOpened?.Invoke(target);
         }
-        else subtitle.Text = "Заказ сохранён. Откройте его в разделе «Заказы».";
+        else
+        {
+            busy = false;
+            subtitle.Text = "Заказ сохранён. Откройте его в разделе «Заказы».";
+        }
     }
 
     /// <summary>
@@ -899,6 +903,7 @@ public sealed partial class CoreCheckoutPage : Page
             route = route! with { OrderId = returned.OrderId };
             // busy is cleared before the reload, because LoadAsync does not reset it.
             busy = false;
+            sections.IsHitTestVisible = true;
             await LoadAsync(returned.OrderId);
             // LoadAsync starts a new generation, so this message is written without a generation
             // check. It shows after the reload has finished.
