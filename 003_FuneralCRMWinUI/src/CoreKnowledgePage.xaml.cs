@@ -173,6 +173,7 @@ public sealed partial class CoreKnowledgePage : Microsoft.UI.Xaml.Controls.Page
             status.Text = pending is null ? "" : "Есть неподтверждённое изменение. Повторите его перед другими правками.";
             var refresh = new Button { Content = "Обновить" }; refresh.Click += async (_, _) => await Load();
             var searchRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+            (search.Parent as Panel)?.Children.Remove(search);
             searchRow.Children.Add(search); searchRow.Children.Add(refresh);
             root.Children.Add(searchRow);
             root.Children.Add(list);
