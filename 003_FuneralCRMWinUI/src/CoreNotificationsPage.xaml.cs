@@ -133,6 +133,9 @@ public sealed partial class CoreNotificationsPage : Page
             state.Text = CoreNotifications.ReadAllFailure(ex);
             readAll.Visibility = Visibility.Collapsed;
         }
+        catch (OperationCanceledException)
+        {
+        }
     }
 
     private void Render()
