@@ -301,7 +301,7 @@ public sealed partial class CoreOrderDetailsPage : Page
                     Context.Service.CanWrite ? PdfUpload(id, version, signedPng, page, filename, ct) : null);
             }
         }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) { }
         catch (Exception exception)
         {
             if (!active || version != generation) return;
@@ -322,52 +322,62 @@ public sealed partial class CoreOrderDetailsPage : Page
         if (!active || details is not { } read || orderId is not { } id) return;
         long version = generation;
         var ct = stop?.Token ?? CancellationToken.None;
-        await Guard(version, ct);
-        var snapshot = await App.CoreClient.Session.SnapshotAsync(ct);
-        Context.Validate(snapshot);
-        // Documents need the organization profile, so the user is sent to fill in the details
-        // before being asked to sign.
-        if (await Services.Documents.ProfileAsync(snapshot, ct) == null)
-        {
-            state.Text = "Заполните реквизиты организации: Настройки → Реквизиты";
-            state.Foreground = Hex("#E53935");
-            return;
-        }
-        // A null result means the signature pad was cancelled; nothing is saved or rendered.
-        var png = await CoreSignaturePad.ShowAsync(XamlRoot);
-        if (png == null) return;
-        await Guard(version, ct);
-        snapshot = await App.CoreClient.Session.SnapshotAsync(ct);
-        Context.Validate(snapshot);
-        string? warning = null;
-        // A failed save does not stop the documents; they are still produced with the fresh
-        // signature on the printed sheet only, and the warning explains this.
         try
         {
-            await Services.ClientSignature(snapshot, Scope)
-                .SaveAsync(id, png, current, ct);
+            await Guard(version, ct);
+            var snapshot = await App.CoreClient.Session.SnapshotAsync(ct);
+            Context.Validate(snapshot);
+            // Documents need the organization profile, so the user is sent to fill in the details
+            // before being asked to sign.
+            if (await Services.Documents.ProfileAsync(snapshot, ct) == null)
+            {
+                state.Text = "Заполните реквизиты организации: Настройки → Реквизиты";
+                state.Foreground = Hex("#E53935");
+                return;
+            }
+            // A null result means the signature pad was cancelled; nothing is saved or rendered.
+            var png = await CoreSignaturePad.ShowAsync(XamlRoot);
+            if (png == null) return;
+            await Guard(version, ct);
+            snapshot = await App.CoreClient.Session.SnapshotAsync(ct);
+            Context.Validate(snapshot);
+            string? warning = null;
+            // A failed save does not stop the documents; they are still produced with the fresh
+            // signature on the printed sheet only, and the warning explains this.
+            try
+            {
+                await Services.ClientSignature(snapshot, Scope)
+                    .SaveAsync(id, png, current, ct);
+            }
+            catch (OperationCanceledException) { throw; }
+            catch (Exception exception)
+            {
+                warning = CoreClientSignatureFlow.Message(exception)
+                    + " Подпись не сохранена в заказе — документ сформирован с подписью только на этом листе.";
+            }
+            await DocumentsAsync(
+                CoreOrderDocuments.SignedSet(
+                    act,
+                    CoreOrderCard.ShowsFinance(Context.Permissions)),
+                current, png, warning);
+            // The card is reloaded and success reported only when the save worked and this page and
+            // load are still current.
+            if (warning == null && active && version == generation)
+            {
+                await Load();
+                if (active)
+                {
+                    state.Text = "Подпись заказчика сохранена";
+                    state.Foreground = Hex("#2E7D32");
+                }
+            }
         }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) { }
         catch (Exception exception)
         {
-            warning = CoreClientSignatureFlow.Message(exception)
-                + " Подпись не сохранена в заказе — документ сформирован с подписью только на этом листе.";
-        }
-        await DocumentsAsync(
-            CoreOrderDocuments.SignedSet(
-                act,
-                CoreOrderCard.ShowsFinance(Context.Permissions)),
-            current, png, warning);
-        // The card is reloaded and success reported only when the save worked and this page and
-        // load are still current.
-        if (warning == null && active && version == generation)
-        {
-            await Load();
-            if (active)
-            {
-                state.Text = "Подпись заказчика сохранена";
-                state.Foreground = Hex("#2E7D32");
-            }
+            if (!active || version != generation) return;
+            state.Text = CoreClientSignatureFlow.Message(exception);
+            state.Foreground = Hex("#E53935");
         }
     }
 
