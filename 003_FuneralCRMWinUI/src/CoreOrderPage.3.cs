@@ -108,8 +108,8 @@ public sealed partial class CoreOrderPage {
             await Services.Commands.ExecuteAsync(Context, idempotency, false, ct);
             await Guard(version, ct); await Load();
         }
-        var confirm = new Button { Content = "Подтвердить заказ" }; confirm.Click += async (_,_) => await Submit("confirm");
-        var complete = new Button { Content = "Завершить заказ" }; complete.Click += async (_,_) => await Submit("complete");
+        var confirm = new Button { Content = "Подтвердить заказ" }; confirm.Click += async (_,_) => { try { await Submit("confirm"); } catch (OperationCanceledException) when (!active || ct.IsCancellationRequested || generation != version) { } };
+        var complete = new Button { Content = "Завершить заказ" }; complete.Click += async (_,_) => { try { await Submit("complete"); } catch (OperationCanceledException) when (!active || ct.IsCancellationRequested || generation != version) { } };
         var amend = new Button { Content = "Изменить заказ" }; amend.Click += async (_,_) => await OpenAmendment();
         Send(pane, confirm, complete, amend);
         var money = new Button { Content = "Внести предоплату" }; money.Click += async (_,_) => await Submit("payments", ParseMoney(payment.Text)); Send(pane, payment, money);
@@ -243,7 +243,7 @@ public sealed partial class CoreOrderPage {
         _ = GuardedReplace(version, () => stateMachine.AmendmentDetails(orderId, ct), async p => { await Load(p); selector.SuggestionChosen += Select; selector.TextChanged += Text; from.Click += async (_, _) => await GuardMutation(version, ct, Save); commit.Click += async (_, _) => await GuardMutation(version, ct, Commit); withdraw.Click += async (_, _) => await GuardMutation(version, ct, Withdraw);
             // After a save, the page is rebuilt from fresh amendment details via Keep; the
             // continuation is given stopRef, not pageStop.
-            async Task Save() { amendmentView!.ToResolved(); await stateMachine.SaveAmendment(stopRef, version, ct, new CoreAmendmentIntentSave(details!.Order.Version, checkoutForm, amendmentView.Request(orderId, entry!.Kind, frozen)), () => { Keep(); return GuardedReplace(version, ()=>stateMachine.AmendmentDetails(orderId,ct), Load); }); }
+            async Task Save() { amendmentView!.ToResolved(); await stateMachine.SaveAmendment(stopRef, version, ct, new CoreAmendmentIntentSave(details!.Order.Version, checkoutForm, amendmentView.Request(orderId, entry!.Kind, frozen)), () => { Keep(); return GuardedReplace(version, ()=>stateMachine.AmendmentDetails(orderId,ct), async p => { await Load(p); selector.SuggestionChosen += Select; selector.TextChanged += Text; }); }); }
             async Task Commit() { await stateMachine.Prepare(orderId, entry!.View.Commit.SketchKey!, entry.Kind, Guid.NewGuid(), new CorePrepareAmendmentCommand(entry.View.Original.OrderId, entry.View.Original.Order.Version, entry.View.Basis, entry.View.Request, entry.View.CommitFingerprint), ct, () => GuardedReplace(version, ()=>stateMachine.AmendmentDetails(orderId,ct), _=> { Keep(); context.Navigator.Activate(new Uri(CoreOrderLinks.OrderUri(orderId))); return Task.CompletedTask; })); }
             Task Withdraw() { Keep(); Open("amendments", null); return Task.CompletedTask; } });
         Root.Children.Add(selector); Root.Children.Add(status); root.XamlRoot = Root.XamlRoot;
