@@ -54,6 +54,9 @@ public sealed partial class CoreOrderPage : Page
                 var qty = new TextBox { Header = "Количество", Text = row.Quantity, IsEnabled = editable };
                 qty.TextChanged += async (_, _) =>
                 {
+                    var updated = captured with { Quantity = qty.Text };
+                    ReplaceLines(dev.amendmentView.Lines.Replace(captured, updated));
+                    captured = updated;
                     await buffer.FlushAsync();
                     await dev.Guard(version, ct);
                     dev.status.Text = "Черновик сохранён. Он ещё не отправлен в заказ.";
@@ -68,6 +71,9 @@ public sealed partial class CoreOrderPage : Page
                 };
                 note.TextChanged += async (_, _) =>
                 {
+                    var updated = captured with { Note = new CoreAmendmentNote(CoreCheckoutPresence.Value, note.Text) };
+                    ReplaceLines(dev.amendmentView.Lines.Replace(captured, updated));
+                    captured = updated;
                     await buffer.FlushAsync();
                     await dev.Guard(version, ct);
                     dev.status.Text = "Черновик сохранён. Он ещё не отправлен в заказ.";
