@@ -121,6 +121,8 @@ public sealed partial class CoreReportPage : Page
         var range = new Grid { ColumnSpacing = 10 };
         range.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         range.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        if (fromPick.Parent is Border fromOld) fromOld.Child = null;
+        if (toPick.Parent is Border toOld) toOld.Child = null;
         range.Children.Add(Card(fromPick));
         var tillCard = Card(toPick);
         Grid.SetColumn(tillCard, 1);
