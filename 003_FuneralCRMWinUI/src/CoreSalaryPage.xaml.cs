@@ -350,7 +350,7 @@ public sealed partial class CoreSalaryPage : Page
         list.Children.Clear();
         if (!active || rows is null || context is null) return;
         var (from, to) = CoreSalaryRules.Month(month);
-        period.Text = from.ToString("LLLL yyyy", CultureInfo.GetCultureInfo("ru-RU"));
+        period.Text = from.ToString("MMMM yyyy", CultureInfo.GetCultureInfo("ru-RU"));
         // The month is half-open, from <= Date < to; rows with a null Date never match and are
         // never shown.
         var slice = rows.Where(r => r.Date >= from && r.Date < to).OrderByDescending(r => r.Date).ToArray();
