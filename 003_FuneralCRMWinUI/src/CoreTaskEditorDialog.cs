@@ -103,7 +103,7 @@ internal static class CoreTaskEditorDialog
         (string Label, int Minutes)[] options =
         [
             ("15 minutes", 15), ("30 minutes", 30), ("1 hour", 60),
-            ("2 hours", 120), ("1 day", 1440), ("3 days", 4320), ("10 days", 9999)
+            ("2 hours", 120), ("1 day", 1440), ("3 days", 4320), ("10 days", 14400)
         ];
         if (options.All(o => o.Minutes != wanted)) wanted = 1440;
         foreach (var (label, minutes) in options)
