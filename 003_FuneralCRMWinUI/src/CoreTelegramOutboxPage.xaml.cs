@@ -229,6 +229,10 @@ public sealed partial class CoreTelegramOutboxPage : Page
         {
             if (this.context == expected && !ct.IsCancellationRequested) state.Text = Error(error.Code);
         }
+        catch (Exception)
+        {
+            if (this.context == expected && !ct.IsCancellationRequested) state.Text = Error(string.Empty);
+        }
         finally { retryDialog = null; busy = false; }
         // Runs after the finally block because Refresh returns at once while busy is still true.
         if (!ct.IsCancellationRequested && this.context == expected) await Refresh();
