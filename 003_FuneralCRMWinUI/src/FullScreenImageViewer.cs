@@ -380,7 +380,7 @@ internal static class FullScreenImageViewer
                 AutomationProperties.SetName(image, $"Фото {selected + 1} из {count}");
                 Measure();
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (lifetime.IsCancellationRequested)
             {
             }
             catch
