@@ -161,6 +161,7 @@ public sealed partial class HomePage : Page
         _loadCancellation?.Cancel();
         _loadCancellation?.Dispose();
         _loadCancellation = new CancellationTokenSource();
+        _ = RefreshGoIpAsync(_loadCancellation.Token);
         await LoadDashboardAsync(_loadCancellation.Token);
     }
 
