@@ -225,14 +225,15 @@ public sealed partial class KbAdminPage : Page
         var phone = new TextBox { Header = "Телефон", Text = article?.Phone ?? string.Empty };
         var training = new ToggleSwitch { Header = "Обучающая статья", IsOn = article?.IsTraining ?? false };
         var folders = _snapshot?.Folders ?? Array.Empty<KbFolder>();
-        // Only folders returned by FoldersOf with a null parent can be chosen, so an article
-        // cannot be placed in a nested folder from here.
-        var folderRows = KnowledgeRules.FoldersOf(folders, categoryId, null);
+        // Only folders returned by FoldersOf with a null parent can be chosen, plus the article's
+        // current folder, so an article cannot be moved into another nested folder from here.
+        var folderRows = KnowledgeRules.FoldersOf(folders, categoryId, null).ToList();
+        if (article?.FolderId is { } currentId && folderRows.All(f => f.Id != currentId) && folders.FirstOrDefault(f => f.Id == currentId) is { } current) folderRows.Add(current);
         var folder = new ComboBox { Header = "Папка", MinWidth = 260 };
         folder.Items.Add("Без папки");
         foreach (var item in folderRows) folder.Items.Add(item.Name);
         // Index 0 is "Без папки", so folder rows sit one place later than in folderRows. A folder
-        // id not among this category's root folders gives FindIndex -1, which becomes 0 (no
+        // id not among folderRows gives FindIndex -1, which becomes 0 (no
         // folder) and not a wrong folder. For example, a match at position 2 selects item 3.
         folder.SelectedIndex = article?.FolderId is { } folderId ? Math.Max(0, folderRows.ToList().FindIndex(folder => folder.Id == folderId) + 1) : 0;
         var panel = new StackPanel { Spacing = 10 };
