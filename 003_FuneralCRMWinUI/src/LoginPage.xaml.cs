@@ -19,6 +19,7 @@ public sealed partial class LoginPage : Page
     readonly CoreApiClient client;
     readonly CancellationTokenSource lifetime = new();
     bool busy, skipRestore;
+    Task preview = Task.CompletedTask;
     public LoginPage()
     {
         InitializeComponent();
@@ -74,7 +75,7 @@ public sealed partial class LoginPage : Page
             return;
         }
         SetBusy(true);
-        try { ShowContext(await client.LoginAsync(EmailBox.Text, PasswordBox.Password, lifetime.Token)); }
+        try { ShowContext(await client.LoginAsync(EmailBox.Text, PasswordBox.Password, lifetime.Token)); await preview; }
         catch (OperationCanceledException) { }
         catch (CoreApiException exception)
         {
@@ -131,7 +132,7 @@ public sealed partial class LoginPage : Page
         // Sign-out is shown whenever a context arrives, even one that can't open, so a half-ready
         // session can still be ended.
         SignOutButton.Visibility = Visibility.Visible;
-        if (context.CanOpen) OpenCorePreviewAsync();
+        if (context.CanOpen) preview = OpenCorePreviewAsync();
         else ShowError(context.State);
     }
     async Task OpenCorePreviewAsync()
