@@ -734,13 +734,13 @@ public sealed partial class OrderDetailsPage : Page
         };
 
         var type = new ComboBox { Header = "Способ оплаты" };
-        // Index 0 is set before items exist; if nothing ends up selected, method is null and
-        // AddAsync receives that.
-        type.SelectedIndex = 0;
+        // Index 0 is set after the items are added; if nothing ends up selected, method is null
+        // and AddAsync receives that.
         foreach (var value in PaymentRules.Types)
         {
             type.Items.Add(new ComboBoxItem { Content = OrderDetailsProjection.PaymentTypeTitle(value), Tag = value });
         }
+        type.SelectedIndex = 0;
 
         var note = new TextBox { Header = "Примечание (необязательно)", AcceptsReturn = true, Height = 72 };
 
