@@ -85,6 +85,7 @@ public sealed partial class OrdersPage : Page
         _loadCancellation?.Cancel();
         _loadCancellation?.Dispose();
         _loadCancellation = new CancellationTokenSource();
+        var token = _loadCancellation.Token;
         RefreshButton.IsEnabled = false;
         StateText.Text = "Загрузка заказов...";
         try
@@ -100,7 +101,7 @@ public sealed partial class OrdersPage : Page
                 StateText.Text = "Показаны сохранённые заказы, идёт обновление...";
                 RenderOrders();
             }
-            var result = await coordinator.LoadAsync(_session, _loadCancellation.Token);
+            var result = await coordinator.LoadAsync(_session, token);
             // LoadAsync can finish after the user has navigated away. Writing the snapshot or
             // touching controls then would change a page that is no longer shown.
             if (_coreContext is not null || !_pageActive)
