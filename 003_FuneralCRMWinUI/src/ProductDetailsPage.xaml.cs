@@ -115,6 +115,7 @@ public sealed partial class ProductDetailsPage : Page
 
             // Renders once with only the cover, then again after images arrive, so the page is
             // usable before the gallery loads.
+            _images = Array.Empty<ProductImage>();
             Render(result.Snapshot);
             _images = await app.CreateProductImagesCoordinator().LoadAsync(_session, _productId, token);
             if (token.IsCancellationRequested)
