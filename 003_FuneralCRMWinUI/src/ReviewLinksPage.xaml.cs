@@ -92,7 +92,9 @@ public sealed partial class ReviewLinksPage : Page
 
         var config = new StackPanel { Spacing = 10 };
         // _enabled and _template are long-lived controls re-parented on each render;
-        // RowsPanel.Children.Clear above detaches them first, or adding them again would fail.
+        // they are detached from the previous config panel first, or adding them again would fail.
+        (_enabled.Parent as Panel)?.Children.Remove(_enabled);
+        (_template.Parent as Panel)?.Children.Remove(_template);
         config.Children.Add(_enabled);
         config.Children.Add(_template);
         config.Children.Add(new TextBlock
