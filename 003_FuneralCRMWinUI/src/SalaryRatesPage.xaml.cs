@@ -233,7 +233,7 @@ public sealed partial class SalaryRatesPage : Page
         // Commas become dots and parsing uses the invariant culture, so "1 234,5" and "1234.5"
         // both read as 1234.5 whatever the machine locale. Text that does not parse is saved as
         // zero rather than rejected.
-        if (!decimal.TryParse((text ?? string.Empty).Replace(',', '.').Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out var rubles))
+        if (!decimal.TryParse(string.Concat((text ?? string.Empty).Where(c => !char.IsWhiteSpace(c))).Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out var rubles))
         {
             return 0;
         }
