@@ -142,15 +142,18 @@ public sealed partial class StockPage : Page
         _loadCancellation?.Cancel();
         _loadCancellation?.Dispose();
         _loadCancellation = new CancellationTokenSource();
+        var token = _loadCancellation.Token;
         RefreshButton.IsEnabled = false;
         StateText.Text = "Загрузка остатков...";
         try
         {
-            var result = await Host().CreateCatalogCoordinator().LoadAsync(_session, _loadCancellation.Token);
-            _snapshot = result.Snapshot;
+            var result = await Host().CreateCatalogCoordinator().LoadAsync(_session, token);
             // Pending changes are read with the same token as the snapshot, so a cancelled load
             // updates neither _snapshot nor _pending through to rendering.
-            _pending = await Stock().PendingAsync(_session, _loadCancellation.Token);
+            var pending = await Stock().PendingAsync(_session, token);
+            token.ThrowIfCancellationRequested();
+            _snapshot = result.Snapshot;
+            _pending = pending;
             // При ошибке вместо времени обновления показывается её сообщение.
             StateText.Text = result.ErrorMessage
                 ?? $"Обновлено {result.Snapshot.SynchronizedAtUtc.ToLocalTime():dd.MM, HH:mm}";
