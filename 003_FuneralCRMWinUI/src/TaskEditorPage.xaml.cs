@@ -95,6 +95,7 @@ namespace FuneralCRM.WinUI
             _loadCancellation?.Cancel();
             _loadCancellation?.Dispose();
             _loadCancellation = new CancellationTokenSource();
+            var token = _loadCancellation.Token;
             SaveButton.IsEnabled = false;
             StateText.Text = "Загрузка справочников...";
 
@@ -102,10 +103,10 @@ namespace FuneralCRM.WinUI
             {
                 var result = await ((App)Microsoft.UI.Xaml.Application.Current)
                     .CreateOrdersCoordinator()
-                    .LoadAsync(_session, _loadCancellation.Token);
+                    .LoadAsync(_session, token);
 
                 var view = await Tasks()
-                    .ViewAsync(_session, TaskFilter.All, cancellationToken: _loadCancellation.Token);
+                    .ViewAsync(_session, TaskFilter.All, cancellationToken: token);
 
                 _staff = view.Staff;
                 // The order being edited, or the one passed in, is handed to OrderOptions, so the
