@@ -147,13 +147,22 @@ public sealed partial class TelegramSettingsPage : Page
             return;
         }
 
-        // Save is disabled until the call returns; if SaveAsync throws, it stays disabled and the
-        // handler's exception is not caught here.
+        if (_view is null)
+        {
+            StateText.Text = "Настройки не загружены — сохранение недоступно.";
+            return;
+        }
+
+        // Save is disabled until the call returns; if SaveAsync throws, the error is shown and the
+        // button is enabled again.
         SaveButton.IsEnabled = false;
         StateText.Text = "Сохранение...";
-        // A blank token box reuses the token from the last load; if no load has succeeded,
-        // BotToken is null.
-        TelegramCommandResult result = await Coordinator().SaveAsync(_session, new TelegramSettings(
+        // A blank token box reuses the token from the last load; saving is refused until a load
+        // has succeeded.
+        TelegramCommandResult result;
+        try
+        {
+            result = await Coordinator().SaveAsync(_session, new TelegramSettings(
             ChatDefault: Trimmed(_chatDefault.Text),
             ChatAdmins: Trimmed(_chatAdmins.Text),
             ChatManagers: Trimmed(_chatManagers.Text),
@@ -164,7 +173,18 @@ public sealed partial class TelegramSettingsPage : Page
                 ? _view?.Settings.BotToken
                 : _token.Password.Trim(),
             CrewPhonesEnabled: _crewPhones.IsOn));
-        SaveButton.IsEnabled = true;
+        }
+        catch (Exception exception)
+        {
+            StateText.Text = "Не удалось сохранить";
+            UiDiagnostics.Write("TelegramSettingsPage: " + exception.Message);
+            return;
+        }
+        finally
+        {
+            SaveButton.IsEnabled = true;
+        }
+
         StateText.Text = result.Success ? "Сохранено" : result.ErrorMessage ?? "Не удалось сохранить";
         if (result.Success)
         {
