@@ -81,8 +81,7 @@ public sealed partial class TriggerAlertsPage : Page
     }
 
     /// <summary>
-    /// Load errors are not caught here; the finally block only re-enables Refresh before the
-    /// exception reaches the async void caller.
+    /// Load errors are caught and shown in the state text; the finally block re-enables Refresh.
     /// </summary>
     private async Task ReloadAsync()
     {
@@ -119,6 +118,10 @@ public sealed partial class TriggerAlertsPage : Page
             }
 
             StateText.Text = alerts.Count == 0 ? "Срабатываний нет" : $"Срабатываний: {alerts.Count}";
+        }
+        catch (Exception ex)
+        {
+            StateText.Text = "Ошибка загрузки: " + ex.Message;
         }
         finally
         {
