@@ -44,8 +44,11 @@ public sealed class VpsAttachmentStorage(HttpClient httpClient, string baseUrl) 
 
         using var form = new MultipartFormDataContent();
         using var file = new StreamContent(content);
-        // contentType is passed as is; no fallback is applied here when it is null.
-        file.Headers.ContentType = new MediaTypeHeaderValue(contentType);
+        // contentType is passed as is; when it is missing, no Content-Type header is set on the part.
+        if (!string.IsNullOrWhiteSpace(contentType))
+        {
+            file.Headers.ContentType = new MediaTypeHeaderValue(contentType);
+        }
         // Only the file name part is sent, so a full local path like "C:\docs\a.pdf" uploads as
         // "a.pdf".
         form.Add(file, "file", Path.GetFileName(fileName));
