@@ -70,8 +70,8 @@ public sealed class FirestoreCatalogWriter : ICatalogWriter, ICoverWriter {
   }
   /// <summary>
   /// Maps values to Firestore typed values: integers go as decimal strings in integerValue, as the
-  /// REST format requires; anything not null, bool, long, int or double is sent as its ToString
+  /// REST format requires; anything not null, bool, long, int or double is sent as its invariant-culture
   /// text, so a decimal price is stored as a string.
   /// </summary>
-  private static string? Trimmed(string? value) => string.IsNullOrWhiteSpace(value) ? null : value.Trim(); private static object Value(object? value) => value switch { null => new { nullValue = (string?)null }, bool boolean => new { booleanValue = boolean }, long number => new { integerValue = number.ToString(CultureInfo.InvariantCulture) }, int number => new { integerValue = number.ToString(CultureInfo.InvariantCulture) }, double number => new { doubleValue = number }, _ => new { stringValue = value.ToString() ?? string.Empty } };
+  private static string? Trimmed(string? value) => string.IsNullOrWhiteSpace(value) ? null : value.Trim(); private static object Value(object? value) => value switch { null => new { nullValue = (string?)null }, bool boolean => new { booleanValue = boolean }, long number => new { integerValue = number.ToString(CultureInfo.InvariantCulture) }, int number => new { integerValue = number.ToString(CultureInfo.InvariantCulture) }, double number => new { doubleValue = number }, _ => new { stringValue = Convert.ToString(value, CultureInfo.InvariantCulture) ?? string.Empty } };
 }
