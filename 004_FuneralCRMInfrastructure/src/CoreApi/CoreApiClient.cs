@@ -104,7 +104,7 @@ public sealed class CoreApiClient
     /// local check fails, the attempt is cleared and that error wins. A failure to read the
     /// snapshot returns silently unless the caller cancelled.
     /// </summary>
-    public async Task LogoutAsync(CancellationToken ct=default){CoreSnapshot snapshot;try{snapshot=await Session.SnapshotAsync(ct);}catch(Exception)when(!ct.IsCancellationRequested){return;}if(snapshot.Credentials==null)return;var local=ValidateReadAuthorityAsync(snapshot,CancellationToken.None);CoreApiException? remote=null;try{await SendAsync<JsonElement>("/v1/auth/logout",HttpMethod.Post,null,snapshot.Credentials.Token,ct);}catch(CoreApiException e)when(e.Code=="unauthorized"){}catch(CoreApiException e){remote=e;}try{await local;}catch{try{await Session.ClearAttemptAsync(snapshot.Generation);}catch{}throw;}await Session.ExpireAsync(snapshot);if(remote!=null)throw remote;}
+    public async Task LogoutAsync(CancellationToken ct=default){CoreSnapshot snapshot;try{snapshot=await Session.SnapshotAsync(ct);}catch(Exception)when(!ct.IsCancellationRequested){return;}if(snapshot.Credentials==null)return;var local=ValidateReadAuthorityAsync(snapshot,CancellationToken.None);Exception? remote=null;try{await SendAsync<JsonElement>("/v1/auth/logout",HttpMethod.Post,null,snapshot.Credentials.Token,ct);}catch(CoreApiException e)when(e.Code=="unauthorized"){}catch(Exception e){remote=e;}try{await local;}catch{try{await Session.ClearAttemptAsync(snapshot.Generation);}catch{}throw;}await Session.ExpireAsync(snapshot);if(remote!=null)throw remote;}
     /// <summary>
     /// The local authority check is always awaited, even when the delete fails. The session is
     /// expired only after the server confirms the deletion.
