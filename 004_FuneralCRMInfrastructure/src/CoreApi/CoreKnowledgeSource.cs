@@ -42,7 +42,7 @@ public sealed class CoreKnowledgeSource {
  /// <summary>
  /// Missing or non-integer sortOrder sorts as 0, so such rows group with explicit zeros.
  /// </summary>
- internal static long Sort(JsonElement r)=>r.TryGetProperty("sortOrder",out var v)&&v.TryGetInt64(out var n)?n:0;
+ internal static long Sort(JsonElement r)=>r.TryGetProperty("sortOrder",out var v)&&v.ValueKind==JsonValueKind.Number&&v.TryGetInt64(out var n)?n:0;
  /// <summary>
  /// Non-string entries in fileIds are dropped rather than failing the record.
  /// </summary>
