@@ -123,7 +123,8 @@ public sealed class CoreOrderDetailsSource : ICoreOrderDetailsSource
         var unitPrice = Money(row, "unitPrice") ?? throw new CoreApiException("invalid_money");
         // A size selection without baseUnitPrice is refused, since the base price could not be
         // told apart from the surcharged one.
-        if (!row.TryGetProperty("baseUnitPrice", out _) && row.TryGetProperty("sizeSelection", out _))
+        if (!row.TryGetProperty("baseUnitPrice", out _) && row.TryGetProperty("sizeSelection", out var sizeSelection) &&
+            sizeSelection.ValueKind != JsonValueKind.Null)
         {
             throw new CoreApiException("invalid_size_selection");
         }
