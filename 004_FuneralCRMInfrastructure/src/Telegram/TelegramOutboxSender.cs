@@ -48,9 +48,9 @@ public sealed class TelegramOutboxSender : IOutboxSender
         using var response = await _httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
         if (response.IsSuccessStatusCode) return;
 
-        // A 4xx answer means this same request will fail again, so it is fatal; 5xx and anything
-        // else can be retried.
-        var kind = (int)response.StatusCode is >= 400 and < 500
+        // A 4xx answer other than 429 (too many requests) means this same request will fail again,
+        // so it is fatal; 429, 5xx and anything else can be retried.
+        var kind = (int)response.StatusCode is >= 400 and < 500 and not 429
             ? OutboxFailureKind.Permanent
             : OutboxFailureKind.Transient;
         throw new OutboxSendException(kind, $"Telegram ответил {(int)response.StatusCode}.");
