@@ -22,7 +22,7 @@ public class CoreAmendmentTests
         f.Server.On("GET", OrderPath + "/items", new
         {
             version,
-            items = new[] { new { id = "line-1", orderId = OrderId, productId = ProductId, productVersion = 2, name = "Гроб", itemType = "PRODUCT", qty = 1, unitPrice = 1500m, lineTotal = 1500m } },
+            items = new[] { new { id = "line-1", orderId = OrderId, productId = ProductId, productVersion = 2, name = "Гроб", itemType = "PRODUCT", qty = 1, unitPrice = 1500m, lineTotal = 1500m, sizeSelection = (object?)null } },
         });
         f.Server.On("GET", OrderPath + "/payments", new { version, paidAmount = 0m, payments = Array.Empty<object>() });
     }

@@ -114,4 +114,15 @@ public class CoreSessionAndReadsTests
         Assert.Equal("unauthorized", ended.Code);
         Assert.False(File.Exists(f.Folder["credentials.v1"]));
     }
+
+    [Fact]
+    public async Task A_logout_that_loses_its_answer_still_ends_the_local_session()
+    {
+        using var f = new CoreFixture();
+        await f.SignInAsync();
+        f.Server.On("POST", "/api/v1/auth/logout", _ => throw new HttpRequestException("connection reset"));
+
+        await Assert.ThrowsAsync<HttpRequestException>(() => f.Api.LogoutAsync());
+        Assert.False(File.Exists(f.Folder["credentials.v1"]));
+    }
 }

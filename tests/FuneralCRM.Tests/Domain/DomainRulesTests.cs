@@ -1,4 +1,5 @@
 using FuneralCRM.Domain.Cart;
+using FuneralCRM.Domain.Cemeteries;
 using FuneralCRM.Domain.Orders;
 using FuneralCRM.Domain.Outbox;
 using FuneralCRM.Domain.Salary;
@@ -95,6 +96,22 @@ public class PhoneNormalizerTests
     [InlineData("   ", null)]
     public void Belarusian_numbers_normalise_to_e164(string input, string? expected)
         => Assert.Equal(expected, PhoneNormalizer.NormalizeBY(input));
+
+    [Fact]
+    public void A_mask_shows_only_the_last_two_digits_of_a_short_number()
+    {
+        Assert.Equal("+375 29 ***-**-67", PhoneNormalizer.Mask("+375291234567"));
+        var masked = PhoneNormalizer.Mask("1234567");
+        Assert.DoesNotContain("12345", masked);
+        Assert.EndsWith("***-**-67", masked);
+    }
+}
+
+public class CemeterySearchTests
+{
+    [Fact]
+    public void A_typed_name_that_holds_a_stop_word_matches_the_stored_cemetery()
+        => Assert.True(CemeterySearch.MatchesInput(new CemeteryRecord(1, "Северное кладбище", "Минский район"), "Северное кладбище"));
 }
 
 public class StockRulesTests

@@ -140,6 +140,11 @@ public class TelephonyTests
         await new TelegramOutboxSender(f.Http, Telegram(f)).SendAsync(session, item.Operation, default);
         var sent = Assert.Single(f.Server.To("POST", "/sendMessage")).Json;
         Assert.Equal(("-100", "Тест"), (sent.GetProperty("chat_id").GetString(), sent.GetProperty("text").GetString()));
+
+        // A rate limit is answered with 429; the message is kept for a later retry.
+        f.Server.On("POST", "/botsecret-token/sendMessage", new { ok = false }, 429);
+        var limited = await Assert.ThrowsAsync<OutboxSendException>(() => new TelegramOutboxSender(f.Http, Telegram(f)).SendAsync(session, item.Operation, default));
+        Assert.Equal(OutboxFailureKind.Transient, limited.Kind);
     }
 
     [Fact]
