@@ -12,7 +12,7 @@ namespace FuneralCRM.WinUI;
 
 public sealed partial class CoreOrderPage
 {
-    private sealed partial class mq
+    private sealed partial class AmendmentLines
     {
         internal async Task ReloadFromOrder(object sender, RoutedEventArgs e) {
             // Pending buffered edits are flushed before the dialog, so the current draft is stored
@@ -33,13 +33,13 @@ public sealed partial class CoreOrderPage
     private sealed class SaveScope
     {
         public long savedRevision;
-        public mq scope;
+        public AmendmentLines scope;
 
         internal async Task SaveCapture(CoreAmendmentEditCapture capture) {
             CoreAmendmentPresentation presented = await scope.dev.Services.Amendments.SaveAsync(scope.context, scope.orderId, savedRevision, capture.Form, capture.Lines, scope.ct);
-            // If dff() no longer holds after the save, the returned revision is dropped rather
+            // If IsCurrent() no longer holds after the save, the returned revision is dropped rather
             // than recorded, and the caller sees a cancellation.
-            if (!scope.dff()) throw new OperationCanceledException();
+            if (!scope.IsCurrent()) throw new OperationCanceledException();
             // Each later SaveAsync sends this revision, so every save builds on the one returned
             // by the previous save.
             savedRevision = presented.View.Revision;
@@ -50,7 +50,7 @@ public sealed partial class CoreOrderPage
     private sealed class RowScope
     {
         public CoreAmendmentLineEdit row;
-        public mq scope;
+        public AmendmentLines scope;
 
         internal bool MatchesOriginalLine(CoreOrderLine l) => l.Id == row.Id;
         internal bool MatchesProduct(CoreDetailProduct p) => p.Record.ServerId == row.ProductId;
@@ -69,7 +69,7 @@ public sealed partial class CoreOrderPage
             // The line is found by Id at the time of the edit, since removals can shift positions;
             // if it is gone, the change is dropped.
             int index = Enumerable.Range(0, rowScope.scope.dev.amendmentView.Lines.Length).FirstOrDefault(i => rowScope.scope.dev.amendmentView.Lines[i].Id == captured.Id, -1);
-            if (index >= 0) rowScope.scope.dfl(rowScope.scope.dev.amendmentView.Lines.SetItem(index, change(rowScope.scope.dev.amendmentView.Lines[index])));
+            if (index >= 0) rowScope.scope.SetLines(rowScope.scope.dev.amendmentView.Lines.SetItem(index, change(rowScope.scope.dev.amendmentView.Lines[index])));
         }
         internal void OnQuantityChanged(object a, TextChangedEventArgs b) => UpdateLine(l => l with { Quantity = qty.Text });
         internal void OnNoteChanged(object a, TextChangedEventArgs b) => UpdateLine(l => l with { Note = new CoreAmendmentNote(CoreCheckoutPresence.Value, note.Text) });
@@ -77,26 +77,26 @@ public sealed partial class CoreOrderPage
             Button b = new() { Content = title, IsEnabled = rowScope.scope.editable };
             // Row input is blocked while an action runs so actions cannot overlap, and the buffer
             // is flushed first so typed text is included. Failures go to the status text.
-            b.Click += async (_, _) => { if (!rowScope.scope.dff()) return; rowScope.scope.dev.rows.IsHitTestVisible = false; try { await rowScope.scope.buffer.FlushAsync(); await action(); } catch (Exception failure) { if (rowScope.scope.dff()) rowScope.scope.dev.status.Text = Message(failure); } finally { if (rowScope.scope.dff()) rowScope.scope.dev.rows.IsHitTestVisible = true; } };
+            b.Click += async (_, _) => { if (!rowScope.scope.IsCurrent()) return; rowScope.scope.dev.rows.IsHitTestVisible = false; try { await rowScope.scope.buffer.FlushAsync(); await action(); } catch (Exception failure) { if (rowScope.scope.IsCurrent()) rowScope.scope.dev.status.Text = Message(failure); } finally { if (rowScope.scope.IsCurrent()) rowScope.scope.dev.rows.IsHitTestVisible = true; } };
             panel.Children.Add(b);
         }
-        internal Task ClearNote() { UpdateLine(l => l with { Note = new(CoreCheckoutPresence.Null, null) }); rowScope.scope.dfm(); return Task.CompletedTask; }
-        internal Task RemoveLine() { rowScope.scope.dfl(rowScope.scope.dev.amendmentView.Lines.Where(l => l.Id != captured.Id).ToImmutableArray()); rowScope.scope.dfm(); return Task.CompletedTask; }
+        internal Task ClearNote() { UpdateLine(l => l with { Note = new(CoreCheckoutPresence.Null, null) }); rowScope.scope.RebuildIfCurrent(); return Task.CompletedTask; }
+        internal Task RemoveLine() { rowScope.scope.SetLines(rowScope.scope.dev.amendmentView.Lines.Where(l => l.Id != captured.Id).ToImmutableArray()); rowScope.scope.RebuildIfCurrent(); return Task.CompletedTask; }
         /// <summary>
         /// Restoring the original version also clears the size and asks for the quote to be
         /// recalculated.
         /// </summary>
-        internal Task RestoreOriginal() { UpdateLine(l => l with { ProductVersion = original.ProductVersion, Size = new(CoreSizeChangeKind.Clear, null, null), Quote = CoreAmendmentQuoteIntent.Reprice }); rowScope.scope.dfm(); return Task.CompletedTask; }
+        internal Task RestoreOriginal() { UpdateLine(l => l with { ProductVersion = original.ProductVersion, Size = new(CoreSizeChangeKind.Clear, null, null), Quote = CoreAmendmentQuoteIntent.Reprice }); rowScope.scope.RebuildIfCurrent(); return Task.CompletedTask; }
         internal async Task ChooseSize() {
             SizeChoiceScope selection = new();
-            await CoreAmendmentUiProjection.PublishReadAsync<CoreCatalogDetailsSnapshot>(rowScope.scope.dfn, rowScope.scope.dfo, fresh => rowScope.scope.dev.amendmentCatalog = fresh);
+            await CoreAmendmentUiProjection.PublishReadAsync<CoreCatalogDetailsSnapshot>(rowScope.scope.RefreshCatalog, rowScope.scope.Guard, fresh => rowScope.scope.dev.amendmentCatalog = fresh);
             selection.catalog = rowScope.scope.dev.amendmentCatalog ?? throw new CoreApiException("catalog_version_conflict", null);
             // A product with no match is reported as a catalog conflict. More than one match makes
             // SingleOrDefault throw.
             CoreDetailProduct product = selection.catalog.Products.SingleOrDefault(MatchesProduct) ?? throw new CoreApiException("catalog_version_conflict", null);
             selection.choice = await rowScope.scope.dev.SizeChangeAsync(product, selection.catalog, rowScope.scope.version, rowScope.scope.ct);
             // A null choice leaves the line unchanged.
-            if (selection.choice is not null) { UpdateLine(selection.ApplyChoice); rowScope.scope.dfm(); }
+            if (selection.choice is not null) { UpdateLine(selection.ApplyChoice); rowScope.scope.RebuildIfCurrent(); }
         }
         internal bool MatchesProduct(CoreDetailProduct p) => p.Record.ServerId == captured.ProductId;
     }

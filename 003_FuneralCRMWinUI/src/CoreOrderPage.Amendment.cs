@@ -14,9 +14,7 @@ namespace FuneralCRM.WinUI;
 public sealed partial class CoreOrderPage
 {
     /// <summary>The lines of the draft being amended; every edit goes to the draft's buffer.</summary>
-#pragma warning disable CS8981 // the helper's name is the first commit's
-    private sealed partial class mq
-#pragma warning restore CS8981
+    private sealed partial class AmendmentLines
     {
         public CoreOrderPage dev = null!;
         public CoreAmendmentEditBuffer? buffer;
@@ -28,22 +26,22 @@ public sealed partial class CoreOrderPage
         public CancellationToken ct;
 
         /// <summary>True while the load these helpers belong to is the page's current one.</summary>
-        internal bool dff() => dev.active && dev.generation == version && !ct.IsCancellationRequested;
+        internal bool IsCurrent() => dev.active && dev.generation == version && !ct.IsCancellationRequested;
 
         /// <summary>Redraws the lines from the view after an edit that changes their shape.</summary>
-        internal void dfm() { if (dff()) Rebuild(); }
+        internal void RebuildIfCurrent() { if (IsCurrent()) Rebuild(); }
 
         /// <summary>Puts new lines into the view and hands form and lines to the draft's buffer.</summary>
-        internal void dfl(ImmutableArray<CoreAmendmentLineEdit> lines)
+        internal void SetLines(ImmutableArray<CoreAmendmentLineEdit> lines)
         {
-            if (!editable || !dff()) return;
+            if (!editable || !IsCurrent()) return;
             dev.amendmentView = dev.amendmentView! with { Lines = lines };
             dev.CaptureAmendment(buffer);
         }
 
-        internal Task<CoreCatalogDetailsSnapshot> dfn() => dev.Services.Catalog.RefreshAsync(context, ct);
+        internal Task<CoreCatalogDetailsSnapshot> RefreshCatalog() => dev.Services.Catalog.RefreshAsync(context, ct);
 
-        internal Task dfo() => dev.Guard(version, ct);
+        internal Task Guard() => dev.Guard(version, ct);
 
         internal void Rebuild()
         {
@@ -93,7 +91,7 @@ public sealed partial class CoreOrderPage
     private sealed partial class AmendmentPickerController
     {
         public CoreOrderPage dev = null!;
-        public mq lines = null!;
+        public AmendmentLines lines = null!;
         public CoreAmendmentEditBuffer buffer = null!;
         public CoreAmendmentPresentation entry = null!;
         public StackPanel linesPanel = null!;
@@ -110,12 +108,12 @@ public sealed partial class CoreOrderPage
             button.Click += async (_, _) =>
             {
                 try { await action(); }
-                catch (Exception failure) { if (lines.dff()) dev.status.Text = Message(failure); }
+                catch (Exception failure) { if (lines.IsCurrent()) dev.status.Text = Message(failure); }
             };
             ((StackPanel)linesPanel.Children[^1]).Children.Add(button);
         }
 
-        private void ReplaceLines(ImmutableArray<CoreAmendmentLineEdit> edited) => lines.dfl(edited);
+        private void ReplaceLines(ImmutableArray<CoreAmendmentLineEdit> edited) => lines.SetLines(edited);
     }
 
     /// <summary>Hands the draft's current form and lines to its buffer, which saves them in the background.</summary>

@@ -71,12 +71,12 @@ bool editable=CanWrite&&entry.FrozenCommandId==null;
 var context=Context;
 CoreAmendmentEditBuffer? amendmentBuffer=null;
 var linesPanel=new StackPanel{Spacing=10};
-var lines=new mq{dev=this,panel=linesPanel,editable=editable,version=version,ct=ct,context=context,orderId=orderId};
+var lines=new AmendmentLines{dev=this,panel=linesPanel,editable=editable,version=version,ct=ct,context=context,orderId=orderId};
 // savedRevision starts at the opened revision and goes up by one after each successful save. Each
 // save is sent with the revision it expects the server to hold; with revision 4, the first save
 // sends 4 and the next sends 5.
 if(editable){var savedRevision=entry.View.Revision;
-amendmentBuffer=new CoreAmendmentEditBuffer(new SaveScope{savedRevision=savedRevision,scope=lines}.SaveCapture,lines.dff);
+amendmentBuffer=new CoreAmendmentEditBuffer(new SaveScope{savedRevision=savedRevision,scope=lines}.SaveCapture,lines.IsCurrent);
 lines.buffer=amendmentBuffer;
 checkoutBuffer=amendmentBuffer;checkoutCapture=form=>amendmentBuffer.Capture(new CoreAmendmentEditCapture(form,amendmentView!.Lines));
 // Buffer events can arrive off the UI thread, so they are marshalled to the dispatcher. Status is
