@@ -18,7 +18,7 @@ public sealed partial class CoreOrderPage : Page
         internal void Rebuild()
         {
             linesPanel.Children.Clear();
-            foreach (var row in dev.amendmentView.Lines)
+            foreach (var row in page.amendmentView.Lines)
             {
                 // Copy of the loop variable that the handlers below capture. Replace and Remove
                 // find the line by record equality, so a line that has changed since this rebuild
@@ -33,7 +33,7 @@ public sealed partial class CoreOrderPage : Page
                 panel.Children.Add(new TextBlock
                 {
                     Text = original?.Name
-                        ?? dev.amendmentCatalog?.Products.SingleOrDefault(product => product.Record.ServerId == captured.ProductId)?.Name
+                        ?? page.amendmentCatalog?.Products.SingleOrDefault(product => product.Record.ServerId == captured.ProductId)?.Name
                         ?? "Добавленная позиция",
                     FontSize = 20,
                     TextWrapping = TextWrapping.Wrap
@@ -55,11 +55,11 @@ public sealed partial class CoreOrderPage : Page
                 qty.TextChanged += async (_, _) =>
                 {
                     var updated = captured with { Quantity = qty.Text };
-                    ReplaceLines(dev.amendmentView.Lines.Replace(captured, updated));
+                    ReplaceLines(page.amendmentView.Lines.Replace(captured, updated));
                     captured = updated;
                     await buffer.FlushAsync();
-                    await dev.Guard(version, ct);
-                    dev.status.Text = "Черновик сохранён. Он ещё не отправлен в заказ.";
+                    await page.Guard(version, ct);
+                    page.status.Text = "Черновик сохранён. Он ещё не отправлен в заказ.";
                     return;
                 };
                 panel.Children.Add(qty);
@@ -72,11 +72,11 @@ public sealed partial class CoreOrderPage : Page
                 note.TextChanged += async (_, _) =>
                 {
                     var updated = captured with { Note = new CoreAmendmentNote(CoreCheckoutPresence.Value, note.Text) };
-                    ReplaceLines(dev.amendmentView.Lines.Replace(captured, updated));
+                    ReplaceLines(page.amendmentView.Lines.Replace(captured, updated));
                     captured = updated;
                     await buffer.FlushAsync();
-                    await dev.Guard(version, ct);
-                    dev.status.Text = "Черновик сохранён. Он ещё не отправлен в заказ.";
+                    await page.Guard(version, ct);
+                    page.status.Text = "Черновик сохранён. Он ещё не отправлен в заказ.";
                     return;
                 };
                 panel.Children.Add(note);
@@ -86,7 +86,7 @@ public sealed partial class CoreOrderPage : Page
                     {
                         // A value of "" records an explicit clear, which is different from
                         // Omitted, which keeps the original note.
-                        dev.amendmentView = dev.amendmentView with { Lines = dev.amendmentView.Lines.Replace(captured, captured with { Note = new CoreAmendmentNote(CoreCheckoutPresence.Value, "") }) };
+                        page.amendmentView = page.amendmentView with { Lines = page.amendmentView.Lines.Replace(captured, captured with { Note = new CoreAmendmentNote(CoreCheckoutPresence.Value, "") }) };
                         // The whole panel is rebuilt from amendmentView after every edit, so the
                         // controls never hold state of their own.
                         Rebuild();
@@ -96,7 +96,7 @@ public sealed partial class CoreOrderPage : Page
                     "Удалить позицию",
                     () =>
                     {
-                        dev.amendmentView = dev.amendmentView with { Lines = dev.amendmentView.Lines.Remove(captured) };
+                        page.amendmentView = page.amendmentView with { Lines = page.amendmentView.Lines.Remove(captured) };
                         Rebuild();
                         return Task.CompletedTask;
                     });
@@ -105,7 +105,7 @@ public sealed partial class CoreOrderPage : Page
                         "Сохранить прежнюю цену и размер",
                         () =>
                         {
-                            dev.amendmentView = dev.amendmentView with { Lines = dev.amendmentView.Lines.Replace(captured, captured with { Quote = CoreAmendmentQuoteIntent.Reprice }) };
+                            page.amendmentView = page.amendmentView with { Lines = page.amendmentView.Lines.Replace(captured, captured with { Quote = CoreAmendmentQuoteIntent.Reprice }) };
                             Rebuild();
                             return Task.CompletedTask;
                         });
@@ -115,7 +115,7 @@ public sealed partial class CoreOrderPage : Page
                     {
                         // SelectedSize is cleared so the size comes from the current product
                         // rather than the kept one.
-                        dev.amendmentView = dev.amendmentView with { Lines = dev.amendmentView.Lines.Replace(captured, captured with { Quote = CoreAmendmentQuoteIntent.Reprice, Size = new CoreDraftSizeChange(CoreSizeChangeKind.Preserve, null, null) }) };
+                        page.amendmentView = page.amendmentView with { Lines = page.amendmentView.Lines.Replace(captured, captured with { Quote = CoreAmendmentQuoteIntent.Reprice, Size = new CoreDraftSizeChange(CoreSizeChangeKind.Preserve, null, null) }) };
                         Rebuild();
                         return Task.CompletedTask;
                     });
@@ -129,12 +129,12 @@ public sealed partial class CoreOrderPage : Page
             // not lost.
             await this.buffer.FlushAsync();
             await CoreAmendmentUiProjection.PublishReadAsync(
-                () => this.dev.Services.Catalog.RefreshAsync(this.context, this.ct),
-                () => this.dev.Guard(this.version, this.ct),
-                sale => this.dev.amendmentCatalog = sale);
+                () => this.page.Services.Catalog.RefreshAsync(this.context, this.ct),
+                () => this.page.Guard(this.version, this.ct),
+                sale => this.page.amendmentCatalog = sale);
             // PublishReadAsync leaves amendmentCatalog null when the read does not publish, so
             // that case is reported as a conflict.
-            var loaded = this.dev.amendmentCatalog
+            var loaded = this.page.amendmentCatalog
                 ?? throw new CoreApiException("catalog_version_conflict");
             var query = new TextBox { Header = "Поиск товара" };
             var options = new ComboBox
@@ -176,21 +176,21 @@ public sealed partial class CoreOrderPage : Page
                 Content = panel,
                 PrimaryButtonText = "Выбрать",
                 CloseButtonText = "Назад",
-                XamlRoot = this.dev.XamlRoot
+                XamlRoot = this.page.XamlRoot
             };
             if (await pick.ShowAsync() == ContentDialogResult.Primary
                 && options.SelectedItem is ComboBoxItem { Tag: CoreDetailProduct selected })
             {
                 // The version is checked again after the modal dialog, because the order may have
                 // changed while it was open.
-                await this.dev.Guard(this.version, this.ct);
+                await this.page.Guard(this.version, this.ct);
                 var product = selected;
-                var draft = await this.dev.SizeChangeAsync(product, loaded, this.version, this.ct);
+                var draft = await this.page.SizeChangeAsync(product, loaded, this.version, this.ct);
                 // A null size draft means nothing is added.
                 if (draft is null) return;
                 var capturedDraft = draft;
                 {
-                    var lines = this.dev.amendmentView.Lines;
+                    var lines = this.page.amendmentView.Lines;
                     // A new line gets a fresh Guid id, quantity "1", a note with null text
                     // and a repriced quote.
                     this.ReplaceLines(lines.Add(new CoreAmendmentLineEdit(Guid.NewGuid().ToString(), product.Record.ServerId, product.Record.Version, "1", new CoreAmendmentNote(CoreCheckoutPresence.Value, null), capturedDraft, CoreAmendmentQuoteIntent.Reprice)));
@@ -202,8 +202,8 @@ public sealed partial class CoreOrderPage : Page
         internal async Task SaveDraft()
         {
             await buffer.FlushAsync();
-            await dev.Guard(version, ct);
-            dev.status.Text = "Черновик сохранён. Он ещё не отправлен в заказ.";
+            await page.Guard(version, ct);
+            page.status.Text = "Черновик сохранён. Он ещё не отправлен в заказ.";
         }
 
         internal async Task OnIntentResolved(CoreOrderIntent result)
@@ -211,19 +211,19 @@ public sealed partial class CoreOrderPage : Page
             // An applied intent opens the order itself; any other state reloads this page.
             if (result.State == CoreIntentState.Confirmed)
             {
-                dev.Open("order", orderId);
+                page.Open("order", orderId);
                 return;
             }
-            await dev.Load();
+            await page.Load();
         }
 
         internal async Task Reopen()
         {
             // The reopen is sent with the revision the view was loaded at. After the version
             // check, the page reloads.
-            await dev.Services.Amendments.ReopenAsync(context, orderId, entry.View.Revision, frozen!, ct);
-            await dev.Guard(version, ct);
-            await dev.Load();
+            await page.Services.Amendments.ReopenAsync(context, orderId, entry.View.Revision, frozen!, ct);
+            await page.Guard(version, ct);
+            await page.Load();
         }
     }
 }

@@ -18,15 +18,15 @@ public sealed partial class CoreOrderPage
             // Pending buffered edits are flushed before the dialog, so the current draft is stored
             // before a reload can replace it.
             if (buffer is not null) await buffer.FlushAsync();
-            ContentDialog d = new() { Title = "Начать с новой версии?", Content = "Текущий черновик останется в сохранённых копиях. Новая форма будет заполнена заново из заказа; ваши изменения не будут перенесены автоматически.", PrimaryButtonText = "Загрузить", CloseButtonText = "Назад", DefaultButton = ContentDialogButton.Close, XamlRoot = dev.XamlRoot };
+            ContentDialog d = new() { Title = "Начать с новой версии?", Content = "Текущий черновик останется в сохранённых копиях. Новая форма будет заполнена заново из заказа; ваши изменения не будут перенесены автоматически.", PrimaryButtonText = "Загрузить", CloseButtonText = "Назад", DefaultButton = ContentDialogButton.Close, XamlRoot = page.XamlRoot };
             if (await d.ShowAsync() != ContentDialogResult.Primary) return;
-            await dev.Guard(version, ct);
+            await page.Guard(version, ct);
             // amendmentRevision is a long that SaveCapture sets with Interlocked.Exchange, so it
             // is read with Interlocked.Read to avoid a torn value.
-            await dev.Services.Amendments.ReloadAsync(context, orderId, Interlocked.Read(in dev.amendmentRevision), ct);
+            await page.Services.Amendments.ReloadAsync(context, orderId, Interlocked.Read(in page.amendmentRevision), ct);
             // Guard is called again after the awaited reload, before Load refreshes the page.
-            await dev.Guard(version, ct);
-            await dev.Load();
+            await page.Guard(version, ct);
+            await page.Load();
         }
     }
 
@@ -36,14 +36,14 @@ public sealed partial class CoreOrderPage
         public AmendmentLines scope;
 
         internal async Task SaveCapture(CoreAmendmentEditCapture capture) {
-            CoreAmendmentPresentation presented = await scope.dev.Services.Amendments.SaveAsync(scope.context, scope.orderId, savedRevision, capture.Form, capture.Lines, scope.ct);
+            CoreAmendmentPresentation presented = await scope.page.Services.Amendments.SaveAsync(scope.context, scope.orderId, savedRevision, capture.Form, capture.Lines, scope.ct);
             // If IsCurrent() no longer holds after the save, the returned revision is dropped rather
             // than recorded, and the caller sees a cancellation.
             if (!scope.IsCurrent()) throw new OperationCanceledException();
             // Each later SaveAsync sends this revision, so every save builds on the one returned
             // by the previous save.
             savedRevision = presented.View.Revision;
-            Interlocked.Exchange(ref scope.dev.amendmentRevision, savedRevision);
+            Interlocked.Exchange(ref scope.page.amendmentRevision, savedRevision);
         }
     }
 
@@ -68,8 +68,8 @@ public sealed partial class CoreOrderPage
         internal void UpdateLine(Func<CoreAmendmentLineEdit, CoreAmendmentLineEdit> change) {
             // The line is found by Id at the time of the edit, since removals can shift positions;
             // if it is gone, the change is dropped.
-            int index = Enumerable.Range(0, rowScope.scope.dev.amendmentView.Lines.Length).FirstOrDefault(i => rowScope.scope.dev.amendmentView.Lines[i].Id == captured.Id, -1);
-            if (index >= 0) rowScope.scope.SetLines(rowScope.scope.dev.amendmentView.Lines.SetItem(index, change(rowScope.scope.dev.amendmentView.Lines[index])));
+            int index = Enumerable.Range(0, rowScope.scope.page.amendmentView.Lines.Length).FirstOrDefault(i => rowScope.scope.page.amendmentView.Lines[i].Id == captured.Id, -1);
+            if (index >= 0) rowScope.scope.SetLines(rowScope.scope.page.amendmentView.Lines.SetItem(index, change(rowScope.scope.page.amendmentView.Lines[index])));
         }
         internal void OnQuantityChanged(object a, TextChangedEventArgs b) => UpdateLine(l => l with { Quantity = qty.Text });
         internal void OnNoteChanged(object a, TextChangedEventArgs b) => UpdateLine(l => l with { Note = new CoreAmendmentNote(CoreCheckoutPresence.Value, note.Text) });
@@ -77,11 +77,11 @@ public sealed partial class CoreOrderPage
             Button b = new() { Content = title, IsEnabled = rowScope.scope.editable };
             // Row input is blocked while an action runs so actions cannot overlap, and the buffer
             // is flushed first so typed text is included. Failures go to the status text.
-            b.Click += async (_, _) => { if (!rowScope.scope.IsCurrent()) return; rowScope.scope.dev.rows.IsHitTestVisible = false; try { await rowScope.scope.buffer.FlushAsync(); await action(); } catch (Exception failure) { if (rowScope.scope.IsCurrent()) rowScope.scope.dev.status.Text = Message(failure); } finally { if (rowScope.scope.IsCurrent()) rowScope.scope.dev.rows.IsHitTestVisible = true; } };
+            b.Click += async (_, _) => { if (!rowScope.scope.IsCurrent()) return; rowScope.scope.page.rows.IsHitTestVisible = false; try { await rowScope.scope.buffer.FlushAsync(); await action(); } catch (Exception failure) { if (rowScope.scope.IsCurrent()) rowScope.scope.page.status.Text = Message(failure); } finally { if (rowScope.scope.IsCurrent()) rowScope.scope.page.rows.IsHitTestVisible = true; } };
             panel.Children.Add(b);
         }
         internal Task ClearNote() { UpdateLine(l => l with { Note = new(CoreCheckoutPresence.Null, null) }); rowScope.scope.RebuildIfCurrent(); return Task.CompletedTask; }
-        internal Task RemoveLine() { rowScope.scope.SetLines(rowScope.scope.dev.amendmentView.Lines.Where(l => l.Id != captured.Id).ToImmutableArray()); rowScope.scope.RebuildIfCurrent(); return Task.CompletedTask; }
+        internal Task RemoveLine() { rowScope.scope.SetLines(rowScope.scope.page.amendmentView.Lines.Where(l => l.Id != captured.Id).ToImmutableArray()); rowScope.scope.RebuildIfCurrent(); return Task.CompletedTask; }
         /// <summary>
         /// Restoring the original version also clears the size and asks for the quote to be
         /// recalculated.
@@ -89,12 +89,12 @@ public sealed partial class CoreOrderPage
         internal Task RestoreOriginal() { UpdateLine(l => l with { ProductVersion = original.ProductVersion, Size = new(CoreSizeChangeKind.Clear, null, null), Quote = CoreAmendmentQuoteIntent.Reprice }); rowScope.scope.RebuildIfCurrent(); return Task.CompletedTask; }
         internal async Task ChooseSize() {
             SizeChoiceScope selection = new();
-            await CoreAmendmentUiProjection.PublishReadAsync<CoreCatalogDetailsSnapshot>(rowScope.scope.RefreshCatalog, rowScope.scope.Guard, fresh => rowScope.scope.dev.amendmentCatalog = fresh);
-            selection.catalog = rowScope.scope.dev.amendmentCatalog ?? throw new CoreApiException("catalog_version_conflict", null);
+            await CoreAmendmentUiProjection.PublishReadAsync<CoreCatalogDetailsSnapshot>(rowScope.scope.RefreshCatalog, rowScope.scope.Guard, fresh => rowScope.scope.page.amendmentCatalog = fresh);
+            selection.catalog = rowScope.scope.page.amendmentCatalog ?? throw new CoreApiException("catalog_version_conflict", null);
             // A product with no match is reported as a catalog conflict. More than one match makes
             // SingleOrDefault throw.
             CoreDetailProduct product = selection.catalog.Products.SingleOrDefault(MatchesProduct) ?? throw new CoreApiException("catalog_version_conflict", null);
-            selection.choice = await rowScope.scope.dev.SizeChangeAsync(product, selection.catalog, rowScope.scope.version, rowScope.scope.ct);
+            selection.choice = await rowScope.scope.page.SizeChangeAsync(product, selection.catalog, rowScope.scope.version, rowScope.scope.ct);
             // A null choice leaves the line unchanged.
             if (selection.choice is not null) { UpdateLine(selection.ApplyChoice); rowScope.scope.RebuildIfCurrent(); }
         }

@@ -16,7 +16,7 @@ public sealed partial class CoreOrderPage
     /// <summary>The lines of the draft being amended; every edit goes to the draft's buffer.</summary>
     private sealed partial class AmendmentLines
     {
-        public CoreOrderPage dev = null!;
+        public CoreOrderPage page = null!;
         public CoreAmendmentEditBuffer? buffer;
         public StackPanel panel = null!;
         public PresentationContext context = null!;
@@ -26,7 +26,7 @@ public sealed partial class CoreOrderPage
         public CancellationToken ct;
 
         /// <summary>True while the load these helpers belong to is the page's current one.</summary>
-        internal bool IsCurrent() => dev.active && dev.generation == version && !ct.IsCancellationRequested;
+        internal bool IsCurrent() => page.active && page.generation == version && !ct.IsCancellationRequested;
 
         /// <summary>Redraws the lines from the view after an edit that changes their shape.</summary>
         internal void RebuildIfCurrent() { if (IsCurrent()) Rebuild(); }
@@ -35,18 +35,18 @@ public sealed partial class CoreOrderPage
         internal void SetLines(ImmutableArray<CoreAmendmentLineEdit> lines)
         {
             if (!editable || !IsCurrent()) return;
-            dev.amendmentView = dev.amendmentView! with { Lines = lines };
-            dev.CaptureAmendment(buffer);
+            page.amendmentView = page.amendmentView! with { Lines = lines };
+            page.CaptureAmendment(buffer);
         }
 
-        internal Task<CoreCatalogDetailsSnapshot> RefreshCatalog() => dev.Services.Catalog.RefreshAsync(context, ct);
+        internal Task<CoreCatalogDetailsSnapshot> RefreshCatalog() => page.Services.Catalog.RefreshAsync(context, ct);
 
-        internal Task Guard() => dev.Guard(version, ct);
+        internal Task Guard() => page.Guard(version, ct);
 
         internal void Rebuild()
         {
             panel.Children.Clear();
-            var view = dev.amendmentView!;
+            var view = page.amendmentView!;
             foreach (var row in view.Lines)
             {
                 var rowScope = new RowScope { row = row, scope = this };
@@ -79,7 +79,7 @@ public sealed partial class CoreOrderPage
 
     private sealed partial class AmendmentSession
     {
-        public CoreOrderPage dev = null!;
+        public CoreOrderPage page = null!;
         public CoreAmendmentEditBuffer buffer = null!;
         public CoreAmendmentPresentation entry = null!;
         public PresentationContext context = null!;
@@ -90,7 +90,7 @@ public sealed partial class CoreOrderPage
 
     private sealed partial class AmendmentPickerController
     {
-        public CoreOrderPage dev = null!;
+        public CoreOrderPage page = null!;
         public AmendmentLines lines = null!;
         public CoreAmendmentEditBuffer buffer = null!;
         public CoreAmendmentPresentation entry = null!;
@@ -108,7 +108,7 @@ public sealed partial class CoreOrderPage
             button.Click += async (_, _) =>
             {
                 try { await action(); }
-                catch (Exception failure) { if (lines.IsCurrent()) dev.status.Text = Message(failure); }
+                catch (Exception failure) { if (lines.IsCurrent()) page.status.Text = Message(failure); }
             };
             ((StackPanel)linesPanel.Children[^1]).Children.Add(button);
         }

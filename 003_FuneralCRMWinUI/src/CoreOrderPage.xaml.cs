@@ -71,7 +71,7 @@ bool editable=CanWrite&&entry.FrozenCommandId==null;
 var context=Context;
 CoreAmendmentEditBuffer? amendmentBuffer=null;
 var linesPanel=new StackPanel{Spacing=10};
-var lines=new AmendmentLines{dev=this,panel=linesPanel,editable=editable,version=version,ct=ct,context=context,orderId=orderId};
+var lines=new AmendmentLines{page=this,panel=linesPanel,editable=editable,version=version,ct=ct,context=context,orderId=orderId};
 // savedRevision starts at the opened revision and goes up by one after each successful save. Each
 // save is sent with the revision it expects the server to hold; with revision 4, the first save
 // sends 4 and the next sends 5.
@@ -93,8 +93,8 @@ RenderCheckoutFields(editable,version,ct,true);
 rows.Children.Add(linesPanel);
 lines.Rebuild();
 var frozen=entry.FrozenCommandId;
-var session=new AmendmentSession{dev=this,buffer=amendmentBuffer!,entry=entry,context=context,orderId=orderId,version=version,ct=ct};
-var picker=new AmendmentPickerController{dev=this,lines=lines,buffer=amendmentBuffer!,entry=entry,linesPanel=linesPanel,context=context,orderId=orderId,frozen=frozen,editable=editable,version=version,ct=ct};
+var session=new AmendmentSession{page=this,buffer=amendmentBuffer!,entry=entry,context=context,orderId=orderId,version=version,ct=ct};
+var picker=new AmendmentPickerController{page=this,lines=lines,buffer=amendmentBuffer!,entry=entry,linesPanel=linesPanel,context=context,orderId=orderId,frozen=frozen,editable=editable,version=version,ct=ct};
 Button("Добавить позицию",picker.PublishChanges,editable);
 Button("Сохранить черновик",picker.SaveDraft,editable);
 if(entry.NeedsRebind&&editable){
