@@ -235,7 +235,7 @@ public sealed partial class KbAdminPage : Page
         // Index 0 is "Без папки", so folder rows sit one place later than in folderRows. A folder
         // id not among folderRows gives FindIndex -1, which becomes 0 (no
         // folder) and not a wrong folder. For example, a match at position 2 selects item 3.
-        folder.SelectedIndex = article?.FolderId is { } folderId ? Math.Max(0, folderRows.ToList().FindIndex(folder => folder.Id == folderId) + 1) : 0;
+        folder.SelectedIndex = article?.FolderId is { } folderId ? Math.Max(0, folderRows.FindIndex(folder => folder.Id == folderId) + 1) : 0;
         var panel = new StackPanel { Spacing = 10 };
         foreach (var control in new FrameworkElement[] { title, content, folder, video, phone, training }) panel.Children.Add(control);
         if (await Ask(articleId is null ? "Новая статья" : "Статья", panel) != ContentDialogResult.Primary) return;
