@@ -57,8 +57,8 @@ public sealed class FirestoreOrderItemsSource : IOrderItemsRemoteSource
     }
 
     /// <summary>
-    /// Order ids are sent as strings, so only items whose orderId is stored as a string value match
-    /// the IN filter.
+    /// Order ids are sent as integers, so only items whose orderId is stored as an integer value
+    /// match the IN filter.
     /// </summary>
     private async Task<IReadOnlyList<SoldItem>> QueryAsync(long[] orderIds, string token, CancellationToken cancellationToken)
     {

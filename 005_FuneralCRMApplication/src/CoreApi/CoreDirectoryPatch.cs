@@ -9,7 +9,7 @@ public readonly record struct CoreDirectoryField<T>(bool IsSet, T? Value)
     public static CoreDirectoryField<T> Set(T? value) => new(true, value);
 }
 
-/// <summary>Phone intent of a client patch: <see cref="CorePhoneWriteKind.NoChange" />
+/// <summary>Phone intent of a client patch: <see cref="CorePhoneWriteKind.Unchanged" />
 /// (field unset), <see cref="CorePhoneWriteKind.Clear" /> (explicit remove) or
 /// <see cref="CorePhoneWriteKind.Replace" /> (canonical E.164 value).</summary>
 public sealed record CorePhoneWrite(CorePhoneWriteKind Kind, string? Value = null);
