@@ -18,8 +18,8 @@ public sealed partial class CoreOrderPage
             // Pending buffered edits are flushed before the dialog, so the current draft is stored
             // before a reload can replace it.
             if (buffer is not null) await buffer.FlushAsync();
-            ContentDialog d = new() { Title = "Начать с новой версии?", Content = "Текущий черновик останется в сохранённых копиях. Новая форма будет заполнена заново из заказа; ваши изменения не будут перенесены автоматически.", PrimaryButtonText = "Загрузить", CloseButtonText = "Назад", DefaultButton = ContentDialogButton.Close, XamlRoot = page.XamlRoot };
-            if (await d.ShowAsync() != ContentDialogResult.Primary) return;
+            ContentDialog dialog = new() { Title = "Начать с новой версии?", Content = "Текущий черновик останется в сохранённых копиях. Новая форма будет заполнена заново из заказа; ваши изменения не будут перенесены автоматически.", PrimaryButtonText = "Загрузить", CloseButtonText = "Назад", DefaultButton = ContentDialogButton.Close, XamlRoot = page.XamlRoot };
+            if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
             await page.Guard(version, ct);
             // amendmentRevision is a long that SaveCapture sets with Interlocked.Exchange, so it
             // is read with Interlocked.Read to avoid a torn value.
@@ -71,8 +71,8 @@ public sealed partial class CoreOrderPage
             int index = Enumerable.Range(0, rowScope.scope.page.amendmentView.Lines.Length).FirstOrDefault(i => rowScope.scope.page.amendmentView.Lines[i].Id == captured.Id, -1);
             if (index >= 0) rowScope.scope.SetLines(rowScope.scope.page.amendmentView.Lines.SetItem(index, change(rowScope.scope.page.amendmentView.Lines[index])));
         }
-        internal void OnQuantityChanged(object a, TextChangedEventArgs b) => UpdateLine(l => l with { Quantity = qty.Text });
-        internal void OnNoteChanged(object a, TextChangedEventArgs b) => UpdateLine(l => l with { Note = new CoreAmendmentNote(CoreCheckoutPresence.Value, note.Text) });
+        internal void OnQuantityChanged(object sender, TextChangedEventArgs e) => UpdateLine(l => l with { Quantity = qty.Text });
+        internal void OnNoteChanged(object sender, TextChangedEventArgs e) => UpdateLine(l => l with { Note = new CoreAmendmentNote(CoreCheckoutPresence.Value, note.Text) });
         internal void AddAction(string title, Func<Task> action) {
             Button b = new() { Content = title, IsEnabled = rowScope.scope.editable };
             // Row input is blocked while an action runs so actions cannot overlap, and the buffer
@@ -122,7 +122,7 @@ public sealed partial class CoreOrderPage
             if (options.Items.Count > 0) options.SelectedIndex = 0;
         }
         internal bool Matches(CoreDetailProduct p) => p.Name.Contains(query.Text, StringComparison.CurrentCultureIgnoreCase);
-        internal void OnQueryChanged(object a, TextChangedEventArgs b) => RefreshOptions();
+        internal void OnQueryChanged(object sender, TextChangedEventArgs e) => RefreshOptions();
     }
 
     private sealed class LineLookupScope
