@@ -91,6 +91,7 @@ public sealed partial class CoreReadPreviewPage : Page
             case "TelegramOutbox": Go(typeof(CoreTelegramOutboxPage), _context); break;
             case "Report": Go(typeof(CoreReportPage), _context); break;
             case "Salary": Go(typeof(CoreSalaryPage), _context); break;
+            case "CatalogEditor": Go(typeof(CoreCatalogEditorPage), new CoreCatalogNavigation(_context)); break;
             case "LegalInfo": await LegalDialogs.ShowLegalInfoAsync(XamlRoot, DeleteAccountAsync); break;
             case "PushPreferences": await LegalDialogs.ShowPushPreferencesAsync(XamlRoot, CurrentApp.CoreClient); break;
             case "DeleteAccount": await DeleteAccountAsync(); break;
