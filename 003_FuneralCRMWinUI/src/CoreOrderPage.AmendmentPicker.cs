@@ -105,7 +105,7 @@ public sealed partial class CoreOrderPage : Page
                         "Сохранить прежнюю цену и размер",
                         () =>
                         {
-                            page.amendmentView = page.amendmentView with { Lines = page.amendmentView.Lines.Replace(captured, captured with { Quote = CoreAmendmentQuoteIntent.Reprice }) };
+                            page.amendmentView = page.amendmentView with { Lines = page.amendmentView.Lines.Replace(captured, captured with { Quote = CoreAmendmentQuoteIntent.Preserve, Size = new CoreDraftSizeChange(CoreSizeChangeKind.Preserve, null, null) }) };
                             Rebuild();
                             return Task.CompletedTask;
                         });

@@ -124,10 +124,10 @@ public sealed partial class PinSettingsPage : Page
         // Both entries go to the coordinator as typed. Comparing them and checking the format
         // happen there, not on this page.
         var result = await Lock().SetAsync(first.Password, second.Password);
-        StateText.Text = result.Success ? "PIN сохранён" : (result.ErrorMessage ?? "Не вышло");
         // Reloads after both success and failure, so the attempts count and the button labels
         // match the lock's real state.
         await ReloadAsync();
+        StateText.Text = result.Success ? "PIN сохранён" : (result.ErrorMessage ?? "Не вышло");
     }
 
     /// <summary>Удаляет PIN только после его подтверждения.</summary>
@@ -149,8 +149,8 @@ public sealed partial class PinSettingsPage : Page
 
         // The entered PIN is passed unchecked. The coordinator decides whether it matches.
         var result = await Lock().RemoveAsync(box.Password);
-        StateText.Text = result.Success ? "PIN удалён" : (result.ErrorMessage ?? "Не вышло");
         await ReloadAsync();
+        StateText.Text = result.Success ? "PIN удалён" : (result.ErrorMessage ?? "Не вышло");
     }
 
     /// <summary>Карточка настроек с общей рамкой.</summary>

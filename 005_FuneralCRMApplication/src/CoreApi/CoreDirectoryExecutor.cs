@@ -34,9 +34,9 @@ public sealed class CoreDirectoryExecutor(
                 snapshot.Lifetime
             );
             var intent = await store.GetAsync(scope, commandId, linked.Token);
-            // Retry and cancel count as writes, so they also need a writable service and the
-            // archive and phone checks.
-            CoreDirectoryExecutor.Rights(snapshot, intent, retry || cancel);
+            // A first send, a retry and a cancel count as writes, so they also need a writable
+            // service and the archive and phone checks.
+            CoreDirectoryExecutor.Rights(snapshot, intent, retry || cancel || intent.State == CoreDirectoryIntentState.Prepared);
             if (!intent.Unresolved) return intent;
             // A send whose outcome was never learned is not resent blindly: the server is asked
             // for the command's status (or to withdraw it), and only a command it does not know

@@ -37,8 +37,20 @@ public class CoreDirectoryTests
         var intent = await FreezeNewClientAsync(p);
         var path = $"/api/v1/tenants/{CoreFixture.TenantId}/directories/clients/{intent.EntityId}";
         f.Server.On("PUT", path, new { id = intent.EntityId, version = 1 });
+        // A read-only service refuses the first send as well, and nothing goes out.
+        await f.SignInAsync(canWrite: false);
+        var readOnly = await Assert.ThrowsAsync<CoreApiException>(async () =>
+            await p.Commands.ExecuteAsync(PresentationContext.FromCore(await f.Api.Session.SnapshotAsync()), intent.CommandId));
+        Assert.Equal("service_read_only", readOnly.Code);
+        Assert.Empty(f.Server.To("PUT", path));
+        await f.SignInAsync();
 
-        var done = await p.Commands.ExecuteAsync(p.Context, intent.CommandId);
+        // A journal whose lock file another process holds is waited for, not failed.
+        var held = new FileStream(Path.Combine(p.Scope.DirectoryUnder(f.Folder["directory-commands"]), "directory-intents.v1.bin.lock"), FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+        var running = p.Commands.ExecuteAsync(PresentationContext.FromCore(await f.Api.Session.SnapshotAsync()), intent.CommandId);
+        await Task.Delay(200);
+        held.Dispose();
+        var done = await running;
 
         Assert.Equal(CoreDirectoryIntentState.Applied, done.State);
         var sent = Assert.Single(f.Server.To("PUT", path)).Json;

@@ -101,7 +101,7 @@ public class OrdersTests
     {
         var catalog = (await shell.Catalog.LoadAsync(session)).Snapshot;
         await f.Cart.AddOrIncrementAsync(session, catalog.Products.Single(), "Любимой маме", catalog.AutoAdd, catalog.Products);
-        draft ??= new OrderDraft(ClientName: "иванова мария", ClientPhone: "+375 29 111-22-33", DeceasedName: "Иванов Пётр",
+        draft ??= new OrderDraft(ClientName: "иванова мария", ClientPhone: "+375 29 111-22-33", DeceasedName: "Иванов Пётр", GraveLat: 53.9, GraveLon: 27.56,
             Contacts: [new OrderContactDraft("Олег", "+375331112233", "SON")]);
         var result = await shell.Checkout.SubmitAsync(session, draft, null);
         Assert.True(result.Success, string.Join(" ", result.Errors));
@@ -127,6 +127,7 @@ public class OrdersTests
         var upload = OutboxPayloadJson.TryDeserialize<OrderUploadPayload>(queued[0].PayloadJson)!;
         Assert.Equal((7_000L, 1d, "Любимой маме"), (upload.Items[0].UnitCost, upload.Items[0].Qty, upload.Items[0].Note));
         Assert.Equal(new OutboxFieldValue.Text("Иванова Мария"), upload.Order["clientName"]);
+        Assert.Equal((new OutboxFieldValue.Number(53.9), new OutboxFieldValue.Number(27.56)), (upload.Order["graveLat"], upload.Order["graveLon"]));
 
         await shell.Dispatcher.ExecuteAsync(session, default);
 
